@@ -1,0 +1,26 @@
+using System;
+
+namespace Stubs
+{
+    /// <summary>
+    /// Starts one stand-in: dotnet run --project stubs -- &lt;name&gt; &lt;port&gt;. Each stand-in listens on 127.0.0.1 only.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("usage: Stubs <name> <port>");
+                return 2;
+            }
+            int port = int.Parse(args[1]);
+            switch (args[0])
+            {
+                default:
+                    Console.Error.WriteLine("unknown stand-in: " + args[0]);
+                    return 2;
+            }
+        }
+    }
+}
