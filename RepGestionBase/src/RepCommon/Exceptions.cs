@@ -9,7 +9,9 @@ namespace RepCommon
     /// </summary>
     public enum CodeError : uint
     {
-        SQL_READER = 0x1000001
+        SQL_READER = 0x1000001,
+        /// <summary>ListCheckData a refusé la sauvegarde d'un métier.</summary>
+        CONTROLE_DONNEES = 0x1000002
     }
 
     /// <summary>
