@@ -149,11 +149,6 @@ namespace RepMetier
             get { return _Valeurs.Keys.Union(_Defauts.Keys, StringComparer.OrdinalIgnoreCase); }
         }
 
-        internal bool AUneValeur(string Colonne)
-        {
-            return GetValue(Colonne) != null || _Valeurs.ContainsKey(Colonne) || _Defauts.ContainsKey(Colonne);
-        }
-
         /// <summary>Affectation par le cadre (clés, lecture) : ne compte pas comme une saisie.</summary>
         internal void Affecter(string Colonne, object Valeur)
         {
