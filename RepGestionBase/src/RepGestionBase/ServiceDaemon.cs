@@ -4,7 +4,7 @@ using System.IO;
 namespace RepGestionBase
 {
     /// <summary>
-    /// Le démon du poste : dossier des données, fichiers temporaires, licence.
+    /// Le démon du poste : dossier des données, fichiers temporaires, licence, clé de signature NF525.
     /// </summary>
     public class ServiceDaemon
     {
@@ -23,6 +23,7 @@ namespace RepGestionBase
             Directory.CreateDirectory(ZonePath);
             Directory.CreateDirectory(Path.Combine(ZonePath, "audit-nf525"));
             Licence = Licence.Charger(ZonePath);
+            RepCommon.Crypte.Configurer(ZonePath);
         }
 
         public string GetNewTmpFilename()
