@@ -16,9 +16,12 @@ namespace RepGestionSQL
             _Reader = Reader;
         }
 
+        /// <summary>Valeur de la colonne ; NULL devient null, une date (DateOnly) un DateTime.</summary>
         private object Brut(int i)
         {
             object v = _Reader.GetValue(i);
+            if (v is DateOnly d)
+                return d.ToDateTime(TimeOnly.MinValue);
             return v is DBNull ? null : v;
         }
 
