@@ -1600,7 +1600,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             {
                 // FileShare.ReadWrite allows checking an archive that another process still holds
                 // open.
-                using (FileStream file = new FileStream(nameFile, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                using (FileStream file = new FileStream(nameFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (ZipInputStream zis = new ZipInputStream(file))
                 {
                     ZipEntry theEntry = null;

@@ -338,7 +338,7 @@ namespace RepGestionBase.Replication
                                     {
                                         warningModele.Add(LoadPack.StringFormat(
                                        "{4} : Les ventes du modèle ({0} de la taille {1} [{3}]) sont négatives <b>({2})</b>",
-                                       "{0}", NomArt.ToUpper(), (QVT - Qte_VTE), FormatString.FormatageCodeBarre(read.GetString(0)),
+                                       "{0}", NomArt.ToUpper(), (QVT + Qte_VTE), FormatString.FormatageCodeBarre(read.GetString(0)),
                                        InfoJournee(read)));
                                     }
                                     if (AVS)//Si soldé
@@ -348,7 +348,7 @@ namespace RepGestionBase.Replication
                                         {
                                             warningModele.Add(LoadPack.StringFormat(
                                            "{4} : Les ventes soldées du modèle ({0} de la taille {1} [{3}]) sont négatives <b>({2})</b>",
-                                           "{0}", NomArt.ToUpper(), (QVS - Qte_VTE), FormatString.FormatageCodeBarre(read.GetString(0)),
+                                           "{0}", NomArt.ToUpper(), (QVS + Qte_VTE), FormatString.FormatageCodeBarre(read.GetString(0)),
                                            InfoJournee(read)));
                                         }
                                     }
