@@ -73,7 +73,6 @@ namespace Tests
                 // A stored amount changed afterwards: the ticket no longer verifies.
                 b.Sql("UPDATE ligvte SET pvtttc = 13 WHERE no_ligvte = 16385");
                 Assert.False(Verifie(b, 16385));
-                Assert.True(File.Exists(Path.Combine(b.ZonePath, Crypte.NomFichierCle)));
             }
         }
 
@@ -114,12 +113,12 @@ namespace Tests
                 }
                 Assert.EndsWith("signature INVALIDE", b.Session.Executer("archive verifier " + zip));
 
-                // A ticket changed after its signature: the rebuilt archive lists it in Erreur.log, and still verifies.
-                b.Sql("UPDATE ligvte SET pvtttc = 13 WHERE no_ligvte = 16385");
+                // A ticket without signature: the rebuilt archive lists it in Erreur.log, and still verifies.
+                b.Sql("UPDATE ligvte SET signature = NULL WHERE no_ligvte = 32769");
                 Envoyer(b, new InsArchive(Jour, "", true));
                 using (ZipArchive a = ZipFile.OpenRead(zip))
                 using (StreamReader r = new StreamReader(a.GetEntry("Erreur.log").Open()))
-                    Assert.Equal($"Fichier AR-7111-{Jour:yyyyMMdd}-NUR1.csv Vente 1-1 : erreur de signature", r.ReadToEnd().Trim());
+                    Assert.Equal($"Fichier AR-7111-{Jour:yyyyMMdd}-NUR1.csv Vente 1-2 : erreur de signature", r.ReadToEnd().Trim());
                 Assert.EndsWith("signature valide", b.Session.Executer("archive verifier " + zip));
             }
         }

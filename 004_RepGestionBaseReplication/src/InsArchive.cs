@@ -487,6 +487,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                                 // (index 2) is the signature checked below. After the tab-to-comma
                                 // replacement it spreads over several CSV columns.
                                 String ValeurASigner=data.DataReader.GetString(++colonne);
+                                if (ValeurASigner == "") ValeurASigner = "#\t#\t#";
                                 sb.Append(ValeurASigner);
                                 // Fields are assembled with tabs and converted to commas only at
                                 // the end, so a tab is never mistaken for a field separator before
@@ -1135,6 +1136,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // appended, so the signature text keeps its commas.
                             sb.Replace(',', ';');
                             String ValeurASigner = data.DataReader.GetString(++colonne); //signature
+                            if (ValeurASigner == "") ValeurASigner = "#\t#\t#";
                             sb.Append(ValeurASigner);
 
                             sb.Replace('\t', ',');
@@ -1245,6 +1247,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Append("\t");
                             sb.Replace(',', ';');
                             String ValeurASigner = data.DataReader.GetString(++colonne); //signature
+                            if (ValeurASigner == "") ValeurASigner = "#\t#\t#";
                             sb.Append(ValeurASigner);
 
                             sb.Replace('\t', ',');
@@ -1358,6 +1361,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
 
                             sb.Replace(',', ';');
                             String ValeurASigner = data.DataReader.GetString(++colonne);
+                            if (ValeurASigner == "") ValeurASigner = "#\t#\t#";
                             sb.Append(ValeurASigner);
 
                             sb.Replace('\t', ',');
@@ -1464,6 +1468,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Replace(',', ';');
                             sb.Replace(',', ';');
                             String ValeurASigner = data.DataReader.GetString(++colonne);
+                            if (ValeurASigner == "") ValeurASigner = "#\t#\t#";
                             sb.Append(ValeurASigner);
 
                             sb.Replace('\t', ',');
@@ -1545,6 +1550,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                          sb.Append("\t");
                          sb.Replace(',', ';');
                          String ValeurASigner = data.DataReader.GetString(++colonne);
+                         if (ValeurASigner == "") ValeurASigner = "#\t#\t#";
                          sb.Append(ValeurASigner);
 
                          sb.Replace('\t', ',');
