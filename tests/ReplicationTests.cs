@@ -23,15 +23,15 @@ namespace Tests
         {
             string j = Jour.ToString("yyyy-MM-dd");
             b.Sql("INSERT INTO magasin (no_magasin, code_magasin, nom, ville) VALUES (16385, 1, 'Centre', 'Lyon');" +
-                "INSERT INTO rev_entite (no_rev_entite, code_entite, raisonsociale, ville) VALUES (16385, 'E1', 'Mode, SA', 'Lyon');" +
-                "INSERT INTO rev_user VALUES (16385, '7', 'Martin', 'Anne');" +
+                "INSERT INTO rev_entite (no_rev_entite, code_entite, raisonsociale, ville) VALUES (16385, 1, 'Mode, SA', 'Lyon');" +
+                "INSERT INTO rev_user (no_rev_user, code_user, nom, prenom) VALUES (16385, 7, 'Martin', 'Anne');" +
                 "INSERT INTO rev_reglement (no_rev_reglement, type_reg, libelle) VALUES (16385, 'ES', 'Espèces');" +
-                $"INSERT INTO entvte VALUES (16385, 16385, '{j}', 1, '{j} 08:00');" +
+                $"INSERT INTO entvte (no_entvte, no_magasin, date_vte, caisse, ouverture) VALUES (16385, 16385, '{j}', 1, '{j} 08:00');" +
                 "INSERT INTO ligvte (no_ligvte, no_entvte, no_rev_entite, no_rev_user, no_rev_profil, heure, n_ligne, n_debit, pvtht, pvtttc) VALUES " +
                 $"(16385, 16385, 16385, 16385, 16385, '{j} 10:00', 1, 16385, 10, 12), (32769, 16385, 16385, 16385, 16385, '{j} 11:00', 2, 32769, 20, 24);" +
-                "INSERT INTO tvavte (no_tvavte, no_ligvte, code_tva, taxe1, pvtht, tva, pvtttc) VALUES (16385, 16385, 'N', 20, 10, 2, 12), (32769, 32769, 'N', 20, 20, 4, 24);" +
+                "INSERT INTO tvavte (no_tvavte, no_ligvte, code_tva, taxe1, pvtht, tva, pvtttc) VALUES (16385, 16385, 1, 20, 10, 2, 12), (32769, 32769, 1, 20, 20, 4, 24);" +
                 "INSERT INTO detvte (no_detvte, no_ligvte, code_ligne, code, qt_vte, code_tva, taxe1, pv, pvt, pvtht, pvtttc, no_rev_user, heure) VALUES " +
-                $"(16385, 16385, 1, 'EAN1', 1, 'N', 20, 12, 12, 10, 12, 16385, '{j} 10:00'), (32769, 32769, 1, 'EAN1', 2, 'N', 20, 12, 24, 20, 24, 16385, '{j} 11:00');" +
+                $"(16385, 16385, 1, 'EAN1', 1, 1, 20, 12, 12, 10, 12, 16385, '{j} 10:00'), (32769, 32769, 1, 'EAN1', 2, 1, 20, 12, 24, 20, 24, 16385, '{j} 11:00');" +
                 "INSERT INTO modreg (no_modreg, no_ligvte, no_rev_reglement, rg) VALUES (16385, 16385, 16385, 12), (32769, 32769, 16385, 24)");
         }
 
@@ -144,10 +144,10 @@ namespace Tests
             {
                 Journee(b);
                 // EAN1: size M, its article is in the shop; EAN2: size L, no article yet in the shop.
-                b.Sql("INSERT INTO niveau1 VALUES (16385, 'Robes'); INSERT INTO modele VALUES (16385, 'R100', 0);" +
+                b.Sql("INSERT INTO niveau1 VALUES (16385, 'Robes'); INSERT INTO modele (no_modele, code_modele) VALUES (16385, 'R100');" +
                     "INSERT INTO critmod (no_critmod, no_modele, no_niveau1) VALUES (16385, 16385, 16385);" +
                     "INSERT INTO libtaille VALUES (16385, 'M'), (32769, 'L');" +
-                    "INSERT INTO code VALUES (16385, 'EAN1', 1), (32769, 'EAN2', 1);" +
+                    "INSERT INTO code (no_code, code, type) VALUES (16385, 'EAN1', 1), (32769, 'EAN2', 1);" +
                     "INSERT INTO critcode VALUES (16385, 16385, 16385), (32769, 16385, 32769);" +
                     "INSERT INTO article (no_article, no_magasin, no_critmod, no_libtaille, stock, pamp) VALUES (16385, 16385, 16385, 16385, 5, 4.5);" +
                     // ticket 2 sold one EAN2 at a discount (pvt below pv * qty)
@@ -156,7 +156,7 @@ namespace Tests
                     Constantes.RepPriorities.Normal, Constantes.JobTypes.Automatique, "16385");
 
                 Assert.Equal("1 0", b.Sql("SELECT qvt || ' ' || qvs FROM article WHERE no_article = 16385"));
-                Assert.Equal("2 16385 4.5000", b.Sql("SELECT maj || ' ' || no_article || ' ' || pamp FROM detvte WHERE no_detvte = 16385"));
+                Assert.Equal("2 16385 4.5", b.Sql("SELECT maj || ' ' || no_article || ' ' || pamp FROM detvte WHERE no_detvte = 16385"));
                 Assert.Equal("32769 1 1", b.Sql("SELECT no_article || ' ' || qvt || ' ' || qvs FROM article WHERE no_critmod = 16385 AND no_libtaille = 32769 AND no_magasin = 16385"));
                 Assert.Equal("2 32769", b.Sql("SELECT maj || ' ' || no_article FROM detvte WHERE no_detvte = 32769"));
             }

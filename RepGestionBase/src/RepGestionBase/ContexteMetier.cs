@@ -146,8 +146,7 @@ namespace RepGestionBase
         {
             using (NpgsqlCommand cmd = CreateCommand(Sql))
             {
-                object v = cmd.ExecuteScalar();
-                return v is DBNull ? null : v;
+                return DataVega.Valeur(cmd.ExecuteScalar());
             }
         }
 

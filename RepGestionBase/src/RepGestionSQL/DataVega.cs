@@ -16,10 +16,14 @@ namespace RepGestionSQL
             _Reader = Reader;
         }
 
-        /// <summary>Valeur de la colonne ; NULL devient null, une date (DateOnly) un DateTime.</summary>
         private object Brut(int i)
         {
-            object v = _Reader.GetValue(i);
+            return Valeur(_Reader.GetValue(i));
+        }
+
+        /// <summary>Valeur lue en base telle que le code l'attend : NULL devient null, une date (DateOnly) un DateTime.</summary>
+        public static object Valeur(object v)
+        {
             if (v is DateOnly d)
                 return d.ToDateTime(TimeOnly.MinValue);
             return v is DBNull ? null : v;

@@ -50,8 +50,7 @@ namespace RepMetier
                     Dictionary<string, object> ligne = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                     for (int i = 0; i < r.FieldCount; i++)
                     {
-                        object v = r.GetValue(i);
-                        ligne[r.GetName(i)] = v is DBNull ? null : v;
+                        ligne[r.GetName(i)] = RepGestionSQL.DataVega.Valeur(r.GetValue(i));
                     }
                     lignes.Add(ligne);
                 }
