@@ -122,7 +122,7 @@ namespace Daemon
 
         private void ChargerParametres()
         {
-            if (Contexte.SQLReader("SELECT to_regclass('parametre')") != null)
+            if (Contexte.SQLReader("SELECT to_regclass('parametre')::text") != null)
                 Parametres.Charger(Contexte);
         }
 

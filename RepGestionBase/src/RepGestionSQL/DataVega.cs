@@ -19,6 +19,9 @@ namespace RepGestionSQL
         private object Brut(int i)
         {
             object v = _Reader.GetValue(i);
+            // Npgsql 10 rend une colonne date en DateOnly ; les appelants la lisent en DateTime.
+            if (v is DateOnly d)
+                return d.ToDateTime(TimeOnly.MinValue);
             return v is DBNull ? null : v;
         }
 
