@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace Stubs
 {
@@ -17,6 +18,13 @@ namespace Stubs
             int port = int.Parse(args[1]);
             switch (args[0])
             {
+                case "splio":
+                    using (SplioStandIn splio = new SplioStandIn(port) { Journal = Console.Out })
+                    {
+                        Console.WriteLine("Splio stand-in on " + splio.Adresse);
+                        Thread.Sleep(Timeout.Infinite);
+                    }
+                    return 0;
                 default:
                     Console.Error.WriteLine("unknown stand-in: " + args[0]);
                     return 2;
