@@ -226,6 +226,9 @@ namespace lansaVex
                                 // This lets the pair (splio_datemembre, splio_membre) mark an
                                 // exact point in the stream. Truncating to seconds makes the saved
                                 // formatted value compare equal to the rows of that second.
+                                // The web error counter lives across rows: it counts the failures
+                                // in a row since the last member sent.
+                                int index = 0;
                                 ep.SQLReader(string.Format(@"SELECT m.mail, (SELECT ARRAY_ACCUM(cle) FROM cachemembre as cm WHERE cm.no_membre = m.no_membre and cm.prefix = 'splio'), COALESCE(p.regextel1, ''), m.tel1, m.tel2, date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)), m.no_membre ,  m.nom, m.prenom, p.codeiso, ma.code_magasin, ma.nom, ma.ville, COALESCE((SELECT SUM(montant) FROM bon as b WHERE b.no_membre = m.no_membre and b.date_retour is null and b.quarantaine = 0 and (b.date_validite is null or date_validite >= '{0}')), 0), m.aa1, m.mm1, m.jj1, CASE WHEN m.chef THEN '' ELSE (SELECT m1.nom || ' ' || m1.prenom FROM membre as m1 WHERE m1.no_familleclient =  m.no_familleclient and m1.chef) END, ca.vente, fc.date_create, ad.adresse1, ad.adresse2, ad.adresse3, p.codeiso, ad.code_postal, ad.ville, p.pays, (m.flag & 1) = 0, m.ident, fc.date_create, GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)
                                 FROM membre as m
                                 LEFT JOIN familleclient as fc USING(no_familleclient) 
@@ -236,7 +239,6 @@ namespace lansaVex
                                 WHERE m.mail != '' and (date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)) > '{0}' or (date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)) >= '{0}' and m.no_membre >= {1}))
                                 ORDER BY date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)), m.no_membre", RepCommon.StringSQL.FormatSQLDateTime(tmpdate), membre), (data) =>
                                 {
-                                    int index = 0;
                                     SplioUI.Contact c = null;
                                     try
                                     {
@@ -343,8 +345,9 @@ namespace lansaVex
                                             int indexcol = 6;
 
                                             long noportail = data.DataReader.GetInt64(indexcol++);
-                                            c.firstname = data.DataReader.GetString(indexcol++);
+                                            // Column 7 is the surname (m.nom), column 8 the first name (m.prenom).
                                             c.lastname = data.DataReader.GetString(indexcol++);
+                                            c.firstname = data.DataReader.GetString(indexcol++);
 
                                             c.lang = data.DataReader.GetString(indexcol++);
                                             Dictionary<string, SplioUI.fields> dfds = new Dictionary<string, SplioUI.fields>();
@@ -479,7 +482,9 @@ namespace lansaVex
                                     {
                                         // A web failure is logged along with the contact as it was
                                         // built, then the code waits three seconds before the
-                                        // reader moves on to the next row.
+                                        // reader moves on to the next row. The tenth failure in a row
+                                        // stops the run before the member checkpoint is saved, so the
+                                        // members not sent are read again by the next run.
                                         string tmp = "";
                                         if (c != null)
                                         {
@@ -551,6 +556,9 @@ namespace lansaVex
                             SplioUI.Order order = null;
                             string id = null;
                             int index2 = 2;
+                            // The web error counter lives across rows: the tenth failure in a row
+                            // stops the run before the sale checkpoint is saved.
+                            int index = 0;
                             List<SplioUI.products> dicProduit = new List<SplioUI.products>();
                             using (var ep = ctx.GetNewConnexion())
                             {
@@ -573,7 +581,6 @@ namespace lansaVex
                                 LEFT JOIN membre as m  USING(no_membre)
                                 WHERE m.mail != '' and d.qt_vte > 0 and l.pvtttc > 0 and d.no_article is not null and (date_trunc ('seconds', d.t_lastmodif) > '{0}' or (date_trunc ('seconds', d.t_lastmodif) >= '{0}') and l.no_ligvte >= {1}) ORDER BY  date_trunc ('seconds', d.t_lastmodif), l.no_ligvte", RepCommon.StringSQL.FormatSQLDateTime(tmpdate), ligvte), (data) =>
                                 {
-                                    int index = 0;
                                     try
                                     {
                                         execute = data.DataReader.GetDateTime(3);
@@ -646,10 +653,11 @@ namespace lansaVex
                                                         }
                                                         ctx.Logs.Error(er3, er3.GetType().ToString() + " Exportation vente splio : " + tmp);
                                                         // When the remote side rejects an order because the
-                                                        // customer is unknown, that address is added to
+                                                        // customer is unknown (its answer is in the
+                                                        // exception's message), that address is added to
                                                         // erreurclient. All later sales for it in this run
                                                         // are skipped at the check above.
-                                                        if (tmp.IndexOf("customer unknown") >= 0 && !erreurclient.Contains(order.customer))
+                                                        if (er3.Message.IndexOf("customer unknown") >= 0 && !erreurclient.Contains(order.customer))
                                                         {
                                                             erreurclient.Add(order.customer);
                                                         }
@@ -801,10 +809,19 @@ namespace lansaVex
                                 try
                                 {
                                     // This sends the final order, which no change of sale line
-                                    // ever closed.
+                                    // ever closed, after creating its missing products as for the
+                                    // other orders.
                                     if (order != null)
                                     {
                                         order.products = dicProduit.ToArray();
+                                        foreach (var p in dicProduit)
+                                        {
+                                            if (!codeexiste.Contains(p.extid) && splioui.GetProduct(p.extid) == null)
+                                            {
+                                                splioui.SetProduct(new SplioUI.Product { extid = p.extid });
+                                            }
+                                            codeexiste.Add(p.extid);
+                                        }
                                         splioui.SetOrder(order, id);
                                     }
                                 }
