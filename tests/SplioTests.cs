@@ -1,0 +1,147 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Stubs;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// J1, the Splio export: `cron lansaVex.TacheSplio args.xml` through the Daemon session, against the Splio
+    /// stand-in started here on a free 127.0.0.1 port.
+    /// </summary>
+    public class SplioTests
+    {
+        // 2 shops, 3 members (the third without an e-mail) changed in the same second, and 2 sales of the first
+        // two members whose lines changed in the same second.
+        private const string Donnees = @"
+INSERT INTO pays VALUES (16385, 'France', 'FR', '^0[1-9][0-9]{8}$');
+INSERT INTO societe VALUES (16385, '12345678900017', '4771Z', '2026-01-01 09:00:00');
+INSERT INTO magasin VALUES
+ (16385, 1, 'Centre', 'Lyon', '1 rue Neuve', '', '', '69001', 16385, 16385, 63, '9h-19h', '2026-01-01 09:00:00'),
+ (32769, 2, 'Gare', 'Paris', '2 place Verte', '', '', '75010', 16385, 16385, 126, '10h-20h', '2026-01-01 09:00:00');
+INSERT INTO familleclient VALUES (16385, '2020-03-01', NULL), (32769, '2021-04-02', NULL), (49153, '2022-05-03', NULL);
+INSERT INTO adresses VALUES (16385, '3 rue Haute', '', '', '69002', 'Lyon', 16385, NULL);
+INSERT INTO membre VALUES
+ (16385, 'alice@exemple.fr', '0612345678', '', 'Martin', 'Alice', 'Mme', 16385, 16385, 16385, true, 1980, 5, 12, 0, NULL, '2026-01-01 10:00:00'),
+ (32769, 'bruno@exemple.fr', '', '0698765432', 'Durand', 'Bruno', 'M.', 32769, NULL, 32769, true, 0, 0, 0, 1, NULL, '2026-01-01 10:00:00'),
+ (49153, '', '', '', 'Petit', 'Chloé', 'Mme', 49153, NULL, 16385, true, 0, 0, 0, 0, NULL, '2026-01-01 10:00:00');
+INSERT INTO carte VALUES (16385, 16385, 120.5), (32769, 32769, 0), (49153, 49153, 0);
+INSERT INTO article VALUES (16385, 16385, 16385), (32769, 16385, 32769);
+INSERT INTO code VALUES (16385, '3760000000011', 1), (32769, '3760000000028', 1);
+INSERT INTO critcode VALUES (16385, 16385, 16385), (32769, 16385, 32769);
+INSERT INTO entvte VALUES (16385, 16385, '2026-01-02');
+INSERT INTO ligvte VALUES (16385, 16385, 16385, 30), (32769, 16385, 32769, 45);
+INSERT INTO detvte VALUES
+ (16385, 16385, 16385, 2, 15, 5, 30, 0, 30, '2026-01-02 11:00:00'),
+ (32769, 32769, 32769, 1, 50, 7.5, 45, 5, 45, '2026-01-02 11:00:00');";
+
+        private static SplioStandIn Demarrer()
+        {
+            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int port = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            return new SplioStandIn(port);
+        }
+
+        private static string Cron(BaseDeTest b, SplioStandIn splio)
+        {
+            string xml = Path.Combine(b.ZonePath, "splio.xml");
+            File.WriteAllText(xml, "<CronArgsSplio><Univers>demo</Univers><CleAPI>cle</CleAPI><ListMagasin><string>16385</string><string>32769</string></ListMagasin>"
+                + "<UrlAPI>" + splio.Adresse + "</UrlAPI></CronArgsSplio>");
+            return b.Session.Executer("cron lansaVex.TacheSplio \"" + xml + "\"");
+        }
+
+        private static string Point(BaseDeTest b, string Nom)
+        {
+            return (string)b.Sql("SELECT data_value FROM internaldatas WHERE data_name = '" + Nom + "'");
+        }
+
+        [Fact]
+        public void J1_ExportPuisRienDeNeuf()
+        {
+            using (BaseDeTest b = new BaseDeTest())
+            using (SplioStandIn splio = Demarrer())
+            {
+                b.Sql(Donnees);
+                string sortie = Cron(b, splio);
+
+                Assert.Contains("IsError : False", sortie);
+                Assert.Equal(new[] { "1", "2" }, splio.Magasins.Keys.OrderBy(k => k));
+                Assert.Equal("1 Centre Lyon", (string)splio.Magasins["1"]["name"]);
+                Assert.Contains("Lundi, Mardi, Mercredi, Jeudi, Vendredi, Samedi", splio.Magasins["1"]["fields"].ToJsonString());
+                Assert.Equal(new[] { "alice@exemple.fr", "bruno@exemple.fr" }, splio.Contacts.Keys.OrderBy(k => k));
+                Assert.Equal("Alice", (string)splio.Contacts["alice@exemple.fr"]["firstname"]);
+                Assert.Equal("Martin", (string)splio.Contacts["alice@exemple.fr"]["lastname"]);
+                Assert.Equal("0698765432", (string)splio.Contacts["bruno@exemple.fr"]["cellphone"]);
+                Assert.Equal(new[] { "16385", "32769" }, splio.Commandes.Keys.OrderBy(k => k));
+                Assert.Equal("bruno@exemple.fr", (string)splio.Commandes["32769"]["customer"]);
+                Assert.Equal("3760000000028", (string)splio.Commandes["32769"]["products"][0]["extid"]);
+                Assert.Equal(new[] { "3760000000011", "3760000000028" }, splio.Produits.Keys.OrderBy(k => k));
+
+                Assert.NotEqual("1900-01-01", Point(b, "splio_datemagasin"));
+                Assert.Equal("2026-01-01 10:00:00", Point(b, "splio_datemembre"));
+                Assert.Equal("0", Point(b, "splio_membre"));
+                Assert.Equal("2026-01-02 11:00:00", Point(b, "splio_datevente"));
+                Assert.Equal("0", Point(b, "splio_ligvte"));
+                Assert.Equal(2L, b.Sql("SELECT count(*) FROM cachemembre WHERE prefix = 'splio'"));
+                Assert.True(File.Exists(Path.Combine(b.ZonePath, "cron", "lansaVex.TacheSplio.last")));
+
+                // The second run reads the members and sales of the last checkpoint second again: the contacts are
+                // updated as they were, the orders found and skipped; nothing is created.
+                int avant = splio.Appels.Count;
+                Assert.Contains("IsError : False", Cron(b, splio));
+                Assert.DoesNotContain(splio.Appels.Skip(avant), a => a.StartsWith("POST"));
+                Assert.Equal(2, splio.Contacts.Count);
+                Assert.Equal(2, splio.Commandes.Count);
+                Assert.Equal(2L, b.Sql("SELECT count(*) FROM cachemembre"));
+
+                Assert.StartsWith("ERREUR", b.Session.Executer("cron lansaVex.Inconnue"));
+            }
+        }
+
+        [Fact]
+        public void J1_ReprendAuPointDeReprise()
+        {
+            using (BaseDeTest b = new BaseDeTest())
+            using (SplioStandIn splio = Demarrer())
+            {
+                b.Sql(Donnees);
+                // As a timeout leaves them when the second has not moved: the member and sale line reached are kept.
+                b.Sql(@"INSERT INTO internaldatas VALUES ('splio_datemagasin', '2026-01-01 09:30:00'),
+ ('splio_datemembre', '2026-01-01 10:00:00'), ('splio_membre', '32769'),
+ ('splio_datevente', '2026-01-02 11:00:00'), ('splio_ligvte', '32769')");
+
+                Assert.Contains("IsError : False", Cron(b, splio));
+
+                Assert.Empty(splio.Magasins);
+                Assert.Equal(new[] { "bruno@exemple.fr" }, splio.Contacts.Keys);
+                Assert.Equal(new[] { "32769" }, splio.Commandes.Keys);
+                Assert.Equal("0", Point(b, "splio_membre"));
+                Assert.Equal("0", Point(b, "splio_ligvte"));
+            }
+        }
+
+        [Fact]
+        public void J1_ClientInconnuRefuseEtSautePourLaSuite()
+        {
+            using (BaseDeTest b = new BaseDeTest())
+            using (SplioStandIn splio = Demarrer())
+            {
+                b.Sql(Donnees);
+                // Members already exported (not sent again), but none is known remotely; a third sale of Alice.
+                b.Sql(@"INSERT INTO internaldatas VALUES ('splio_datemembre', '2100-01-01 00:00:00');
+INSERT INTO ligvte VALUES (49153, 16385, 16385, 15);
+INSERT INTO detvte VALUES (49153, 49153, 16385, 1, 15, 2.5, 15, 0, 15, '2026-01-02 11:00:00');");
+
+                Assert.Contains("IsError : False", Cron(b, splio));
+
+                Assert.Empty(splio.Commandes);
+                Assert.Equal(2, splio.Appels.Count(a => a == "POST /order 400"));
+                Assert.DoesNotContain("GET /order/49153 404", splio.Appels);
+            }
+        }
+    }
+}
