@@ -16,24 +16,24 @@ namespace Tests
         // 2 shops, 3 members (the third without an e-mail) changed in the same second, and 2 sales of the first
         // two members whose lines changed in the same second.
         private const string Donnees = @"
-INSERT INTO pays VALUES (16385, 'France', 'FR', '^0[1-9][0-9]{8}$');
-INSERT INTO societe VALUES (16385, '12345678900017', '4771Z', '2026-01-01 09:00:00');
-INSERT INTO magasin VALUES
+INSERT INTO pays (no_pays, pays, codeiso, regextel1) VALUES (16385, 'France', 'FR', '^0[1-9][0-9]{8}$');
+INSERT INTO societe (no_societe, siret, code_ape, t_lastmodif) VALUES (16385, '12345678900017', '4771Z', '2026-01-01 09:00:00');
+INSERT INTO magasin (no_magasin, code_magasin, nom, ville, adresse1, adresse2, adresse3, code_postal, no_pays, no_societe, jourouverture, horaires, t_lastmodif) VALUES
  (16385, 1, 'Centre', 'Lyon', '1 rue Neuve', '', '', '69001', 16385, 16385, 63, '9h-19h', '2026-01-01 09:00:00'),
  (32769, 2, 'Gare', 'Paris', '2 place Verte', '', '', '75010', 16385, 16385, 126, '10h-20h', '2026-01-01 09:00:00');
-INSERT INTO familleclient VALUES (16385, '2020-03-01', NULL), (32769, '2021-04-02', NULL), (49153, '2022-05-03', NULL);
-INSERT INTO adresses VALUES (16385, '3 rue Haute', '', '', '69002', 'Lyon', 16385, NULL);
-INSERT INTO membre VALUES
- (16385, 'alice@exemple.fr', '0612345678', '', 'Martin', 'Alice', 'Mme', 16385, 16385, 16385, true, 1980, 5, 12, 0, NULL, '2026-01-01 10:00:00'),
- (32769, 'bruno@exemple.fr', '', '0698765432', 'Durand', 'Bruno', 'M.', 32769, NULL, 32769, true, 0, 0, 0, 1, NULL, '2026-01-01 10:00:00'),
- (49153, '', '', '', 'Petit', 'Chloé', 'Mme', 49153, NULL, 16385, true, 0, 0, 0, 0, NULL, '2026-01-01 10:00:00');
-INSERT INTO carte VALUES (16385, 16385, 120.5), (32769, 32769, 0), (49153, 49153, 0);
-INSERT INTO article VALUES (16385, 16385, 16385), (32769, 16385, 32769);
-INSERT INTO code VALUES (16385, '3760000000011', 1), (32769, '3760000000028', 1);
-INSERT INTO critcode VALUES (16385, 16385, 16385), (32769, 16385, 32769);
-INSERT INTO entvte VALUES (16385, 16385, '2026-01-02');
-INSERT INTO ligvte VALUES (16385, 16385, 16385, 30), (32769, 16385, 32769, 45);
-INSERT INTO detvte VALUES
+INSERT INTO familleclient (no_familleclient, date_create, t_lastmaj, no_magasin) VALUES (16385, '2020-03-01', NULL, 16385), (32769, '2021-04-02', NULL, 32769), (49153, '2022-05-03', NULL, 16385);
+INSERT INTO adresses (no_adresses, adresse1, adresse2, adresse3, code_postal, ville, no_pays, t_lastmaj) VALUES (16385, '3 rue Haute', '', '', '69002', 'Lyon', 16385, NULL);
+INSERT INTO membre (no_membre, mail, tel1, tel2, nom, prenom, ident, no_familleclient, no_adresses, chef, aa1, mm1, jj1, flag, t_lastmaj, t_lastmodif) VALUES
+ (16385, 'alice@exemple.fr', '0612345678', '', 'Martin', 'Alice', 'Mme', 16385, 16385, true, 1980, 5, 12, 0, NULL, '2026-01-01 10:00:00'),
+ (32769, 'bruno@exemple.fr', '', '0698765432', 'Durand', 'Bruno', 'M.', 32769, NULL, true, 0, 0, 0, 1, NULL, '2026-01-01 10:00:00'),
+ (49153, '', '', '', 'Petit', 'Chloé', 'Mme', 49153, NULL, true, 0, 0, 0, 0, NULL, '2026-01-01 10:00:00');
+INSERT INTO carte (no_carte, no_membre, vente) VALUES (16385, 16385, 120.5), (32769, 32769, 0), (49153, 49153, 0);
+INSERT INTO article (no_article, no_critmod, no_libtaille) VALUES (16385, 16385, 16385), (32769, 16385, 32769);
+INSERT INTO code (no_code, code, type) VALUES (16385, '3760000000011', 1), (32769, '3760000000028', 1);
+INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (16385, 16385, 16385), (32769, 16385, 32769);
+INSERT INTO entvte (no_entvte, no_magasin, date_vte) VALUES (16385, 16385, '2026-01-02');
+INSERT INTO ligvte (no_ligvte, no_entvte, no_carte, pvtttc) VALUES (16385, 16385, 16385, 30), (32769, 16385, 32769, 45);
+INSERT INTO detvte (no_detvte, no_ligvte, no_article, qt_vte, pv, tva, pvt, remise, pvtttc, t_lastmodif) VALUES
  (16385, 16385, 16385, 2, 15, 5, 30, 0, 30, '2026-01-02 11:00:00'),
  (32769, 32769, 32769, 1, 50, 7.5, 45, 5, 45, '2026-01-02 11:00:00');";
 
@@ -110,7 +110,7 @@ INSERT INTO detvte VALUES
             {
                 b.Sql(Donnees);
                 // As a timeout leaves them when the second has not moved: the member and sale line reached are kept.
-                b.Sql(@"INSERT INTO internaldatas VALUES ('splio_datemagasin', '2026-01-01 09:30:00'),
+                b.Sql(@"INSERT INTO internaldatas (data_name, data_value) VALUES ('splio_datemagasin', '2026-01-01 09:30:00'),
  ('splio_datemembre', '2026-01-01 10:00:00'), ('splio_membre', '32769'),
  ('splio_datevente', '2026-01-02 11:00:00'), ('splio_ligvte', '32769')");
 
@@ -132,9 +132,9 @@ INSERT INTO detvte VALUES
             {
                 b.Sql(Donnees);
                 // Members already exported (not sent again), but none is known remotely; a third sale of Alice.
-                b.Sql(@"INSERT INTO internaldatas VALUES ('splio_datemembre', '2100-01-01 00:00:00');
-INSERT INTO ligvte VALUES (49153, 16385, 16385, 15);
-INSERT INTO detvte VALUES (49153, 49153, 16385, 1, 15, 2.5, 15, 0, 15, '2026-01-02 11:00:00');");
+                b.Sql(@"INSERT INTO internaldatas (data_name, data_value) VALUES ('splio_datemembre', '2100-01-01 00:00:00');
+INSERT INTO ligvte (no_ligvte, no_entvte, no_carte, pvtttc) VALUES (49153, 16385, 16385, 15);
+INSERT INTO detvte (no_detvte, no_ligvte, no_article, qt_vte, pv, tva, pvt, remise, pvtttc, t_lastmodif) VALUES (49153, 49153, 16385, 1, 15, 2.5, 15, 0, 15, '2026-01-02 11:00:00');");
 
                 Assert.Contains("IsError : False", Cron(b, splio));
 
