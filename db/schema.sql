@@ -294,6 +294,7 @@ CREATE TABLE facture (
     annee text,
     codefacture bigint,
     datecreation date,
+    annulation boolean DEFAULT false,
     quarantaine integer DEFAULT 0,
     signature text
 );
@@ -608,6 +609,7 @@ CREATE TABLE bon (
     montant numeric,
     pourcentage numeric,
     type_bon integer,
+    flag integer DEFAULT 0,
     n_retour integer DEFAULT 0,
     date_emis date,
     date_validite date,
@@ -696,18 +698,26 @@ CREATE TABLE caisses_log (
     datetiroir date
 );
 
--- A loyalty card type.
+-- A loyalty card type; options: its options and gifts (XML of ralrifen_Clients.OptionsTypeCarte).
 CREATE TABLE typecarte (
     no_typecarte bigint PRIMARY KEY,
     libelle text,
+    options text,
     quarantaine integer DEFAULT 0
 );
 
--- A prepaid card type; no_critmod: the model colour sold to issue such a card.
+-- Shops where the cards of a type are valid.
+CREATE TABLE typecarte_magasin (
+    no_typecarte bigint,
+    no_magasin bigint
+);
+
+-- A prepaid card type; no_critmod: the model colour sold to issue such a card; options: XML of ralrifen_Clients.OptionCP.
 CREATE TABLE cp_param (
     no_cp_param bigint PRIMARY KEY,
     no_critmod bigint,
     libelle text,
+    options text,
     quarantaine integer DEFAULT 0
 );
 
@@ -724,6 +734,7 @@ CREATE TABLE cp_carte (
     no_membre bigint,
     no_code bigint,
     valeur numeric DEFAULT 0,
+    date_emis date,
     date_depart date,
     date_validite date,
     verrou boolean DEFAULT false,
@@ -738,6 +749,14 @@ CREATE TABLE cartepointflottant (
     no_ligvte bigint,
     point integer,
     datecreation date,
+    quarantaine integer DEFAULT 0
+);
+
+-- A service sold at the till: the model colour that sells it.
+CREATE TABLE ts_service (
+    no_ts_service bigint PRIMARY KEY,
+    no_critmod bigint,
+    libelle text,
     quarantaine integer DEFAULT 0
 );
 

@@ -152,7 +152,7 @@ namespace ralrifen_Clients
 
         public void SetCPCarteDateEmit(DateTime Date)
         {
-            _CPCarte["date_emit"] = Date.Date;
+            _CPCarte["date_emis"] = Date.Date;
         }
 
         public DateTime GetCPCarteDateDepart()

@@ -55,7 +55,7 @@ namespace ralrifen_Clients
                     e.Parent.SetLecture("n_article", 0);
                     e.Parent.SetLecture("vente", 0m);
                     e.Parent.SetLecture("montant_cadeaux", 0m);
-                    e.Parent.SetLecture("premise", 0m);
+                    e.Parent.SetLecture("p_remise", 0m);
                     e.Parent.SetLecture("quarantaine", 0);
                 };
             }
@@ -272,7 +272,7 @@ namespace ralrifen_Clients
         /// <summary>Pourcentage de remise de la carte (en pour cent).</summary>
         public decimal GetCarteClientPRemise()
         {
-            return (decimal)_Carte["premise"];
+            return (decimal)_Carte["p_remise"];
         }
 
         /// <summary>
@@ -323,7 +323,7 @@ namespace ralrifen_Clients
         #region Création
         public void SetCarteClientDateEmit(DateTime Date)
         {
-            _Carte["date_emit"] = Date.Date;
+            _Carte["date_emis"] = Date.Date;
         }
 
         public void SetCarteClientNoTypeCarte(ContexteMetier ContexteMetier, long No_TypeCarte)
@@ -340,11 +340,11 @@ namespace ralrifen_Clients
         /// <summary>Une nouvelle carte d'un type à validité en jours vaut NbJour jours après son émission.</summary>
         private void DateValiditeInitiale()
         {
-            if (_MetierTypeCarteClient == null || _Carte["date_validite"] != null || _Carte["date_emit"] == null)
+            if (_MetierTypeCarteClient == null || _Carte["date_validite"] != null || _Carte["date_emis"] == null)
                 return;
             TOptionCarte option = _MetierTypeCarteClient.GetOptionCarte();
             if ((option.Validite == Validite.JourFix || option.Validite == Validite.RenouvelableSurVente) && option.NbJour > 0)
-                _Carte["date_validite"] = ((DateTime)_Carte["date_emit"]).AddDays(option.NbJour);
+                _Carte["date_validite"] = ((DateTime)_Carte["date_emis"]).AddDays(option.NbJour);
         }
         #endregion
 
@@ -356,7 +356,7 @@ namespace ralrifen_Clients
 
         private TClassTable Adresses
         {
-            get { return Membre.GetTable("familleclient").GetTable("adresses"); }
+            get { return Membre.GetTable("adresses"); }
         }
 
         public string GetMembreIdent() { return (string)Membre["ident"]; }

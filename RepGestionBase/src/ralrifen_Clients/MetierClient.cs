@@ -22,7 +22,7 @@ namespace ralrifen_Clients
     }
 
     /// <summary>
-    /// Membre (table membre) avec sa famille (familleclient) et l'adresse de celle-ci (adresses) : créé ou mis à jour.
+    /// Membre (table membre) avec sa famille (familleclient) et son adresse (adresses) : créé ou mis à jour.
     /// Un membre à qui un type de carte est donné reçoit une carte de ce type à sa sauvegarde.
     /// </summary>
     public class MetierClient : CMetier
@@ -87,7 +87,7 @@ namespace ralrifen_Clients
 
         private TClassTable Adresses
         {
-            get { return Famille.GetTable("adresses"); }
+            get { return _Membre.GetTable("adresses"); }
         }
 
         public long? GetMembreNoMembre()

@@ -32,8 +32,8 @@ namespace ralrifen_Clients
     }
 
     /// <summary>
-    /// Membre, sa famille (familleclient), l'adresse de la famille (adresses) et son pays : familleclient et adresses
-    /// sont écrites avec le membre quand le mode le permet.
+    /// Membre, sa famille (familleclient) et son adresse (adresses) avec son pays : familleclient et adresses sont écrites
+    /// avec le membre quand le mode le permet.
     /// </summary>
     internal class Ref_Membre : TRefTable
     {
@@ -42,11 +42,8 @@ namespace ralrifen_Clients
         {
             EvConstruction += (sender, e) =>
             {
-                new TClassTable(e.Parent, new Ref_Ecrite("familleclient", TypeRW, t =>
-                {
-                    new TClassTable(t, new Ref_Ecrite("adresses", TypeRW, a => new TClassTable(a, new TRefTable("pays", TypeRW.Lecture))));
-                    t.SetLecture("quarantaine", 0);
-                }));
+                new TClassTable(e.Parent, new Ref_Ecrite("familleclient", TypeRW, f => f.SetLecture("quarantaine", 0)));
+                new TClassTable(e.Parent, new Ref_Ecrite("adresses", TypeRW, a => new TClassTable(a, new TRefTable("pays", TypeRW.Lecture))));
                 e.Parent.SetLecture("flag", 0);
                 e.Parent.SetLecture("quarantaine", 0);
             };
