@@ -35,7 +35,7 @@ namespace ralrifen_Clients
             EvMiseAjourVariable += (sender, e) =>
             {
                 if (IsChanged())
-                    _Membre["t_lastmodif"] = DateTime.Now;
+                    _Membre["t_lastmodif"] = DateTime.UtcNow;
                 if (IsCreation())
                     Famille["date_create"] = DateTime.Today;
             };
