@@ -202,7 +202,7 @@ namespace ralrifen_Clients
         /// <summary>Gains du client au service de fidélité (null sans ce service).</summary>
         public Gains Gains { get; private set; }
 
-        /// <summary>La période de la carte est finie et se renouvelle : ses compteurs repartent de zéro (MiseAJourDate).</summary>
+        /// <summary>La période de validité de la carte est finie et se renouvelle à cette vente (MiseAJourDate).</summary>
         public bool Reset { get; private set; }
 
         public long GetCarteNoCarte()
@@ -246,27 +246,27 @@ namespace ralrifen_Clients
 
         public int GetCarteClientNPoint()
         {
-            return Reset ? 0 : (int)_Carte["n_point"];
+            return (int)_Carte["n_point"];
         }
 
         public int GetCarteClientNPassage()
         {
-            return Reset ? 0 : (int)_Carte["n_passage"];
+            return (int)_Carte["n_passage"];
         }
 
         public int GetCarteClientNArticle()
         {
-            return Reset ? 0 : (int)_Carte["n_article"];
+            return (int)_Carte["n_article"];
         }
 
         public decimal GetCarteClientVente()
         {
-            return Reset ? 0m : (decimal)_Carte["vente"];
+            return (decimal)_Carte["vente"];
         }
 
         public decimal GetCarteClientMontantCadeaux()
         {
-            return Reset ? 0m : (decimal)_Carte["montant_cadeaux"];
+            return (decimal)_Carte["montant_cadeaux"];
         }
 
         /// <summary>Pourcentage de remise de la carte (en pour cent).</summary>
@@ -305,7 +305,7 @@ namespace ralrifen_Clients
 
         /// <summary>
         /// Met la carte à la date de la vente : vrai si elle sert dans ce magasin. Une carte périmée dont le type renouvelle
-        /// la validité sert encore, avec Reset (ses compteurs repartent de zéro) ; sinon elle ne sert pas.
+        /// la validité sert encore, avec Reset ; sinon elle ne sert pas.
         /// </summary>
         public bool MiseAJourDate(long No_Magasin, DateTime Date)
         {
