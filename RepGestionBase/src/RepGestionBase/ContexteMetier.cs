@@ -79,6 +79,12 @@ namespace RepGestionBase
         {
             return Daemon.GetNewTmpFilename();
         }
+
+        /// <summary>Nouveau filtre (XML vers conditions SQL) sur la base de ce contexte.</summary>
+        public Filters.FilterComponent CreateFilter()
+        {
+            return new Filters.FilterComponent(this);
+        }
         #endregion
 
         #region Journaux

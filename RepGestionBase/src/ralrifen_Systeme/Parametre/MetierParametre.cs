@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using RepGestionBase;
 using TemplateObjet.ParamsControl;
+using TemplateObjet.ParamsControl.TypeParametre;
 
 namespace ralrifen_Systeme.Parametre
 {
@@ -12,6 +13,13 @@ namespace ralrifen_Systeme.Parametre
     public class MetierParametre : IParamsValues
     {
         private readonly Dictionary<string, string> _Valeurs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Paramètres dont la valeur n'est pas du texte : le lecteur de leur texte.</summary>
+        private static readonly Dictionary<string, Func<string, object>> _Types = new Dictionary<string, Func<string, object>>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "ParamsArrondiSolde", Arrondi.Lire },
+            { "ParamsArrondiRemise", Arrondi.Lire }
+        };
 
         public string No_Profil { get; private set; }
         public LocalComportement LocalComportement { get; private set; }
@@ -55,15 +63,24 @@ namespace ralrifen_Systeme.Parametre
             _Valeurs["LimitDate"] = valeur;
         }
 
-        public object GetValue(string Nom)
+        private string Texte(string Nom)
         {
             string v;
             return _Valeurs.TryGetValue(Nom, out v) ? v : null;
         }
 
+        /// <summary>Valeur du paramètre : son texte, ou l'objet qu'il décrit pour un paramètre typé (un Arrondi...).</summary>
+        public object GetValue(string Nom)
+        {
+            Func<string, object> lecteur;
+            if (_Types.TryGetValue(Nom, out lecteur))
+                return lecteur(Texte(Nom));
+            return Texte(Nom);
+        }
+
         public string GetString(string Nom)
         {
-            return (string)GetValue(Nom) ?? "";
+            return Texte(Nom) ?? "";
         }
 
         public bool GetBool(string Nom)

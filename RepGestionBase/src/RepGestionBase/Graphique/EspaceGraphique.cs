@@ -1,0 +1,9 @@
+namespace RepGestionBase.Graphique
+{
+    /// <summary>
+    /// Espace de noms importé par le code de vente, qui n'y prend aucun type.
+    /// </summary>
+    internal static class EspaceGraphique
+    {
+    }
+}

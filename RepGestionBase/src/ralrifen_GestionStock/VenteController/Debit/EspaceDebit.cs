@@ -1,0 +1,9 @@
+namespace ralrifen_GestionStock.VenteController.Debit
+{
+    /// <summary>
+    /// Espace de noms importé par le code de vente, qui n'y prend aucun type.
+    /// </summary>
+    internal static class EspaceDebit
+    {
+    }
+}

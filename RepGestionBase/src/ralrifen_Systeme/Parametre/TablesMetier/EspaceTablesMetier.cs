@@ -1,0 +1,9 @@
+namespace ralrifen_Systeme.Parametre.TablesMetier
+{
+    /// <summary>
+    /// Espace de noms importé par le code de vente, qui n'y prend aucun type.
+    /// </summary>
+    internal static class EspaceTablesMetier
+    {
+    }
+}
