@@ -10,7 +10,9 @@ namespace RepCommon
     {
         Vente = 0,
         /// <summary>Ticket d'opération de caisse (frais de caisse, rendu de monnaie), sans article.</summary>
-        TypeFlash = 1
+        TypeFlash = 1,
+        /// <summary>Ticket d'annulation d'un autre ticket.</summary>
+        TypeAnnulation = 2
     }
 
     /// <summary>

@@ -17,19 +17,6 @@ namespace RepCommon
     }
 
     /// <summary>
-    /// Nature d'un ticket (ligvte.typevente).
-    /// </summary>
-    public enum TypeDebit
-    {
-        /// <summary>Vente.</summary>
-        TypeVente = 0,
-        /// <summary>Ticket de frais de caisse (mouvement d'espèces sans article).</summary>
-        TypeFlash = 1,
-        /// <summary>Ticket d'annulation.</summary>
-        TypeAnnulation = 2
-    }
-
-    /// <summary>
     /// Bits de ligvte.flag.
     /// </summary>
     [Flags]
@@ -59,7 +46,7 @@ namespace RepCommon
     public enum TypeModeles
     {
         Aucun = 0,
-        /// <summary>Prestation de service (pas de stock).</summary>
-        Service = 0x1
+        /// <summary>Prestation de service (pas de stock) ; la valeur 1 est ArticleType.Serie.</summary>
+        Service = 0x2
     }
 }
