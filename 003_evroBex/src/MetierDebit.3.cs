@@ -833,7 +833,7 @@ namespace evroBex {
                 Retour = true;
             }
             // Si somme utilisait plus grande que le montant à regler
-            ModReg AModOne = RechercherReg(evroBex.ComportementReglement.remfid_util, (string)null);
+            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
             // An invalid remfid_util settlement is ignored. A valid one gives an error when its
             // amount is more than the ticket total.
             if (AModOne != null && AModOne.TagValide == false) AModOne = null;
@@ -846,7 +846,7 @@ namespace evroBex {
 
         public bool IsFidActive(ref decimal montantremise)
         {
-            ModReg AModOne = RechercherReg(evroBex.ComportementReglement.remfid_util, (string)null);
+            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
             if (AModOne != null)
             {
                 if (!AModOne.TagValide) AModOne = null;
@@ -857,7 +857,7 @@ namespace evroBex {
         }
         public bool IsFidDesActive(ref decimal montantremise)
         {
-            ModReg AModOne = RechercherReg(evroBex.ComportementReglement.remfid_util, (string)null);
+            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
             if (AModOne != null)
             {
                 // A deactivated discount still counts here and reports its amount, even when it is
@@ -870,7 +870,7 @@ namespace evroBex {
         }
         public void RFActive()
         {
-            ModReg AModOne = RechercherReg(evroBex.ComportementReglement.remfid_util, (string)null);
+            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
             if (AModOne != null)
             {
                 AModOne.Desactivation = false;
@@ -878,7 +878,7 @@ namespace evroBex {
         }
         public void RFDesactive()
         {
-            ModReg AModOne = RechercherReg(evroBex.ComportementReglement.remfid_util, (string)null);
+            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
             if (AModOne != null)
             {
                 AModOne.Desactivation = true;
@@ -886,10 +886,10 @@ namespace evroBex {
         }
         private ModReg GestionRemiseRF(decimal? Montant, decimal? P100)
         {
-            ModReg AModReg = RechercherRemise(evroBex.ComportementReglement.RemFid);
+            ModReg AModReg = RechercherRemise(ComportementReglement.RemFid);
             if (AModReg == null)
             {
-                AModReg = AddModReg(evroBex.ComportementReglement.RemFid, Montant);
+                AModReg = AddModReg(ComportementReglement.RemFid, Montant);
             }
             ralrifen_Clients.MetierCarteClient.InfoCadeaux Infomodreg = new ralrifen_Clients.MetierCarteClient.InfoCadeaux();
             Infomodreg.Montant = Montant;
@@ -912,9 +912,9 @@ namespace evroBex {
 
         private ModReg GestionRemiseRU(decimal Montant)
         {
-            ModReg AModOne = RechercherRemise(evroBex.ComportementReglement.RemRu);
+            ModReg AModOne = RechercherRemise(ComportementReglement.RemRu);
             if (AModOne == null)
-                AModOne = AddModReg(evroBex.ComportementReglement.RemRu, Montant);
+                AModOne = AddModReg(ComportementReglement.RemRu, Montant);
 
             // en mode autoannulation on force la remise directement
             if (ArretAutoTraitement())

@@ -1,0 +1,8 @@
+// Noms que les fichiers de la vente emploient sans pouvoir les importer eux-mêmes.
+
+// MetierDebit.cs déclare un ParamsControl.IParamsValues avec seulement « using TemplateObjet; ».
+global using ParamsControl = TemplateObjet.ParamsControl;
+
+// MetierDebit.2.cs importe les deux espaces QueVeuxTu et emploie TAction seul : c'est celui de la gestion de
+// stock ; QueVeuxTu.TAction désigne toujours celui d'evroBex.
+global using TAction = ralrifen_GestionStock.QueVeuxTu.TAction;
