@@ -130,11 +130,7 @@ namespace ralrifen_Clients
         /// <summary>Indice du plus haut palier atteint par Valeur ; -1 si aucun.</summary>
         public int ReturnPalier(decimal Valeur)
         {
-            int retour = -1;
-            for (int i = 0; i < Paliers.Count; i++)
-                if (Valeur >= Paliers[i][0])
-                    retour = i;
-            return retour;
+            return TFidelite.PalierAtteint(Paliers.ConvertAll(p => p[0]), Valeur);
         }
     }
 
@@ -171,9 +167,15 @@ namespace ralrifen_Clients
         /// <summary>Indice du plus haut palier atteint par Valeur ; -1 si aucun.</summary>
         public int ReturnPalier(decimal Valeur)
         {
+            return PalierAtteint(Paliers, Valeur);
+        }
+
+        /// <summary>Indice du dernier seuil que Valeur atteint (seuils croissants) ; -1 si aucun.</summary>
+        internal static int PalierAtteint(List<decimal> Seuils, decimal Valeur)
+        {
             int retour = -1;
-            for (int i = 0; i < Paliers.Count; i++)
-                if (Valeur >= Paliers[i])
+            for (int i = 0; i < Seuils.Count; i++)
+                if (Valeur >= Seuils[i])
                     retour = i;
             return retour;
         }
