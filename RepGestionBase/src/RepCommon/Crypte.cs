@@ -85,5 +85,17 @@ namespace RepCommon
         {
             return VerifierHash(Empreinte(Donnees), Signature);
         }
+
+        /// <summary>
+        /// Code clé imprimé sur un ticket : les 3e, 7e, 13e et 19e caractères de sa signature (ceux qui existent).
+        /// </summary>
+        public static string CodeCleDebit(string Signature)
+        {
+            StringBuilder code = new StringBuilder();
+            foreach (int position in new[] { 3, 7, 13, 19 })
+                if (Signature != null && Signature.Length >= position)
+                    code.Append(Signature[position - 1]);
+            return code.ToString();
+        }
     }
 }
