@@ -9,7 +9,7 @@ namespace ralrifen_GestionStock
     public enum TFlagLigne
     {
         /// <summary>Débit en attente : le même bit que RepCommon.DebitFlags.EnAttente.</summary>
-        DEBIT = RepCommon.DebitFlags.EnAttente
+        DEBIT = (int)RepCommon.DebitFlags.EnAttente
     }
 
     /// <summary>
