@@ -41,11 +41,14 @@ namespace RepCommon
         COMPORTEMENT_MULTIREGLEMENT = 0x400,
         /// <summary>Exclu de la remise en banque.</summary>
         SansRemiseBanque = 0x800,
+        /// <summary>
+        /// Remise de caisse : diminue la vente, n'est pas un paiement (hors des paiements de l'archive fiscale,
+        /// jamais compté en espèces).
+        /// </summary>
+        COMPORTEMENT_CDEC = 0x1000,
         /// <summary>Règlement en devise (montant dans valeurdevise).</summary>
-        Devise = 0x1000,
+        Devise = 0x2000,
         TypeDevise = Devise,
-        /// <summary>Remise de caisse : diminue la vente, n'est pas un paiement.</summary>
-        COMPORTEMENT_CDEC = 0x2000,
         /// <summary>Remise décidée par la caisse (automatique) : aucun droit demandé.</summary>
         COMPORTEMENT_CDECISION = 0x4000,
         ReglerAuto = COMPORTEMENT_CDECISION,
