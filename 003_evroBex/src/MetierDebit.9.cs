@@ -177,7 +177,9 @@ namespace evroBex
         {
             Inconnue = 0,
             Oui = 1,
-            Non = 2
+            Non = 2,
+            Valide = Oui,
+            Refuse = Non
         }
     }
 }

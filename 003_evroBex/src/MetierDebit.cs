@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using TemplateObjet;
 using ralrifen_Systeme;
 using System.Text;
-using System.Windows.Forms;
 using RepGestionSQL;
 using System.Data;
 using ralrifen_GestionStock.Metier;

@@ -515,7 +515,7 @@ namespace evroBex
                 // header of the date go in a second batch. They are sent only after the grand
                 // total itself has been queued.
                 var instArchiv = new Instructions();
-                instArchiv.Add(new InsArchive(GetEntVteDateVte(), codeGT, Add: true));
+                instArchiv.Add(new InsArchive(GetEntVteDateVte(), codeGT, Jour: true));
 
                 instArchiv.Add(new InsUpdateConditionMagic("grandtotal",
                     new Field[] { new Field("terminer", true) },

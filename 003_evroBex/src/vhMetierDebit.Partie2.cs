@@ -4,7 +4,6 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 using logger;
 using ralrifen_Clients;
 using ralrifen_Systeme;
@@ -547,11 +546,11 @@ namespace evroBex
 
                             instCarte.TotalVente = Montant_vente;
 
-                            decimal NPointMoisEncours;
+                            decimal NPointMoisEncours = 0;
                             // When loyalty is being switched off, the counters are taken from the
                             // Tmp values and also written back to the fields, so the fields on the
                             // ticket and the sent instruction agree.
-                            if (IsFidActive(out NPointMoisEncours))
+                            if (IsFidActive(ref NPointMoisEncours))
                             {
                                 instCarte.N_Point = N_Point;
                                 instCarte.N_Passage = N_Passage;
@@ -559,7 +558,7 @@ namespace evroBex
                                 instCarte.Vente = Vente;
                                 instCarte.MontantCadeaux = MontantCadeaux;
                             }
-                            else if (IsFidDesActive(out NPointMoisEncours))
+                            else if (IsFidDesActive(ref NPointMoisEncours))
                             {
                                 instCarte.N_Point = N_Point;
                                 instCarte.N_Passage = TmpN_Passage;
