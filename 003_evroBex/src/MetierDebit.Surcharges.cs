@@ -1,3 +1,4 @@
+using RepCommon;
 using RepGestionBase;
 using RepMetier;
 using ralrifen_GestionStock;
