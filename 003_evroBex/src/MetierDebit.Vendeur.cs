@@ -23,7 +23,7 @@ namespace evroBex
             {
                 if (!_MetierJourneeVente._DicVendeur.TryGetValue(No_Vendeur, out vendeur))
                 {
-                    using (NpgsqlCommand cmd = ContexteMetier.CreateCommand("SELECT ru.code_user, ru.nom, ru.prenom, v.no_rev_user FROM vendeur AS v LEFT JOIN rev_user AS ru USING(no_rev_user) WHERE v.no_vendeur = @no_vendeur"))
+                    using (NpgsqlCommand cmd = ContexteMetier.CreateCommand("SELECT code_vendeur, nom, prenom, no_rev_user FROM vendeur WHERE no_vendeur = @no_vendeur"))
                     {
                         cmd.Parameters.AddWithValue("no_vendeur", No_Vendeur);
                         using (IDataReader data = new DataVega(cmd.ExecuteReader()))
