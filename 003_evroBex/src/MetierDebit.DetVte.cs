@@ -324,7 +324,8 @@ namespace evroBex
                 {
                     string libelle = ((string)_DetVte.GetTable("critmod").GetTable("modele")["libelle"] ?? "").Trim();
                     string taille = ((string)_DetVte.GetTable("article").GetTable("libtaille")["libelle"] ?? "").Trim();
-                    if (AvecTaille && taille != "")
+                    // Une taille « . » ou vide veut dire sans taille.
+                    if (AvecTaille && taille != "" && taille != ".")
                         libelle += " " + taille;
                     return libelle;
                 }
