@@ -570,7 +570,8 @@ CREATE TABLE membre (
 );
 
 -- A loyalty card of a member, of a card type. n_point, n_passage, n_article, vente, montant_cadeaux: its loyalty
--- counters; p_remise: its discount percentage; no_code: its code.
+-- counters; p_remise: its discount percentage; no_code: its code; total_article, total_passage, total_vente: what the
+-- card bought in all; date_dernier_passage: its last sale.
 CREATE TABLE carte (
     no_carte bigint PRIMARY KEY,
     no_membre bigint,
@@ -584,7 +585,11 @@ CREATE TABLE carte (
     vente numeric DEFAULT 0,
     montant_cadeaux numeric DEFAULT 0,
     p_remise numeric DEFAULT 0,
-    quarantaine integer DEFAULT 0
+    quarantaine integer DEFAULT 0,
+    total_article integer DEFAULT 0,
+    total_passage integer DEFAULT 0,
+    total_vente numeric DEFAULT 0,
+    date_dernier_passage date
 );
 
 -- Keys under which a member is known to an outside service (prefix 'splio': the e-mail sent there).
@@ -666,6 +671,26 @@ CREATE TABLE monnaies (
     nom text,
     symbole text,
     code_int text,
+    quarantaine integer DEFAULT 0
+);
+
+-- The rate of a currency from date_parite on: units of this currency for one unit of the reference currency.
+CREATE TABLE parite (
+    no_parite bigint PRIMARY KEY,
+    no_monnaies bigint,
+    date_parite date,
+    taux numeric,
+    quarantaine integer DEFAULT 0
+);
+
+-- Settings of the voucher issued at the end of a ticket (TOptionChAuto as XML), for a shop (null: every shop) from
+-- date_debut to date_fin.
+CREATE TABLE paramchauto (
+    no_paramchauto bigint PRIMARY KEY,
+    no_magasin bigint,
+    date_debut date,
+    date_fin date,
+    optionchauto text,
     quarantaine integer DEFAULT 0
 );
 

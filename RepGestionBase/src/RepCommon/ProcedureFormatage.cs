@@ -41,5 +41,11 @@ namespace RepCommon
                 Valeurs.Length > 2 ? Convert.ToString(Valeurs[2], CultureInfo.InvariantCulture) : "",
                 string.IsNullOrWhiteSpace(societe) ? "" : "(" + societe.Trim() + ")");
         }
+
+        /// <summary>Nom du magasin dans un titre : le même texte que PMagasin.</summary>
+        public static string NomMagasin(IParamsValues UserParams, IDonneeTransform Transform, params object[] Valeurs)
+        {
+            return PMagasin(UserParams, Transform, Valeurs);
+        }
     }
 }
