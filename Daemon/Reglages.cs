@@ -19,7 +19,7 @@ namespace Daemon
         public int Caisse = 1;
         public string NoMagasin = "";
         public string MacHash = "";
-        public string Profil = "defaut";
+        public string Profil = "16385";
         public LocalComportement LocalComportement = new LocalComportement();
 
         public static Reglages Charger(string Fichier)

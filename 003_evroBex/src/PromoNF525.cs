@@ -31,7 +31,7 @@ namespace evroBex
         {
             _Prix.Clear();
             using (NpgsqlCommand cmd = ContexteMetier.CreateCommand(
-                "SELECT se.code, sp.no_article, returnsolde(sp.no_article, @d, NOT se.promotion, se.promotion, false, true, se.code)" +
+                "SELECT se.code, sp.no_article, returnsolde(sp.no_article, @d::date, NOT se.promotion, se.promotion, false, true, se.code)" +
                 " FROM soldeprix AS sp JOIN soldemagasin AS sm ON(sm.no_soldemagasin = sp.no_soldemagasin) JOIN soldeentete AS se ON(se.no_soldeentete = sm.no_soldeentete)" +
                 " WHERE se.code <> '' AND sm.no_magasin = @m AND se.quarantaine = 0 AND sm.quarantaine = 0 AND sp.quarantaine = 0"))
             {
