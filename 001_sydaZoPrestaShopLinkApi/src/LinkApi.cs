@@ -1214,7 +1214,8 @@ namespace sydaZo.PrestaShop.LinkApi
                                            {
                                                if (ExtDataReader.GetInt32(dr, "birthyear") > 0)
                                                {
-                                                   dt = dt.AddYears(200).AddYears(ExtDataReader.GetInt32(dr, "birthyear"));
+                                                   // année sur deux chiffres : 19xx si elle dépasse l'année en cours, sinon 20xx (85 donnait 2085)
+                                                   dt = dt.AddYears(ExtDataReader.GetInt32(dr, "birthyear") > DateTime.Today.Year % 100 ? 100 : 200).AddYears(ExtDataReader.GetInt32(dr, "birthyear"));
                                                }
                                            }
                                            if (ExtDataReader.GetInt32(dr, "birthmonth") > 1)
@@ -1754,7 +1755,8 @@ namespace sydaZo.PrestaShop.LinkApi
                                                   xmlOutput.WriteStartElement("category");
                                                   xmlOutput.WriteAttributeString("type", "ray");
                                                   xmlOutput.WriteAttributeString("ref", ExtDataReader.GetString(dr, "r_no_rayon"));
-                                                  xmlOutput.WriteElementString("name", ExtDataReader.GetFirstNonEmpty(dr, "sif_libelle", "f_libelle"));
+                                                  // le rayon parent porte son propre nom (il prenait celui de la famille)
+                                                  xmlOutput.WriteElementString("name", ExtDataReader.GetFirstNonEmpty(dr, "sir_libelle", "r_libelle"));
                                                   xmlOutput.WriteEndElement();
 
                                                   xmlOutput.WriteElementString("name", ExtDataReader.GetFirstNonEmpty(dr, "sif_libelle", "f_libelle"));
