@@ -37,5 +37,43 @@ namespace Tests
                 Assert.Equal(1L, b.Sql($"SELECT count(*) FROM entvte WHERE date_vte = '{Hier}' AND no_magasin = 16385 AND caisse = 1 AND ouverture IS NOT NULL AND NOT cloture"));
             }
         }
+
+        private static bool Verifie(BaseDeTest b, long No_LigVte)
+        {
+            return Crypte.Verifier(RepGestionBase.Signature.GetChaineVenteASigner(b.Session.Contexte, No_LigVte), Signature(b, "ligvte", "no_ligvte = " + No_LigVte)[2]);
+        }
+
+        [Fact]
+        public void J12_DeuxTicketsEnregistresSignesEnChaine()
+        {
+            using (BaseDeTest b = Base())
+            {
+                string sortie = Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier,
+                    "article 1001 2", "article 2001", "article 1001 -1", "reglement esp", "ticket valider",
+                    "ticket nouveau " + Caisse.Caissier, "article 2001 3", "article 1001", "reglement cb", "ticket valider");
+                Assert.Contains("Ticket validé : n_debit 16385 (n° 1, NUR 1), ligvte 16385, total 37.50", sortie);
+                Assert.Contains("Ticket validé : n_debit 32769 (n° 2, NUR 1), ligvte 32769, total 62.50", sortie);
+
+                Assert.Equal("1001 2 50.00|2001 1 12.50|1001 -1 -25.00", b.Sql("SELECT string_agg(code || ' ' || qt_vte || ' ' || pvt, '|' ORDER BY code_ligne) FROM detvte WHERE no_ligvte = 16385"));
+                Assert.Equal("1.055 12.50 0.65|1.20 25.00 4.16", b.Sql("SELECT string_agg(taxe1 || ' ' || pvtttc || ' ' || tva, '|' ORDER BY code_ligne) FROM tvavte WHERE no_ligvte = 16385"));
+                Assert.Equal("1.055 37.50|1.20 25.00", b.Sql("SELECT string_agg(taxe1 || ' ' || pvtttc, '|' ORDER BY code_ligne) FROM tvavte WHERE no_ligvte = 32769"));
+                Assert.Equal("16385 esp 37.50|32769 cb 62.50", b.Sql("SELECT string_agg(m.no_ligvte || ' ' || r.type_reg || ' ' || m.rg, '|' ORDER BY m.no_ligvte) FROM modreg AS m JOIN reglement AS r USING(no_reglement)"));
+
+                string[] s1 = Signature(b, "ligvte", "no_ligvte = 16385"), s2 = Signature(b, "ligvte", "no_ligvte = 32769");
+                Assert.Equal("O", s1[0]);
+                Assert.Equal("N", s2[0]);
+                Assert.Equal(s1[2], s2[1]);
+                Assert.True(Verifie(b, 16385));
+                Assert.True(Verifie(b, 32769));
+
+                // Stock: 2 - 1 + 1 T-shirts and 1 + 3 books sold, every line integrated.
+                Assert.Equal("16385 2|32769 4", b.Sql("SELECT string_agg(no_article || ' ' || qvt, '|' ORDER BY no_article) FROM article"));
+                Assert.Equal(0L, b.Sql("SELECT count(*) FROM detvte WHERE maj IS DISTINCT FROM 2"));
+
+                string vte = File.ReadAllText(Path.Combine(b.ZonePath, "logs", "Vte-" + DateTime.Today.ToString("yyyyMMdd") + ".log"));
+                Assert.Contains("|D|1001||T-shirt|-1|", vte);
+                Assert.Contains("|D|2001||Livre|3|", vte);
+            }
+        }
     }
 }
