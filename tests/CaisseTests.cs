@@ -75,5 +75,48 @@ namespace Tests
                 Assert.Contains("|D|2001||Livre|3|", vte);
             }
         }
+
+        [Fact]
+        public void J14_EspecesEtCarteAvecRendu_DesequilibreEtVideRefuses()
+        {
+            using (BaseDeTest b = Base())
+            {
+                string sortie = Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier, "article 1001", "article 2001",
+                    "reglement cb 20", "reglement esp 20", "ticket total", "ticket valider");
+                Assert.Contains("Règlement ESP 20.00 ; reste 0.00 ; rendu 2.50", sortie);
+                Assert.Contains("Total règlements 37.50 ; reste 0.00 ; rendu 2.50 ; équilibré True", sortie);
+                Assert.Equal("cb 20|esp 20|rendu -2.50", b.Sql("SELECT string_agg(r.type_reg || ' ' || m.rg, '|' ORDER BY r.type_reg) FROM modreg AS m JOIN reglement AS r USING(no_reglement)"));
+
+                Assert.Contains("Ticket refusé : 3 : Débit vide", Caisse.Commandes(b, "ticket nouveau " + Caisse.Caissier, "ticket valider"));
+                sortie = Caisse.Commandes(b, "article 1001", "reglement esp 10", "ticket total", "ticket valider");
+                Assert.Contains("reste 15.00 ; rendu 0.00 ; équilibré False", sortie);
+                Assert.Contains("Ticket refusé : 2 : Débit déséquilibré", sortie);
+                Assert.Equal(1L, b.Sql("SELECT count(*) FROM ligvte"));
+            }
+        }
+
+        [Fact]
+        public void J24_ClotureChaineeALaVeille()
+        {
+            using (BaseDeTest b = Base())
+            {
+                string sortie = Caisse.Commandes(b, "journee ouvrir " + Hier, "ticket nouveau " + Caisse.Caissier, "article 1001", "article 2001 -1", "reglement esp",
+                    "ticket valider", "journee cloturer", "journee ouvrir", "ticket nouveau " + Caisse.Caissier, "article 2001 2", "reglement cb", "ticket valider", "journee cloturer");
+                Assert.Equal(2, sortie.Split("clôturée : ").Length - 1);
+                string jour = DateTime.Today.ToString("yyyyMMdd") + "1", veille = DateTime.Today.AddDays(-1).ToString("yyyyMMdd") + "1";
+                Assert.Equal("12.50 37.50 true", b.Sql($"SELECT gt || ' ' || gtp || ' ' || terminer FROM grandtotal WHERE code_grandtotal = {veille}"));
+                Assert.Equal("25.00 62.50 true", b.Sql($"SELECT gt || ' ' || gtp || ' ' || terminer FROM grandtotal WHERE code_grandtotal = {jour}"));
+                string[] s1 = Signature(b, "grandtotal", "code_grandtotal = " + veille), s2 = Signature(b, "grandtotal", "code_grandtotal = " + jour);
+                Assert.Equal("O", s1[0]);
+                Assert.Equal("N", s2[0]);
+                Assert.Equal(s1[2], s2[1]);
+                Assert.True(Crypte.Verifier(RepGestionBase.Signature.GetChaineGrandTotalJournalierASigner(b.Session.Contexte, DateTime.Today, 1), s2[2]));
+                Assert.Equal(2L, b.Sql("SELECT count(*) FROM entvte WHERE cloture AND findejournee AND fermeture IS NOT NULL"));
+
+                string archive = Path.Combine(b.ZonePath, "Archives", "Journee", "Archive" + DateTime.Today.ToString("yyyyMMdd") + "-NUR1.zip");
+                Assert.Contains("Archive : " + archive, sortie);
+                Assert.EndsWith("signature valide", b.Session.Executer("archive verifier " + archive));
+            }
+        }
     }
 }
