@@ -118,5 +118,41 @@ namespace Tests
                 Assert.EndsWith("signature valide", b.Session.Executer("archive verifier " + archive));
             }
         }
+
+        /// <summary>Code 4: a day before the entry limit (parameter LimitDate), or a day before the last closed one.</summary>
+        [Fact]
+        public void JourneeVerrouillee()
+        {
+            using (BaseDeTest b = Base())
+            {
+                string avantHier = DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd");
+                b.Sql($"INSERT INTO parametre (no_profil, nom, valeur) VALUES ('16385', 'LimitDate', '{Hier}')");
+                Assert.Contains("refusée : 4 : La date est verrouillée", b.Session.Executer("journee ouvrir " + avantHier));
+                b.Sql("DELETE FROM parametre");
+                Assert.Contains("clôturée", Caisse.Commandes(b, "journee ouvrir " + Hier, "journee cloturer"));
+                Assert.Contains("refusée : 4 : La date est verrouillée", b.Session.Executer("journee ouvrir " + avantHier));
+                Assert.Equal(1L, b.Sql("SELECT count(*) FROM entvte"));
+            }
+        }
+
+        /// <summary>
+        /// Closing refused while an earlier day of the till is open (11); a ticket refused once the day's end was done
+        /// on the database by another till (12).
+        /// </summary>
+        [Fact]
+        public void ClotureEtTicketRefuses()
+        {
+            using (BaseDeTest b = Base())
+            {
+                string sortie = Caisse.Commandes(b, "journee ouvrir", "journee ouvrir " + Hier, "journee ouvrir", "journee cloturer");
+                Assert.Contains("Clôture refusée (11) : 11 : La journée précédente sur le poste n'est pas clôturée", sortie);
+                Assert.Equal(0L, b.Sql("SELECT count(*) FROM grandtotal"));
+
+                Caisse.Commandes(b, "ticket nouveau " + Caisse.Caissier, "article 1001", "reglement esp");
+                b.Sql("UPDATE entvte SET findejournee = true WHERE date_vte = CURRENT_DATE");
+                Assert.Contains("Ticket refusé : 12 : ", b.Session.Executer("ticket valider"));
+                Assert.Equal(0L, b.Sql("SELECT count(*) FROM ligvte"));
+            }
+        }
     }
 }
