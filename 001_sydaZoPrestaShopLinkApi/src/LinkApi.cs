@@ -682,7 +682,8 @@ namespace sydaZo.PrestaShop.LinkApi
         public class CustomerImport
         {
             public string title = "";
-            public int? optin = 0;
+            // sans <optin>, le choix du membre reste le sien (valant 0, l'absence le désabonnait)
+            public int? optin;
             public string firstname;
             public string lastname;
             [XmlArrayItem("mail")]
@@ -1004,6 +1005,8 @@ namespace sydaZo.PrestaShop.LinkApi
 
         public void ImportChanges(ContexteMetier ctx)
         {
+            // appelé seul (hors Sync), les points de reprise n'étaient pas encore lus : GetSyncInfo levait une NullReferenceException
+            if (_SyncInfos == null) LoadSyncInfos(ctx);
             SyncInfo fakeSync = GetSyncInfo("changes");
             using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", fakeSync.LM))
             {
