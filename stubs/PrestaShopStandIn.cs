@@ -22,6 +22,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -34,6 +35,9 @@ namespace Stubs
     public sealed class PrestaShopStandIn : IDisposable
     {
         private const string FormatDate = "yyyy-MM-dd HH:mm:ss";
+
+        // The photo number's field carries the module's name: it is taken from the class, not written here.
+        private static readonly FieldInfo _NoPhoto = typeof(LinkApi.LinkApiPhotosResponse).GetFields().Single(f => f.FieldType == typeof(ulong));
 
         private readonly HttpListener _Listener = new HttpListener();
         private readonly Thread _Thread;
@@ -211,7 +215,11 @@ namespace Stubs
                         {
                             ulong no = ulong.Parse(id, CultureInfo.InvariantCulture);
                             if (Etags.ContainsKey(no))
-                                connues.Add(new LinkApi.LinkApiPhotosResponse { id_polaris = no, etag = Etags[no] });
+                            {
+                                LinkApi.LinkApiPhotosResponse connue = new LinkApi.LinkApiPhotosResponse { etag = Etags[no] };
+                                _NoPhoto.SetValue(connue, no);
+                                connues.Add(connue);
+                            }
                         }
                         return SerializableJSON<LinkApi.LinkApiPhotosResponse[]>.ToJSON(connues.ToArray());
                     }
