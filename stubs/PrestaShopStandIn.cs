@@ -53,6 +53,9 @@ namespace Stubs
         /// <summary>Where each call is written (method, controller, status), if set.</summary>
         public TextWriter Journal { get; set; }
 
+        /// <summary>Each import document taken in is written whole to the Journal too (else a count of its elements).</summary>
+        public bool JournalDocuments { get; set; }
+
         /// <summary>False: the shop has no such module, every call is answered 404.</summary>
         public bool ModuleInstalle { get; set; } = true;
         public string Version { get; set; } = "1.0.0";
@@ -146,7 +149,7 @@ namespace Stubs
                 }
                 string ligne = string.Format("{0} {1} {2}", requete.HttpMethod, controleur, statut);
                 Appels.Add(ligne);
-                Journal?.WriteLine(ligne + (reponse.StartsWith("{\"error\":") && !reponse.StartsWith("{\"error\":0") ? " " + reponse : ""));
+                Journal?.WriteLine(ligne + (statut == 200 && reponse.StartsWith("{\"error\":") && !reponse.StartsWith("{\"error\":0") ? " " + reponse : ""));
             }
             byte[] octets = Encoding.UTF8.GetBytes(reponse);
             Contexte.Response.StatusCode = statut;
@@ -314,7 +317,8 @@ namespace Stubs
                 throw new ErreurModule(2, "document illisible : racine <" + document.Root.Name + ">");
             Imports.Add(document);
             Journal?.WriteLine("  <import> : " + string.Join(", ", document.Root.Elements().GroupBy(e => e.Name.LocalName).Select(g => g.Count() + " " + g.Key)));
-            if (Environment.GetEnvironmentVariable("PRESTASHOP_DOCS") == "1") Journal?.WriteLine(document);
+            if (JournalDocuments)
+                Journal?.WriteLine(document);
         }
 
         private string Changements(string Depuis)

@@ -28,7 +28,7 @@ namespace Stubs
                     return 0;
                 case "prestashop":
                     // prestashop <port> [changes folder] [API key]
-                    using (PrestaShopStandIn prestashop = new PrestaShopStandIn(port, args.Length > 2 ? args[2] : "prestashop-changes", args.Length > 3 ? args[3] : null) { Journal = Console.Out })
+                    using (PrestaShopStandIn prestashop = new PrestaShopStandIn(port, args.Length > 2 ? args[2] : "prestashop-changes", args.Length > 3 ? args[3] : null) { Journal = Console.Out, JournalDocuments = true })
                     {
                         Console.WriteLine("PrestaShop module stand-in on " + prestashop.Adresse + ", changes read from " + Path.GetFullPath(prestashop.DossierChangements));
                         Thread.Sleep(Timeout.Infinite);
