@@ -96,7 +96,19 @@ namespace Daemon
             MetierDebit ticket = TicketEnCours();
             int quantite = Arguments.Length > 1 ? int.Parse(Arguments[1]) : 1;
             decimal? prix = Arguments.Length > 2 ? decimal.Parse(Arguments[2], CultureInfo.InvariantCulture) : (decimal?)null;
-            MetierDebit.DetVte ligne = ticket.AddDetail(Contexte, Arguments[0], ralrifen_GestionStock.QueVeuxTu.TAction.None, quantite, prix);
+            int avant = ticket.GetDetVtes().Count;
+            MetierDebit.DetVte ligne;
+            try
+            {
+                ligne = ticket.AddDetail(Contexte, Arguments[0], ralrifen_GestionStock.QueVeuxTu.TAction.None, quantite, prix);
+            }
+            catch
+            {
+                // Un code refusé (groupe de taxe inconnu, ...) ne laisse pas sur le ticket la ligne commencée.
+                foreach (MetierDebit.DetVte commencee in ticket.GetDetVtes().Skip(avant))
+                    commencee.Remove();
+                throw;
+            }
             return Ligne(ligne) + Environment.NewLine + string.Format("Total {0:0.00}", ticket.GetTotalDetail());
         }
 
@@ -110,9 +122,10 @@ namespace Daemon
             MetierDebit.ModReg reglement = ticket.AddModReg(Arguments[0], montant);
             if (reglement == null)
                 return "Type de règlement inconnu : " + Arguments[0];
-            // Le trop-perçu va sur la ligne de rendu du ticket (sans montant : ce qu'il reste, négatif).
-            if (ticket.GetTotalDetail() - ticket.GetTotalReg() < 0)
-                ticket.AddModReg(ComportementReglement.TypeRendu);
+            // Le trop-perçu s'ajoute à la ligne de rendu du ticket (un montant négatif reprend la ligne « - »).
+            decimal restant = ticket.GetTotalDetail() - ticket.GetTotalReg();
+            if (restant < 0)
+                ticket.AddModReg(ComportementReglement.TypeRendu, ticket.GetRenduMonnaies() + restant);
             return string.Format("Règlement {0} {1:0.00} ; reste {2:0.00} ; rendu {3:0.00}", reglement.Type_Reg, reglement.Rg,
                 ticket.GetTotalDetail() - ticket.GetTotalReg(), -ticket.GetRenduMonnaies());
         }
