@@ -226,6 +226,22 @@ CREATE TABLE detvte (
     t_lastmodif timestamp DEFAULT (now() AT TIME ZONE 'utc')
 );
 
+-- The counters of a sales day: n_detail its sold lines, n_maj those integrated in stock (maj 2).
+CREATE FUNCTION detvte_compteurs() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    IF TG_OP IN ('UPDATE', 'DELETE') THEN
+        UPDATE entvte SET n_detail = COALESCE(n_detail, 0) - 1, n_maj = COALESCE(n_maj, 0) - (COALESCE(OLD.maj, 0) = 2)::int
+        WHERE no_entvte = (SELECT no_entvte FROM ligvte WHERE no_ligvte = OLD.no_ligvte);
+    END IF;
+    IF TG_OP IN ('INSERT', 'UPDATE') THEN
+        UPDATE entvte SET n_detail = COALESCE(n_detail, 0) + 1, n_maj = COALESCE(n_maj, 0) + (COALESCE(NEW.maj, 0) = 2)::int
+        WHERE no_entvte = (SELECT no_entvte FROM ligvte WHERE no_ligvte = NEW.no_ligvte);
+    END IF;
+    RETURN NULL;
+END $$;
+CREATE TRIGGER detvte_compteurs AFTER INSERT OR DELETE OR UPDATE OF maj, no_ligvte ON detvte
+    FOR EACH ROW EXECUTE FUNCTION detvte_compteurs();
+
 -- VAT of a ticket, one row per tax factor (taxe1).
 CREATE TABLE tvavte (
     no_tvavte bigint PRIMARY KEY,
@@ -364,6 +380,15 @@ CREATE TABLE article (
     quarantaine integer DEFAULT 0,
     t_lastmodif timestamp DEFAULT (now() AT TIME ZONE 'utc')
 );
+
+-- The stock follows the quantities: a sold line integrated (qvt) takes out, a delivery or a movement (qlv) brings in.
+CREATE FUNCTION article_stock() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    NEW.stock := COALESCE(OLD.stock, 0) + (COALESCE(NEW.qlv, 0) - COALESCE(OLD.qlv, 0)) - (COALESCE(NEW.qvt, 0) - COALESCE(OLD.qvt, 0));
+    RETURN NEW;
+END $$;
+CREATE TRIGGER article_stock BEFORE UPDATE OF qvt, qlv ON article
+    FOR EACH ROW WHEN (NEW.qvt IS DISTINCT FROM OLD.qvt OR NEW.qlv IS DISTINCT FROM OLD.qlv) EXECUTE FUNCTION article_stock();
 
 -- A code (barcode or reference), lower case without leading zeros. type: 0 reference, 1 EAN13 (main), 2 other.
 CREATE TABLE code (
@@ -914,6 +939,19 @@ CREATE TABLE detmvt (
     taxe1 numeric,
     taxe2 numeric
 );
+
+-- A movement done (maj set to 2) brings its quantities (qt_liv) into the deliveries (qlv), hence the stock, of its
+-- articles.
+CREATE FUNCTION entmvt_integration() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    UPDATE article AS a SET qlv = COALESCE(a.qlv, 0) + d.qt
+    FROM (SELECT dm.no_article, sum(dm.qt_liv) AS qt FROM detmvt AS dm JOIN ligmvt AS lm ON (lm.no_ligmvt = dm.no_ligmvt)
+          WHERE lm.no_entmvt = NEW.no_entmvt GROUP BY dm.no_article) AS d
+    WHERE a.no_article = d.no_article;
+    RETURN NULL;
+END $$;
+CREATE TRIGGER entmvt_integration AFTER UPDATE OF maj ON entmvt
+    FOR EACH ROW WHEN (NEW.maj = 2 AND OLD.maj IS DISTINCT FROM 2) EXECUTE FUNCTION entmvt_integration();
 
 -- A sale (promotion false) or a promotion (promotion true) in up to six markdowns (ndemarque); code: the code a
 -- promotion asks for ('' none); internet: also on the web shop.

@@ -132,17 +132,13 @@ namespace ralrifen_GestionStock.Metier.Mouvement
                     {
                         insts.Add(_Detail(taille.No_ArticleE, -taille.Qte, taille.PrixE, ligE));
                         insts.Add(_Detail(taille.No_ArticleR, taille.Qte, taille.PrixR, ligR));
-                        if (valide)
-                        {
-                            insts.Add(_Stock(taille.No_ArticleE, -taille.Qte));
-                            insts.Add(_Stock(taille.No_ArticleR, taille.Qte));
-                        }
                         nbTailles++;
                     }
                 }
                 if (nbTailles == 0)
                     continue;
 
+                // Validé (maj 2), le mouvement entre dans les quantités livrées et le stock de ses articles (base).
                 insts.Add(new InsUpdateMagic("entmvt", new Field[] { new Field("maj", valide ? 2 : 0) }, entE));
                 insts.Add(new InsUpdateMagic("entmvt", new Field[] { new Field("maj", valide ? 2 : 0) }, entR));
 
@@ -209,12 +205,6 @@ namespace ralrifen_GestionStock.Metier.Mouvement
                 new Field("pa", Prix[1]),
                 new Field("pv", Prix[2]),
                 new MagicField("no_ligmvt", "", Ligne.MagicID));
-        }
-
-        /// <summary>Le mouvement validé entre dans les quantités livrées et le stock de l'article.</summary>
-        private static InsUpdateMagic _Stock(long No_Article, int Qte)
-        {
-            return new InsUpdateMagic("article", new Field[] { new UField("qlv", Qte, "+", "0"), new UField("stock", Qte, "+", "0") }, No_Article);
         }
 
         /// <summary>
