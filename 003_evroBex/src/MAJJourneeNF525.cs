@@ -198,8 +198,8 @@ namespace evroBex
                         {
                             _Ulog.Warning(LoadPack.StringFormat("{0:d} {1} caisse {2} débit {3} : Débit en attente",
                                 data.DataReader.GetDateTime(1),
-                                data.DataReader.GetInt32(2),
                                 _Magasin[data.DataReader.GetString(3)],
+                                data.DataReader.GetInt32(2),
                                 ProcedureFormatage.PCode(contextereplicateur.UserParams, null, data.DataReader.GetInt64(4))));
                         });
             }
@@ -467,10 +467,10 @@ namespace evroBex
                     + " LEFT JOIN modele AS m ON(c.no_modele = m.no_modele) LEFT JOIN magasin AS ma ON(a.no_magasin = ma.no_magasin)"
 
                     + " LEFT JOIN taxe AS t1 ON(m.no_groupe_taxe = t1.no_groupe_taxe AND t1.no_pays = ma.no_pays AND t1.ordre = 1)"
-                    + " LEFT JOIN tauxtaxe AS tt1 ON(tt1.no_taxe = t1.no_taxe AND tt1.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut >= '{2}' AND tt.date_fin <= '{2}' AND tt.no_taxe = t1.no_taxe AND tt.quarantaine = '{3}'))"
+                    + " LEFT JOIN tauxtaxe AS tt1 ON(tt1.no_taxe = t1.no_taxe AND tt1.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut <= '{2}' AND tt.date_fin >= '{2}' AND tt.no_taxe = t1.no_taxe AND tt.quarantaine = '{3}'))"
 
                     + " LEFT JOIN taxe AS t2 ON(m.no_groupe_taxe = t2.no_groupe_taxe AND t2.no_pays = ma.no_pays AND t2.ordre = 10)"
-                    + " LEFT JOIN tauxtaxe AS tt2 ON(tt2.no_taxe = t2.no_taxe AND tt2.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut >= '{2}' AND tt.date_fin <= '{2}' AND tt.no_taxe = t2.no_taxe AND tt.quarantaine = '{3}'))"
+                    + " LEFT JOIN tauxtaxe AS tt2 ON(tt2.no_taxe = t2.no_taxe AND tt2.date IN (SELECT MAX(tt.date) FROM tauxtaxe AS tt WHERE tt.date_debut <= '{2}' AND tt.date_fin >= '{2}' AND tt.no_taxe = t2.no_taxe AND tt.quarantaine = '{3}'))"
 
                     + "  WHERE a.stock < 0 and a.no_magasin = {0} ORDER BY a.no_magasin, a.no_critmod", no_magasin, 0, StringSQL.FormatSQLDate(_ParameCaisse.DateDeb), 0);
 
