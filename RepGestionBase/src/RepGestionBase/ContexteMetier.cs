@@ -99,13 +99,15 @@ namespace RepGestionBase
         }
 
         /// <summary>
-        /// Écrit dans le journal nommé jusqu'au Dispose du résultat.
+        /// Écrit dans le journal nommé jusqu'au Dispose du résultat ; avec log, ses lignes vont aussi au journal courant
+        /// (celui dont un message donne le lien une fois le traitement fini).
         /// </summary>
         public IDisposable UseLog(string nom, bool log = true, bool tampon = false, bool addcontexte = false, bool p5 = false, object p6 = null)
         {
             ULog precedent = _Logs;
             ULog precedentFil = ULog.ThreadLog;
-            _Logs = new ULog(nom) { DebugMode = Logs.DebugMode };
+            _Logs = Logs.CreateLogOperation(nom);
+            _Logs.Propagate = log;
             ULog.ThreadLog = _Logs;
             return new Fin(() => { _Logs = precedent; ULog.ThreadLog = precedentFil; });
         }
