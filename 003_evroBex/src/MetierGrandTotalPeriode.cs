@@ -66,7 +66,7 @@ namespace evroBex
                 ctx.Logs.Info("Début du traitement");
                 // Codes start with yyyyMM and hold the register NUR from the seventh character, so
                 // MAX gives the latest closed month for this register.
-                var sDate = (string)ctx.SQLReader(String.Format("SELECT upper(MAX(code_grandtotalperiode)) FROM grandtotalperiode WHERE (terminer is not null or not terminer) and substring(upper(code_grandtotalperiode), 7) = '{0}' ", ctx.NUR));
+                var sDate = (string)ctx.SQLReader(String.Format("SELECT upper(MAX(code_grandtotalperiode)) FROM grandtotalperiode WHERE (terminer is not null and terminer) and substring(upper(code_grandtotalperiode), 7) = '{0}' ", ctx.NUR));
                 DateTime? _date_globale = null;
                 if (sDate == null)
                 {
