@@ -1426,6 +1426,9 @@ namespace evroBex
                 if (DetailFondCaisse != null)
                 {
                     _DicGestionCaisse[No_Monnaies]["detailfc"] = DetailFondCaisse.ToXml();
+                    // The coin detail cached by GestionCaisse is replaced too: GestionCaisse.Sauve
+                    // writes the cached detail back over detailfc.
+                    _DicGestionCaisse[No_Monnaies]["tempsdetailfc"] = DetailFondCaisse;
                 }
                 if (RemiseEspece != null)
                 {
@@ -1434,6 +1437,7 @@ namespace evroBex
                 if (DetailRemiseEspece != null)
                 {
                     _DicGestionCaisse[No_Monnaies]["detailre"] = DetailRemiseEspece.ToXml();
+                    _DicGestionCaisse[No_Monnaies]["tempsdetailre"] = DetailRemiseEspece;
                 }
                 if (TotalCulcul != null)
                 {
@@ -1957,9 +1961,11 @@ namespace evroBex
             {
                 // A log entry is written for each currency whose float changed, and for every
                 // currency on a new day.
-                if (((decimal)data["fondcaisse"]) != ((decimal)data.GetOldValue("fondcaisse")) || IsCreation())
+                if (IsCreation() || ((decimal)data["fondcaisse"]) != ((decimal?)data.GetOldValue("fondcaisse") ?? 0))
                 {
-                    new UMsgLogFondCaisse(_ULog, GetEntVteDateVte(), (int)GetCodeMagasin(), (int)GetEntVteCaisse(), IsCreation(), (decimal)data["fondcaisse"], (decimal)data.GetOldValue("fondcaisse"), _DicMonnaies[(long)data["no_monnaies"]].Symbole).InsertLog();
+                    UMsgLogFondCaisse log = new UMsgLogFondCaisse(_ULog, GetEntVteDateVte(), (int)GetCodeMagasin(), (int)GetEntVteCaisse(), !IsCreation(), (decimal)data["fondcaisse"], (decimal?)data.GetOldValue("fondcaisse") ?? 0, _DicMonnaies[(long)data["no_monnaies"]].Symbole);
+                    log.InsertLog();
+                    ListLog.Add(log);
                 }
             }
             return ListLog;
