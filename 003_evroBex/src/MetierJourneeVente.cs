@@ -610,7 +610,7 @@ namespace evroBex
         public static void CptOpenTiroir(ContexteMetier ContexteMetier)
         {
             if (ContexteMetier.macHash == "")
-                new UEG_Exception(16777392);
+                throw new UEG_Exception(16777392);
 
             // Single quotes are doubled for the SQL literal.
             String macHashSQL = (ContexteMetier.macHash ?? "").Replace("'", "''");
@@ -631,7 +631,7 @@ namespace evroBex
             });
 
             if (cpt == null)
-                new UEG_Exception(16777392);
+                throw new UEG_Exception(16777392);
 
             ContexteMetier.Logs.Audit(String.Format("{0} ouverture(s) du tiroir le {1:d}", cpt, DateTime.Now));
         }
