@@ -25,6 +25,13 @@ namespace Stubs
                         Thread.Sleep(Timeout.Infinite);
                     }
                     return 0;
+                case "fidelite":
+                    using (FideliteStandIn fidelite = new FideliteStandIn(port) { Journal = Console.Out })
+                    {
+                        Console.WriteLine("Loyalty stand-in on " + fidelite.Adresse);
+                        Thread.Sleep(Timeout.Infinite);
+                    }
+                    return 0;
                 default:
                     Console.Error.WriteLine("unknown stand-in: " + args[0]);
                     return 2;

@@ -23,6 +23,22 @@ namespace evroBex
             return EnComptes.LoadFromMembre(ContexteMetier, No_Membre, _MetierJourneeVente.GetEntVteDateVte());
         }
 
+        /// <summary>
+        /// Bons du membre de la carte du ticket (le panneau des bons de la caisse).
+        /// </summary>
+        public ListeBons LBons
+        {
+            get { lock (this) { return this._ListeBons; } }
+        }
+
+        /// <summary>
+        /// Comptes du membre de la carte du ticket (le panneau des comptes de la caisse).
+        /// </summary>
+        public EnComptes LComptes
+        {
+            get { lock (this) { return this._EnComptes; } }
+        }
+
         #endregion
     }
 }
