@@ -276,13 +276,13 @@ namespace ralrifen_Clients
         }
 
         /// <summary>
-        /// Points flottants de la carte encore valables à la date : ceux des NMoisPointFlottant derniers mois (tous si 0),
-        /// hors quarantaine.
+        /// Points de la carte encore valables à la date : ses points (n_point, où une vente porte aussi les points qu'elle
+        /// dépense) et ses points flottants des NMoisPointFlottant derniers mois (tous si 0), hors quarantaine.
         /// </summary>
         public int GetPointFlottantRestant(DateTime Date)
         {
             int mois = _MetierTypeCarteClient == null ? 0 : _MetierTypeCarteClient.GetOptionPoint().NMoisPointFlottant;
-            int points = 0;
+            int points = GetCarteClientNPoint();
             foreach (KeyValuePair<DateTime, int> p in _PointsFlottants)
                 if (p.Key.Date <= Date.Date && (mois == 0 || p.Key.Date > Date.Date.AddMonths(-mois)))
                     points += p.Value;
