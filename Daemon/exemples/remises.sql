@@ -51,11 +51,11 @@ INSERT INTO carte (no_carte, no_membre, no_typecarte, no_code, date_emis, vente,
     (1654785, 1654785, 1654785, 1654785, CURRENT_DATE - 200, 0, 0, 0);
 INSERT INTO cartepointflottant (no_cartepointflottant, no_carte, point, datecreation) VALUES (1638401, 1654785, 20, CURRENT_DATE - 30);
 
--- Vouchers (type_bon: TType_Bon, AV 0 = credit note): AV20 of Paul Durand, AV15 of no one; in euros (16385).
+-- Vouchers (type_bon: TType_Bon, AV 1 = credit note): AV20 of Paul Durand, AV15 of no one; in euros (16385).
 INSERT INTO code (no_code, code, type) VALUES (1671169, 'AV20', 0), (1687553, 'AV15', 0);
 INSERT INTO bon (no_bon, no_code, no_membre, no_monnaies, libelle, montant, type_bon, date_emis, date_validite) VALUES
-    (1638401, 1671169, 1638401, 16385, 'Avoir', 20, 0, CURRENT_DATE - 10, CURRENT_DATE + 80),
-    (1654785, 1687553, NULL, 16385, 'Avoir', 15, 0, CURRENT_DATE - 10, NULL);
+    (1638401, 1671169, 1638401, 16385, 'Avoir', 20, 1, CURRENT_DATE - 10, CURRENT_DATE + 80),
+    (1654785, 1687553, NULL, 16385, 'Avoir', 15, 1, CURRENT_DATE - 10, NULL);
 -- Paul Durand's account: a sale of an earlier, closed day (till 9) paid 30 on credit.
 INSERT INTO entvte (no_entvte, no_magasin, date_vte, caisse, ouverture, cloture, findejournee) VALUES
     (1638401, 16385, CURRENT_DATE - 20, 9, CURRENT_DATE - 20, true, true);
