@@ -26,6 +26,13 @@ namespace Stubs
                         Thread.Sleep(Timeout.Infinite);
                     }
                     return 0;
+                case "fidelite":
+                    using (FideliteStandIn fidelite = new FideliteStandIn(port) { Journal = Console.Out })
+                    {
+                        Console.WriteLine("Loyalty stand-in on " + fidelite.Adresse);
+                        Thread.Sleep(Timeout.Infinite);
+                    }
+                    return 0;
                 case "prestashop":
                     // prestashop <port> [changes folder] [API key]
                     using (PrestaShopStandIn prestashop = new PrestaShopStandIn(port, args.Length > 2 ? args[2] : "prestashop-changes", args.Length > 3 ? args[3] : null) { Journal = Console.Out, JournalDocuments = true })
