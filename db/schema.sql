@@ -767,6 +767,19 @@ CREATE TABLE cp_carte (
     quarantaine integer DEFAULT 0
 );
 
+-- A prepaid card's value moves with the payments that carry it (modreg.no_cp_carte): a card sold or recharged (rpp,
+-- rg < 0) gains -rg, a payment with it (cpp, rg > 0) takes rg off; a cancelled ticket's negated payments give it back.
+-- The sale never writes the value itself (MetierCPCarte.SauveMontantOFF); a new card's payment gets its card after
+-- the card is saved (UPDATE of no_cp_carte).
+CREATE FUNCTION cp_carte_valeur() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    IF NEW.no_cp_carte IS NOT NULL AND (TG_OP = 'INSERT' OR OLD.no_cp_carte IS DISTINCT FROM NEW.no_cp_carte) THEN
+        UPDATE cp_carte SET valeur = COALESCE(valeur, 0) - COALESCE(NEW.rg, 0) WHERE no_cp_carte = NEW.no_cp_carte;
+    END IF;
+    RETURN NEW;
+END $$;
+CREATE TRIGGER modreg_cp_carte AFTER INSERT OR UPDATE OF no_cp_carte ON modreg FOR EACH ROW EXECUTE FUNCTION cp_carte_valeur();
+
 -- Loyalty points of a ticket not yet turned into a gift.
 CREATE TABLE cartepointflottant (
     no_cartepointflottant bigint PRIMARY KEY,

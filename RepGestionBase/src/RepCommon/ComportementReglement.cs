@@ -115,20 +115,18 @@ namespace RepCommon
         TypeFraisDeCaisse = 25 << 19,
         ModeRegTrappe = TypeFraisDeCaisse,
         Cheque = 26 << 19,
-        /// <summary>Vente d'une carte prépayée interne.</summary>
-        MoyenDePaiementCarte = 27 << 19,
-        /// <summary>Paiement par carte cadeau interne.</summary>
-        ChequeCadeau = 28 << 19,
         Comptoir = 29 << 19,
         BonCadeau = 30 << 19,
         CPFidelite = 31 << 19,
         ArticleGratuit = 32 << 19,
-        /// <summary>Paiement par carte prépayée (cpp).</summary>
+        /// <summary>Paiement par carte prépayée (cpp) ; à la sauvegarde, une carte utilisable une fois se verrouille.</summary>
         PriseCPCartePlus = 33 << 19,
         CP_Recupere = PriseCPCartePlus,
-        /// <summary>Vente ou recharge de carte prépayée (rpp).</summary>
+        ChequeCadeau = PriseCPCartePlus,
+        /// <summary>Vente ou recharge de carte prépayée (rpp) ; à la sauvegarde, la carte vendue est enregistrée.</summary>
         PriseCPCarteMoins = 34 << 19,
         CP_Vendue = PriseCPCarteMoins,
+        MoyenDePaiementCarte = PriseCPCarteMoins,
         RemboursementTPE = 35 << 19,
         PreTicketRestaurantNominatif = 36 << 19,
         PreRémiseBanque = 37 << 19,
