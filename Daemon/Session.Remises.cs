@@ -122,6 +122,9 @@ namespace Daemon
         #endregion
 
         #region Carte de fidélité
+        /// <summary>La journée dont la caisse ajoute les articles offerts par le service de fidélité.</summary>
+        private MetierJourneeVente _JourneeArticlesOfferts;
+
         [Commande("carte liste", "carte liste : les cartes de fidélité et leurs compteurs")]
         private string CarteListe(string[] Arguments)
         {
@@ -174,6 +177,12 @@ namespace Daemon
             if (Arguments.Length != 1)
                 throw new ArgumentException("usage : carte <code>");
             MetierDebit ticket = TicketEnCours();
+            // L'article qu'un gain du service de fidélité offre est ajouté au ticket, comme la caisse le fait.
+            if (!ReferenceEquals(_JourneeArticlesOfferts, Journee))
+            {
+                Journee.AddFiledeAddDetVte((sender, e) => ((MetierDebit)sender).AddDetail(Contexte, e.Code, e.TAction, e.Qte, e.Pv));
+                _JourneeArticlesOfferts = Journee;
+            }
             MetierCarteClient carte = ticket.AddCarte(Contexte, CodeCarte: Arguments[0]);
             if (carte == null)
                 return "Carte inconnue : " + Arguments[0];

@@ -87,6 +87,7 @@ namespace Tests
                 {
                     fidelite.Clients["1654785"] = new FideliteStandIn.Client { Fiche = new JsonObject { ["customer_id"] = "1654785" } };
                     fidelite.Clients["1654785"].Gains.Add(new JsonObject { ["customer_id"] = "1654785", ["uuid"] = "g-1", ["price"] = "5" });
+                    fidelite.Clients["1654785"].Gains.Add(new JsonObject { ["customer_id"] = "1654785", ["uuid"] = "g-2", ["code"] = "2001" });
                     string s = Ticket(b, "article 1001", "carte FID1", "reglement esp", "ticket valider");
                     Assert.Contains("membre 1638401 Paul Durand, type Fidelite", s);
                     Assert.Contains("remise rf 5.25", s);
@@ -105,6 +106,12 @@ namespace Tests
                     Assert.Contains("POST /customers/1654785/gains/g-1/consume 200", fidelite.Appels);
                     Assert.Contains("POST /points 200", fidelite.Appels);
                     Assert.Equal(-5, fidelite.Clients["1654785"].Points);
+
+                    // The next gain is an article offered: the till adds it at 0, and the sale sends the customer.
+                    b.Sql("INSERT INTO parametre (no_profil, nom, valeur) VALUES ('16385', 'FidelisaCodeCadeauxActif', 'true'), ('16385', 'FidelisaCodeCadeaux', '2001')");
+                    s = Caisse.Commandes(b, "ticket nouveau 16385", "article 1001", "carte FID2", "ticket total", "reglement esp", "ticket valider");
+                    Assert.Contains("  2001              1 x     0.00 =      0.00", s);
+                    Assert.Equal("julie.petit@exemple.fr", (string)fidelite.Clients["1654785"].Fiche["email"]);
                 }
             }
         }
