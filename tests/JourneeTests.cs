@@ -121,6 +121,8 @@ namespace Tests
                 Assert.Contains("ligvte 32769 : n_debit 32769, entvte 16385, typevente 2, annulation True, annule 16385, corrige , total -50.00, libellé erreur, signé oui", s);
                 Assert.Equal(-50.00m, b.Sql("SELECT sum(rg) FROM modreg WHERE no_ligvte = 32769"));
                 Assert.Equal(-2L, b.Sql("SELECT sum(qt_vte) FROM detvte WHERE no_ligvte = 32769"));
+                Assert.True(Crypte.Verifier(RepGestionBase.Signature.GetChaineVenteASigner(b.Session.Contexte, 32769),
+                    ((string)b.Sql("SELECT signature FROM ligvte WHERE no_ligvte = 32769")).Split('\t')[2]));
                 Assert.Contains("190\tAnnulation comptable de ticket", Audit(b));
 
                 // Corrected: one T-shirt taken back and a book added; the new ticket and the cancelling twin are saved together.
