@@ -282,9 +282,9 @@ namespace evroBex
 						OptionCP OptionCP = CPCarte.MetierCPParam.OptionCP;
 						// The amount is capped so the card never goes above MaxValue. With a
 						// maximum of 100 and a card holding 80, an entry of 30 becomes 20 and Rg
-						// becomes -20.
+						// becomes -20. A card already above the maximum takes nothing.
 						if (OptionCP.ValeurMax && (Math.Abs((decimal)Montant) + CPCarte.GetCPCarteValeur()) > OptionCP.MaxValue)
-							Montant = OptionCP.MaxValue - CPCarte.GetCPCarteValeur();
+							Montant = Math.Max(0, OptionCP.MaxValue - CPCarte.GetCPCarteValeur());
 					}
 					// This line is always stored as negative, whatever sign was entered.
 					this.Rg = -Math.Abs((decimal)Montant);
