@@ -146,6 +146,18 @@ namespace Tests
         }
 
         [Fact]
+        public void RechargeBorneeAuMaximumDeLaCarte()
+        {
+            using (BaseDeTest b = Base())
+            {
+                b.Sql("UPDATE cp_carte SET valeur = 280 WHERE no_cp_carte = 1638401; UPDATE cp_carte SET valeur = 320 WHERE no_cp_carte = 1671169");
+                string s = Ticket(b, "cartecp recharger CPA 30", "cartecp recharger CPC 30");
+                Assert.Contains("Recharge RPP de la carte CPA (valeur 280.00) : -20.00", s);
+                Assert.Contains("Recharge RPP de la carte CPC (valeur 320.00) : 0.00", s);
+            }
+        }
+
+        [Fact]
         public void BonDejaRenduEtRemiseSousLaLimite()
         {
             using (BaseDeTest b = Base())
