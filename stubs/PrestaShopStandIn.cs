@@ -22,6 +22,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -34,6 +35,9 @@ namespace Stubs
     public sealed class PrestaShopStandIn : IDisposable
     {
         private const string FormatDate = "yyyy-MM-dd HH:mm:ss";
+
+        // The photo number's field carries the module's name: it is taken from the class, not written here.
+        private static readonly FieldInfo _NoPhoto = typeof(LinkApi.LinkApiPhotosResponse).GetFields().Single(f => f.FieldType == typeof(ulong));
 
         private readonly HttpListener _Listener = new HttpListener();
         private readonly Thread _Thread;
@@ -48,6 +52,9 @@ namespace Stubs
         public string Cle { get; private set; }
         /// <summary>Where each call is written (method, controller, status), if set.</summary>
         public TextWriter Journal { get; set; }
+
+        /// <summary>Each import document taken in is written whole to the Journal too (else a count of its elements).</summary>
+        public bool JournalDocuments { get; set; }
 
         /// <summary>False: the shop has no such module, every call is answered 404.</summary>
         public bool ModuleInstalle { get; set; } = true;
@@ -142,7 +149,7 @@ namespace Stubs
                 }
                 string ligne = string.Format("{0} {1} {2}", requete.HttpMethod, controleur, statut);
                 Appels.Add(ligne);
-                Journal?.WriteLine(ligne + (reponse.StartsWith("{\"error\":") && !reponse.StartsWith("{\"error\":0") ? " " + reponse : ""));
+                Journal?.WriteLine(ligne + (statut == 200 && reponse.StartsWith("{\"error\":") && !reponse.StartsWith("{\"error\":0") ? " " + reponse : ""));
             }
             byte[] octets = Encoding.UTF8.GetBytes(reponse);
             Contexte.Response.StatusCode = statut;
@@ -211,7 +218,11 @@ namespace Stubs
                         {
                             ulong no = ulong.Parse(id, CultureInfo.InvariantCulture);
                             if (Etags.ContainsKey(no))
-                                connues.Add(new LinkApi.LinkApiPhotosResponse { id_polaris = no, etag = Etags[no] });
+                            {
+                                LinkApi.LinkApiPhotosResponse connue = new LinkApi.LinkApiPhotosResponse { etag = Etags[no] };
+                                _NoPhoto.SetValue(connue, no);
+                                connues.Add(connue);
+                            }
                         }
                         return SerializableJSON<LinkApi.LinkApiPhotosResponse[]>.ToJSON(connues.ToArray());
                     }
@@ -306,7 +317,8 @@ namespace Stubs
                 throw new ErreurModule(2, "document illisible : racine <" + document.Root.Name + ">");
             Imports.Add(document);
             Journal?.WriteLine("  <import> : " + string.Join(", ", document.Root.Elements().GroupBy(e => e.Name.LocalName).Select(g => g.Count() + " " + g.Key)));
-            if (Environment.GetEnvironmentVariable("PRESTASHOP_DOCS") == "1") Journal?.WriteLine(document);
+            if (JournalDocuments)
+                Journal?.WriteLine(document);
         }
 
         private string Changements(string Depuis)
