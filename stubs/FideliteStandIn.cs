@@ -19,11 +19,10 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 
 namespace Stubs
 {
-    public sealed class FideliteStandIn : IDisposable
+    public sealed class FideliteStandIn : StandIn
     {
         /// <summary>A customer of the service: what was posted for it, its points, its gains.</summary>
         public class Client
@@ -35,45 +34,18 @@ namespace Stubs
             public List<JsonObject> GainsConsommes = new List<JsonObject>();
         }
 
-        private readonly HttpListener _Listener = new HttpListener();
-        private readonly Thread _Thread;
         private readonly object _Lock = new object();
-
-        public string Adresse { get; private set; }
-        /// <summary>Where each call is written (method, path, status), if set.</summary>
-        public TextWriter Journal { get; set; }
 
         public Dictionary<string, Client> Clients { get; } = new Dictionary<string, Client>();
         /// <summary>Every call received, as "METHOD /path status".</summary>
         public List<string> Appels { get; } = new List<string>();
 
         public FideliteStandIn(int Port)
+            : base(Port, "fidelite")
         {
-            Adresse = string.Format("http://127.0.0.1:{0}/", Port);
-            _Listener.Prefixes.Add(Adresse);
-            _Listener.Start();
-            _Thread = new Thread(Ecouter) { IsBackground = true, Name = "fidelite" };
-            _Thread.Start();
         }
 
-        private void Ecouter()
-        {
-            while (_Listener.IsListening)
-            {
-                HttpListenerContext contexte;
-                try
-                {
-                    contexte = _Listener.GetContext();
-                }
-                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
-                {
-                    return;
-                }
-                Traiter(contexte);
-            }
-        }
-
-        private void Traiter(HttpListenerContext Contexte)
+        protected override void Traiter(HttpListenerContext Contexte)
         {
             string methode = Contexte.Request.HttpMethod;
             string chemin = Contexte.Request.Url.AbsolutePath;
@@ -217,12 +189,6 @@ namespace Stubs
             }
             Statut = 404;
             Reponse = "{\"error\":\"not found\"}";
-        }
-
-        public void Dispose()
-        {
-            _Listener.Close();
-            _Thread.Join(2000);
         }
     }
 }

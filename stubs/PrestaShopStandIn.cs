@@ -25,33 +25,27 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using sydaZo.PrestaShop.LinkApi;
 using TemplateObjet;
 
 namespace Stubs
 {
-    public sealed class PrestaShopStandIn : IDisposable
+    public sealed class PrestaShopStandIn : StandIn
     {
         private const string FormatDate = "yyyy-MM-dd HH:mm:ss";
 
         // The photo number's field carries the module's name: it is taken from the class, not written here.
         private static readonly FieldInfo _NoPhoto = typeof(LinkApi.LinkApiPhotosResponse).GetFields().Single(f => f.FieldType == typeof(ulong));
 
-        private readonly HttpListener _Listener = new HttpListener();
-        private readonly Thread _Thread;
         private readonly object _Lock = new object();
         private readonly Dictionary<string, MemoryStream> _Travaux = new Dictionary<string, MemoryStream>();
         private int _DernierTravail;
 
-        public string Adresse { get; private set; }
         /// <summary>Folder read by api_pullchanges.</summary>
         public string DossierChangements { get; private set; }
         /// <summary>Password of the user linkapi; null: no credentials asked.</summary>
         public string Cle { get; private set; }
-        /// <summary>Where each call is written (method, controller, status), if set.</summary>
-        public TextWriter Journal { get; set; }
 
         /// <summary>Each import document taken in is written whole to the Journal too (else a count of its elements).</summary>
         public bool JournalDocuments { get; set; }
@@ -75,43 +69,14 @@ namespace Stubs
         public List<string> Appels { get; } = new List<string>();
 
         public PrestaShopStandIn(int Port, string DossierChangements, string Cle = null)
+            : base(Port, "prestashop")
         {
             this.DossierChangements = DossierChangements;
             this.Cle = Cle;
             Directory.CreateDirectory(DossierChangements);
-            Adresse = string.Format("http://127.0.0.1:{0}/", Port);
-            _Listener.Prefixes.Add(Adresse);
-            _Listener.Start();
-            _Thread = new Thread(Ecouter) { IsBackground = true, Name = "prestashop" };
-            _Thread.Start();
         }
 
-        private void Ecouter()
-        {
-            while (_Listener.IsListening)
-            {
-                HttpListenerContext contexte;
-                try
-                {
-                    contexte = _Listener.GetContext();
-                }
-                catch (HttpListenerException)
-                {
-                    return;
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
-                catch (InvalidOperationException)
-                {
-                    return;
-                }
-                Traiter(contexte);
-            }
-        }
-
-        private void Traiter(HttpListenerContext Contexte)
+        protected override void Traiter(HttpListenerContext Contexte)
         {
             HttpListenerRequest requete = Contexte.Request;
             byte[] corps;
@@ -346,12 +311,6 @@ namespace Stubs
             }
             changements.SetAttributeValue("date", date.ToString(FormatDate, CultureInfo.InvariantCulture));
             return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + changements.ToString();
-        }
-
-        public void Dispose()
-        {
-            _Listener.Close();
-            _Thread.Join(2000);
         }
     }
 }

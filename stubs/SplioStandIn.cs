@@ -16,19 +16,12 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 
 namespace Stubs
 {
-    public sealed class SplioStandIn : IDisposable
+    public sealed class SplioStandIn : StandIn
     {
-        private readonly HttpListener _Listener = new HttpListener();
-        private readonly Thread _Thread;
         private readonly object _Lock = new object();
-
-        public string Adresse { get; private set; }
-        /// <summary>Where each call is written (method, path, status), if set.</summary>
-        public TextWriter Journal { get; set; }
 
         public Dictionary<string, JsonObject> Magasins { get; } = new Dictionary<string, JsonObject>();
         public Dictionary<string, JsonObject> Contacts { get; } = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
@@ -38,40 +31,11 @@ namespace Stubs
         public List<string> Appels { get; } = new List<string>();
 
         public SplioStandIn(int Port)
+            : base(Port, "splio")
         {
-            Adresse = string.Format("http://127.0.0.1:{0}/", Port);
-            _Listener.Prefixes.Add(Adresse);
-            _Listener.Start();
-            _Thread = new Thread(Ecouter) { IsBackground = true, Name = "splio" };
-            _Thread.Start();
         }
 
-        private void Ecouter()
-        {
-            while (_Listener.IsListening)
-            {
-                HttpListenerContext contexte;
-                try
-                {
-                    contexte = _Listener.GetContext();
-                }
-                catch (HttpListenerException)
-                {
-                    return;
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
-                catch (InvalidOperationException)
-                {
-                    return;
-                }
-                Traiter(contexte);
-            }
-        }
-
-        private void Traiter(HttpListenerContext Contexte)
+        protected override void Traiter(HttpListenerContext Contexte)
         {
             string methode = Contexte.Request.HttpMethod;
             string chemin = Contexte.Request.Url.AbsolutePath;
@@ -198,12 +162,6 @@ namespace Stubs
             }
             Statut = 405;
             Reponse = "{\"error\":\"method not allowed\"}";
-        }
-
-        public void Dispose()
-        {
-            _Listener.Close();
-            _Thread.Join(2000);
         }
     }
 }
