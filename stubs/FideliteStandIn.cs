@@ -61,12 +61,7 @@ namespace Stubs
                 Appels.Add(ligne);
                 Journal?.WriteLine(ligne + (corps != "" ? " " + corps : "") + (statut >= 400 ? " -> " + reponse : ""));
             }
-            byte[] octets = Encoding.UTF8.GetBytes(reponse);
-            Contexte.Response.StatusCode = statut;
-            Contexte.Response.ContentType = "application/json; charset=utf-8";
-            Contexte.Response.ContentLength64 = octets.Length;
-            Contexte.Response.OutputStream.Write(octets, 0, octets.Length);
-            Contexte.Response.Close();
+            Envoyer(Contexte, statut, reponse);
         }
 
         private static JsonObject Lire(string Corps)

@@ -116,13 +116,8 @@ namespace Stubs
                 Appels.Add(ligne);
                 Journal?.WriteLine(ligne + (statut == 200 && reponse.StartsWith("{\"error\":") && !reponse.StartsWith("{\"error\":0") ? " " + reponse : ""));
             }
-            byte[] octets = Encoding.UTF8.GetBytes(reponse);
-            Contexte.Response.StatusCode = statut;
             Contexte.Response.AddHeader("Date", DateTime.UtcNow.ToString("r", CultureInfo.InvariantCulture));
-            Contexte.Response.ContentType = reponse.StartsWith("<?xml") ? "text/xml; charset=utf-8" : "application/json; charset=utf-8";
-            Contexte.Response.ContentLength64 = octets.Length;
-            Contexte.Response.OutputStream.Write(octets, 0, octets.Length);
-            Contexte.Response.Close();
+            Envoyer(Contexte, statut, reponse);
         }
 
         private bool Authentifie(string Entete)

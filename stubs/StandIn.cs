@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 
 namespace Stubs
@@ -45,6 +46,17 @@ namespace Stubs
         }
 
         protected abstract void Traiter(HttpListenerContext Contexte);
+
+        /// <summary>Sends the reply text (JSON unless it is an XML document) with its status, and closes the response.</summary>
+        protected static void Envoyer(HttpListenerContext Contexte, int Statut, string Reponse)
+        {
+            byte[] octets = Encoding.UTF8.GetBytes(Reponse);
+            Contexte.Response.StatusCode = Statut;
+            Contexte.Response.ContentType = Reponse.StartsWith("<?xml") ? "text/xml; charset=utf-8" : "application/json; charset=utf-8";
+            Contexte.Response.ContentLength64 = octets.Length;
+            Contexte.Response.OutputStream.Write(octets, 0, octets.Length);
+            Contexte.Response.Close();
+        }
 
         public void Dispose()
         {
