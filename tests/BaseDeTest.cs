@@ -16,7 +16,7 @@ namespace Tests
         private readonly string _Base;
         private readonly string _Serveur;
 
-        public BaseDeTest()
+        public BaseDeTest(string NoMagasin = "16385")
         {
             _Serveur = Environment.GetEnvironmentVariable(Reglages.VariableConnexion) ?? new Reglages().Connexion;
             _Base = "ent_test_" + Guid.NewGuid().ToString("N").Substring(0, 12);
@@ -28,7 +28,7 @@ namespace Tests
                 ZonePath = ZonePath,
                 NUR = 1,
                 Caisse = 1,
-                NoMagasin = "16385",
+                NoMagasin = NoMagasin,
                 MacHash = "poste1"
             };
             Session = new Session(reglages);

@@ -14,11 +14,13 @@ namespace Tests
     {
         private static readonly string Hier = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
 
-        private static BaseDeTest Base()
+        private static BaseDeTest Base(string NoMagasin = "16385")
         {
-            BaseDeTest b = new BaseDeTest();
+            BaseDeTest b = new BaseDeTest(NoMagasin);
             Caisse.Lignes(b);
             b.Sql(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "journee.sql")));
+            if (NoMagasin != "16385")
+                b.Sql($"UPDATE magasin SET no_magasin = {NoMagasin}; UPDATE article SET no_magasin = {NoMagasin}; UPDATE profil SET no_magasin = {NoMagasin}");
             return b;
         }
 
@@ -138,14 +140,33 @@ namespace Tests
         [Fact]
         public void J19_AnnulationRefuseeDeuxFoisEtJourneeClose()
         {
-            using (BaseDeTest b = Base())
+            using (BaseDeTest b = Base("32769"))
             {
                 Caisse.Commandes(b, "journee ouvrir " + Hier, "ticket nouveau 16385", "article 2001", "reglement esp", "ticket valider");
-                Assert.StartsWith("ERREUR : 0x10000B4", Caisse.Commandes(b, "ticket annuler 16385", "ticket annuler 16385").Split('\n')[2]);
+                Assert.StartsWith("ERREUR : 0x10000B4", Caisse.Commandes(b, "ticket annuler 16385 erreur", "ticket annuler 16385 autre").Split('\n')[2]);
+                // The refusal leaves the original's label as it was, with no audit line.
+                Assert.Equal("erreur", b.Sql("SELECT libelle FROM ligvte WHERE no_ligvte = 16385"));
+                Assert.DoesNotContain("[autre]", Audit(b));
                 Caisse.Commandes(b, "ticket nouveau 16385", "article 1001", "reglement esp", "ticket valider", "journee cloturer");
-                // The day is closed: the cancelling ticket goes to a day of till 101 on the same date.
+                // The day is closed: the cancelling ticket goes to a day of till 101 on the same date, in this shop above 32767.
                 Assert.Contains("typevente 2, annulation True, annule 49153", b.Session.Executer("ticket annuler 49153"));
+                Assert.Equal(32769L, b.Sql("SELECT e.no_magasin FROM ligvte JOIN entvte AS e USING(no_entvte) WHERE no_ligvteann = 49153"));
                 Assert.Equal(101, Convert.ToInt32(b.Sql("SELECT e.caisse FROM ligvte JOIN entvte AS e USING(no_entvte) WHERE no_ligvteann = 49153")));
+            }
+        }
+
+        [Fact]
+        public void J24_ClotureVerifieLesTicketsAnnulesSansFauxDefaut()
+        {
+            using (BaseDeTest b = Base())
+            {
+                Caisse.Commandes(b, "journee ouvrir", "ticket nouveau 16385", "article 1001", "reglement esp", "ticket valider",
+                    "ticket nouveau 16385", "article 2001", "reglement esp", "ticket valider", "ticket annuler 16385");
+                // The original, flagged after its signature, and the cancelling ticket pass; a total changed in the base does not.
+                b.Sql("UPDATE ligvte SET pvtttc = 99 WHERE no_ligvte = 32769");
+                Assert.Contains("clôturée", b.Session.Executer("journee cloturer"));
+                string defauts = string.Join("|", Audit(b).Split('\n').Where(l => l.Contains("\t90\tDéfaut d'intégrité\tSur le ticket")).Select(l => l.Split('\t')[3]));
+                Assert.Equal("Sur le ticket 32769", defauts);
             }
         }
 
@@ -162,6 +183,10 @@ namespace Tests
                 string[] signature = ((string)b.Sql("SELECT signature FROM duplicata WHERE ticket = 2")).Split('\t');
                 Assert.Equal(((string)b.Sql("SELECT signature FROM duplicata WHERE ticket = 1")).Split('\t')[2], signature[1]);
                 Assert.True(Crypte.Verifier(RepGestionBase.Signature.GetChaineDuplicataASigner(b.Session.Contexte, 32769), signature[2]));
+                // The cancelling ticket, a clone of the printed one, has never been printed.
+                Caisse.Commandes(b, "ticket annuler 16385");
+                Assert.Equal("Ticket ligvte 32769 : imprimé 1 fois", b.Session.Executer("ticket imprimer 32769"));
+                Assert.Equal(0L, b.Sql("SELECT count(*) FROM duplicata WHERE no_ligvte = 32769"));
             }
         }
 

@@ -633,6 +633,7 @@ namespace evroBex
             }
 
             base.CloneNew();
+            _LigVte["ticket"] = 0;
 
             foreach (DetVte dv in this.GetDetVtes())
             {

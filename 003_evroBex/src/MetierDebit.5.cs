@@ -42,8 +42,6 @@ namespace evroBex
                 // Recupére la ligne pour lui faire un clone new
                 vNew = _MetierJourneeVente.LoadAnnulationDebit(ContexteMetier, No_LigVte.Value);
                 
-                vNew.SetLigVteLibelle(ContexteMetier, libelle);
-
                 // 2018-01-08 : Potentiellement, la ligne de vente a déjà étè annulée
                 if (vNew._LigVte["annulation"] != null && ((bool)vNew._LigVte["annulation"]) == true)
                 {
@@ -51,6 +49,8 @@ namespace evroBex
                     // point any invoice has already been cancelled.
                     throw new UEG_Exception(16777396);
                 }
+
+                vNew.SetLigVteLibelle(ContexteMetier, libelle);
 
                 // Si la journée n'est pas modifiable on doit récupérer la journée modifiable et pas charger la ligne de vente puisque la ligne
                 // n'est pas dans le contexte, on doit la charger, donc on récupére la journée de l'opérateur pour la modifier !!
@@ -118,7 +118,7 @@ namespace evroBex
                     // 215 gives 115.
                     vMetierJourneeVente = MetierJourneeVente.AutoCreateVente(ContexteMetier,
                                                                              (DateTime)vLastVente,
-                                                                             (short)vMetierJourneeVente.GetEntVteNoMagasin(),
+                                                                             vMetierJourneeVente.GetEntVteNoMagasin(),
                                                                              (short)((vMetierJourneeVente.GetEntVteCaisse() % 100) + 100),
                                                                              vbExp,
                                                                              false);

@@ -152,12 +152,15 @@ namespace RepGestionBase
         #endregion
 
         #region Construction
-        /// <summary>Ticket : débit, heure, nature, totaux HT et TTC, TTC par taux de taxe.</summary>
+        /// <summary>
+        /// Ticket : débit, heure, nature (lue de typevente et no_ligvteann, que rien ne change après la signature,
+        /// contrairement à annulation), totaux HT et TTC, TTC par taux de taxe.
+        /// </summary>
         private static string Vente(ContexteMetier Contexte, long No_LigVte, out string Precedente)
         {
             Precedente = PrecedenteParCle(Contexte, "ligvte", "no_ligvte", No_LigVte);
             List<string> donnees = new List<string> { "ligvte", FormatNF525DocumentTicket(No_LigVte) };
-            foreach (object[] l in Lignes(Contexte, "SELECT n_debit, heure, typevente, annulation, pvtht, pvtttc FROM ligvte WHERE no_ligvte = @p0", No_LigVte))
+            foreach (object[] l in Lignes(Contexte, "SELECT n_debit, heure, typevente, no_ligvteann IS NOT NULL, pvtht, pvtttc FROM ligvte WHERE no_ligvte = @p0", No_LigVte))
             {
                 donnees.AddRange(l.Take(2).Select(Texte));
                 donnees.Add(GetTypeOperation((TypeDebit)Convert.ToInt32(l[2] ?? 0), l[3] != null && (bool)l[3]));
