@@ -12,7 +12,7 @@
 --   name the statements that fix a column's place.
 -- - quarantaine is 0 (none), 1 (active) or 2 (kept); it defaults to 0 because most statements test "= 0".
 -- - t_lastmodif is the UTC time of the last change; the exports compare it with UTC checkpoints. It defaults to the
---   insertion time (there is no trigger: a later change does not move it unless the writer sets it).
+--   insertion time, and an update that does not set it moves it (trigger t_lastmodif, at the end).
 
 -- =====================================================================================================================
 -- Framework and common
@@ -1275,3 +1275,25 @@ CREATE TABLE si_theme (
     no_si_site bigint,
     libelle text
 );
+
+-- =====================================================================================================================
+-- t_lastmodif: an update that does not set it itself moves it to the UTC now, in every table that has it.
+-- =====================================================================================================================
+
+CREATE FUNCTION t_lastmodif() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    IF NEW.t_lastmodif IS NOT DISTINCT FROM OLD.t_lastmodif THEN
+        NEW.t_lastmodif := now() AT TIME ZONE 'utc';
+    END IF;
+    RETURN NEW;
+END $$;
+
+DO $$
+DECLARE t text;
+BEGIN
+    FOR t IN SELECT c.relname FROM pg_attribute AS a JOIN pg_class AS c ON c.oid = a.attrelid
+        WHERE a.attname = 't_lastmodif' AND c.relkind = 'r' AND c.relnamespace = current_schema()::regnamespace
+    LOOP
+        EXECUTE format('CREATE TRIGGER t_lastmodif BEFORE UPDATE ON %I FOR EACH ROW EXECUTE FUNCTION t_lastmodif()', t);
+    END LOOP;
+END $$;

@@ -88,6 +88,14 @@ namespace Tests
                 Assert.Single(s.Module.Imports);
                 Assert.Contains("GET api_run 200", s.Module.Appels.Skip(appels));
                 Assert.DoesNotContain(s.Module.Appels.Skip(appels), a => a.StartsWith("PUT api_storePhoto"));
+
+                // A till sale moves the article's t_lastmodif: the next sync sends that model colour's new stock only.
+                Assert.Contains("Ticket validé", Caisse.Commandes(s.B, "journee ouvrir", "ticket nouveau 16385", "article TS01-R-S", "reglement cb", "ticket valider"));
+                s.Prestashop("sync");
+                import = s.Module.Imports.Last();
+                Assert.Equal(new[] { "TS01-R-S", "TS01-R-M" }, Noms(import, "stock", "sku"));
+                Assert.Equal("1:3 2:7", string.Join(" ", import.Root.Element("stock").Elements("warehouse").Select(e => e.Attribute("code").Value + ":" + e.Value)));
+                Assert.Empty(import.Root.Elements("product"));
             }
         }
 

@@ -1401,7 +1401,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     PrepareCatalogAddProductIf(args.ctx, hsModeles, synchronizer.SyncInfo, "SELECT c.no_modele FROM critmod AS c WHERE c.no_niveau3 IN ({0})", "niveau3");
                     PrepareCatalogAddProductIf(args.ctx, hsModeles, synchronizer.SyncInfo, "SELECT c.no_modele FROM critmod AS c WHERE c.no_niveau4 IN ({0})", "niveau4");
                     PrepareCatalogAddProductIf(args.ctx, hsModeles, synchronizer.SyncInfo, "SELECT c.no_modele FROM critmod AS c WHERE c.no_critmod IN ({0})", "critmod");
-                    PrepareCatalogAddProductIf(args.ctx, hsModeles, synchronizer.SyncInfo, "SELECT c.no_modele FROM critmod AS c WHERE c.no_critmod IN ({0})", "collection", false);
+                    PrepareCatalogAddProductIf(args.ctx, hsModeles, synchronizer.SyncInfo, "SELECT c.no_modele FROM critmod AS c WHERE c.no_collection IN ({0})", "collection", false);
                     PrepareCatalogAddProductIf(args.ctx, hsModeles, synchronizer.SyncInfo, "{0}", "modele");
                 }
                 else
