@@ -122,10 +122,17 @@ namespace Daemon
             MetierDebit.ModReg reglement = ticket.AddModReg(Arguments[0], montant);
             if (reglement == null)
                 return "Type de règlement inconnu : " + Arguments[0];
-            // Le trop-perçu s'ajoute à la ligne de rendu du ticket (un montant négatif reprend la ligne « - »).
+            // Le trop-perçu est rendu : le règlement ne garde que ce qui restait dû (ce que comptent les espèces de la journée,
+            // le fond de caisse et les remises en banque) ; l'excédent remis va sur la ligne de rendu « + » et la monnaie
+            // rendue sur la ligne « - ».
             decimal restant = ticket.GetTotalDetail() - ticket.GetTotalReg();
-            if (restant < 0)
-                ticket.AddModReg(ComportementReglement.TypeRendu, ticket.GetRenduMonnaies() + restant);
+            if (restant < 0 && reglement.Rg > 0)
+            {
+                decimal rendu = Math.Min(-restant, reglement.Rg);
+                reglement.Rg -= rendu;
+                ticket.AddModReg(ComportementReglement.TypeRendu, (ticket.RechercherReg(ComportementReglement.TypeRendu, "+")?.Rg ?? 0) + rendu);
+                ticket.AddModReg(ComportementReglement.TypeRendu, ticket.GetRenduMonnaies() - rendu);
+            }
             return string.Format("Règlement {0} {1:0.00} ; reste {2:0.00} ; rendu {3:0.00}", reglement.Type_Reg, reglement.Rg,
                 ticket.GetTotalDetail() - ticket.GetTotalReg(), -ticket.GetRenduMonnaies());
         }

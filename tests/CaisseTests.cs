@@ -83,9 +83,10 @@ namespace Tests
             {
                 string sortie = Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier, "article 1001", "article 2001",
                     "reglement cb 20", "reglement esp 20", "ticket total", "ticket valider");
-                Assert.Contains("Règlement ESP 20.00 ; reste 0.00 ; rendu 2.50", sortie);
+                Assert.Contains("Règlement ESP 17.50 ; reste 0.00 ; rendu 2.50", sortie);
                 Assert.Contains("Total règlements 37.50 ; reste 0.00 ; rendu 2.50 ; équilibré True", sortie);
-                Assert.Equal("cb 20|esp 20|rendu -2.50", b.Sql("SELECT string_agg(r.type_reg || ' ' || m.rg, '|' ORDER BY r.type_reg) FROM modreg AS m JOIN reglement AS r USING(no_reglement)"));
+                // The cash payment keeps what was due; the excess handed and the change are the two change lines.
+                Assert.Equal("cb 20|esp 17.50|rendu -2.50|rendu 2.50", b.Sql("SELECT string_agg(r.type_reg || ' ' || m.rg, '|' ORDER BY r.type_reg, m.rg) FROM modreg AS m JOIN reglement AS r USING(no_reglement)"));
 
                 Assert.Contains("Ticket refusé : 3 : Débit vide", Caisse.Commandes(b, "ticket nouveau " + Caisse.Caissier, "ticket valider"));
                 sortie = Caisse.Commandes(b, "article 1001", "reglement esp 10", "ticket total", "ticket valider");

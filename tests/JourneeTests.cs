@@ -195,7 +195,8 @@ namespace Tests
         {
             using (BaseDeTest b = Base())
             {
-                string s = Caisse.Commandes(b, "journee ouvrir", "journee fondcaisse 100", "ticket nouveau 16385", "article 1001", "reglement esp",
+                // 30 handed for 25: the change given back is not in the drawer.
+                string s = Caisse.Commandes(b, "journee ouvrir", "journee fondcaisse 100", "ticket nouveau 16385", "article 1001", "reglement esp 30",
                     "ticket valider", "ticket nouveau 16385", "article 2001", "reglement cb", "ticket valider", "journee remisebanque");
                 Assert.Contains("Monnaie Euro : fond 100.00, espèces 25.00, frais de caisse 0.00, en caisse 125.00, à remettre (calculé) 25.00", s);
                 s = b.Session.Executer("journee remisebanque B020=5 P002=2");
@@ -240,7 +241,7 @@ namespace Tests
             using (BaseDeTest b = Base())
             {
                 b.Session.Parametres.LocalComportement.OptionVente.ErreurAveugle = 3;
-                string s = Caisse.Commandes(b, "journee ouvrir", "ticket nouveau 16385", "article 1001", "reglement esp", "ticket valider", "journee aveugle 25 0");
+                string s = Caisse.Commandes(b, "journee ouvrir", "ticket nouveau 16385", "article 1001", "reglement esp 40", "ticket valider", "journee aveugle 25 0");
                 Assert.DoesNotContain("Nombre d'erreur", s);
                 Assert.Contains("Remise en banque du règlement Espèces définie à : 25,00 €", s);
                 Assert.Contains("remiseespece 25 ", s);
