@@ -2,24 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
-using System.Xml.Serialization;
 
 namespace RepGestionBase.Replication
 {
     /// <summary>
     /// Colonne et valeur d'une instruction ; la valeur est gardée en texte invariant ("%nil%" vaut NULL).
     /// </summary>
-    [XmlInclude(typeof(MagicField)), XmlInclude(typeof(UField))]
     public class Field
     {
         public const string Nil = "%nil%";
 
         public string Champ;
         public string Value;
-
-        public Field()
-        {
-        }
 
         public Field(string Champ, object Valeur)
         {
@@ -56,10 +50,6 @@ namespace RepGestionBase.Replication
     {
         public uint MagicID;
 
-        public MagicField()
-        {
-        }
-
         public MagicField(string Champ)
             : this(Champ, "", MagicNumber.CreateMagic())
         {
@@ -84,10 +74,6 @@ namespace RepGestionBase.Replication
     {
         public string Operateur;
         public string Defaut;
-
-        public UField()
-        {
-        }
 
         public UField(string Champ, object Valeur, string Operateur, string Defaut = "")
             : base(Champ, Valeur)
@@ -166,7 +152,6 @@ namespace RepGestionBase.Replication
     /// <summary>
     /// Colonne calculée à l'insertion.
     /// </summary>
-    [XmlInclude(typeof(AutoCode)), XmlInclude(typeof(AutoMulti))]
     public abstract class AutoCalCul
     {
         public string Champ;
@@ -180,10 +165,6 @@ namespace RepGestionBase.Replication
     {
         public string ChampPortee;
 
-        public AutoCode()
-        {
-        }
-
         public AutoCode(string Champ, string ChampPortee, string Prefixe = "", string Suffixe = "")
         {
             this.Champ = Champ;
@@ -196,10 +177,6 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class AutoMulti : AutoCalCul
     {
-        public AutoMulti()
-        {
-        }
-
         public AutoMulti(string Champ)
         {
             this.Champ = Champ;

@@ -12,11 +12,6 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class InsGrandTicket : Instruction
     {
-        public InsGrandTicket()
-        {
-            Table = "grandticket";
-        }
-
         public InsGrandTicket(MagicField No_LigVte)
             : base("grandticket", new Field[] { No_LigVte })
         {

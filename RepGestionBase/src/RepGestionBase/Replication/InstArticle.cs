@@ -9,10 +9,6 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class InstArticle : Instruction
     {
-        public InstArticle()
-        {
-        }
-
         public InstArticle(string No_CritMod, string No_Magasin, string No_LibTaille)
             : base("article", new Field[] { new Field("no_critmod", No_CritMod), new Field("no_magasin", No_Magasin), new Field("no_libtaille", No_LibTaille) })
         {

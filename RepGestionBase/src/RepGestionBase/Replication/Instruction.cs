@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Xml.Serialization;
 using Npgsql;
 using NpgsqlTypes;
 using RepCommon;
@@ -37,11 +36,9 @@ namespace RepGestionBase.Replication
         public bool DNRAM { get; set; }
         public Guid IdReplicateur { get; set; } = Guid.NewGuid();
 
-        [XmlIgnore]
         protected internal Operation _Operation;
 
         /// <summary>Valeurs des paramètres @p0, @p1… de la requête que _SqlQuery vient de construire.</summary>
-        [XmlIgnore]
         protected internal List<object> _Valeurs = new List<object>();
 
         protected Instruction()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Xml.Serialization;
 
 namespace RepGestionBase.Replication
 {
@@ -12,10 +11,6 @@ namespace RepGestionBase.Replication
     public class InstSQL : Instruction
     {
         public string Sql;
-
-        public InstSQL()
-        {
-        }
 
         public InstSQL(string Sql)
         {
@@ -34,10 +29,6 @@ namespace RepGestionBase.Replication
     public class InsInsertMagic : Instruction
     {
         public List<AutoCalCul> AutoCalculs = new List<AutoCalCul>();
-
-        public InsInsertMagic()
-        {
-        }
 
         public InsInsertMagic(string Table, params Field[] Champs)
             : base(Table, Champs)
@@ -79,10 +70,6 @@ namespace RepGestionBase.Replication
     {
         public Field Cle;
 
-        public InsUpdateMagic()
-        {
-        }
-
         public InsUpdateMagic(string Table, Field[] Champs, object Cle)
             : base(Table, Champs)
         {
@@ -111,10 +98,6 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class InstructionUpdate : InsUpdateMagic
     {
-        public InstructionUpdate()
-        {
-        }
-
         public InstructionUpdate(string Table, Field Champ, string Cle)
             : base(Table, Champ, Cle)
         {
@@ -132,10 +115,6 @@ namespace RepGestionBase.Replication
     public class InsUpdateConditionMagic : Instruction
     {
         public string Condition;
-
-        public InsUpdateConditionMagic()
-        {
-        }
 
         public InsUpdateConditionMagic(string Table, Field[] Champs, string Condition)
             : base(Table, Champs)
@@ -155,10 +134,6 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class InstInsertToUpdateMagic : Instruction
     {
-        public InstInsertToUpdateMagic()
-        {
-        }
-
         public InstInsertToUpdateMagic(string Table, Field[] Champs)
             : base(Table, Champs)
         {
@@ -198,10 +173,6 @@ namespace RepGestionBase.Replication
     public class InstructionDeleteWithCondition : Instruction
     {
         public string Format;
-
-        public InstructionDeleteWithCondition()
-        {
-        }
 
         public InstructionDeleteWithCondition(string Table, string Format, params Field[] Champs)
             : base(Table, Champs)
@@ -255,10 +226,6 @@ namespace RepGestionBase.Replication
     {
         public string Format;
         public TypeQuarantaine Quarantaine;
-
-        public InstQuanrantaineWithCondition()
-        {
-        }
 
         public InstQuanrantaineWithCondition(string Table, string Format, TypeQuarantaine Quarantaine, params Field[] Champs)
             : base(Table, Champs)
