@@ -27,10 +27,6 @@ namespace lansaVex
         {
             public string id;
 
-            public lists()
-            {
-            }
-
             public lists(string id)
             {
                 this.id = id;

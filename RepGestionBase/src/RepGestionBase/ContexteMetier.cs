@@ -184,15 +184,6 @@ namespace RepGestionBase
             return l;
         }
 
-        public int ExecuteNonQuery(string Sql, params NpgsqlParameter[] Parametres)
-        {
-            using (NpgsqlCommand cmd = CreateCommand(Sql))
-            {
-                cmd.Parameters.AddRange(Parametres);
-                return cmd.ExecuteNonQuery();
-            }
-        }
-
         private static readonly Dictionary<string, HashSet<string>> _Colonnes = new Dictionary<string, HashSet<string>>();
 
         /// <summary>Colonnes d'une table de la base (lues une fois).</summary>
@@ -263,8 +254,6 @@ namespace RepGestionBase
         #endregion
 
         #region Transactions
-        public bool EnTransaction { get { return _Profondeur > 0; } }
-
         public ContexteTransaction Transaction(bool Actif)
         {
             if (!Actif)
@@ -395,11 +384,6 @@ namespace RepGestionBase
         }
 
         public ULog Logs { get { return _Contexte.Logs; } }
-
-        public void Cancel()
-        {
-            _Annulation.Cancel();
-        }
 
         public void CancelCheck()
         {

@@ -95,7 +95,6 @@ namespace RepGestionSQL
 
         public static string GetString(IDataReader Reader, string Colonne) { return Vega(Reader).GetString(Reader.GetOrdinal(Colonne)); }
         public static int GetInt32(IDataReader Reader, string Colonne) { return Vega(Reader).GetInt32(Reader.GetOrdinal(Colonne)); }
-        public static long GetInt64(IDataReader Reader, string Colonne) { return Vega(Reader).GetInt64(Reader.GetOrdinal(Colonne)); }
         public static decimal GetDecimal(IDataReader Reader, string Colonne) { return Vega(Reader).GetDecimal(Reader.GetOrdinal(Colonne)); }
         public static bool GetBoolean(IDataReader Reader, string Colonne) { return Vega(Reader).GetBoolean(Reader.GetOrdinal(Colonne)); }
         public static object GetValue(IDataReader Reader, string Colonne) { return Vega(Reader).GetValue(Reader.GetOrdinal(Colonne)); }

@@ -51,8 +51,6 @@ namespace logger
             _AppLog = new ULog("app");
         }
 
-        public static string ZonePath { get { return _ZonePath; } }
-
         public static ULog AppLog
         {
             get { return _AppLog ?? (_AppLog = new ULog("app")); }

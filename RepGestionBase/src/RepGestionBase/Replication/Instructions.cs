@@ -207,12 +207,6 @@ namespace RepGestionBase.Replication
             TypeInstruction = TypeInstruction.Modifier;
         }
 
-        public string Numero
-        {
-            get { return _Numero; }
-            set { _Numero = value; }
-        }
-
         protected internal override string _SqlQuery()
         {
             return string.Format("UPDATE {0} SET quarantaine = {1} WHERE {2} = {3}", Table, Parametre((int)Quarantaine), ChampCle, Parametre(_Numero));
