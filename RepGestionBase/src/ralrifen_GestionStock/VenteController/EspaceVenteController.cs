@@ -1,9 +1,0 @@
-namespace ralrifen_GestionStock.VenteController
-{
-    /// <summary>
-    /// Espace de noms importé par le code de vente, qui n'y prend aucun type.
-    /// </summary>
-    internal static class EspaceVenteController
-    {
-    }
-}
