@@ -37,7 +37,7 @@ namespace Tests
 
         private static void Envoyer(BaseDeTest b, Instruction i)
         {
-            b.Session.Contexte.SendToReplicateur(i, Constantes.RepPriorities.Critical, Constantes.JobTypes.Magic, "16385");
+            b.Session.Contexte.SendToReplicateur(i, RepCommon.Constantes.RepPriorities.Critical, RepCommon.Constantes.JobTypes.Magic, "16385");
         }
 
         private static void Signer(BaseDeTest b, long No_LigVte)

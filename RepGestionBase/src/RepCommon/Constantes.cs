@@ -45,8 +45,6 @@ namespace RepGestionBase
         public static class RepPriorities
         {
             public const RepCommon.Constantes.RepPriorities Normal = RepCommon.Constantes.RepPriorities.Normal;
-            public const RepCommon.Constantes.RepPriorities Critical = RepCommon.Constantes.RepPriorities.Critical;
-            public const RepCommon.Constantes.RepPriorities Forced = RepCommon.Constantes.RepPriorities.Forced;
             public const RepCommon.Constantes.RepPriorities HautDeGamme = RepCommon.Constantes.RepPriorities.HautDeGamme;
             public const RepCommon.Constantes.RepPriorities Automate = RepCommon.Constantes.RepPriorities.Automate;
             public const RepCommon.Constantes.RepPriorities UsualOperation = RepCommon.Constantes.RepPriorities.UsualOperation;
@@ -56,14 +54,11 @@ namespace RepGestionBase
         {
             public const RepCommon.Constantes.JobTypes Standard = RepCommon.Constantes.JobTypes.Standard;
             public const RepCommon.Constantes.JobTypes SQL = RepCommon.Constantes.JobTypes.SQL;
-            public const RepCommon.Constantes.JobTypes Magic = RepCommon.Constantes.JobTypes.Magic;
-            public const RepCommon.Constantes.JobTypes Local = RepCommon.Constantes.JobTypes.Local;
             public const RepCommon.Constantes.JobTypes Automatique = RepCommon.Constantes.JobTypes.Automatique;
             public const RepCommon.Constantes.JobTypes Diffusion = RepCommon.Constantes.JobTypes.Diffusion;
             public const RepCommon.Constantes.JobTypes Export = RepCommon.Constantes.JobTypes.Export;
             public const RepCommon.Constantes.JobTypes Groupage = RepCommon.Constantes.JobTypes.Groupage;
             public const RepCommon.Constantes.JobTypes Immediate = RepCommon.Constantes.JobTypes.Immediate;
-            public const RepCommon.Constantes.JobTypes Instantanee = RepCommon.Constantes.JobTypes.Instantanee;
         }
     }
 }
