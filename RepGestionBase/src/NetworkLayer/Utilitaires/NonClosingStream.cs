@@ -9,7 +9,8 @@ namespace NetworkLayer.Utilitaires
     /// </summary>
     public class NonClosingStream : Stream
     {
-        private readonly Stream _Flux;
+        /// <summary>Flux enveloppé ; TmpStream, qui reprend ces membres, le remplace en passant sur disque.</summary>
+        protected Stream _Flux;
 
         public NonClosingStream(Stream Flux)
         {

@@ -5,14 +5,14 @@ namespace NetworkLayer.Utilitaires
 {
     /// <summary>
     /// Flux de travail lisible, inscriptible et positionnable : en mémoire jusqu'au seuil donné, puis dans un fichier
-    /// temporaire effacé à sa fermeture.
+    /// temporaire effacé à sa fermeture. Les membres de transmission sont ceux de NonClosingStream ; sa fermeture, elle, ferme le flux de travail.
     /// </summary>
-    public class TmpStream : Stream
+    public class TmpStream : NonClosingStream
     {
         private readonly long _Seuil;
-        private Stream _Flux = new MemoryStream();
 
         private TmpStream(long Seuil)
+            : base(new MemoryStream())
         {
             _Seuil = Seuil;
         }
@@ -20,37 +20,6 @@ namespace NetworkLayer.Utilitaires
         public static Stream CreateWith(long Seuil)
         {
             return new TmpStream(Seuil);
-        }
-
-        public override bool CanRead { get { return true; } }
-        public override bool CanSeek { get { return true; } }
-        public override bool CanWrite { get { return true; } }
-        public override long Length { get { return _Flux.Length; } }
-
-        public override long Position
-        {
-            get { return _Flux.Position; }
-            set { _Flux.Position = value; }
-        }
-
-        public override void Flush()
-        {
-            _Flux.Flush();
-        }
-
-        public override int Read(byte[] buffer, int offset, int count)
-        {
-            return _Flux.Read(buffer, offset, count);
-        }
-
-        public override long Seek(long offset, SeekOrigin origin)
-        {
-            return _Flux.Seek(offset, origin);
-        }
-
-        public override void SetLength(long value)
-        {
-            _Flux.SetLength(value);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
