@@ -27,7 +27,8 @@ INSERT INTO reglement (no_reglement, no_rev_reglement, type_reg, libelle, flag) 
 
 INSERT INTO groupe_taxe (no_groupe_taxe, libelle, code_tva) VALUES (16385, 'TVA 20 %', 1), (32769, 'TVA 5,5 %', 2);
 INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre) VALUES (16385, 16385, 16385, 1), (32769, 32769, 16385, 1);
-INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, taux) VALUES (16385, 16385, 0.20), (32769, 32769, 0.055);
+INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, taux, date, date_debut, date_fin) VALUES
+    (16385, 16385, 0.20, '2014-01-01', '2014-01-01', '2099-12-31'), (32769, 32769, 0.055, '2014-01-01', '2014-01-01', '2099-12-31');
 
 INSERT INTO collection (no_collection, libelle) VALUES (16385, 'Permanent');
 INSERT INTO sous_famille (no_sous_famille, no_groupe_taxe, libelle) VALUES (16385, 16385, 'Hauts'), (32769, 32769, 'Livres');
