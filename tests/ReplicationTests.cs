@@ -152,13 +152,35 @@ namespace Tests
                     "INSERT INTO article (no_article, no_magasin, no_critmod, no_libtaille, stock, pamp) VALUES (16385, 16385, 16385, 16385, 5, 4.5);" +
                     // ticket 2 sold one EAN2 at a discount (pvt below pv * qty)
                     "UPDATE detvte SET code = 'EAN2', qt_vte = 1, pvt = 7 WHERE no_detvte = 32769");
-                b.Session.Contexte.SendToReplicateur(new Instructions { new InstMajDetvteMagic(16385), new InstMajDetvteMagic(32769) },
+                // The line of EAN2 carries a child instruction (one delivered of EAN1): it runs once, not again with the article created.
+                InstMajDetvteMagic ligne2 = new InstMajDetvteMagic(32769) { Instructions = { new InstructionUpdate("article", new UField("qlv", 1, "+"), "16385") } };
+                b.Session.Contexte.SendToReplicateur(new Instructions { new InstMajDetvteMagic(16385), ligne2 },
                     Constantes.RepPriorities.Normal, Constantes.JobTypes.Automatique, "16385");
+                Assert.Equal(1, b.Sql("SELECT qlv FROM article WHERE no_article = 16385"));
 
                 Assert.Equal("1 0", b.Sql("SELECT qvt || ' ' || qvs FROM article WHERE no_article = 16385"));
                 Assert.Equal("2 16385 4.5", b.Sql("SELECT maj || ' ' || no_article || ' ' || pamp FROM detvte WHERE no_detvte = 16385"));
                 Assert.Equal("32769 1 1", b.Sql("SELECT no_article || ' ' || qvt || ' ' || qvs FROM article WHERE no_critmod = 16385 AND no_libtaille = 32769 AND no_magasin = 16385"));
                 Assert.Equal("2 32769", b.Sql("SELECT maj || ' ' || no_article FROM detvte WHERE no_detvte = 32769"));
+            }
+        }
+
+        [Fact]
+        public void CommandeClientServieDansLaLimiteDeSonReste()
+        {
+            using (BaseDeTest b = new BaseDeTest())
+            {
+                Journee(b);
+                // Ticket 1 sells the article on two lines of 1; its order line has 1 left to ship (2 ordered, 1 shipped).
+                b.Sql("INSERT INTO article (no_article, no_magasin, no_critmod, no_libtaille) VALUES (16385, 16385, 16385, 16385);" +
+                    "INSERT INTO detvte (no_detvte, no_ligvte, code_ligne, code, qt_vte) VALUES (49153, 16385, 2, 'EAN1', 1);" +
+                    "UPDATE detvte SET no_article = 16385, no_critmod = 16385 WHERE no_ligvte = 16385;" +
+                    "INSERT INTO si_entcdecli (no_si_entcdecli) VALUES (16385); INSERT INTO si_ligcdecli VALUES (16385, 16385, 16385);" +
+                    "INSERT INTO si_detcdecli (no_si_detcdecli, no_si_ligcdecli, no_article, qte_cde, qte_exp) VALUES (16385, 16385, 16385, 2, 1)");
+                Envoyer(b, new InstMajCdeCliMagic("16385", "16385"));
+
+                Assert.Equal(2, b.Sql("SELECT qte_exp FROM si_detcdecli"));
+                Assert.Equal("1 0", b.Sql("SELECT string_agg(qteres::text, ' ' ORDER BY no_detvte) FROM detvte WHERE no_ligvte = 16385"));
             }
         }
     }

@@ -90,6 +90,7 @@ namespace RepGestionBase.Replication
                         int Qte = read.GetInt32(0);
                         string No_CritMod = read.GetString(2);
                         string No_LibTaille = read.GetString(3);
+                        int Qte_Exp = read.GetInt32(4);
 
                         foreach (_detvte reserver in listvente)
                         {
@@ -98,14 +99,14 @@ namespace RepGestionBase.Replication
                             {
                                 int QteAtransmettre = 0;
                                 //Si la qte de la vente est de la même signe
-                                if (reserver.Qte > 0)
+                                if (reserver.Qte > 0 && Qte > 0)
                                 {
                                     QteAtransmettre = Qte;
                                     //Si c'est plus grand je passe qu'à concurence de la vente.
                                     if (QteAtransmettre > reserver.Qte)
                                         QteAtransmettre = reserver.Qte;
                                 }
-                                else if (reserver.Qte < 0 && read.GetInt32(4) >= -reserver.Qte)
+                                else if (reserver.Qte < 0 && Qte_Exp >= -reserver.Qte)
                                 {
                                     QteAtransmettre = reserver.Qte;
                                 }
@@ -124,6 +125,8 @@ namespace RepGestionBase.Replication
                                         QteAtransmettre, read.GetString(1)));
 
                                 reserver.Qte -= QteAtransmettre;
+                                Qte -= QteAtransmettre;
+                                Qte_Exp += QteAtransmettre;
                             }
                         }
                     }

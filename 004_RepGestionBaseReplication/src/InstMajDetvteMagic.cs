@@ -143,12 +143,13 @@ namespace RepGestionBase.Replication
 
             #region Lecture
             bool sortir = true;
+            int faites = 0;
             do
             {
                 //instruction du modèle fils
                 if (Instructions.Count > 0)
-                    foreach (var inst in Instructions)
-                        ((Instruction)inst)._WriteSql(Operation, Version, NoReturns);
+                    for (; faites < Instructions.Count; faites++)
+                        ((Instruction)Instructions[faites])._WriteSql(Operation, Version, NoReturns);
 
                 try
                 {
