@@ -440,9 +440,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                                 sb.Append(data.DataReader.GetString(++colonne)); //numero intracommunautaire
 
                                 sb.Append("\t");
-                                // AppendFormat treats the value as a format string, so a brace
-                                // inside the data would be interpreted rather than copied.
-                                sb.AppendFormat(data.DataReader.GetString(++colonne)); //code utilisateur
+                                sb.Append(data.DataReader.GetString(++colonne)); //code utilisateur
 
                                 sb.Append("\t");
                                 sb.Append(data.DataReader.GetString(++colonne)); //Nom utilisateur
@@ -992,9 +990,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Append(type_reg); // code pour mon système
 
                             sb.Append("\t");
-                            // Negative "es" payments get a fixed change-given label in place of
-                            // the stored label, matching the nature column.
-                            if (ValeurReglement < 0 && type_reg == "es")
+                            // Negative "es" payments of a flash ticket get a fixed change-given
+                            // label in place of the stored label, matching the nature column.
+                            if (ValeurReglement < 0 && type_reg == "es" && typedebit == TypeDebit.TypeFlash)
                             {
                                 sb.Append("rendu monnaies");
                             }
@@ -1035,7 +1033,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Append(data.DataReader.GetString(++colonne)); //code caisse
 
                             sb.Append("\t");
-                            sb.AppendFormat(data.DataReader.GetString(++colonne)); //code user
+                            sb.Append(data.DataReader.GetString(++colonne)); //code user
 
                             sb.Append("\t");
                             sb.AppendFormat(Signature.FormatNF525DocumentNoInterne(data.DataReader.GetInt64(++colonne)));  //Numéro ligvte avant signature
@@ -1513,12 +1511,12 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                     ContexteMetier.SQLReader(String.Format(@"SELECT e.code_grandtotalperiode, e.gt, e.gtp, e.montantpartaux, e.signature
                         FROM  grandtotalperiode AS e
                         WHERE e.code_grandtotalperiode = {0} "
-                        , Convert.ToInt32(String.Format("{0:yyyyMM}{1}",DateTraitement, ContexteMetier.NUR))),
+                        , Convert.ToInt64(String.Format("{0:yyyyMM}{1}",DateTraitement, ContexteMetier.NUR))),
                          data =>
                          {
 
                             // Reads column 0 only to touch it; the value is read again below with
-                            // GetInt32.
+                            // GetInt64.
                             data.DataReader.GetInt64(0);
                             if (fAR7142 == null)
                             {
@@ -1533,9 +1531,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
 
                          // Num, used only in error messages, is the period code followed once more
                          // by the NUR.
-                         String Num = data.DataReader.GetInt32(colonne).ToString() + ContexteMetier.NUR.ToString();
+                         String Num = data.DataReader.GetInt64(colonne).ToString() + ContexteMetier.NUR.ToString();
                          // The CSV column zero-pads the period code to at least six digits.
-                         sb.Append(String.Format("{0:000000}", data.DataReader.GetInt32(colonne)));
+                         sb.Append(String.Format("{0:000000}", data.DataReader.GetInt64(colonne)));
                         
                          sb.Append("\t");
                          sb.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++colonne))); //valeur du grand total ticket
