@@ -33,7 +33,7 @@ namespace RepGestionBase.Replication
                 int nbmaglic = Operation._Environment.Daemon.Licence.Magasins;
 
                 //Compter maintenant le nombre de magasin en quarantaine
-                IDbCommand cmd = _Operation._SqlConnection.CreateCommand();
+                using IDbCommand cmd = _Operation._SqlConnection.CreateCommand();
                 //le where permet de sélectionner que les magasins qui utilisent une licence
                 //de magasin HORS :
                 //Le 0 (le 0 est le magasin pour le  temps WEB
