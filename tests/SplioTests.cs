@@ -1,7 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Stubs;
 using Xunit;
 
@@ -46,12 +48,30 @@ INSERT INTO detvte (no_detvte, no_ligvte, no_article, qt_vte, pv, tva, pvt, remi
             return new SplioStandIn(port);
         }
 
+        private static string Parametres(SplioStandIn splio)
+        {
+            return "<CronArgsSplio><Univers>demo</Univers><CleAPI>cle</CleAPI><ListMagasin><string>16385</string><string>32769</string></ListMagasin>"
+                + "<UrlAPI>" + splio.Adresse + "</UrlAPI></CronArgsSplio>";
+        }
+
         private static string Cron(BaseDeTest b, SplioStandIn splio)
         {
             string xml = Path.Combine(b.ZonePath, "splio.xml");
-            File.WriteAllText(xml, "<CronArgsSplio><Univers>demo</Univers><CleAPI>cle</CleAPI><ListMagasin><string>16385</string><string>32769</string></ListMagasin>"
-                + "<UrlAPI>" + splio.Adresse + "</UrlAPI></CronArgsSplio>");
+            File.WriteAllText(xml, Parametres(splio));
             return b.Session.Executer("cron lansaVex.TacheSplio \"" + xml + "\"");
+        }
+
+        /// <summary>The stand-in's journal: on the call given, the task's run is made to have begun eleven minutes ago.</summary>
+        private sealed class Minuteur : StringWriter
+        {
+            public lansaVex.TacheSplio Tache;
+            public string Appel;
+
+            public override void WriteLine(string Ligne)
+            {
+                if (Ligne.StartsWith(Appel))
+                    typeof(lansaVex.TacheSplio).GetField("_Datedeb", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Tache, DateTime.UtcNow.AddMinutes(-11));
+            }
         }
 
         private static string Point(BaseDeTest b, string Nom)
@@ -141,6 +161,26 @@ INSERT INTO detvte (no_detvte, no_ligvte, no_article, qt_vte, pv, tva, pvt, remi
                 Assert.Empty(splio.Commandes);
                 Assert.Equal(2, splio.Appels.Count(a => a == "POST /order 400"));
                 Assert.DoesNotContain("GET /order/49153 404", splio.Appels);
+            }
+        }
+
+        [Fact]
+        public void J1_FinDeTempsGardeLaCommandeEnAttente()
+        {
+            using (BaseDeTest b = new BaseDeTest())
+            using (SplioStandIn splio = Demarrer())
+            {
+                b.Sql(Donnees);
+                // Alice's sale changed a second before Bruno's; time is up on Bruno's row while Alice's order waits.
+                b.Sql("UPDATE detvte SET t_lastmodif = '2026-01-02 10:59:59' WHERE no_detvte = 16385");
+                lansaVex.TacheSplio tache = new lansaVex.TacheSplio();
+                splio.Journal = new Minuteur { Tache = tache, Appel = "GET /order/16385 404" };
+                Assert.False(tache.Execute(b.Session.Contexte, Parametres(splio), new DateTime(1900, 1, 1)).IsError);
+                Assert.Empty(splio.Commandes);
+
+                splio.Journal = null;
+                Assert.Contains("IsError : False", Cron(b, splio));
+                Assert.Equal(new[] { "16385", "32769" }, splio.Commandes.Keys.OrderBy(k => k));
             }
         }
     }

@@ -553,6 +553,8 @@ namespace lansaVex
                             execute = DateTime.UtcNow;
                             tmpdate = RepCommon.StringSQL.FromSQLDateTime(datevente);
                             long oldno_ligvte = 0;
+                            // The change time of the first row of oldno_ligvte.
+                            DateTime oldexecute = execute;
                             SplioUI.Order order = null;
                             string id = null;
                             int index2 = 2;
@@ -727,6 +729,7 @@ namespace lansaVex
 
 
                                             oldno_ligvte = no_ligvte;
+                                            oldexecute = execute;
                                             dicProduit.Clear();
 
                                         }
@@ -784,7 +787,14 @@ namespace lansaVex
                                         // This follows the same rule as the member checkpoint. If
                                         // the second has changed, the sale line restarts at 1. If
                                         // it has not, the current line number is kept, so a busy
-                                        // second still moves forward between runs.
+                                        // second still moves forward between runs. An order still
+                                        // pending is sent by no later row, so the checkpoint goes back
+                                        // to its first row and the next run reads it again.
+                                        if (order != null)
+                                        {
+                                            execute = oldexecute;
+                                            ligvte = oldno_ligvte.ToString();
+                                        }
                                         if (RepCommon.StringSQL.FormatSQLDateTime(execute) != datevente)
                                         {
                                             ligvte = "1";
