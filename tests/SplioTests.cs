@@ -183,5 +183,26 @@ INSERT INTO detvte (no_detvte, no_ligvte, no_article, qt_vte, pv, tva, pvt, remi
                 Assert.Equal(new[] { "16385", "32769" }, splio.Commandes.Keys.OrderBy(k => k));
             }
         }
+
+        [Fact]
+        public void J1_ErreurWebJournaliseeEtSignalee()
+        {
+            using (BaseDeTest b = new BaseDeTest())
+            using (SplioStandIn splio = Demarrer())
+            {
+                splio.Dispose();
+                b.Sql(Donnees);
+                // Stores and members already sent, Bruno's sale left: the API does not answer, the sale's error is logged.
+                b.Sql(@"INSERT INTO internaldatas (data_name, data_value) VALUES ('splio_datemagasin', '2100-01-01 00:00:00'),
+ ('splio_datemembre', '2100-01-01 00:00:00'), ('splio_datevente', '2026-01-02 11:00:00'), ('splio_ligvte', '32769')");
+                Assert.Contains("IsError : False", Cron(b, splio));
+                string journal = File.ReadAllText(Directory.GetFiles(Path.Combine(b.ZonePath, "logs"), "Splio-*.log").Single());
+                Assert.Contains("Exportation vente splio", journal);
+
+                // The stores are read again: their stage fails and stops the run, which says so.
+                b.Sql("UPDATE internaldatas SET data_value = '1900-01-01' WHERE data_name = 'splio_datemagasin'");
+                Assert.Contains("IsError : True", Cron(b, splio));
+            }
+        }
     }
 }

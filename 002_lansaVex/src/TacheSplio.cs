@@ -768,6 +768,7 @@ namespace lansaVex
                                         {
                                             tmp = SerializableJSON<SplioUI.Order>.ToJSON(order);
                                         }
+                                        ctx.Logs.Error(er, "Exportation vente splio : " + tmp);
                                         index++;
                                         if (index < 10)
                                         {
@@ -881,6 +882,7 @@ namespace lansaVex
                         if (f.InnerException == null)
                         {
                             ctx.Logs.Error(er);
+                            OutArgs.IsError = true;
                         }
                         return;
                     }
