@@ -317,7 +317,7 @@ namespace lansaVex
                                                     ctx.Logs.Warning(string.Format("Erreur client fusioné sur les adresse e-mail : {0}", RepCommon.StringSQL.GenerationIN(mailprec)));
                                                     return;
                                                 }
-                                                c = cn;
+                                                c = cn ?? c;
 
                                             }
                                             if (c == null)
