@@ -81,6 +81,34 @@ namespace Tests
         }
 
         [Fact]
+        public void J11_FondEnDeviseDeLaVeille()
+        {
+            using (BaseDeTest b = Base())
+            {
+                Veille(b);
+                // The shop's second currency: yesterday, a float of 20 dollars and 40 taken in a foreign-currency payment type.
+                b.Sql("INSERT INTO monnaies (no_monnaies, nom, symbole, code_int) VALUES (32769, 'Dollar', '$', 'USD');" +
+                    "INSERT INTO parite (no_parite, no_monnaies, date_parite, taux) VALUES (32769, 32769, '2000-01-01', 1.1); UPDATE magasin SET no_double_monnaie = 32769;" +
+                    "INSERT INTO reglement (no_reglement, no_rev_reglement, type_reg, libelle, flag) VALUES (3309569, 3309569, 'usd', 'Dollars', 8192);" +
+                    "INSERT INTO modreg (no_modreg, no_ligvte, no_reglement, no_rev_reglement, rg, valeurdevise) VALUES (32769, 16385, 3309569, 3309569, 36, 40);" +
+                    "INSERT INTO gestioncaisse (no_gestioncaisse, no_entvte, no_monnaies, fondcaisse, remiseespece) VALUES (32769, 16385, 32769, 20, 0)");
+                b.Session.Parametres.LocalComportement.OptionVente.GestionFondCaisse = true;
+                Assert.Contains("($) : fondcaisse 60 (calculé 60)", Caisse.Commandes(b, "journee ouvrir", "journee fondcaisse"));
+            }
+        }
+
+        [Fact]
+        public void J14_TypeDuReglement()
+        {
+            using (BaseDeTest b = Base())
+            {
+                Caisse.Commandes(b, "journee ouvrir");
+                Assert.False(b.Session.Journee.GetReglement("cb").IsComportementReglement(ComportementReglement.TypeEspece));
+                Assert.True(b.Session.Journee.GetReglement("esp").IsComportementReglement(ComportementReglement.TypeEspece));
+            }
+        }
+
+        [Fact]
         public void J18_TicketEnAttenteRepris()
         {
             using (BaseDeTest b = Base())
@@ -167,6 +195,19 @@ namespace Tests
                 Assert.Contains("clôturée", b.Session.Executer("journee cloturer"));
                 string defauts = string.Join("|", Audit(b).Split('\n').Where(l => l.Contains("\t90\tDéfaut d'intégrité\tSur le ticket")).Select(l => l.Split('\t')[3]));
                 Assert.Equal("Sur le ticket 32769", defauts);
+            }
+        }
+
+        [Fact]
+        public void J24_GrandTotalChaineMalgreUneAutreCaisse()
+        {
+            using (BaseDeTest b = Base())
+            {
+                // Yesterday's grand total of this till (NUR 1), then a newer row written by till NUR 2.
+                b.Sql($"INSERT INTO grandtotal (no_grandtotal, code_grandtotal, gtp, terminer) VALUES (16385, {DateTime.Today.AddDays(-1):yyyyMMdd}1, 100, true)," +
+                    $" (32770, {DateTime.Today:yyyyMMdd}2, 500, true)");
+                string s = Caisse.Commandes(b, "journee ouvrir", "ticket nouveau 16385", "article 1001", "reglement esp", "ticket valider", "journee cloturer");
+                Assert.Contains("gt 25.00, gtp 125.00", s);
             }
         }
 

@@ -483,7 +483,7 @@ namespace evroBex
                 // This reads the perpetual total (gtp) of the latest grand-total row for this NUR
                 // that is not today's code. The new perpetual total is that value plus today's
                 // gtmax.
-                ContexteMetier.SQLReader(String.Format("SELECT gtp, terminer FROM grandtotal WHERE no_grandtotal IN(SELECT max(no_grandtotal) FROM grandtotal WHERE code_grandtotal <> '{0:yyyyMMdd}{1}') and (no_grandtotal & 16383) = {1}", GetEntVteDateVte(), ContexteMetier.NUR), (SQLReaderResult data) =>
+                ContexteMetier.SQLReader(String.Format("SELECT gtp, terminer FROM grandtotal WHERE no_grandtotal IN(SELECT max(no_grandtotal) FROM grandtotal WHERE code_grandtotal <> '{0:yyyyMMdd}{1}' and (no_grandtotal & 16383) = {1}) and (no_grandtotal & 16383) = {1}", GetEntVteDateVte(), ContexteMetier.NUR), (SQLReaderResult data) =>
                 {
                     terminer = data.DataReader.GetBoolean(1);
                     gpt = data.DataReader.GetDecimal(0);
@@ -1309,10 +1309,9 @@ namespace evroBex
             public ComportementReglement ComportementReglement { get { return (ComportementReglement)_Reglement["flag"]; } }
             public ComportementReglement TypeReglement { get { return (this.ComportementReglement & ComportementReglement.MaskTypeComportementReglement); } }
             /// <summary>
-            /// Only the type bits of the argument are compared with the argument itself, so this
-            /// returns true when the argument holds no flags outside the type mask.
+            /// True when the type bits of this payment's flag are the given type.
             /// </summary>
-            public bool IsComportementReglement(ComportementReglement ComportementReglement) { return (ComportementReglement & ComportementReglement.MaskTypeComportementReglement) == ComportementReglement; }
+            public bool IsComportementReglement(ComportementReglement ComportementReglement) { return (this.ComportementReglement & ComportementReglement.MaskTypeComportementReglement) == ComportementReglement; }
         }
         private void LoadTaxes(ContexteMetier ContexteMetier, long no_pays, DateTime date_vte)
         {
@@ -1888,7 +1887,7 @@ namespace evroBex
                                             LEFT JOIN ligvte AS l ON(mr.no_ligvte = l.no_ligvte) 
                                             LEFT JOIN entvte AS e ON(l.no_entvte = e.no_entvte) 
                                             LEFT JOIN magasin AS m ON(e.no_magasin = m.no_magasin) 
-                                            WHERE e.no_entvte = '{0}' AND r.flag & {1} <> 0 AND (r.flag & {4} = '{2}' OR r.flag & {4} = '{3}') 
+                                            WHERE e.no_entvte = '{0}' AND r.flag & {1} <> 0 AND NOT (r.flag & {4} = '{2}' OR r.flag & {4} = '{3}') 
                                             GROUP BY COALESCE(m.no_double_monnaie,0)",
                 no_entvte, (long)ComportementReglement.TypeDevise, (long)ComportementReglement.PreTicketRestaurantNominatif, (long)ComportementReglement.PreRémiseBanque, (long)ComportementReglement.MaskTypeComportementReglement
                 );
