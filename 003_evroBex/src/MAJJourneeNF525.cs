@@ -101,6 +101,8 @@ namespace evroBex
                                 Actif = true
                             };
                 }
+                else
+                    _StuctureCorrection = null;
 
                 foreach (String No in _ParameCaisse.ListMagasin)
                     _QteVte(contextereplicateur, No);
