@@ -172,5 +172,22 @@ namespace Tests
                 Assert.DoesNotContain("solde 20", s);
             }
         }
-    }
+    
+        /// <summary>A save that fails, then is tried again: the card, the voucher taken and the end-of-ticket voucher count once.</summary>
+        [Fact]
+        public void SauvegardeEchoueePuisReprise()
+        {
+            using (BaseDeTest b = Base())
+            {
+                b.Sql("CREATE FUNCTION panne() RETURNS trigger AS $$ BEGIN RAISE EXCEPTION 'panne'; END $$ LANGUAGE plpgsql;" +
+                    " CREATE TRIGGER panne BEFORE INSERT ON ligvte FOR EACH ROW EXECUTE FUNCTION panne()");
+                Assert.Contains("ERREUR : P0001: panne", Ticket(b, "article 1001 4", "carte FID1", "bon AV15", "reglement esp", "ticket valider"));
+                b.Sql("DROP TRIGGER panne ON ligvte");
+                Assert.Contains("Ticket validé", b.Session.Executer("ticket valider"));
+                Assert.Equal("1 4 100.00", b.Sql("SELECT total_passage || ' ' || total_article || ' ' || total_vente FROM carte WHERE no_carte = 1638401"));
+                Assert.Equal(1, b.Sql("SELECT n_retour FROM bon WHERE no_bon = 1654785"));
+                Assert.Equal(1L, b.Sql("SELECT count(*) FROM bon WHERE type_bon = 5"));
+            }
+        }
+}
 }

@@ -34,6 +34,11 @@ namespace evroBex
             /// </summary>
             List<ralrifen_GestionStock.Metier.Vente.MetierBon> _Listbon = new List<ralrifen_GestionStock.Metier.Vente.MetierBon>();
             /// <summary>
+            /// The automatic end-of-ticket cheques of the last save, taken out of _Listbon when a
+            /// failed save is tried again.
+            /// </summary>
+            List<ralrifen_GestionStock.Metier.Vente.MetierBon> _ListbonAuto = new List<ralrifen_GestionStock.Metier.Vente.MetierBon>();
+            /// <summary>
             /// Numbers of the bons from GetBonDebit; they are only used to quarantine those bons
             /// when the ticket auto-cancels.
             /// </summary>
@@ -265,11 +270,13 @@ namespace evroBex
 
                 // A single instruction batch shared by every save handler: the card update, magic
                 // updates, signature and large-ticket entries all go out together in
-                // EvApresSauvegardeAvantCommit.
+                // EvApresSauvegardeAvantCommit. It is emptied when a save begins, so a failed save
+                // tried again does not send its instructions twice.
                 Instructions ins = new Instructions();
 
                 EvAvantSauvegarde += delegate(object sender, ContexteMetierEventArgs e)
                 {
+                    ins.Clear();
                     // FinDebit stays true for the whole pre-save computation and is always reset
                     // in the finally block, even when an exception is thrown.
                     FinDebit = true;
@@ -419,7 +426,9 @@ namespace evroBex
 
                             /// Créations des bons liée à la vente
 
-                            _Listbon.AddRange(ChequeAutoFinDeTicket(e.ContexteMetier));
+                            _Listbon.RemoveAll(_ListbonAuto.Contains);
+                            _ListbonAuto = ChequeAutoFinDeTicket(e.ContexteMetier);
+                            _Listbon.AddRange(_ListbonAuto);
                             #endregion
                         }
                         else
