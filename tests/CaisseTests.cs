@@ -155,5 +155,24 @@ namespace Tests
                 Assert.Equal(0L, b.Sql("SELECT count(*) FROM ligvte"));
             }
         }
-    }
+    
+        /// <summary>
+        /// A line by article number for an article that has only a type 1 code; a line by sub-family when the sub-family
+        /// has no tax group takes the shop's default one.
+        /// </summary>
+        [Fact]
+        public void J12_LigneParArticleEtParFamille()
+        {
+            using (BaseDeTest b = Base())
+            {
+                b.Sql("UPDATE sous_famille SET no_groupe_taxe = NULL WHERE no_sous_famille = 16385");
+                b.Session.Reglages.LocalComportement.TaxeDefault = "32769";
+                Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier);
+                evroBex.MetierDebit.DetVte ligne = b.Session.Ticket.AddDetail(b.Session.Contexte, 16385L, ralrifen_GestionStock.QueVeuxTu.TAction.None);
+                Assert.Equal("1001 25.00", ligne.Code + " " + ligne.PV);
+                Assert.Equal(1.055m, b.Session.Ticket.AddDetail(b.Session.Contexte, (long?)16385, 1, 10m).Taxe1);
+                Assert.Contains("total 35.00", Caisse.Commandes(b, "reglement esp", "ticket valider"));
+            }
+        }
+}
 }

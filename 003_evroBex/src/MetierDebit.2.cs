@@ -293,15 +293,15 @@ namespace evroBex
             long libtaille = 0;
             string code = null;
             // Only the type 0 code of the article is read, and it becomes the code stored on the
-            // line.
+            // line. Without one the code stays null and the lookup by model fills it.
             ContexteMetier.SQLReader("SELECT a.no_critmod, a.no_libtaille, c.code FROM article as a " +
                 "LEFT JOIN critcode AS cc ON(a.no_critmod = cc.no_critmod and a.no_libtaille = cc.no_libtaille) " +
-                "LEFT JOIN code AS c USING(no_code) WHERE c.type = 0 and " +
-                "a.no_article = " + No_Article + " LIMIT 1", delegate(SQLReaderResult data)
+                "LEFT JOIN code AS c ON(c.no_code = cc.no_code and c.type = 0) WHERE " +
+                "a.no_article = " + No_Article + " ORDER BY c.code LIMIT 1", delegate(SQLReaderResult data)
             {
                 critmod = data.DataReader.GetInt64(0);
                 libtaille = data.DataReader.GetInt64(1);             
-                code = data.DataReader.GetString(2);
+                code = data.DataReader.IsDBNull(2) ? null : data.DataReader.GetString(2);
             });
             return this.AddDetail(ContexteMetier, critmod, libtaille, code, Action, Qte, Pv);
         }
@@ -662,7 +662,7 @@ namespace evroBex
                             "vterfs.no_sous_famille = " + No_Sous_Famille
                         ));
 
-                no_groupetaxe = (long)ligvte.GetTable("vterfs")["no_groupe_taxe"];
+                no_groupetaxe = (long?)ligvte.GetTable("vterfs")["no_groupe_taxe"];
             }
 
             if (no_groupetaxe == null)
