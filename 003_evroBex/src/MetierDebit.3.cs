@@ -602,12 +602,12 @@ namespace evroBex {
         public object GetVariableLocal(string nom)
         {
           // Appel dans les scripts lorsque l'on charge un ticket pour récupérer la valeur de la variable temporaire.
-          return _LigVte["nom"];
+          return _LigVte[nom];
         }
 
         public void SetVariableLocal(string nom, object obj)
         {
-            _LigVte["nom"] = obj;
+            _LigVte[nom] = obj;
         }
 
         public long? GetLigVteCompteCarte()
