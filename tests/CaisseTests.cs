@@ -174,5 +174,44 @@ namespace Tests
                 Assert.Contains("total 35.00", Caisse.Commandes(b, "reglement esp", "ticket valider"));
             }
         }
+
+        /// <summary>
+        /// A tax refund typed by hand stays when the refund is asked again (DetaxeFlottant); a payment not saved has no
+        /// number; a handler taken off a payment no longer runs.
+        /// </summary>
+        [Fact]
+        public void J14_DetaxeSaisieEtLigneDeReglement()
+        {
+            using (BaseDeTest b = Base())
+            {
+                b.Sql("INSERT INTO rev_reglement (no_rev_reglement, no_reglement, type_reg, libelle, flag) VALUES (81921, 81921, 'dt', 'Détaxe', 5767680);" +
+                    " INSERT INTO reglement (no_reglement, no_rev_reglement, type_reg, libelle, flag) VALUES (81921, 81921, 'dt', 'Détaxe', 5767680)");
+                b.Session.Reglages.LocalComportement.OptionVente.DetaxeFlottant = true;
+                Assert.Contains("Règlement DT -3.00", Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier, "article 1001", "reglement dt 3"));
+                Assert.Contains("Règlement DT -3.00", b.Session.Executer("reglement dt"));
+
+                evroBex.MetierDebit.ModReg reglement = b.Session.Ticket.AddModReg("esp", 10m);
+                Assert.Null(reglement.No_ModReg);
+                int appels = 0;
+                EventHandler compte = (o, e) => appels++;
+                reglement.EvRg += compte;
+                reglement.EvRg -= compte;
+                Assert.Equal(10m, reglement.Rg);
+                Assert.Equal(0, appels);
+            }
+        }
+
+        /// <summary>The local variables a script keeps on the ticket, each under its name.</summary>
+        [Fact]
+        public void J12_VariablesLocalesDuTicket()
+        {
+            using (BaseDeTest b = Base())
+            {
+                Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier);
+                b.Session.Ticket.SetVariableLocal("remise", 5);
+                b.Session.Ticket.SetVariableLocal("message", "merci");
+                Assert.Equal(5, b.Session.Ticket.GetVariableLocal("remise"));
+            }
+        }
 }
 }

@@ -579,10 +579,14 @@ namespace evroBex
                 if (vNewModReg != null)
                 {
                     // With DetaxeFlottant on, a non-zero amount on an existing line counts as
-                    // entered by hand and is kept here.
+                    // entered by hand and is kept, also as the amount set below.
                     if (!_ParamsValues.LocalComportement.OptionVente.DetaxeFlottant || vNewModReg.Rg == 0)
                     {
                         vNewModReg.Rg = (decimal)Montant;
+                    }
+                    else
+                    {
+                        Montant = vNewModReg.Rg;
                     }
                 }
                 else
@@ -595,6 +599,10 @@ namespace evroBex
                         if (!_ParamsValues.LocalComportement.OptionVente.DetaxeFlottant || vNewModReg.Rg == 0)
                         {
                             vNewModReg.Rg = (decimal)Montant;
+                        }
+                        else
+                        {
+                            Montant = vNewModReg.Rg;
                         }
                     }
                 }

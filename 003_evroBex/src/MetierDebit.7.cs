@@ -733,7 +733,7 @@ namespace evroBex
 
 			public MetierDebit MetierDebit => _MetierDebit;
 
-			public long? No_ModReg => (long)_ModReg["no_modreg"];
+			public long? No_ModReg => (long?)_ModReg["no_modreg"];
 
 			public long No_Reglement => (long)_ModReg["no_reglement"];
 
@@ -866,13 +866,14 @@ namespace evroBex
 				{
 					evrg += value;
 					// The handler list is stored in the row so that it goes with the data. Remove
-					// reloads it from the row first.
+					// reloads it from the row first and stores the shortened list back.
 					_ModReg["evrg"] = this.evrg;
 				}
 				remove
 				{
 					this.evrg = (EventHandler)_ModReg["evrg"];
 					this.evrg -= value;
+					_ModReg["evrg"] = this.evrg;
 				}
 			}
 
