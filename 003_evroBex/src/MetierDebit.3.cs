@@ -515,10 +515,9 @@ namespace evroBex {
                             int nombre = 0;
                             foreach (var detvte in GetDetVtes())
                             {
-                                // The ticket line code is trimmed but not lowered, while the
-                                // parameter is lowered and trimmed. A match therefore needs the
-                                // line code to be in lower case already.
-                                if (detvte.Code.Trim() == ContexteMetier.UserParams.GetString("FidelisaCodeCadeaux").ToLower().Trim())
+                                // The ticket line code and the parameter are both trimmed and
+                                // lowered, so the match ignores case.
+                                if (detvte.Code.Trim().ToLower() == ContexteMetier.UserParams.GetString("FidelisaCodeCadeaux").ToLower().Trim())
                                 {
                                     // Only lines with a zero total price count as gifts handed
                                     // out. A paid line with the same code is ignored.

@@ -395,9 +395,9 @@ namespace evroBex
       /// <summary>
       /// 1 minus the ratio of the charged total to the undiscounted total, compared in absolute
       /// value. PV 20, quantity 2 and PVT 30 give 1 - 30/40 = 0.25. The result is 0 when PV times
-      /// quantity is zero.
+      /// quantity rounds to zero.
       /// </summary>
-      public decimal PourcentageDeRemiseArticle { get { return PV * QT_Vte != 0 ? 1 - _RoundTruncate(Math.Abs(PVT)) / Math.Abs(_RoundTruncate(PV * QT_Vte)) : 0; } }
+      public decimal PourcentageDeRemiseArticle { get { return _RoundTruncate(PV * QT_Vte) != 0 ? 1 - _RoundTruncate(Math.Abs(PVT)) / Math.Abs(_RoundTruncate(PV * QT_Vte)) : 0; } }
 
       public decimal PVSD
       {
