@@ -155,5 +155,63 @@ namespace Tests
                 Assert.Equal(0L, b.Sql("SELECT count(*) FROM ligvte"));
             }
         }
-    }
+    
+        /// <summary>
+        /// A line by article number for an article that has only a type 1 code; a line by sub-family when the sub-family
+        /// has no tax group takes the shop's default one.
+        /// </summary>
+        [Fact]
+        public void J12_LigneParArticleEtParFamille()
+        {
+            using (BaseDeTest b = Base())
+            {
+                b.Sql("UPDATE sous_famille SET no_groupe_taxe = NULL WHERE no_sous_famille = 16385");
+                b.Session.Reglages.LocalComportement.TaxeDefault = "32769";
+                Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier);
+                evroBex.MetierDebit.DetVte ligne = b.Session.Ticket.AddDetail(b.Session.Contexte, 16385L, ralrifen_GestionStock.QueVeuxTu.TAction.None);
+                Assert.Equal("1001 25.00", ligne.Code + " " + ligne.PV);
+                Assert.Equal(1.055m, b.Session.Ticket.AddDetail(b.Session.Contexte, (long?)16385, 1, 10m).Taxe1);
+                Assert.Contains("total 35.00", Caisse.Commandes(b, "reglement esp", "ticket valider"));
+            }
+        }
+
+        /// <summary>
+        /// A tax refund typed by hand stays when the refund is asked again (DetaxeFlottant); a payment not saved has no
+        /// number; a handler taken off a payment no longer runs.
+        /// </summary>
+        [Fact]
+        public void J14_DetaxeSaisieEtLigneDeReglement()
+        {
+            using (BaseDeTest b = Base())
+            {
+                b.Sql("INSERT INTO rev_reglement (no_rev_reglement, no_reglement, type_reg, libelle, flag) VALUES (81921, 81921, 'dt', 'Détaxe', 5767680);" +
+                    " INSERT INTO reglement (no_reglement, no_rev_reglement, type_reg, libelle, flag) VALUES (81921, 81921, 'dt', 'Détaxe', 5767680)");
+                b.Session.Reglages.LocalComportement.OptionVente.DetaxeFlottant = true;
+                Assert.Contains("Règlement DT -3.00", Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier, "article 1001", "reglement dt 3"));
+                Assert.Contains("Règlement DT -3.00", b.Session.Executer("reglement dt"));
+
+                evroBex.MetierDebit.ModReg reglement = b.Session.Ticket.AddModReg("esp", 10m);
+                Assert.Null(reglement.No_ModReg);
+                int appels = 0;
+                EventHandler compte = (o, e) => appels++;
+                reglement.EvRg += compte;
+                reglement.EvRg -= compte;
+                Assert.Equal(10m, reglement.Rg);
+                Assert.Equal(0, appels);
+            }
+        }
+
+        /// <summary>The local variables a script keeps on the ticket, each under its name.</summary>
+        [Fact]
+        public void J12_VariablesLocalesDuTicket()
+        {
+            using (BaseDeTest b = Base())
+            {
+                Caisse.Commandes(b, "journee ouvrir", "ticket nouveau " + Caisse.Caissier);
+                b.Session.Ticket.SetVariableLocal("remise", 5);
+                b.Session.Ticket.SetVariableLocal("message", "merci");
+                Assert.Equal(5, b.Session.Ticket.GetVariableLocal("remise"));
+            }
+        }
+}
 }
