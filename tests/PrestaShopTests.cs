@@ -125,6 +125,21 @@ namespace Tests
         }
 
         [Fact]
+        public void J7_CommandeEnErreurRedemandee()
+        {
+            using (Site s = new Site())
+            {
+                // An article of the order has no code here: the order fails, and is taken in once the code is back.
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "prestashop-changes.xml"), Path.Combine(s.Module.DossierChangements, "1.xml"));
+                s.B.Sql("UPDATE code SET code = 'X' WHERE code = '3760000000035'");
+                Assert.Contains("Erreur lors de l'importation de la commande #XKBKNABJK", s.Prestashop("import"));
+
+                s.B.Sql("UPDATE code SET code = '3760000000035' WHERE code = 'X'");
+                Assert.Contains("« Commande PrestaShop boutique #XKBKNABJK », 3 ligne(s)", s.Prestashop("import"));
+            }
+        }
+
+        [Fact]
         public void J8_ResyncPuisToutRenvoye()
         {
             using (Site s = new Site())

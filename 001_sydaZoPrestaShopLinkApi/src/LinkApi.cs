@@ -816,9 +816,9 @@ namespace sydaZo.PrestaShop.LinkApi
             [XmlArrayItem("product")]
             public Detail[] details;
 
-            public void Import(LinkApi lnkApi, ContexteMetier ctx)
+            public bool Import(LinkApi lnkApi, ContexteMetier ctx)
             {
-                if (reference == null || details == null) return;
+                if (reference == null || details == null) return true;
 
                 var configuration = lnkApi.Configuration;
 
@@ -829,7 +829,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     try
                     {
                         var tag = String.Format("prestashop:{0}/{1}", configuration.CodedNoSite, id);
-                        if (MetierDebit.LoadTag(ctx, tag, true, true).Count > 0) return;
+                        if (MetierDebit.LoadTag(ctx, tag, true, true).Count > 0) return true;
 
                         var dt = StringSQL.FromSQLDateTime(date);
                         var localTime = dt.ToLocalTime();
@@ -844,7 +844,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                 FormatString.SqlEscape(String.Format("Commande PrestaShop {0} n°{1}", configuration.CodedNoSite, id)),
                                                 StringSQL.FormatSQLDate(localTime)), result => { okToImport = false; });
 
-                        if (!okToImport) return;
+                        if (!okToImport) return true;
                         
                         var dv = MetierJourneeVente.AutoCreateVente(ctx, localTime, configuration.NoMagasinRef, (short) configuration.CodeCaisse);
                         dv.Sauvegarde(ctx, true);
@@ -998,8 +998,10 @@ namespace sydaZo.PrestaShop.LinkApi
                     catch (Exception ex)
                     {
                         ctx.Logs.Error(ex, "Erreur lors de l'importation de la commande #{0}", reference);
+                        return false;
                     }
                 }
+                return true;
             }
         }
 
@@ -1008,6 +1010,7 @@ namespace sydaZo.PrestaShop.LinkApi
             // appelé seul (hors Sync), les points de reprise n'étaient pas encore lus : GetSyncInfo levait une NullReferenceException
             if (_SyncInfos == null) LoadSyncInfos(ctx);
             SyncInfo fakeSync = GetSyncInfo("changes");
+            string depuis = fakeSync.LM;
             using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", fakeSync.LM))
             {
                 string response = SendToAPI(ctx, String.Format("api_pullchanges&since={0}", fakeSync.LM));
@@ -1018,6 +1021,7 @@ namespace sydaZo.PrestaShop.LinkApi
                 settings.IgnoreWhitespace = true;
 
                 int nbImports = 0;
+                bool commandeEnErreur = false;
                 
                 using (XmlReader reader = XmlReader.Create(new StringReader(response), settings))
                 {
@@ -1054,7 +1058,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                     nbImports++;
                                     break;
                                 case "order":
-                                    ((OrderImport)new XmlSerializer(typeof(OrderImport)).Deserialize(reader)).Import(this, ctx);
+                                    if (!((OrderImport)new XmlSerializer(typeof(OrderImport)).Deserialize(reader)).Import(this, ctx)) commandeEnErreur = true;
                                     nbImports++;
                                     break;
                                 default:
@@ -1069,6 +1073,8 @@ namespace sydaZo.PrestaShop.LinkApi
                     }
                 }
 
+                // une commande en erreur est redemandée au prochain passage : le point de reprise reste où il était
+                if (commandeEnErreur) fakeSync.LM = depuis;
                 if (nbImports > 0)
                 {
                     SaveSyncInfos(ctx);
