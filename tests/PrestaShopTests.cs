@@ -96,6 +96,24 @@ namespace Tests
                 Assert.Equal(new[] { "TS01-R-S", "TS01-R-M" }, Noms(import, "stock", "sku"));
                 Assert.Equal("1:3 2:7", string.Join(" ", import.Root.Element("stock").Elements("warehouse").Select(e => e.Attribute("code").Value + ":" + e.Value)));
                 Assert.Empty(import.Root.Elements("product"));
+
+                // A changed collection sends again the models whose colours are in it.
+                s.B.Sql("UPDATE collection SET libelle = 'Printemps 2026 bis'");
+                s.Prestashop("sync");
+                Assert.Equal(new[] { "16385", "32769" }, Noms(s.Module.Imports.Last(), "product", "group"));
+            }
+        }
+
+        [Fact]
+        public void J6_PromotionEnDeuxDemarques()
+        {
+            using (Site s = new Site())
+            {
+                // Each markdown period carries the article at its own step's percentage only.
+                s.B.Sql("UPDATE soldeentete SET ndemarque = 2; UPDATE soldemagasin SET date2 = '2026-06-15'; UPDATE soldeprix SET p2 = 0.5, pvs2 = 12.5");
+                s.Prestashop("sync");
+                XElement promos = s.Module.Imports.Single().Root.Element("productdiscounts");
+                Assert.Equal("30.00|50.00", string.Join("|", promos.Elements("discounts").Select(d => string.Join(" ", d.Elements("discount").Select(e => e.Value)))));
             }
         }
 

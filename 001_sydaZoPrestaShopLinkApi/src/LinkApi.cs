@@ -2640,12 +2640,9 @@ namespace sydaZo.PrestaShop.LinkApi
                 }
             }
 
-            public void Add(ContexteMetier ctx, LinkApi lnkApi, IDataReader data)
+            public void Add(ContexteMetier ctx, LinkApi lnkApi, IDataReader data, int demarque)
             {
-                for (int i = 1; i <= ExtDataReader.GetInt32(data, "ndemarque"); i++)
-                {
-                    Articles.Add(new InfoPromoArticle(ctx, lnkApi, data, i));
-                }
+                Articles.Add(new InfoPromoArticle(ctx, lnkApi, data, demarque));
             }
 
             public void Render(XmlWriter xmlOutput)
@@ -2686,7 +2683,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     {
                         Promotions.Add(key, new InfoPromo(ctx, lnkApi, data, i));
                     }
-                    Promotions[key].Add(ctx, lnkApi, data);
+                    Promotions[key].Add(ctx, lnkApi, data, i);
                 }
             }
 
