@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using RepCommon;
 using Stubs;
@@ -114,6 +116,42 @@ namespace Tests
                 s.Prestashop("sync");
                 XElement promos = s.Module.Imports.Single().Root.Element("productdiscounts");
                 Assert.Equal("30.00|50.00", string.Join("|", promos.Elements("discounts").Select(d => string.Join(" ", d.Elements("discount").Select(e => e.Value)))));
+            }
+        }
+
+        [Fact]
+        public void J6_ConnexionCoupeeReessayee()
+        {
+            using (Site s = new Site())
+            {
+                // A relay before the module cuts its second connection (the link's first call after the version) within the reply: the call is tried again.
+                TcpListener relais = new TcpListener(IPAddress.Loopback, 0);
+                relais.Start();
+                int connexions = 0;
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient entrant = await relais.AcceptTcpClientAsync();
+                        if (++connexions == 2)
+                        {
+                            await entrant.GetStream().ReadAsync(new byte[4096]);
+                            await entrant.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n{"));
+                            entrant.Close();
+                            continue;
+                        }
+                        TcpClient sortant = new TcpClient("127.0.0.1", new Uri(s.Module.Adresse).Port);
+                        _ = entrant.GetStream().CopyToAsync(sortant.GetStream());
+                        _ = sortant.GetStream().CopyToAsync(entrant.GetStream());
+                    }
+                });
+                string xml = Path.Combine(s.B.ZonePath, "site.xml");
+                File.WriteAllText(xml, File.ReadAllText(xml).Replace(s.Module.Adresse, "http://127.0.0.1:" + ((IPEndPoint)relais.LocalEndpoint).Port + "/"));
+
+                string sortie = s.Prestashop("sync");
+                relais.Stop();
+                Assert.DoesNotContain("ERREUR", sortie);
+                Assert.Single(s.Module.Imports);
             }
         }
 

@@ -280,7 +280,6 @@ namespace sydaZo.PrestaShop.LinkApi
                     ctx.ProgressTraitment.CancelCheck();
                     try
                     {
-                        tries--;
                         ctx.ProgressTraitment.CreateCancelToken();
 
                         Task<HttpResponseMessage> task;
@@ -324,10 +323,10 @@ namespace sydaZo.PrestaShop.LinkApi
                         task.Result.EnsureSuccessStatusCode();
                         return readTask.Result;
                     }
-                    catch (IOException ex)
+                    catch (Exception ex) when (ex is IOException || ex.InnerException is IOException || ex.InnerException is HttpRequestException)
                     {
                         ctx.ProgressTraitment.CancelCheck();
-                        if (tries > 0)
+                        if (tries < nbTries)
                         {
                             ctx.Logs.Warning(ex, "erreur lors de l'envoi des informations au serveur, réessai");
                             ctx.ProgressTraitment.CancelableSleep(1000);
