@@ -92,7 +92,8 @@ namespace sydaZo.PrestaShop.LinkApi
                             throw new Exception("Trop de redirections dans l'appel PrestaShop par le serveur");
                         }
 
-                        Task<HttpResponseMessage> task = CreateWebClient(false, false).GetAsync(_ModuleURL, HttpCompletionOption.ResponseHeadersRead, cancelToken);
+                        using HttpClient versionClient = CreateWebClient(false, false);
+                        Task<HttpResponseMessage> task = versionClient.GetAsync(_ModuleURL, HttpCompletionOption.ResponseHeadersRead, cancelToken);
                         task.Wait();
                         using (HttpResponseMessage response = task.Result)
                         {
@@ -619,6 +620,8 @@ namespace sydaZo.PrestaShop.LinkApi
                 GetSyncInfo("categorie2").Reset();
                 GetSyncInfo("categorie3").Reset();
                 GetSyncInfo("categorie4").Reset();
+                GetSyncInfo("rayons").Reset();
+                GetSyncInfo("familles").Reset();
                 GetSyncInfo("rfs").Reset();
                 GetSyncInfo("produits").Reset();
             }
