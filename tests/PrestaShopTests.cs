@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using RepCommon;
 using Stubs;
@@ -96,6 +98,60 @@ namespace Tests
                 Assert.Equal(new[] { "TS01-R-S", "TS01-R-M" }, Noms(import, "stock", "sku"));
                 Assert.Equal("1:3 2:7", string.Join(" ", import.Root.Element("stock").Elements("warehouse").Select(e => e.Attribute("code").Value + ":" + e.Value)));
                 Assert.Empty(import.Root.Elements("product"));
+
+                // A changed collection sends again the models whose colours are in it.
+                s.B.Sql("UPDATE collection SET libelle = 'Printemps 2026 bis'");
+                s.Prestashop("sync");
+                Assert.Equal(new[] { "16385", "32769" }, Noms(s.Module.Imports.Last(), "product", "group"));
+            }
+        }
+
+        [Fact]
+        public void J6_PromotionEnDeuxDemarques()
+        {
+            using (Site s = new Site())
+            {
+                // Each markdown period carries the article at its own step's percentage only.
+                s.B.Sql("UPDATE soldeentete SET ndemarque = 2; UPDATE soldemagasin SET date2 = '2026-06-15'; UPDATE soldeprix SET p2 = 0.5, pvs2 = 12.5");
+                s.Prestashop("sync");
+                XElement promos = s.Module.Imports.Single().Root.Element("productdiscounts");
+                Assert.Equal("30.00|50.00", string.Join("|", promos.Elements("discounts").Select(d => string.Join(" ", d.Elements("discount").Select(e => e.Value)))));
+            }
+        }
+
+        [Fact]
+        public void J6_ConnexionCoupeeReessayee()
+        {
+            using (Site s = new Site())
+            {
+                // A relay before the module cuts its second connection (the link's first call after the version) within the reply: the call is tried again.
+                TcpListener relais = new TcpListener(IPAddress.Loopback, 0);
+                relais.Start();
+                int connexions = 0;
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        TcpClient entrant = await relais.AcceptTcpClientAsync();
+                        if (++connexions == 2)
+                        {
+                            await entrant.GetStream().ReadAsync(new byte[4096]);
+                            await entrant.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n{"));
+                            entrant.Close();
+                            continue;
+                        }
+                        TcpClient sortant = new TcpClient("127.0.0.1", new Uri(s.Module.Adresse).Port);
+                        _ = entrant.GetStream().CopyToAsync(sortant.GetStream());
+                        _ = sortant.GetStream().CopyToAsync(entrant.GetStream());
+                    }
+                });
+                string xml = Path.Combine(s.B.ZonePath, "site.xml");
+                File.WriteAllText(xml, File.ReadAllText(xml).Replace(s.Module.Adresse, "http://127.0.0.1:" + ((IPEndPoint)relais.LocalEndpoint).Port + "/"));
+
+                string sortie = s.Prestashop("sync");
+                relais.Stop();
+                Assert.DoesNotContain("ERREUR", sortie);
+                Assert.Single(s.Module.Imports);
             }
         }
 
@@ -121,6 +177,21 @@ namespace Tests
 
                 Assert.DoesNotContain("Vente", s.Prestashop("import"));
                 Assert.Equal(1L, s.B.Sql("SELECT count(*) FROM ligvte"));
+            }
+        }
+
+        [Fact]
+        public void J7_CommandeEnErreurRedemandee()
+        {
+            using (Site s = new Site())
+            {
+                // An article of the order has no code here: the order fails, and is taken in once the code is back.
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "prestashop-changes.xml"), Path.Combine(s.Module.DossierChangements, "1.xml"));
+                s.B.Sql("UPDATE code SET code = 'X' WHERE code = '3760000000035'");
+                Assert.Contains("Erreur lors de l'importation de la commande #XKBKNABJK", s.Prestashop("import"));
+
+                s.B.Sql("UPDATE code SET code = '3760000000035' WHERE code = 'X'");
+                Assert.Contains("« Commande PrestaShop boutique #XKBKNABJK », 3 ligne(s)", s.Prestashop("import"));
             }
         }
 

@@ -92,7 +92,8 @@ namespace sydaZo.PrestaShop.LinkApi
                             throw new Exception("Trop de redirections dans l'appel PrestaShop par le serveur");
                         }
 
-                        Task<HttpResponseMessage> task = CreateWebClient(false, false).GetAsync(_ModuleURL, HttpCompletionOption.ResponseHeadersRead, cancelToken);
+                        using HttpClient versionClient = CreateWebClient(false, false);
+                        Task<HttpResponseMessage> task = versionClient.GetAsync(_ModuleURL, HttpCompletionOption.ResponseHeadersRead, cancelToken);
                         task.Wait();
                         using (HttpResponseMessage response = task.Result)
                         {
@@ -280,7 +281,6 @@ namespace sydaZo.PrestaShop.LinkApi
                     ctx.ProgressTraitment.CancelCheck();
                     try
                     {
-                        tries--;
                         ctx.ProgressTraitment.CreateCancelToken();
 
                         Task<HttpResponseMessage> task;
@@ -324,10 +324,10 @@ namespace sydaZo.PrestaShop.LinkApi
                         task.Result.EnsureSuccessStatusCode();
                         return readTask.Result;
                     }
-                    catch (IOException ex)
+                    catch (Exception ex) when (ex is IOException || ex.InnerException is IOException || ex.InnerException is HttpRequestException)
                     {
                         ctx.ProgressTraitment.CancelCheck();
-                        if (tries > 0)
+                        if (tries < nbTries)
                         {
                             ctx.Logs.Warning(ex, "erreur lors de l'envoi des informations au serveur, réessai");
                             ctx.ProgressTraitment.CancelableSleep(1000);
@@ -620,6 +620,8 @@ namespace sydaZo.PrestaShop.LinkApi
                 GetSyncInfo("categorie2").Reset();
                 GetSyncInfo("categorie3").Reset();
                 GetSyncInfo("categorie4").Reset();
+                GetSyncInfo("rayons").Reset();
+                GetSyncInfo("familles").Reset();
                 GetSyncInfo("rfs").Reset();
                 GetSyncInfo("produits").Reset();
             }
@@ -816,9 +818,9 @@ namespace sydaZo.PrestaShop.LinkApi
             [XmlArrayItem("product")]
             public Detail[] details;
 
-            public void Import(LinkApi lnkApi, ContexteMetier ctx)
+            public bool Import(LinkApi lnkApi, ContexteMetier ctx)
             {
-                if (reference == null || details == null) return;
+                if (reference == null || details == null) return true;
 
                 var configuration = lnkApi.Configuration;
 
@@ -829,7 +831,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     try
                     {
                         var tag = String.Format("prestashop:{0}/{1}", configuration.CodedNoSite, id);
-                        if (MetierDebit.LoadTag(ctx, tag, true, true).Count > 0) return;
+                        if (MetierDebit.LoadTag(ctx, tag, true, true).Count > 0) return true;
 
                         var dt = StringSQL.FromSQLDateTime(date);
                         var localTime = dt.ToLocalTime();
@@ -844,7 +846,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                 FormatString.SqlEscape(String.Format("Commande PrestaShop {0} n°{1}", configuration.CodedNoSite, id)),
                                                 StringSQL.FormatSQLDate(localTime)), result => { okToImport = false; });
 
-                        if (!okToImport) return;
+                        if (!okToImport) return true;
                         
                         var dv = MetierJourneeVente.AutoCreateVente(ctx, localTime, configuration.NoMagasinRef, (short) configuration.CodeCaisse);
                         dv.Sauvegarde(ctx, true);
@@ -998,8 +1000,10 @@ namespace sydaZo.PrestaShop.LinkApi
                     catch (Exception ex)
                     {
                         ctx.Logs.Error(ex, "Erreur lors de l'importation de la commande #{0}", reference);
+                        return false;
                     }
                 }
+                return true;
             }
         }
 
@@ -1008,6 +1012,7 @@ namespace sydaZo.PrestaShop.LinkApi
             // appelé seul (hors Sync), les points de reprise n'étaient pas encore lus : GetSyncInfo levait une NullReferenceException
             if (_SyncInfos == null) LoadSyncInfos(ctx);
             SyncInfo fakeSync = GetSyncInfo("changes");
+            string depuis = fakeSync.LM;
             using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", fakeSync.LM))
             {
                 string response = SendToAPI(ctx, String.Format("api_pullchanges&since={0}", fakeSync.LM));
@@ -1018,6 +1023,7 @@ namespace sydaZo.PrestaShop.LinkApi
                 settings.IgnoreWhitespace = true;
 
                 int nbImports = 0;
+                bool commandeEnErreur = false;
                 
                 using (XmlReader reader = XmlReader.Create(new StringReader(response), settings))
                 {
@@ -1054,7 +1060,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                     nbImports++;
                                     break;
                                 case "order":
-                                    ((OrderImport)new XmlSerializer(typeof(OrderImport)).Deserialize(reader)).Import(this, ctx);
+                                    if (!((OrderImport)new XmlSerializer(typeof(OrderImport)).Deserialize(reader)).Import(this, ctx)) commandeEnErreur = true;
                                     nbImports++;
                                     break;
                                 default:
@@ -1069,6 +1075,8 @@ namespace sydaZo.PrestaShop.LinkApi
                     }
                 }
 
+                // une commande en erreur est redemandée au prochain passage : le point de reprise reste où il était
+                if (commandeEnErreur) fakeSync.LM = depuis;
                 if (nbImports > 0)
                 {
                     SaveSyncInfos(ctx);
@@ -2634,12 +2642,9 @@ namespace sydaZo.PrestaShop.LinkApi
                 }
             }
 
-            public void Add(ContexteMetier ctx, LinkApi lnkApi, IDataReader data)
+            public void Add(ContexteMetier ctx, LinkApi lnkApi, IDataReader data, int demarque)
             {
-                for (int i = 1; i <= ExtDataReader.GetInt32(data, "ndemarque"); i++)
-                {
-                    Articles.Add(new InfoPromoArticle(ctx, lnkApi, data, i));
-                }
+                Articles.Add(new InfoPromoArticle(ctx, lnkApi, data, demarque));
             }
 
             public void Render(XmlWriter xmlOutput)
@@ -2680,7 +2685,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     {
                         Promotions.Add(key, new InfoPromo(ctx, lnkApi, data, i));
                     }
-                    Promotions[key].Add(ctx, lnkApi, data);
+                    Promotions[key].Add(ctx, lnkApi, data, i);
                 }
             }
 
