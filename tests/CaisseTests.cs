@@ -155,7 +155,7 @@ namespace Tests
                 Assert.Equal(0L, b.Sql("SELECT count(*) FROM ligvte"));
             }
         }
-    
+
         /// <summary>
         /// A line by article number for an article that has only a type 1 code; a line by sub-family when the sub-family
         /// has no tax group takes the shop's default one.
@@ -213,5 +213,5 @@ namespace Tests
                 Assert.Equal(5, b.Session.Ticket.GetVariableLocal("remise"));
             }
         }
-}
+    }
 }

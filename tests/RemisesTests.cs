@@ -172,7 +172,7 @@ namespace Tests
                 Assert.DoesNotContain("solde 20", s);
             }
         }
-    
+
         /// <summary>A save that fails, then is tried again: the card, the voucher taken and the end-of-ticket voucher count once.</summary>
         [Fact]
         public void SauvegardeEchoueePuisReprise()
@@ -189,5 +189,5 @@ namespace Tests
                 Assert.Equal(1L, b.Sql("SELECT count(*) FROM bon WHERE type_bon = 5"));
             }
         }
-}
+    }
 }
