@@ -51,7 +51,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
         private int _LinkApiMaxUploadSize = 4000000;
 
-        private HttpClient _WebClient;
+        private HttpClient _HttpClient;
         private Dictionary<string, SyncInfo> _SyncInfos;
         private string _SyncInfosStr;
 
@@ -92,7 +92,7 @@ namespace sydaZo.PrestaShop.LinkApi
                             throw new Exception("Trop de redirections dans l'appel PrestaShop par le serveur");
                         }
 
-                        using HttpClient versionClient = CreateWebClient(false, false);
+                        using HttpClient versionClient = CreateHttpClient(false, false);
                         Task<HttpResponseMessage> task = versionClient.GetAsync(_ModuleURL, HttpCompletionOption.ResponseHeadersRead, cancelToken);
                         task.Wait();
                         using (HttpResponseMessage response = task.Result)
@@ -164,7 +164,7 @@ namespace sydaZo.PrestaShop.LinkApi
             }
         }
 
-        private HttpClient CreateWebClient(bool useCredential = true, bool autoRedirect = true)
+        private HttpClient CreateHttpClient(bool useCredential = true, bool autoRedirect = true)
         {
             var handler = new HttpClientHandler();
             if (useCredential)
@@ -178,13 +178,13 @@ namespace sydaZo.PrestaShop.LinkApi
             return client;
         }
 
-        private HttpClient GetWebClient()
+        private HttpClient GetHttpClient()
         {
-            var client = _WebClient;
+            var client = _HttpClient;
             if (client == null)
             {
-                client = CreateWebClient(true, true);
-                _WebClient = client;
+                client = CreateHttpClient(true, true);
+                _HttpClient = client;
             }
             return client;
         }
@@ -271,7 +271,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
         private string SendToAPI(ContexteMetier ctx, string webServiceName, Stream processStream = null, string contentType = null, int nbTries = 5)
         {
-            HttpClient client = GetWebClient();
+            HttpClient client = GetHttpClient();
             int tries = 0;
             while (tries <= nbTries)
             {
@@ -770,7 +770,7 @@ namespace sydaZo.PrestaShop.LinkApi
             public class Detail
             {
                 [XmlAttribute("sku")]
-                public string ean = "";
+                public string sku = "";
                 [XmlAttribute("ean13")]
                 public string gencode = "";
                 public string warehouse;
@@ -876,7 +876,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
                         foreach (var det in details)
                         {
-                            var eantype = -1;
+                            var typeCode = -1;
                             string code_found = null;
 
                             ctx.SQLReader(string.Format(@"SELECT c.type, c.code, cc.no_critmod, cc.no_libtaille                                            
@@ -886,14 +886,14 @@ namespace sydaZo.PrestaShop.LinkApi
                                             LEFT JOIN critmod AS cr ON (cr.no_critmod = cc.no_critmod)
                                             LEFT JOIN modele AS m ON (m.no_modele = cr.no_modele)
                                             WHERE ((c.type = 0 AND c.code = '{0}') OR (c.type = 1 AND c.code = '{1}')) AND cc.no_critmod IS NOT NULL AND cc.no_libtaille IS NOT NULL AND lt.libelle <> '.' AND lt.libelle <> ''",
-                                                    FormatString.SqlEscape(det.ean),
+                                                    FormatString.SqlEscape(det.sku),
                                                     FormatString.SqlEscape(det.gencode),
                                                     configuration.NoPaysMagRef),
                                             result =>
                                             {
-                                                if (eantype != 0)
+                                                if (typeCode != 0)
                                                 {
-                                                    eantype = result.DataReader.GetInt16(0);
+                                                    typeCode = result.DataReader.GetInt16(0);
                                                     code_found = result.DataReader.GetString(1).Trim();
                                                 }
                                             });
@@ -903,7 +903,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                 code_found = det.gencode;
                                 if (code_found == null || code_found.Trim() == "")
                                 {
-                                    code_found = det.ean;
+                                    code_found = det.sku;
                                 }
                             }
 
@@ -1011,11 +1011,11 @@ namespace sydaZo.PrestaShop.LinkApi
         {
             // appelé seul (hors Sync), les points de reprise n'étaient pas encore lus : GetSyncInfo levait une NullReferenceException
             if (_SyncInfos == null) LoadSyncInfos(ctx);
-            SyncInfo fakeSync = GetSyncInfo("changes");
-            string depuis = fakeSync.LM;
-            using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", fakeSync.LM))
+            SyncInfo syncChanges = GetSyncInfo("changes");
+            string depuis = syncChanges.LM;
+            using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", syncChanges.LM))
             {
-                string response = SendToAPI(ctx, String.Format("api_pullchanges&since={0}", fakeSync.LM));
+                string response = SendToAPI(ctx, String.Format("api_pullchanges&since={0}", syncChanges.LM));
                 
                 var settings = new XmlReaderSettings();
                 settings.IgnoreComments = true;
@@ -1036,16 +1036,16 @@ namespace sydaZo.PrestaShop.LinkApi
                             var next = reader.GetAttribute("date");
                             if (next != null)
                             {
-                                fakeSync.LM = next;
+                                syncChanges.LM = next;
                             }
                             else
                             {
-                                fakeSync.LM = StringSQL.FormatSQLDateTime(_ServerTime.Value);
+                                syncChanges.LM = StringSQL.FormatSQLDateTime(_ServerTime.Value);
                             }
                         }
                         else
                         {
-                            fakeSync.LM = StringSQL.FormatSQLDateTime(_ServerTime.Value);
+                            syncChanges.LM = StringSQL.FormatSQLDateTime(_ServerTime.Value);
                         }
                     }
 
@@ -1076,7 +1076,7 @@ namespace sydaZo.PrestaShop.LinkApi
                 }
 
                 // une commande en erreur est redemandée au prochain passage : le point de reprise reste où il était
-                if (commandeEnErreur) fakeSync.LM = depuis;
+                if (commandeEnErreur) syncChanges.LM = depuis;
                 if (nbImports > 0)
                 {
                     SaveSyncInfos(ctx);
@@ -1159,10 +1159,10 @@ namespace sydaZo.PrestaShop.LinkApi
                                                       xmlOutput.WriteElementString("valid_until", validUntil);
                                                   }
 
-                                                  string val1 = ExtDataReader.GetString(dr, "pourcentage");
-                                                  if (val1 != null && val1 != "" && val1 != "0")
+                                                  string pourcentage = ExtDataReader.GetString(dr, "pourcentage");
+                                                  if (pourcentage != null && pourcentage != "" && pourcentage != "0")
                                                   {
-                                                      xmlOutput.WriteElementString("percentage", String.Format(CultureInfo.InvariantCulture, "{0:F2}", Convert.ToDecimal(val1) * 100.0m));
+                                                      xmlOutput.WriteElementString("percentage", String.Format(CultureInfo.InvariantCulture, "{0:F2}", Convert.ToDecimal(pourcentage) * 100.0m));
                                                   }
                                                   else
                                                   {
@@ -1254,7 +1254,7 @@ namespace sydaZo.PrestaShop.LinkApi
         }
 
         // Préparation du catalogue pour Prestashop
-        private void PrepareCatalogAddProductIf(ContexteMetier ctx, HashSet<string> productsList, SyncInfo syncInfo, string modeleQuery, string elt, bool si = true)
+        private void PrepareCatalogAddProductIf(ContexteMetier ctx, HashSet<string> productsList, SyncInfo syncInfo, string modeleQuery, string elt, bool hasSiTable = true)
         {
             var sb = new StringBuilder();
 
@@ -1263,13 +1263,13 @@ namespace sydaZo.PrestaShop.LinkApi
             sb.Append(" FROM ");
             sb.Append(elt);
             sb.Append(" AS e ");
-            if (si)
+            if (hasSiTable)
             {
                 sb.AppendFormat(" LEFT JOIN si_{0} AS se ON (se.no_{0} = e.no_{0} AND se.no_si_site = {1})", elt, Configuration.NoSite);
             }            
             sb.Append(" WHERE ");
 
-            sb.AppendFormat("{0} > '{1}'", si ? "GREATEST(e.t_lastmodif, se.t_lastmodif)::TEXT" : "e.t_lastmodif::TEXT", syncInfo.LM);
+            sb.AppendFormat("{0} > '{1}'", hasSiTable ? "GREATEST(e.t_lastmodif, se.t_lastmodif)::TEXT" : "e.t_lastmodif::TEXT", syncInfo.LM);
             
             foreach (var modele in ctx.SqlQueryListString(String.Format(modeleQuery, sb.ToString())))
             {
@@ -1332,7 +1332,7 @@ namespace sydaZo.PrestaShop.LinkApi
                         {
                             // utilisé dans critère d'unicité
                             bool exists = false;
-                            var hs = new HashSet<string>();
+                            var cles = new HashSet<string>();
                             foreach (var row in data)
                             {
                                 var sb = new StringBuilder();
@@ -1345,12 +1345,12 @@ namespace sydaZo.PrestaShop.LinkApi
                                     }
                                 }
                                 string key = sb.ToString();
-                                if (hs.Contains(key))
+                                if (cles.Contains(key))
                                 {
                                     exists = true;
                                     break;
                                 }
-                                hs.Add(key);
+                                cles.Add(key);
                             }
                             res[i] = exists;
                         }
@@ -1423,23 +1423,23 @@ namespace sydaZo.PrestaShop.LinkApi
                 
                 const int freqModelesPerSQL = 1000;
 
-                var deb = 0;
+                var done = 0;
                 var total = lsModeles.Count;
 
-                string SQLNoInfo = "mo.no_modele";
+                string sqlNoProduit = "mo.no_modele";
                 if (Configuration._SpecificConfig._ModeleDefinition != null && Configuration._SpecificConfig._ModeleDefinition.Length > 0)
                 {
-                    SQLNoInfo = "CONCAT(" + SQLNoInfo + "::VARCHAR";
+                    sqlNoProduit = "CONCAT(" + sqlNoProduit + "::VARCHAR";
                     foreach(var idx in Configuration._SpecificConfig._ModeleDefinition)
                     {
-                        SQLNoInfo += ", '-', crit.no_niveau" + idx + "::VARCHAR";
+                        sqlNoProduit += ", '-', crit.no_niveau" + idx + "::VARCHAR";
                     }
-                    SQLNoInfo += ")";
+                    sqlNoProduit += ")";
                 }
 
                 while (lsModeles.Count > 0)
                 {
-                    args.ctx.Logs.DoStep("{0}/{1} ({2}%)", deb, total, (deb * 100) / total);
+                    args.ctx.Logs.DoStep("{0}/{1} ({2}%)", done, total, (done * 100) / total);
 
                     var llmodeles = new List<string>();
                     while (llmodeles.Count < freqModelesPerSQL && lsModeles.Count > 0)
@@ -1532,7 +1532,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                             GetSQLPublishedProducts("article.no_article"),
                                                             Configuration.NoMagasinRef,
                                                             ((int)Configuration._SpecificConfig.Options & (int)PrestaShopSyncOptions.NoEanAutoFromModeAndColor) > 0 ? "NULL" : "(SELECT STRING_AGG(TRIM(ic.code), ',') FROM critcode AS icc LEFT JOIN code AS ic ON (ic.no_code = icc.no_code) WHERE icc.no_critmod = art.no_critmod AND icc.no_libtaille = art.no_libtaille AND ic.type = 1)",
-                                                            SQLNoInfo),
+                                                            sqlNoProduit),
                                                     row =>
                                                     {
                                                         var dataReader = row.DataReader;
@@ -1560,11 +1560,11 @@ namespace sydaZo.PrestaShop.LinkApi
                                                     });
 
                         if (currentModele != null) currentModele.Render(xmlOutput);
-                        deb += llmodeles.Count;
+                        done += llmodeles.Count;
                     }
                 }
 
-                if (deb > 0) args.ctx.Logs.Info("{0} modèles préparés", deb);
+                if (done > 0) args.ctx.Logs.Info("{0} modèles préparés", done);
 
                 PrepareStock(args, critmodsToDo);
                 PreparePromos(args, critmodsToDo);
@@ -1937,12 +1937,12 @@ namespace sydaZo.PrestaShop.LinkApi
                 var lsCritmods = new Queue<string>(hsCritmods);
                 hsCritmods = null;
 
-                var deb = 0;
+                var done = 0;
                 var total = lsCritmods.Count;
 
                 while (lsCritmods.Count > 0)
                 {
-                    args.ctx.Logs.DoStep("{0}/{1} ({2}%)", deb, total, (deb * 100) / total);
+                    args.ctx.Logs.DoStep("{0}/{1} ({2}%)", done, total, (done * 100) / total);
 
                     var llcritmods = new List<string>();
                     while (llcritmods.Count < QueueIterationCount && lsCritmods.Count > 0)
@@ -1993,11 +1993,11 @@ namespace sydaZo.PrestaShop.LinkApi
                         {
                             discount.Render(xmlOutput);
                         }
-                        deb += llcritmods.Count;
+                        done += llcritmods.Count;
                     }
                 }
 
-                if (deb > 0) args.ctx.Logs.Info("{0} prix promotionnels préparés", deb);
+                if (done > 0) args.ctx.Logs.Info("{0} prix promotionnels préparés", done);
 
                 if (synchronizer != null)
                     synchronizer.Commit();
@@ -2066,12 +2066,12 @@ namespace sydaZo.PrestaShop.LinkApi
                 var lsCritmods = new Queue<string>(hsCritmods);
                 LoadTauxTVA(args.ctx);
 
-                var deb = 0;
+                var done = 0;
                 var total = lsCritmods.Count;
 
                 while (lsCritmods.Count > 0)
                 {
-                    args.ctx.Logs.DoStep("{0}/{1} ({2}%)", deb, total, (deb * 100) / total);
+                    args.ctx.Logs.DoStep("{0}/{1} ({2}%)", done, total, (done * 100) / total);
 
                     var llcritmods = new List<string>();
                     while (llcritmods.Count < QueueIterationCount && lsCritmods.Count > 0)
@@ -2121,11 +2121,11 @@ namespace sydaZo.PrestaShop.LinkApi
                                            });
 
                         if (currentStock != null) currentStock.Render(this, xmlOutput);
-                        deb += llcritmods.Count;
+                        done += llcritmods.Count;
                     }
                 }
 
-                if (deb > 0) args.ctx.Logs.Info("{0} articles préparés", deb);
+                if (done > 0) args.ctx.Logs.Info("{0} articles préparés", done);
 
                 if (synchronizer != null)
                     synchronizer.Commit();
@@ -2459,9 +2459,9 @@ namespace sydaZo.PrestaShop.LinkApi
                 }
 
                 CodePaysTaxes = lnkApi.Configuration.PaysMagRefISOCode;
-                string noTaxes = ExtDataReader.GetString(data, "mo_taxes");
-                NoGroupeTaxes = lnkApi.Configuration._SpecificConfig.GetGroupeTaxeOnPrestaShop(Convert.ToInt64(noTaxes), false);
-                TauxTaxe = lnkApi.GetTauxTVA(noTaxes) * 100m;
+                string noGroupeTaxe = ExtDataReader.GetString(data, "mo_taxes");
+                NoGroupeTaxes = lnkApi.Configuration._SpecificConfig.GetGroupeTaxeOnPrestaShop(Convert.ToInt64(noGroupeTaxe), false);
+                TauxTaxe = lnkApi.GetTauxTVA(noGroupeTaxe) * 100m;
                 Ecotaxe = ExtDataReader.GetDecimal(data, "mo_ecotaxeht");
                 MetaDescription = ExtDataReader.GetString(data, "simo_summary");
                 Description = ExtDataReader.GetString(data, "simo_description");
