@@ -147,7 +147,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
                     if (_PolarisLinkVersion != null)
                     {
-                        ctx.Logs.Info("PolarisLinkAPI version {0}{1}", _PolarisLinkVersion.version.ToString(), new Uri(_ModuleURL).Scheme.ToLower() == "https" ? " (SSL)" : "");
+                        ctx.Logs.Info("PolarisLinkAPI version {0}{1}", _PolarisLinkVersion.version, new Uri(_ModuleURL).Scheme.ToLower() == "https" ? " (SSL)" : "");
                     }
                     else
                     {
@@ -240,7 +240,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
             using (ctx.Logs.Do("Envoi vers le serveur ({0:F0}ko)", processStream != null ? processStream.Length / 1024L : 0L))
             {
-                int nbParts = Convert.ToInt32(Math.Ceiling((decimal)processStream.Length / (decimal)_LinkApiMaxUploadSize));
+                int nbParts = Convert.ToInt32(Math.Ceiling((decimal)processStream.Length / _LinkApiMaxUploadSize));
                 var buffer = new byte[_LinkApiMaxUploadSize];
                 int startAt = 0;
                 string jobId = "";
@@ -393,7 +393,7 @@ namespace sydaZo.PrestaShop.LinkApi
             string json = SerializableJSON<IEnumerable<SyncInfo>>.ToJSON(_SyncInfos.Values);
             if (json != _SyncInfosStr)
             {
-                var instruction = new InstructionUpdate("si_site", new Field[] { new Field("checkpoint", json.ToString()) }, Configuration.NoSite.ToString());
+                var instruction = new InstructionUpdate("si_site", new Field[] { new Field("checkpoint", json) }, Configuration.NoSite.ToString());
                 instruction.DNRAM = true;
                 ctx.SendToReplicateur(instruction, Constantes.RepPriorities.Normal, Constantes.JobTypes.Standard, null, false);
                 _SyncInfosStr = json;
@@ -433,7 +433,7 @@ namespace sydaZo.PrestaShop.LinkApi
                 }
                 else
                 {
-                    stream = TmpStream.CreateWith((long)_LinkApiMaxUploadSize);
+                    stream = TmpStream.CreateWith(_LinkApiMaxUploadSize);
                 }
 
                 using (stream)
@@ -730,7 +730,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
                             cli.SetFamilleClientNoMagasin(lnkApi.Configuration.NoMagasinRef);
                             cli.SetNoTypeCarte(lnkApi.Configuration.NoTypeCarte);
-                            cli.SetAdressesNoPays(Convert.ToInt64(lnkApi.Configuration.NoPaysMagRef));
+                            cli.SetAdressesNoPays(lnkApi.Configuration.NoPaysMagRef);
                         }
 
                         if (title != null && title != "") cli.SetMembreIdent(title);
@@ -833,8 +833,7 @@ namespace sydaZo.PrestaShop.LinkApi
                         var tag = String.Format("prestashop:{0}/{1}", configuration.CodedNoSite, id);
                         if (MetierDebit.LoadTag(ctx, tag, true, true).Count > 0) return true;
 
-                        var dt = StringSQL.FromSQLDateTime(date);
-                        var localTime = dt.ToLocalTime();
+                        var localTime = StringSQL.FromSQLDateTime(date).ToLocalTime();
                         bool okToImport = true;
                         ctx.SQLReader(string.Format(@"SELECT l.no_ligvte 
                                                 FROM ligvte AS l LEFT JOIN entvte AS e ON (e.no_entvte = l.no_entvte) 
@@ -1140,7 +1139,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                         LEFT JOIN monnaies AS mo ON (mo.no_monnaies = b.no_monnaies)
                                                         LEFT JOIN code AS c ON (c.no_code = b.no_code)                                    
                                                     WHERE {1}",
-                                                  StringSQL.GenerationIN(new[] { (int) TypeBon.tbAchatBon, (int) TypeBon.tbRetour, (int) TypeBon.tbChoix }),
+                                                  StringSQL.GenerationIN(new[] { (int) TType_Bon.tbAchatBon, (int) TType_Bon.tbRetour, (int) TType_Bon.tbChoix }),
                                                   synchronizer.GetSQLWhere()),
                                           row =>
                                           {
@@ -1421,8 +1420,6 @@ namespace sydaZo.PrestaShop.LinkApi
                 LoadTauxTVA(args.ctx);
                 hsModeles = null;
                 
-                const int freqModelesPerSQL = 1000;
-
                 var done = 0;
                 var total = lsModeles.Count;
 
@@ -1442,7 +1439,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     args.ctx.Logs.DoStep("{0}/{1} ({2}%)", done, total, (done * 100) / total);
 
                     var llmodeles = new List<string>();
-                    while (llmodeles.Count < freqModelesPerSQL && lsModeles.Count > 0)
+                    while (llmodeles.Count < QueueIterationCount && lsModeles.Count > 0)
                     {
                         llmodeles.Add(lsModeles.Dequeue());
                     }
@@ -2446,8 +2443,7 @@ namespace sydaZo.PrestaShop.LinkApi
                         {
                             var groupTag = new InfoRefLib("grouptag", parts[4], parts[6], null, true);
                             groupTag.Deleted = parts[5] != "0";
-                            var tag = new InfoRefLib("tag", parts[0], FormatString.PremiereChaineNonVide(parts[3], parts[2]), groupTag, true);
-                            Themes.Add(tag);
+                            Themes.Add(new InfoRefLib("tag", parts[0], FormatString.PremiereChaineNonVide(parts[3], parts[2]), groupTag, true));
                         }
                     }
                 }
@@ -2525,14 +2521,14 @@ namespace sydaZo.PrestaShop.LinkApi
                     {
                         if (Volume[0] != 0 || Volume[1] != 0 || Volume[2] != 0)
                         {
-                            xmlOutput.WriteElementString("width", String.Format(CultureInfo.InvariantCulture, "{0:F2}", (decimal)Volume[1] / 10m));
-                            xmlOutput.WriteElementString("height", String.Format(CultureInfo.InvariantCulture, "{0:F2}", (decimal)Volume[2] / 10m));
-                            xmlOutput.WriteElementString("depth", String.Format(CultureInfo.InvariantCulture, "{0:F2}", (decimal)Volume[0] / 10m));
+                            xmlOutput.WriteElementString("width", String.Format(CultureInfo.InvariantCulture, "{0:F2}", Volume[1] / 10m));
+                            xmlOutput.WriteElementString("height", String.Format(CultureInfo.InvariantCulture, "{0:F2}", Volume[2] / 10m));
+                            xmlOutput.WriteElementString("depth", String.Format(CultureInfo.InvariantCulture, "{0:F2}", Volume[0] / 10m));
                         }
                     }
                     if (Poids != 0)
                     {
-                        xmlOutput.WriteElementString("weight", String.Format(CultureInfo.InvariantCulture, "{0:F2}", (decimal)Poids / 1000m));
+                        xmlOutput.WriteElementString("weight", String.Format(CultureInfo.InvariantCulture, "{0:F2}", Poids / 1000m));
                     }
 
                     xmlOutput.WriteStartElement("vat");

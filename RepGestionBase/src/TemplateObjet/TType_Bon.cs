@@ -1,7 +1,7 @@
 namespace TemplateObjet
 {
     /// <summary>
-    /// Type d'un bon (bon.type_bon). Les noms longs et ceux en tb (TypeBon, du lien PrestaShop) sont des
+    /// Type d'un bon (bon.type_bon). Les noms longs et ceux en tb (du lien PrestaShop) sont des
     /// alias des codes.
     /// </summary>
     public enum TType_Bon
