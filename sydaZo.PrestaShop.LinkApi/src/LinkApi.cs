@@ -46,7 +46,7 @@ namespace sydaZo.PrestaShop.LinkApi
         private long _StatsReceive;
         private long _StatsSent;
 
-        // heure serveur de la dernière réponse ; null s'il il n'y a pas eu d'appel
+        // heure serveur de la dernière réponse ; null s'il n'y a pas eu d'appel
         private DateTime? _ServerTime;
 
         private int _LinkApiMaxUploadSize = 4000000;
@@ -684,7 +684,7 @@ namespace sydaZo.PrestaShop.LinkApi
         public class CustomerImport
         {
             public string title = "";
-            // sans <optin>, le choix du membre reste le sien (valant 0, l'absence le désabonnait)
+            // sans <optin>, le choix du membre reste le sien
             public int? optin;
             public string firstname;
             public string lastname;
@@ -1008,7 +1008,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
         public void ImportChanges(ContexteMetier ctx)
         {
-            // appelé seul (hors Sync), les points de reprise n'étaient pas encore lus : GetSyncInfo levait une NullReferenceException
+            // appelé seul (hors Sync), les points de reprise ne sont pas encore lus
             if (_SyncInfos == null) LoadSyncInfos(ctx);
             SyncInfo syncChanges = GetSyncInfo("changes");
             string depuis = syncChanges.LM;
@@ -1224,7 +1224,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                            {
                                                if (ExtDataReader.GetInt32(dr, "birthyear") > 0)
                                                {
-                                                   // année sur deux chiffres : 19xx si elle dépasse l'année en cours, sinon 20xx (85 donnait 2085)
+                                                   // année sur deux chiffres : 19xx si elle dépasse l'année en cours, sinon 20xx
                                                    dt = dt.AddYears(ExtDataReader.GetInt32(dr, "birthyear") > DateTime.Today.Year % 100 ? 100 : 200).AddYears(ExtDataReader.GetInt32(dr, "birthyear"));
                                                }
                                            }
@@ -1763,7 +1763,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                   xmlOutput.WriteStartElement("category");
                                                   xmlOutput.WriteAttributeString("type", "ray");
                                                   xmlOutput.WriteAttributeString("ref", ExtDataReader.GetString(dr, "r_no_rayon"));
-                                                  // le rayon parent porte son propre nom (il prenait celui de la famille)
+                                                  // le rayon parent porte son propre nom
                                                   xmlOutput.WriteElementString("name", ExtDataReader.GetFirstNonEmpty(dr, "sir_libelle", "r_libelle"));
                                                   xmlOutput.WriteEndElement();
 

@@ -83,8 +83,8 @@ namespace sydaZo.PrestaShop.LinkApi
         public List<PrestaShopGroupeTaxe> GroupesTaxe = new List<PrestaShopGroupeTaxe>();
 
         /// <summary>
-        /// Le groupe de règles de taxe du site pour ce groupe de taxe, null s'il n'est pas donné. Le lien passe false
-        /// en second argument, dont les appels ne disent pas le sens : il ne change rien.
+        /// Le groupe de règles de taxe du site pour ce groupe de taxe, null s'il n'est pas donné. Le second argument
+        /// n'est pas lu.
         /// </summary>
         public string GetGroupeTaxeOnPrestaShop(long NoGroupeTaxe, bool Option)
         {
