@@ -37,7 +37,7 @@ namespace lansaVex
             // This is the start time for the ten-minute limit checked by maxexecution.
             _Datedeb = DateTime.UtcNow;
             OutArgs.IsError = false;
-            DateTime tmpdate;
+            DateTime datedepuis;
             var logswitch = ctx.UseLog("Splio", log: true, tampon: true, addcontexte: false);
             {
 
@@ -94,37 +94,36 @@ namespace lansaVex
 
                     try
                     {
-                        CronArgsSplio args = new CronArgsSplio { Univers = _Configuration.Univers, CleAPI = _Configuration.CleAPI };
-                        SplioUI splioui = new SplioUI(args);
+                        SplioUI splioui = new SplioUI(new CronArgsSplio { Univers = _Configuration.Univers, CleAPI = _Configuration.CleAPI });
 
-                        var execute = DateTime.UtcNow;
+                        var datereprise = DateTime.UtcNow;
 
                         // The store checkpoint is moved back one minute, so stores changed just
                         // before the previous run saved its time are read again rather than
                         // missed.
-                        tmpdate = RepCommon.StringSQL.FromSQLDateTime(datemagasin).AddMinutes(-1d);
+                        datedepuis = RepCommon.StringSQL.FromSQLDateTime(datemagasin).AddMinutes(-1d);
                         try
                         {
                             // Only the configured stores are read, and only those whose own row or
                             // whose company row has changed since the checkpoint.
-                            ctx.SQLReader(string.Format(@"SELECT m.code_magasin, m.nom, m.ville, m.adresse1, m.adresse2, m.adresse3, m.code_postal, m.ville, p.pays, s.siret, s.code_ape, m.jourouverture, m.horaires FROM magasin as m LEFT JOIN pays as p USING(no_pays) LEFT JOIN societe as s USING(no_societe) WHERE no_magasin in({0}) and (m.t_lastmodif >= '{1}' or s.t_lastmodif >= '{1}')", RepCommon.StringSQL.GenerationIN(_Configuration.ListMagasin), RepCommon.StringSQL.FormatSQLDateTime(tmpdate)), (data) =>
+                            ctx.SQLReader(string.Format(@"SELECT m.code_magasin, m.nom, m.ville, m.adresse1, m.adresse2, m.adresse3, m.code_postal, m.ville, p.pays, s.siret, s.code_ape, m.jourouverture, m.horaires FROM magasin as m LEFT JOIN pays as p USING(no_pays) LEFT JOIN societe as s USING(no_societe) WHERE no_magasin in({0}) and (m.t_lastmodif >= '{1}' or s.t_lastmodif >= '{1}')", RepCommon.StringSQL.GenerationIN(_Configuration.ListMagasin), RepCommon.StringSQL.FormatSQLDateTime(datedepuis)), (data) =>
                             {
-                                int ie = 0;
-                                string code_magasin = data.DataReader.GetString(ie++);
+                                int indexcol = 0;
+                                string code_magasin = data.DataReader.GetString(indexcol++);
                                 // A store that is not found remotely is created. A store that
                                 // already exists is updated under its code.
                                 SplioUI.Store mag = splioui.GetStore(code_magasin);
-                                bool miseajour = false;
+                                bool creation = false;
                                 if (mag == null)
                                 {
                                     mag = new SplioUI.Store();
-                                    miseajour = true;
+                                    creation = true;
                                 }
                                 mag.extid = code_magasin;
-                                mag.name = string.Format("{0} {1} {2}", code_magasin, data.DataReader.GetString(ie++), data.DataReader.GetString(ie++));
+                                mag.name = string.Format("{0} {1} {2}", code_magasin, data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++));
 
 
-                                Dictionary<string, SplioUI.fields> dfds = new Dictionary<string, SplioUI.fields>();
+                                Dictionary<string, SplioUI.fields> champs = new Dictionary<string, SplioUI.fields>();
                                 if (mag.fields != null)
                                 {
                                     foreach (var fl in mag.fields)
@@ -133,16 +132,16 @@ namespace lansaVex
                                         // AddFields uses. A remote field that differs only in case
                                         // is updated in place instead of being added twice. The
                                         // first of any duplicates is kept.
-                                        if (!dfds.ContainsKey(fl.name.ToLower()))
+                                        if (!champs.ContainsKey(fl.name.ToLower()))
                                         {
-                                            dfds.Add(fl.name.ToLower(), fl);
+                                            champs.Add(fl.name.ToLower(), fl);
                                         }
                                     }
                                 }
 
 
-                                AddFields(dfds, "Adresse postale", string.Format("{0} {1} {2}", data.DataReader.GetString(ie++), data.DataReader.GetString(ie++), data.DataReader.GetString(ie++)));
-                                string cp = data.DataReader.GetString(ie++).Trim();
+                                AddFields(champs, "Adresse postale", string.Format("{0} {1} {2}", data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++)));
+                                string cp = data.DataReader.GetString(indexcol++).Trim();
                                 string dept = "";
                                 // The department is the first two characters of a postal code
                                 // longer than two characters. For example, "75011" gives "75".
@@ -151,43 +150,43 @@ namespace lansaVex
                                 {
                                     dept = cp.Substring(0, 2);
                                 }
-                                AddFields(dfds, "Code postal", cp);
+                                AddFields(champs, "Code postal", cp);
 
-                                AddFields(dfds, "Ville", data.DataReader.GetString(ie++));
-                                AddFields(dfds, "Pays", data.DataReader.GetString(ie++));
+                                AddFields(champs, "Ville", data.DataReader.GetString(indexcol++));
+                                AddFields(champs, "Pays", data.DataReader.GetString(indexcol++));
 
-                                AddFields(dfds, "Département", dept);
+                                AddFields(champs, "Département", dept);
 
 
-                                AddFields(dfds, "SIREN", data.DataReader.GetString(ie++));
-                                AddFields(dfds, "CODE APE", data.DataReader.GetString(ie++));
+                                AddFields(champs, "SIREN", data.DataReader.GetString(indexcol++));
+                                AddFields(champs, "CODE APE", data.DataReader.GetString(indexcol++));
 
-                                var jour = data.DataReader.GetInt32(ie++);
-                                var strj = "";
+                                var joursouverture = data.DataReader.GetInt32(indexcol++);
+                                var jours = "";
                                 // The opening days are a bit set of FormatDate.JourBase values.
                                 // The names are joined with ", " and the trailing separator is
                                 // removed. For example, bits for two days give "X, Y".
-                                foreach (FormatDate.JourBase en in Enum.GetValues(typeof(FormatDate.JourBase)))
+                                foreach (FormatDate.JourBase jourbase in Enum.GetValues(typeof(FormatDate.JourBase)))
                                 {
-                                    if ((jour & (int)en) != 0)
+                                    if ((joursouverture & (int)jourbase) != 0)
                                     {
-                                        strj += en.ToString() + ", ";
+                                        jours += jourbase.ToString() + ", ";
                                     }
                                 }
-                                if (strj.Length > 0)
+                                if (jours.Length > 0)
                                 {
-                                    strj = strj.Substring(0, strj.Length - 2);
+                                    jours = jours.Substring(0, jours.Length - 2);
                                 }
 
-                                AddFields(dfds, "Jours d'ouverture", strj);
-                                AddFields(dfds, "Horaires", data.DataReader.GetString(ie++));
+                                AddFields(champs, "Jours d'ouverture", jours);
+                                AddFields(champs, "Horaires", data.DataReader.GetString(indexcol++));
 
                                 List<SplioUI.fields> newlistf = new List<SplioUI.fields>();
 
-                                newlistf.AddRange(dfds.Values);
+                                newlistf.AddRange(champs.Values);
 
                                 mag.fields = newlistf.ToArray();
-                                if (miseajour)
+                                if (creation)
                                 {
                                     splioui.SetStore(mag);
                                 }
@@ -203,23 +202,23 @@ namespace lansaVex
                             // The store checkpoint is the time this stage began, not a row time.
                             // The one-minute step back above covers stores changed while the stage
                             // was running.
-                            ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemagasin'", RepCommon.StringSQL.FormatSQLDateTime(execute))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
+                            ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemagasin'", RepCommon.StringSQL.FormatSQLDateTime(datereprise))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                         }
                         catch (finexec)
                         {
                             // On timeout the store checkpoint is still saved before the signal is
                             // passed on, so stores already sent are not read again.
-                            ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemagasin'", RepCommon.StringSQL.FormatSQLDateTime(execute))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
+                            ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemagasin'", RepCommon.StringSQL.FormatSQLDateTime(datereprise))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                             throw new finexec();
                         }
                         try
                         {
-                            execute = DateTime.UtcNow;
-                            tmpdate = RepCommon.StringSQL.FromSQLDateTime(datemembre);
+                            datereprise = DateTime.UtcNow;
+                            datedepuis = RepCommon.StringSQL.FromSQLDateTime(datemembre);
 
                             // The members are read on a connection of their own rather than
                             // through ctx.
-                            using (var ep = ctx.GetNewConnexion())
+                            using (var contextread = ctx.GetNewConnexion())
                             {
                                 // The resume condition and the ORDER BY use the same key: the
                                 // latest change time truncated to seconds, then the member number.
@@ -228,8 +227,8 @@ namespace lansaVex
                                 // formatted value compare equal to the rows of that second.
                                 // The web error counter lives across rows: it counts the failures
                                 // in a row since the last member sent.
-                                int index = 0;
-                                ep.SQLReader(string.Format(@"SELECT m.mail, (SELECT ARRAY_ACCUM(cle) FROM cachemembre as cm WHERE cm.no_membre = m.no_membre and cm.prefix = 'splio'), COALESCE(p.regextel1, ''), m.tel1, m.tel2, date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)), m.no_membre ,  m.nom, m.prenom, p.codeiso, ma.code_magasin, ma.nom, ma.ville, COALESCE((SELECT SUM(montant) FROM bon as b WHERE b.no_membre = m.no_membre and b.date_retour is null and b.quarantaine = 0 and (b.date_validite is null or date_validite >= '{0}')), 0), m.aa1, m.mm1, m.jj1, CASE WHEN m.chef THEN '' ELSE (SELECT m1.nom || ' ' || m1.prenom FROM membre as m1 WHERE m1.no_familleclient =  m.no_familleclient and m1.chef) END, ca.vente, fc.date_create, ad.adresse1, ad.adresse2, ad.adresse3, p.codeiso, ad.code_postal, ad.ville, p.pays, (m.flag & 1) = 0, m.ident, fc.date_create, GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)
+                                int nberreurweb = 0;
+                                contextread.SQLReader(string.Format(@"SELECT m.mail, (SELECT ARRAY_ACCUM(cle) FROM cachemembre as cm WHERE cm.no_membre = m.no_membre and cm.prefix = 'splio'), COALESCE(p.regextel1, ''), m.tel1, m.tel2, date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)), m.no_membre ,  m.nom, m.prenom, p.codeiso, ma.code_magasin, ma.nom, ma.ville, COALESCE((SELECT SUM(montant) FROM bon as b WHERE b.no_membre = m.no_membre and b.date_retour is null and b.quarantaine = 0 and (b.date_validite is null or date_validite >= '{0}')), 0), m.aa1, m.mm1, m.jj1, CASE WHEN m.chef THEN '' ELSE (SELECT m1.nom || ' ' || m1.prenom FROM membre as m1 WHERE m1.no_familleclient =  m.no_familleclient and m1.chef) END, ca.vente, fc.date_create, ad.adresse1, ad.adresse2, ad.adresse3, p.codeiso, ad.code_postal, ad.ville, p.pays, (m.flag & 1) = 0, m.ident, fc.date_create, GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)
                                 FROM membre as m
                                 LEFT JOIN familleclient as fc USING(no_familleclient) 
                                 LEFT JOIN carte AS ca USING(no_membre)
@@ -237,7 +236,7 @@ namespace lansaVex
 								LEFT JOIN pays as p USING(no_pays)
                                 LEFT JOIN magasin as ma USING(no_magasin)
                                 WHERE m.mail != '' and (date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)) > '{0}' or (date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)) >= '{0}' and m.no_membre >= {1}))
-                                ORDER BY date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)), m.no_membre", RepCommon.StringSQL.FormatSQLDateTime(tmpdate), membre), (data) =>
+                                ORDER BY date_trunc ('seconds', GREATEST(m.t_lastmaj, ad.t_lastmaj, fc.t_lastmaj, m.t_lastmodif)), m.no_membre", RepCommon.StringSQL.FormatSQLDateTime(datedepuis), membre), (data) =>
                                 {
                                     SplioUI.Contact c = null;
                                     try
@@ -247,7 +246,7 @@ namespace lansaVex
                                         // which has not been sent yet. The resume query uses >= on
                                         // the member number, so the next run starts again with
                                         // this row.
-                                        execute = data.DataReader.GetDateTime(5);
+                                        datereprise = data.DataReader.GetDateTime(5);
                                         membre = data.DataReader.GetString(6);
                                         maxexecution();
                                         var email = data.DataReader.GetString(0);
@@ -264,18 +263,18 @@ namespace lansaVex
 
                                             ctx.Logs.Info("Client " + email);
 
-                                            string code = data.DataReader.GetString(2);
+                                            string regextel = data.DataReader.GetString(2);
                                             var phone = data.DataReader.GetString(3);
                                             // The first phone number is used if it is valid.
                                             // Otherwise the second one is used, and if neither is
                                             // valid an empty string is sent.
                                             if (phone != "")
                                             {
-                                                if (!FormatString.IsPhone(phone, code))
+                                                if (!FormatString.IsPhone(phone, regextel))
                                                 {
 
                                                     phone = data.DataReader.GetString(4);
-                                                    if (!FormatString.IsPhone(phone, code))
+                                                    if (!FormatString.IsPhone(phone, regextel))
                                                     {
                                                         phone = "";
                                                     }
@@ -284,7 +283,7 @@ namespace lansaVex
                                             else
                                             {
                                                 phone = data.DataReader.GetString(4);
-                                                if (!FormatString.IsPhone(phone, code))
+                                                if (!FormatString.IsPhone(phone, regextel))
                                                 {
                                                     phone = "";
                                                 }
@@ -344,13 +343,13 @@ namespace lansaVex
 
                                             int indexcol = 6;
 
-                                            long noportail = data.DataReader.GetInt64(indexcol++);
+                                            long no_membre = data.DataReader.GetInt64(indexcol++);
                                             // Column 7 is the surname (m.nom), column 8 the first name (m.prenom).
                                             c.lastname = data.DataReader.GetString(indexcol++);
                                             c.firstname = data.DataReader.GetString(indexcol++);
 
                                             c.lang = data.DataReader.GetString(indexcol++);
-                                            Dictionary<string, SplioUI.fields> dfds = new Dictionary<string, SplioUI.fields>();
+                                            Dictionary<string, SplioUI.fields> champs = new Dictionary<string, SplioUI.fields>();
 
 
                                             if (c.fields != null)
@@ -360,17 +359,17 @@ namespace lansaVex
                                                     // Remote fields whose name contains "avoirs" are
                                                     // dropped. The only credit field left is the one
                                                     // written as "Avoirs (polaris)" below.
-                                                    if (!dfds.ContainsKey(fl.name.ToLower()) && fl.name.ToLower().IndexOf("avoirs") < 0)
+                                                    if (!champs.ContainsKey(fl.name.ToLower()) && fl.name.ToLower().IndexOf("avoirs") < 0)
                                                     {
-                                                        dfds.Add(fl.name.ToLower(), fl);
+                                                        champs.Add(fl.name.ToLower(), fl);
                                                     }
                                                 }
                                             }
 
 
 
-                                            AddFields(dfds, "Boutique rattachée", string.Format("{0} {1} {2}", data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++)));
-                                            AddFields(dfds, "Avoirs (polaris)", data.DataReader.GetString(indexcol++));
+                                            AddFields(champs, "Boutique rattachée", string.Format("{0} {1} {2}", data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++)));
+                                            AddFields(champs, "Avoirs (polaris)", data.DataReader.GetString(indexcol++));
 
 
                                             var ddn_annee = data.DataReader.GetInt32(indexcol++);
@@ -402,12 +401,12 @@ namespace lansaVex
                                             }
 
 
-                                            AddFields(dfds, "Année naissance", ddn_annee.ToString());
-                                            AddFields(dfds, "Mois naissance", ddn_mois.ToString());
-                                            AddFields(dfds, "Jour naissance", ddn_jour.ToString());
+                                            AddFields(champs, "Année naissance", ddn_annee.ToString());
+                                            AddFields(champs, "Mois naissance", ddn_mois.ToString());
+                                            AddFields(champs, "Jour naissance", ddn_jour.ToString());
 
 
-                                            AddFields(dfds, "Membre de", data.DataReader.GetString(indexcol++));
+                                            AddFields(champs, "Membre de", data.DataReader.GetString(indexcol++));
 
 
                                             // Credit is cut down to whole units before it is
@@ -415,17 +414,17 @@ namespace lansaVex
                                             // value goes into both spellings of the loyalty field.
                                             var cumul = Convert.ToInt64(Math.Truncate(data.DataReader.GetDecimal(indexcol++))).ToString();
 
-                                            AddFields(dfds, "Points de fidélité", cumul);
-                                            AddFields(dfds, "Point de fidélité", cumul);
+                                            AddFields(champs, "Points de fidélité", cumul);
+                                            AddFields(champs, "Point de fidélité", cumul);
 
-                                            AddFields(dfds, "Date de création", data.DataReader.GetString(indexcol++));
+                                            AddFields(champs, "Date de création", data.DataReader.GetString(indexcol++));
 
 
 
-                                            AddFields(dfds, "Rue", data.DataReader.GetString(indexcol++));
-                                            AddFields(dfds, "Adresse postale", string.Format("{0} {1}", data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++)));
+                                            AddFields(champs, "Rue", data.DataReader.GetString(indexcol++));
+                                            AddFields(champs, "Adresse postale", string.Format("{0} {1}", data.DataReader.GetString(indexcol++), data.DataReader.GetString(indexcol++)));
 
-                                            AddFields(dfds, "Langue", data.DataReader.GetString(indexcol++));
+                                            AddFields(champs, "Langue", data.DataReader.GetString(indexcol++));
                                             string cps = data.DataReader.GetString(indexcol++).Trim();
                                             string depart = "";
                                             if (cps.Length>2)
@@ -433,27 +432,27 @@ namespace lansaVex
                                                 depart = cps.Substring(0, 2);
 
                                             }
-                                            AddFields(dfds, "Code postal", cps);
+                                            AddFields(champs, "Code postal", cps);
 
-                                            AddFields(dfds, "Ville", data.DataReader.GetString(indexcol++));
-                                            AddFields(dfds, "Pays", data.DataReader.GetString(indexcol++));
-
-
-                                            AddFields(dfds, "Departement", depart);
+                                            AddFields(champs, "Ville", data.DataReader.GetString(indexcol++));
+                                            AddFields(champs, "Pays", data.DataReader.GetString(indexcol++));
 
 
+                                            AddFields(champs, "Departement", depart);
 
-                                            AddFields(dfds, "Abonné à la newsletter", data.DataReader.GetBoolean(indexcol++) ? "oui" : "non");
-                                            AddFields(dfds, "Date d'abonnement à la newsletter", "");
 
-                                            AddFields(dfds, "Civilité", data.DataReader.GetString(indexcol++));
 
-                                            AddFields(dfds, "Date de naissance", ddn);
-                                            AddFields(dfds, "Date de creation du compte", data.DataReader.GetString(indexcol++));
+                                            AddFields(champs, "Abonné à la newsletter", data.DataReader.GetBoolean(indexcol++) ? "oui" : "non");
+                                            AddFields(champs, "Date d'abonnement à la newsletter", "");
+
+                                            AddFields(champs, "Civilité", data.DataReader.GetString(indexcol++));
+
+                                            AddFields(champs, "Date de naissance", ddn);
+                                            AddFields(champs, "Date de creation du compte", data.DataReader.GetString(indexcol++));
 
                                             List<SplioUI.fields> newlistf = new List<SplioUI.fields>();
 
-                                            newlistf.AddRange(dfds.Values);
+                                            newlistf.AddRange(champs.Values);
 
                                             c.fields = newlistf.ToArray();
 
@@ -469,13 +468,13 @@ namespace lansaVex
                                             // the contact under its current e-mail.
                                             if (!mailprec.Contains(email) || emailold.Length > 1)
                                             {
-                                                var ss = new Instructions();
-                                                ss.Add(new InstructionDeleteWithCondition("cachemembre", "no_membre = {0} and prefix = 'splio'", new Field("no_membre", noportail)));
-                                                ss.Add(new InsInsertMagic("cachemembre", new Field("no_membre", noportail), new Field("prefix", "splio"), new Field("cle", email)));
-                                                ctx.SendToReplicateur(ss, Constantes.RepPriorities.Normal, Constantes.JobTypes.Immediate);
+                                                var instructionscache = new Instructions();
+                                                instructionscache.Add(new InstructionDeleteWithCondition("cachemembre", "no_membre = {0} and prefix = 'splio'", new Field("no_membre", no_membre)));
+                                                instructionscache.Add(new InsInsertMagic("cachemembre", new Field("no_membre", no_membre), new Field("prefix", "splio"), new Field("cle", email)));
+                                                ctx.SendToReplicateur(instructionscache, Constantes.RepPriorities.Normal, Constantes.JobTypes.Immediate);
 
                                             }
-                                            index = 0;
+                                            nberreurweb = 0;
                                         }
                                     }
                                     catch (WebException er)
@@ -485,14 +484,14 @@ namespace lansaVex
                                         // reader moves on to the next row. The tenth failure in a row
                                         // stops the run before the member checkpoint is saved, so the
                                         // members not sent are read again by the next run.
-                                        string tmp = "";
+                                        string json = "";
                                         if (c != null)
                                         {
-                                            tmp = SerializableJSON<SplioUI.Contact>.ToJSON(c);
+                                            json = SerializableJSON<SplioUI.Contact>.ToJSON(c);
                                         }
-                                        ctx.Logs.Error(er, "Exportation client splio : " + tmp);
-                                        index++;
-                                        if (index < 10)
+                                        ctx.Logs.Error(er, "Exportation client splio : " + json);
+                                        nberreurweb++;
+                                        if (nberreurweb < 10)
                                         {
                                             Thread.Sleep(3000);
 
@@ -513,25 +512,25 @@ namespace lansaVex
                                         // kept, so a second holding many members still makes
                                         // progress across runs instead of looping on the same
                                         // rows.
-                                        if (RepCommon.StringSQL.FormatSQLDateTime(execute) != datemembre)
+                                        if (RepCommon.StringSQL.FormatSQLDateTime(datereprise) != datemembre)
                                         {
                                             membre = "1";
                                         }
-                                        ctx.AddLogWarning("client "+RepCommon.StringSQL.FormatSQLDateTime(execute));
+                                        ctx.AddLogWarning("client "+RepCommon.StringSQL.FormatSQLDateTime(datereprise));
                                         ctx.AddLogWarning("client "+datemembre);
 
-                                        ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemembre'", RepCommon.StringSQL.FormatSQLDateTime(execute))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
+                                        ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemembre'", RepCommon.StringSQL.FormatSQLDateTime(datereprise))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                                         ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_membre'", membre)), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                                         throw new finexec();
                                     }
                                     catch (Exception er)
                                     {
-                                        string tmp = "";
+                                        string json = "";
                                         if (c != null)
                                         {
-                                            tmp = SerializableJSON<SplioUI.Contact>.ToJSON(c);
+                                            json = SerializableJSON<SplioUI.Contact>.ToJSON(c);
                                         }
-                                        ctx.Logs.Error(er, er.GetType().ToString() + " Exportation client splio : " + tmp);
+                                        ctx.Logs.Error(er, er.GetType().ToString() + " Exportation client splio : " + json);
                                     }
                                 });
                             }
@@ -539,7 +538,7 @@ namespace lansaVex
                             // member read, or the run start if there were no rows. The member
                             // number goes back to 0, so the next run takes everything later than
                             // that time.
-                            ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemembre'", RepCommon.StringSQL.FormatSQLDateTime(execute))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
+                            ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datemembre'", RepCommon.StringSQL.FormatSQLDateTime(datereprise))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                             ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_membre'", "0")), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                         }
                         catch (finexec)
@@ -550,25 +549,25 @@ namespace lansaVex
                         try
                         {
                             var erreurclient = new HashSet<string>();
-                            execute = DateTime.UtcNow;
-                            tmpdate = RepCommon.StringSQL.FromSQLDateTime(datevente);
+                            datereprise = DateTime.UtcNow;
+                            datedepuis = RepCommon.StringSQL.FromSQLDateTime(datevente);
                             long oldno_ligvte = 0;
                             // The change time of the first row of oldno_ligvte.
-                            DateTime oldexecute = execute;
+                            DateTime olddatereprise = datereprise;
                             SplioUI.Order order = null;
                             string id = null;
-                            int index2 = 2;
+                            int indexcol = 2;
                             // The web error counter lives across rows: the tenth failure in a row
                             // stops the run before the sale checkpoint is saved.
-                            int index = 0;
-                            List<SplioUI.products> dicProduit = new List<SplioUI.products>();
-                            using (var ep = ctx.GetNewConnexion())
+                            int nberreurweb = 0;
+                            List<SplioUI.products> listProduit = new List<SplioUI.products>();
+                            using (var contextread = ctx.GetNewConnexion())
                             {
                                 // Rows are ordered by detail change time and then by sale line, so
                                 // the pair (splio_datevente, splio_ligvte) can resume mid-stream.
                                 // A sale line's detail rows arrive one after another and are
                                 // gathered into a single order.
-                                ep.SQLReader(string.Format(@"SELECT l.no_ligvte, m.mail, ma.code_magasin, d.t_lastmodif, 
+                                contextread.SQLReader(string.Format(@"SELECT l.no_ligvte, m.mail, ma.code_magasin, d.t_lastmodif, 
                                                          l.pvtttc - COALESCE((SELECT SUM(mr.rg) FROM modreg as mr LEFT JOIN reglement as r USING(no_reglement) WHERE mr.no_ligvte = l.no_ligvte and r.type_reg IN('ea', 'ra' )), 0),
                                                          COALESCE((SELECT SUM(tva) FROM detvte as d2 WHERE d2.no_ligvte = l.no_ligvte and d2.tva > 0), 0),
                                                          COALESCE((SELECT SUM(pvt) FROM detvte as d2 WHERE d2.no_ligvte = l.no_ligvte and d2.pvt > 0), 0), 
@@ -581,11 +580,11 @@ namespace lansaVex
                                 LEFT JOIN magasin as ma USING(no_magasin)
                                 LEFT JOIN carte As ca USING(no_carte)
                                 LEFT JOIN membre as m  USING(no_membre)
-                                WHERE m.mail != '' and d.qt_vte > 0 and l.pvtttc > 0 and d.no_article is not null and (date_trunc ('seconds', d.t_lastmodif) > '{0}' or (date_trunc ('seconds', d.t_lastmodif) >= '{0}') and l.no_ligvte >= {1}) ORDER BY  date_trunc ('seconds', d.t_lastmodif), l.no_ligvte", RepCommon.StringSQL.FormatSQLDateTime(tmpdate), ligvte), (data) =>
+                                WHERE m.mail != '' and d.qt_vte > 0 and l.pvtttc > 0 and d.no_article is not null and (date_trunc ('seconds', d.t_lastmodif) > '{0}' or (date_trunc ('seconds', d.t_lastmodif) >= '{0}') and l.no_ligvte >= {1}) ORDER BY  date_trunc ('seconds', d.t_lastmodif), l.no_ligvte", RepCommon.StringSQL.FormatSQLDateTime(datedepuis), ligvte), (data) =>
                                 {
                                     try
                                     {
-                                        execute = data.DataReader.GetDateTime(3);
+                                        datereprise = data.DataReader.GetDateTime(3);
                                         ligvte = data.DataReader.GetString(0);
                                         maxexecution();
                                         // Addresses that are invalid or unknown remotely are
@@ -619,10 +618,10 @@ namespace lansaVex
                                             // sent after the reader ends.
                                             if (order != null)
                                             {
-                                                if (dicProduit.Count > 0)
+                                                if (listProduit.Count > 0)
                                                 {
-                                                    order.products = dicProduit.ToArray();
-                                                    foreach (var p in dicProduit)
+                                                    order.products = listProduit.ToArray();
+                                                    foreach (var p in listProduit)
                                                     {
                                                         // Each product code is looked up remotely at most
                                                         // once per run. A missing product is created with
@@ -648,12 +647,12 @@ namespace lansaVex
                                                     }
                                                     catch (WebException er3)
                                                     {
-                                                        string tmp = "";
+                                                        string json = "";
                                                         if (order != null)
                                                         {
-                                                            tmp = SerializableJSON<SplioUI.Order>.ToJSON(order);
+                                                            json = SerializableJSON<SplioUI.Order>.ToJSON(order);
                                                         }
-                                                        ctx.Logs.Error(er3, er3.GetType().ToString() + " Exportation vente splio : " + tmp);
+                                                        ctx.Logs.Error(er3, er3.GetType().ToString() + " Exportation vente splio : " + json);
                                                         // When the remote side rejects an order because the
                                                         // customer is unknown (its answer is in the
                                                         // exception's message), that address is added to
@@ -671,8 +670,8 @@ namespace lansaVex
 
                                                 order = null;
                                             }
-                                            var reo = splioui.GetOrder(no_ligvte.ToString());
-                                            if (reo == null)
+                                            var existante = splioui.GetOrder(no_ligvte.ToString());
+                                            if (existante == null)
                                             {
                                                 order = new SplioUI.Order();
 
@@ -688,49 +687,49 @@ namespace lansaVex
                                                 // again. Setting order to null makes every detail
                                                 // row of this sale line return early, while
                                                 // oldno_ligvte still advances past it.
-                                                order = reo;
+                                                order = existante;
                                                 id = order.extid;
                                                 order = null;
                                             }
                                             if (order != null)
                                             {
 
-                                                // The order columns start after index 3, so the
-                                                // pre-increments read columns 4 to 8. index2 then
+                                                // The order columns start after nberreurweb 3, so the
+                                                // pre-increments read columns 4 to 8. indexcol then
                                                 // stays at 8, and every detail row reads its product
                                                 // data from column 9 onward. For example, 9 is the
                                                 // code, 10 the quantity and 14 the discount.
-                                                index2 = 3;
+                                                indexcol = 3;
 
 
-                                                Dictionary<string, SplioUI.fields> dfds = new Dictionary<string, SplioUI.fields>();
+                                                Dictionary<string, SplioUI.fields> champs = new Dictionary<string, SplioUI.fields>();
                                                 // The amounts are read as text, and a decimal comma
                                                 // is turned into a dot. For example, "12,50" becomes
                                                 // "12.50".
-                                                AddFields(dfds, "Montant Payé", data.DataReader.GetString(++index2).Replace(',', '.'));
-                                                order.tax_amount = data.DataReader.GetDecimal(++index2);
-                                                AddFields(dfds, "Taxe", data.DataReader.GetString(index2).Replace(',', '.'));
-                                                AddFields(dfds, "Devise", "Euros");
-                                                order.total_price = data.DataReader.GetDecimal(++index2);
+                                                AddFields(champs, "Montant Payé", data.DataReader.GetString(++indexcol).Replace(',', '.'));
+                                                order.tax_amount = data.DataReader.GetDecimal(++indexcol);
+                                                AddFields(champs, "Taxe", data.DataReader.GetString(indexcol).Replace(',', '.'));
+                                                AddFields(champs, "Devise", "Euros");
+                                                order.total_price = data.DataReader.GetDecimal(++indexcol);
                                                 order.shipping_amount = 0;
-                                                order.discount_amount = data.DataReader.GetDecimal(++index2);
+                                                order.discount_amount = data.DataReader.GetDecimal(++indexcol);
 
                                                 order.currency = "EUR";
                                                 order.order_completed = "1";
-                                                order.date_order = RepCommon.StringSQL.FormatSQLDate(data.DataReader.GetDateTime(++index2));
+                                                order.date_order = RepCommon.StringSQL.FormatSQLDate(data.DataReader.GetDateTime(++indexcol));
 
 
                                                 List<SplioUI.fields> newlistf = new List<SplioUI.fields>();
 
-                                                newlistf.AddRange(dfds.Values);
+                                                newlistf.AddRange(champs.Values);
 
                                                 order.fields = newlistf.ToArray();
                                             }
 
 
                                             oldno_ligvte = no_ligvte;
-                                            oldexecute = execute;
-                                            dicProduit.Clear();
+                                            olddatereprise = datereprise;
+                                            listProduit.Clear();
 
                                         }
                                         if (order == null)
@@ -738,39 +737,39 @@ namespace lansaVex
                                             return;
                                         }
 
-                                        SplioUI.products p1 = new SplioUI.products();
+                                        SplioUI.products ligne = new SplioUI.products();
 
-                                        int indexp = index2;
-                                        string tmpp = data.DataReader.GetString(++indexp);
-                                        if (tmpp != null)
+                                        int indexp = indexcol;
+                                        string code = data.DataReader.GetString(++indexp);
+                                        if (code != null)
                                         {
-                                            tmpp = tmpp.Trim();
-                                            p1.extid = tmpp;
-                                            p1.quantity = data.DataReader.GetInt32(++indexp);
-                                            p1.unit_price = data.DataReader.GetDecimal(++indexp);
-                                            p1.tax_amount = data.DataReader.GetDecimal(++indexp);
-                                            p1.total_line_amount = data.DataReader.GetDecimal(++indexp);
-                                            p1.discount_amount = data.DataReader.GetDecimal(++indexp);
-                                            p1.currency = "EUR";
+                                            code = code.Trim();
+                                            ligne.extid = code;
+                                            ligne.quantity = data.DataReader.GetInt32(++indexp);
+                                            ligne.unit_price = data.DataReader.GetDecimal(++indexp);
+                                            ligne.tax_amount = data.DataReader.GetDecimal(++indexp);
+                                            ligne.total_line_amount = data.DataReader.GetDecimal(++indexp);
+                                            ligne.discount_amount = data.DataReader.GetDecimal(++indexp);
+                                            ligne.currency = "EUR";
 
 
-                                            dicProduit.Add(p1);
+                                            listProduit.Add(ligne);
                                         }
-                                        index = 0;
+                                        nberreurweb = 0;
 
 
 
                                     }
                                     catch (WebException er)
                                     {
-                                        string tmp = "";
+                                        string json = "";
                                         if (order != null)
                                         {
-                                            tmp = SerializableJSON<SplioUI.Order>.ToJSON(order);
+                                            json = SerializableJSON<SplioUI.Order>.ToJSON(order);
                                         }
-                                        ctx.Logs.Error(er, "Exportation vente splio : " + tmp);
-                                        index++;
-                                        if (index < 10)
+                                        ctx.Logs.Error(er, "Exportation vente splio : " + json);
+                                        nberreurweb++;
+                                        if (nberreurweb < 10)
                                         {
                                             Thread.Sleep(3000);
 
@@ -793,28 +792,28 @@ namespace lansaVex
                                         // to its first row and the next run reads it again.
                                         if (order != null)
                                         {
-                                            execute = oldexecute;
+                                            datereprise = olddatereprise;
                                             ligvte = oldno_ligvte.ToString();
                                         }
-                                        if (RepCommon.StringSQL.FormatSQLDateTime(execute) != datevente)
+                                        if (RepCommon.StringSQL.FormatSQLDateTime(datereprise) != datevente)
                                         {
                                             ligvte = "1";
                                         }
-                                        ctx.AddLogWarning("Vente "+RepCommon.StringSQL.FormatSQLDateTime(execute));
+                                        ctx.AddLogWarning("Vente "+RepCommon.StringSQL.FormatSQLDateTime(datereprise));
                                         ctx.AddLogWarning("Vente "+datevente);
 
                                         ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_ligvte'", ligvte)), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
-                                        ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datevente'", RepCommon.StringSQL.FormatSQLDateTime(execute))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
+                                        ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datevente'", RepCommon.StringSQL.FormatSQLDateTime(datereprise))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                                         throw new finexec();
                                     }
                                     catch (Exception er)
                                     {
-                                        string tmp = "";
+                                        string json = "";
                                         if (order != null)
                                         {
-                                            tmp = SerializableJSON<SplioUI.Order>.ToJSON(order);
+                                            json = SerializableJSON<SplioUI.Order>.ToJSON(order);
                                         }
-                                        ctx.Logs.Error(er, er.GetType().ToString() + " Exportation vente splio : " + tmp);
+                                        ctx.Logs.Error(er, er.GetType().ToString() + " Exportation vente splio : " + json);
                                     }
                                 });
                                 try
@@ -824,8 +823,8 @@ namespace lansaVex
                                     // other orders.
                                     if (order != null)
                                     {
-                                        order.products = dicProduit.ToArray();
-                                        foreach (var p in dicProduit)
+                                        order.products = listProduit.ToArray();
+                                        foreach (var p in listProduit)
                                         {
                                             if (!codeexiste.Contains(p.extid) && splioui.GetProduct(p.extid) == null)
                                             {
@@ -838,18 +837,18 @@ namespace lansaVex
                                 }
                                 catch (Exception er2)
                                 {
-                                    string tmp = "";
+                                    string json = "";
                                     if (order != null)
                                     {
-                                        tmp = SerializableJSON<SplioUI.Order>.ToJSON(order);
+                                        json = SerializableJSON<SplioUI.Order>.ToJSON(order);
                                     }
-                                    ctx.Logs.Error(er2, er2.GetType().ToString() + " Exportation vente splio : " + tmp);
+                                    ctx.Logs.Error(er2, er2.GetType().ToString() + " Exportation vente splio : " + json);
                                 }
 
                                 // After a full pass, the sale checkpoint is the last detail change
                                 // time read, or the start time if there were no rows. The line
                                 // number returns to 0.
-                                ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datevente'", RepCommon.StringSQL.FormatSQLDateTime(execute))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
+                                ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '{0}' WHERE data_name = 'splio_datevente'", RepCommon.StringSQL.FormatSQLDateTime(datereprise))), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                                 ctx.SendToReplicateur(new InstSQL(string.Format("UPDATE internaldatas SET data_value = '0' WHERE data_name = 'splio_ligvte'", ligvte)), Constantes.RepPriorities.Normal, Constantes.JobTypes.Diffusion);
                             }
                         }
@@ -869,17 +868,17 @@ namespace lansaVex
                     }
                     catch (Exception er)
                     {
-                        var f = er;
-                        while (f.InnerException != null)
+                        var cause = er;
+                        while (cause.InnerException != null)
                         {
-                            if (f.InnerException is finexec)
+                            if (cause.InnerException is finexec)
                             {
                                 ctx.Logs.Info("Spilo time 10mm");
                                 break;
                             }
-                            f = f.InnerException;
+                            cause = cause.InnerException;
                         }
-                        if (f.InnerException == null)
+                        if (cause.InnerException == null)
                         {
                             ctx.Logs.Error(er);
                             OutArgs.IsError = true;
