@@ -11,7 +11,7 @@ namespace evroBex.Files
 namespace evroBex.TablesMetier
 {
     /// <summary>
-    /// Espace de noms importé par MetierDebit.3.cs, qui n'y prend aucun type.
+    /// Espace de noms importé par MetierDebit.ControleEtSauvegarde.cs, qui n'y prend aucun type.
     /// </summary>
     internal static class EspaceTablesMetier
     {

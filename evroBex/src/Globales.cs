@@ -3,9 +3,9 @@
 // MetierDebit.cs déclare un ParamsControl.IParamsValues avec seulement « using TemplateObjet; ».
 global using ParamsControl = TemplateObjet.ParamsControl;
 
-// MetierDebit.2.cs importe les deux espaces QueVeuxTu et emploie TAction seul : c'est celui de la gestion de
+// MetierDebit.Lignes.cs importe les deux espaces QueVeuxTu et emploie TAction seul : c'est celui de la gestion de
 // stock ; QueVeuxTu.TAction désigne toujours celui d'evroBex.
 global using TAction = ralrifen_GestionStock.QueVeuxTu.TAction;
 
-// MetierDebit.6.cs emploie la carte prépayée sans importer ralrifen_Clients, où elle est.
+// MetierDebit.RefEtDetVte.cs emploie la carte prépayée sans importer ralrifen_Clients, où elle est.
 global using MetierCPCarte = ralrifen_Clients.MetierCPCarte;

@@ -1,4 +1,4 @@
-// Espaces de noms que les fichiers métier importent (MetierDebit.8.cs) sans en nommer aucun type :
+// Espaces de noms que les fichiers métier importent (MetierDebit.ModRegEtBons.cs) sans en nommer aucun type :
 // chacun n'existe que par ce type vide.
 namespace RepMetier.MetierTable
 {
