@@ -18,7 +18,7 @@ namespace Daemon
     public partial class Session
     {
         /// <summary>La remise en aveugle en cours de saisie : elle compte les essais faux jusqu'à sa sauvegarde.</summary>
-        private MetierRBAvengle _RemiseAveugle;
+        private MetierRBAveugle _RemiseAveugle;
 
         #region Fond de caisse et remise en banque
         [Commande("journee fondcaisse", "journee fondcaisse [montant | B050=3 P002=5 PC50=4 ...] : fond de caisse proposé et calculé ; avec un montant ou un détail des pièces et billets, le fond saisi")]
@@ -48,7 +48,7 @@ namespace Daemon
             MetierJourneeVente.GestionCaisse caisse = journee.GetGestionCaisse();
             MetierJourneeVente.DonneesRemiseBanque donnees = journee.CalCulRemiseEnBanque(Contexte, caisse, caisse.No_Monnaies);
             s.AppendFormat("Monnaie {0} : fond {1:0.00}, espèces {2:0.00}, frais de caisse {3:0.00}, en caisse {4:0.00}, à remettre (calculé) {5:0.00}",
-                caisse.Monnaies, donnees.FondDeCaisse, donnees.TotalEspece, donnees.TotalFraisDeCaisse, donnees.EspeseEnCaisse, caisse.TotalCalCulRemiseBanque).AppendLine();
+                caisse.Monnaies, donnees.FondDeCaisse, donnees.TotalEspece, donnees.TotalFraisDeCaisse, donnees.EspeceEnCaisse, caisse.TotalCalCulRemiseBanque).AppendLine();
             if (Arguments.Length > 0)
             {
                 decimal ancienne = journee.GetEntVteRemiseEspece(caisse.No_Monnaies);
@@ -62,7 +62,7 @@ namespace Daemon
                 ULog vte = Contexte.Logs.CreateLogOperation("Vte");
                 vte.Propagate = true;
                 MetierJourneeVente.UMsgLogRemiseBanque message = new MetierJourneeVente.UMsgLogRemiseBanque(vte, journee.GetEntVteDateVte(),
-                    journee.GetCodeMagasin() ?? 0, journee.GetEntVteCaisse(), !journee.IsCreation(), remise, ancienne, journee.GetSymboleMonnaire(caisse.No_Monnaies));
+                    journee.GetCodeMagasin() ?? 0, journee.GetEntVteCaisse(), !journee.IsCreation(), remise, ancienne, journee.GetSymboleMonnaie(caisse.No_Monnaies));
                 message.InsertLog();
                 journee.Sauvegarde(Contexte, true);
                 s.AppendLine("Message :" + message);
@@ -122,8 +122,8 @@ namespace Daemon
         {
             MetierJourneeVente journee = JourneeOuverte();
             if (_RemiseAveugle == null)
-                _RemiseAveugle = journee.CreateMetierRBAvengle(Contexte);
-            List<MetierRBAvengle.RemiseAvengle> lignes = _RemiseAveugle.GetRemiseAvengles();
+                _RemiseAveugle = journee.CreateMetierRBAveugle(Contexte);
+            List<MetierRBAveugle.RemiseAveugle> lignes = _RemiseAveugle.GetRemiseAveugles();
             StringBuilder s = new StringBuilder();
             if (Arguments.Length == 0)
             {

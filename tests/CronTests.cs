@@ -9,7 +9,7 @@ namespace Tests
 {
     /// <summary>
     /// evroBex's scheduled tasks through `cron <task> [args.xml]` (J2, J3, J4) and `archive verifier` (J5), then the
-    /// codes of MetierGrandTotalPeriode.CalulGrandTotalPeriode.
+    /// codes of MetierGrandTotalPeriode.CalculGrandTotalPeriode.
     /// </summary>
     public class CronTests
     {
@@ -166,27 +166,27 @@ INSERT INTO detvte (no_detvte, no_ligvte, code, qt_vte, pv, pvt, pvtttc, taxe1) 
         }
 
         [Fact]
-        public void CodesDeCalulGrandTotalPeriode()
+        public void CodesDeCalculGrandTotalPeriode()
         {
             using (BaseDeTest b = new BaseDeTest())
             {
                 b.Sql(Magasins);
                 var ctx = b.Session.Contexte;
                 // 4: the month is not over by five days.
-                Assert.Equal(4, MetierGrandTotalPeriode.CalulGrandTotalPeriode(ctx, DateTime.Today, true));
+                Assert.Equal(4, MetierGrandTotalPeriode.CalculGrandTotalPeriode(ctx, DateTime.Today, true));
                 // 10: the month is terminer.
                 b.Sql($"INSERT INTO grandtotalperiode (no_grandtotalperiode, code_grandtotalperiode, gtp, signature, terminer) VALUES (16385, {Mois.AddMonths(-8):yyyyMM}1, 10, 'x', true)");
-                Assert.Equal(10, MetierGrandTotalPeriode.CalulGrandTotalPeriode(ctx, Mois.AddMonths(-8), true));
+                Assert.Equal(10, MetierGrandTotalPeriode.CalculGrandTotalPeriode(ctx, Mois.AddMonths(-8), true));
                 // 11: the previous month has a row without signature.
                 b.Sql($"INSERT INTO grandtotalperiode (no_grandtotalperiode, code_grandtotalperiode, gtp) VALUES (32769, {Mois.AddMonths(-6):yyyyMM}1, 10)");
-                Assert.Equal(11, MetierGrandTotalPeriode.CalulGrandTotalPeriode(ctx, Mois.AddMonths(-5), true));
+                Assert.Equal(11, MetierGrandTotalPeriode.CalculGrandTotalPeriode(ctx, Mois.AddMonths(-5), true));
                 // 3: a day still open that cannot be closed (the daily total before it is not terminer).
                 b.Sql($"INSERT INTO grandtotal (no_grandtotal, code_grandtotal, gtp, terminer) VALUES (16385, {Mois.AddMonths(-4):yyyyMMdd}1, 10, false)");
                 Journee(b, 16385, Mois.AddMonths(-3), 10);
-                Assert.Equal(3, MetierGrandTotalPeriode.CalulGrandTotalPeriode(ctx, Mois.AddMonths(-3), true));
+                Assert.Equal(3, MetierGrandTotalPeriode.CalculGrandTotalPeriode(ctx, Mois.AddMonths(-3), true));
                 Assert.Equal(0L, b.Sql("SELECT count(*) FROM entvte WHERE cloture"));
                 // 0 unsigned: the row written without signature, archive or date limit.
-                Assert.Equal(0, MetierGrandTotalPeriode.CalulGrandTotalPeriode(ctx, Mois.AddMonths(-7), false));
+                Assert.Equal(0, MetierGrandTotalPeriode.CalculGrandTotalPeriode(ctx, Mois.AddMonths(-7), false));
                 Assert.Equal("0 0 false", b.Sql($"SELECT gt || ' ' || gtp || ' ' || (signature IS NOT NULL) FROM grandtotalperiode WHERE code_grandtotalperiode = {Mois.AddMonths(-7):yyyyMM}1"));
                 Assert.Null(b.Sql("SELECT valeur FROM parametre WHERE nom = 'LimitDate'"));
             }

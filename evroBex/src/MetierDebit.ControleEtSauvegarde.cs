@@ -691,11 +691,11 @@ namespace evroBex {
                 TotalAlimentaireEtUtile += ADetVte.TVA;
             }
             if (_ParamsValues.LocalComportement.OptionVente.DetaxeSup)
-                TotalAlimentaireEtUtile = _DeviceSup(TotalAlimentaireEtUtile);
+                TotalAlimentaireEtUtile = _DeviseSup(TotalAlimentaireEtUtile);
             return TotalAlimentaireEtUtile;
         }
 
-        private Decimal _DeviceSup(Decimal ValeurDevise)
+        private Decimal _DeviseSup(Decimal ValeurDevise)
         {
             // This rounds up to the next whole unit when there is any fraction: 12.01 gives 13 and
             // 12.00 stays 12. Because it truncates toward zero, a negative value goes toward zero:
@@ -743,7 +743,7 @@ namespace evroBex {
             }
         }
 
-        private void AnnuleBonnusCarte()
+        private void AnnuleBonusCarte()
         {
             CompteurAZero();
             ModReg Am = RechercherRemise(ComportementReglement.RemFid);

@@ -116,7 +116,7 @@ namespace evroBex
 				// any bonus already on the ticket is cancelled.
 				if (!MetierDebit.IsCarte() || !MetierDebit.MetierCarteClient.MiseAJourDate(MetierDebit._MetierJourneeVente.GetEntVteNoMagasin(), MetierDebit._MetierJourneeVente.GetEntVteDateVte()))
 				{
-					MetierDebit.AnnuleBonnusCarte();
+					MetierDebit.AnnuleBonusCarte();
 					return;
 				}
 				MetierCarteClient metierCarteClient = MetierDebit.MetierCarteClient;
@@ -182,7 +182,7 @@ namespace evroBex
 						break;
 					}
 					default:
-						MetierDebit.AnnuleBonnusCarte();
+						MetierDebit.AnnuleBonusCarte();
 						break;
 					}
 					decimal montant = 0m;
@@ -431,10 +431,10 @@ namespace evroBex
 						case Declancheur.Ninja:
 						case Declancheur.VenteCompteurReset:
 						case Declancheur.Bon:
-							MetierDebit.AnnuleBonnusCarte();
+							MetierDebit.AnnuleBonusCarte();
 							break;
 						default:
-							MetierDebit.AnnuleBonnusCarte();
+							MetierDebit.AnnuleBonusCarte();
 							MetierDebit.N_Article = qteDeb;
 							MetierDebit.Vente = montantDeb;
 							MetierDebit.MontantCadeaux = montantCadeaux;
@@ -494,7 +494,7 @@ namespace evroBex
 						break;
 					}
 					default:
-						MetierDebit.AnnuleBonnusCarte();
+						MetierDebit.AnnuleBonusCarte();
 						break;
 					}
 					if (idxpallier2 != -1)
@@ -563,7 +563,7 @@ namespace evroBex
 						case Declancheur.Ninja:
 						case Declancheur.VenteCompteurReset:
 						case Declancheur.Bon:
-							MetierDebit.AnnuleBonnusCarte();
+							MetierDebit.AnnuleBonusCarte();
 							break;
 						default:
 							MetierDebit.N_Article = qteDeb;
@@ -717,7 +717,7 @@ namespace evroBex
 						MetierDebit.CompteurAZero();
 						break;
 					}
-					MetierDebit.AnnuleBonnusCarte();
+					MetierDebit.AnnuleBonusCarte();
 					break;
 				}
 				}

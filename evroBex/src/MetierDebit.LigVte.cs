@@ -170,12 +170,12 @@ namespace evroBex
             }
         }
 
-        public void Filetrage(ContexteMetier ContexteMetier, DetVte DetVte)
+        public void Filtrage(ContexteMetier ContexteMetier, DetVte DetVte)
         {
             List<DetVte> ListVte = new List<DetVte>();
             ListVte.Add(DetVte);
 
-            Filetrage(ContexteMetier, ListVte);
+            Filtrage(ContexteMetier, ListVte);
         }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace evroBex
         /// date for this shop and date and its filter option is on. Lines with an unknown code are
         /// marked unknown.
         /// </summary>
-        public void Filetrage(ContexteMetier ContexteMetier, List<DetVte> ListVte)
+        public void Filtrage(ContexteMetier ContexteMetier, List<DetVte> ListVte)
         {
             if (this.IsCarte())
             {
@@ -612,7 +612,7 @@ namespace evroBex
         {
             if (this._MetierCarteClient != null)
             {
-                this.Filetrage(ContexteMetier, this.GetDetVtes());
+                this.Filtrage(ContexteMetier, this.GetDetVtes());
             }
             
             this.CloneNew();

@@ -420,7 +420,7 @@ namespace evroBex
             ligvte["pvsauto"] = Decimal.Zero;
 			// The line's price is read from the article after this call, so a PV passed as an
 			// argument replaces it further down.
-			Filetrage(ContexteMetier, detVte);
+			Filtrage(ContexteMetier, detVte);
             if (no_article != null)
             {
                 ligvte.GetTable("article").Read(ContexteMetier,
@@ -701,7 +701,7 @@ namespace evroBex
 
             detvte._AffecteLibelleProduit(ContexteMetier);
             ValidePromo(false);
-			Filetrage(ContexteMetier, detvte);
+			Filtrage(ContexteMetier, detvte);
 
             return detvte;
         }

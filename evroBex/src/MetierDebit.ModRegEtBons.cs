@@ -34,12 +34,12 @@ namespace evroBex
 			/// <summary>
 			/// The stored label is a format string whose {0} becomes the second currency name.
 			/// </summary>
-			private string _LibelleCourtReg { get { return string.Format(((string)_ModReg.GetTable("rev_reglement")["libellecourt"]).Style(), _MetierDebit._MetierJourneeVente.GetSecondeNomMonnaire()); } }
-			private string _LibelleLongReg { get { return string.Format(((string)_ModReg.GetTable("rev_reglement")["libelle"]).Style(), _MetierDebit._MetierJourneeVente.GetSecondeNomMonnaire()); } }
+			private string _LibelleCourtReg { get { return string.Format(((string)_ModReg.GetTable("rev_reglement")["libellecourt"]).Style(), _MetierDebit._MetierJourneeVente.GetSecondeNomMonnaie()); } }
+			private string _LibelleLongReg { get { return string.Format(((string)_ModReg.GetTable("rev_reglement")["libelle"]).Style(), _MetierDebit._MetierJourneeVente.GetSecondeNomMonnaie()); } }
 			/// <summary>
 			/// Falls back to the second currency name when no currency label is stored.
 			/// </summary>
-			public string LibelleDevise { get { return string.Format((string)_ModReg.GetTable("rev_reglement")["libelledevise"] == null ? _MetierDebit._MetierJourneeVente.GetSecondeNomMonnaire() : (string)_ModReg.GetTable("rev_reglement")["libelledevise"]); } }
+			public string LibelleDevise { get { return string.Format((string)_ModReg.GetTable("rev_reglement")["libelledevise"] == null ? _MetierDebit._MetierJourneeVente.GetSecondeNomMonnaie() : (string)_ModReg.GetTable("rev_reglement")["libelledevise"]); } }
 			public string LibelleCourtReg { get { return Type_Reg + "-" + _LibelleCourtReg; } }
 			public string LibelleLongReg { get { return Type_Reg + "-" + _LibelleLongReg; } }
 			public object[] DataReg
@@ -224,7 +224,7 @@ namespace evroBex
 					if (LocalComportement.OptionVente.DeviseSup)
 					{
 						ValeurDevise = this._MontantSup(ValeurDevise);
-						if (Math.Round((decimal)Montant, Parametre.CurrentUser.Params.Comportement.TailleDecimal) != Math.Round(_MetierDebit._DeviceSup(this.DeviseVerMonMag((decimal)Montant)), LocalComportement.TailleDecimal))
+						if (Math.Round((decimal)Montant, Parametre.CurrentUser.Params.Comportement.TailleDecimal) != Math.Round(_MetierDebit._DeviseSup(this.DeviseVerMonMag((decimal)Montant)), LocalComportement.TailleDecimal))
 							Rg = this.DeviseVerMonMag((decimal)Montant);
 						else
 							Rg = total;

@@ -1204,7 +1204,7 @@ namespace evroBex
         /// Soldes rouge le total des rg de la modreg qui utilise la comportement rs = remise caisse
         /// Mais pas celle des bons R qui sont en P100
         /// </summary>
-        public decimal RechercherRemiseSansRremiseP100(ModReg SansLui = null)
+        public decimal RechercherRemiseSansRemiseP100(ModReg SansLui = null)
         {
             decimal vTotal = 0;
             var vRegs = GetModRegs();

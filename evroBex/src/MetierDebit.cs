@@ -55,19 +55,19 @@ namespace evroBex
             TOptionChAuto ChAutoOption = this._MetierJourneeVente._MetierParamCHAuto.OptionChAuto;
             if(ChAutoOption.TypeChAuto != TypeChAuto.Aucun)
             {
-                decimal RemiseTikcet = RechercherRemise();
-                ModReg RTikcetFid = RechercherRemise(ComportementReglement.Fidelite);
+                decimal RemiseTicket = RechercherRemise();
+                ModReg RTicketFid = RechercherRemise(ComportementReglement.Fidelite);
                 // An invalid loyalty payment is treated as absent, so it does not block the
                 // voucher.
-                if(RTikcetFid != null && !RTikcetFid.TagValide)
+                if(RTicketFid != null && !RTicketFid.TagValide)
                 {
-                    RTikcetFid = null;
+                    RTicketFid = null;
                 }
                 // The voucher is skipped when SansRemise is set and the ticket has a discount, or
                 // when SansFidelite is set and a valid loyalty payment exists.
-                if (!ChAutoOption.SansRemise || RemiseTikcet == 0)
+                if (!ChAutoOption.SansRemise || RemiseTicket == 0)
                 {
-                    if (!ChAutoOption.SansFidelite || RTikcetFid == null)
+                    if (!ChAutoOption.SansFidelite || RTicketFid == null)
                     {
                         System.Collections.Generic.HashSet<long> HashFam = new System.Collections.Generic.HashSet<long>();
                         System.Collections.Generic.HashSet<long> HashCrit = new System.Collections.Generic.HashSet<long>();
@@ -567,7 +567,7 @@ namespace evroBex
                                 // TotalAvantCalcul also takes out discounts other than percentage
                                 // ones, while TotalDivisible does not. GetMontant lowers
                                 // TotalDivisible as each voucher takes its share.
-                                decimal TotalAvantCalcul = this.GetTotalDetail() - GetTotalRegNegatif(modreg) - RechercherRemiseSansRremiseP100();
+                                decimal TotalAvantCalcul = this.GetTotalDetail() - GetTotalRegNegatif(modreg) - RechercherRemiseSansRemiseP100();
                                 decimal TotalDivisible = this.GetTotalDetail() - GetTotalRegNegatif(modreg);
                                 decimal TotalRestant = TotalDivisible;
                                 foreach (KeyValuePair<ModReg, MetierBon> item in Listbon)
@@ -711,7 +711,7 @@ namespace evroBex
                         this._LigVte["no_carte"] = _MetierCarteClient.GetCarteClientNoCarte();
                         SetLigVteCodePostal(MetierCarteClient.GetMembreCodePostal());
                         // Ticket lines are filtered again for the new client.
-                        this.Filetrage(ContexteMetier, this.GetDetVtes());
+                        this.Filtrage(ContexteMetier, this.GetDetVtes());
                     }
                     else
                     {
@@ -922,7 +922,7 @@ namespace evroBex
         /// Get total montant bon cadeaux utilisés.
         /// </summary>
         /// <returns>Total montant bon cadeaux utilisés en décimal.</returns>
-        public decimal GetTotalMontanBonCadeaux()
+        public decimal GetTotalMontantBonCadeaux()
         {
             decimal MontantBonCadeaux = 0;
             MetierDebit.ModReg bonCadeaux = this.RechercherReg(ComportementReglement.Cadeaux);

@@ -36,10 +36,10 @@ namespace evroBex
         /// Returns 0 when the month was written, 3 when a day cannot be closed, 4 when it is too
         /// early, 10 when already closed, 11 when the previous month is not closed.
         /// </summary>
-        public static int CalulGrandTotalPeriode(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
+        public static int CalculGrandTotalPeriode(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
         {
             var generation = new GenerationArchive();
-            return generation.CalulGrandTotalPeriode(ContexteMetier, DateTraitement, Signe);
+            return generation.CalculGrandTotalPeriode(ContexteMetier, DateTraitement, Signe);
         }
 
         public static bool VerificationGrandTotalPeriode(string NameFile)
@@ -94,7 +94,7 @@ namespace evroBex
                 for (DateTime? date = _date_globale; date < datelimite; date = date == null ? date : date.Value.AddMonths(1))
                 {
                     ctx.Logs.Info("Traitement du {0:yyyyMM}", date.Value);
-                    switch (CalulGrandTotalPeriode(ctx, date.Value, true))
+                    switch (CalculGrandTotalPeriode(ctx, date.Value, true))
                     {
                         case 3:
                             ctx.Logs.Warning(LoadPack.StringFormat("3 : Il n'est pas possible de clôturer le mois de : {0:yyyyMM}", date.Value));
@@ -142,7 +142,7 @@ namespace evroBex
             public GenerationArchive()
             { }
 
-            public int CalulGrandTotalPeriode(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
+            public int CalculGrandTotalPeriode(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
             {
                 List<RepGestionBase.Replication.Field> fie_magic = new List<RepGestionBase.Replication.Field>();
 

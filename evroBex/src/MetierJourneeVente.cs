@@ -107,25 +107,25 @@ namespace evroBex
             }
         }
 
-        public class UMsgFinJournnee : UMsgLogEntVte
+        public class UMsgFinJournee : UMsgLogEntVte
         {
-            public UMsgFinJournnee(ULog Logs) : base(Logs) { }
-            public UMsgFinJournnee(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Nofication) : base(Logs, Date, CodeMagasin, Caisse, Nofication) { }
+            public UMsgFinJournee(ULog Logs) : base(Logs) { }
+            public UMsgFinJournee(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Modification) : base(Logs, Date, CodeMagasin, Caisse, Modification) { }
 
         }
-        public class UMsgLogRemiseBanque : UMsgFinJournnee
+        public class UMsgLogRemiseBanque : UMsgFinJournee
         {
             public decimal NewRemiseBanque;
             public decimal OldRemiseBanque;
-            public String SymboleMonnaire;
+            public String SymboleMonnaie;
 
             public UMsgLogRemiseBanque(ULog Logs) : base(Logs) { }
-            public UMsgLogRemiseBanque(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Nofication, decimal NewRemiseBanque, decimal OldRemiseBanque, String SymboleMonnaire)
-                : base(Logs, Date, CodeMagasin, Caisse, Nofication)
+            public UMsgLogRemiseBanque(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Modification, decimal NewRemiseBanque, decimal OldRemiseBanque, String SymboleMonnaie)
+                : base(Logs, Date, CodeMagasin, Caisse, Modification)
             {
                 this.NewRemiseBanque = NewRemiseBanque;
                 this.OldRemiseBanque = OldRemiseBanque;
-                this.SymboleMonnaire = SymboleMonnaire;
+                this.SymboleMonnaie = SymboleMonnaie;
             }
             protected override void GenerationString()
             {
@@ -135,7 +135,7 @@ namespace evroBex
                 // is left untouched. The currency symbol is shown in upper case, with no thousands
                 // separator.
                 System.Globalization.NumberFormatInfo numberFormatInfo = (System.Globalization.NumberFormatInfo)LoadResources.LoadPack.CurrentCulture.NumberFormat.Clone();
-                numberFormatInfo.CurrencySymbol = String.Format("{0}", SymboleMonnaire.ToUpper());
+                numberFormatInfo.CurrencySymbol = String.Format("{0}", SymboleMonnaie.ToUpper());
                 numberFormatInfo.CurrencyGroupSeparator = "";
 
                 _Log.Append(" ");
@@ -152,26 +152,26 @@ namespace evroBex
                 }
             }
         }
-        public class UMsgLogFondCaisse : UMsgFinJournnee
+        public class UMsgLogFondCaisse : UMsgFinJournee
         {
             public decimal NewFondCaisse;
             public decimal OldFondCaisse;
-            public String SymboleMonnaire;
+            public String SymboleMonnaie;
 
             public UMsgLogFondCaisse(ULog Logs) : base(Logs) { }
-            public UMsgLogFondCaisse(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Nofication, decimal NewFondCaisse, decimal OldFondCaisse, String SymboleMonnaire)
-                : base(Logs, Date, CodeMagasin, Caisse, Nofication)
+            public UMsgLogFondCaisse(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Modification, decimal NewFondCaisse, decimal OldFondCaisse, String SymboleMonnaie)
+                : base(Logs, Date, CodeMagasin, Caisse, Modification)
             {
                 this.NewFondCaisse = NewFondCaisse;
                 this.OldFondCaisse = OldFondCaisse;
-                this.SymboleMonnaire = SymboleMonnaire;
+                this.SymboleMonnaie = SymboleMonnaie;
             }
             protected override void GenerationString()
             {
                 base.GenerationString();
 
                 System.Globalization.NumberFormatInfo numberFormatInfo = (System.Globalization.NumberFormatInfo)LoadResources.LoadPack.CurrentCulture.NumberFormat.Clone();
-                numberFormatInfo.CurrencySymbol = String.Format("{0}", SymboleMonnaire.ToUpper());
+                numberFormatInfo.CurrencySymbol = String.Format("{0}", SymboleMonnaie.ToUpper());
                 numberFormatInfo.CurrencyGroupSeparator = "";
 
                 _Log.Append(" ");
@@ -187,20 +187,20 @@ namespace evroBex
             }
         }
 
-        public class UMsgLogEnAveugle : UMsgFinJournnee
+        public class UMsgLogEnAveugle : UMsgFinJournee
         {
             public decimal NewRemiseBanque;
             public decimal OldRemiseBanque;
-            public String SymboleMonnaire;
+            public String SymboleMonnaie;
             public String Reglement;
 
             public UMsgLogEnAveugle(ULog Logs) : base(Logs) { }
-            public UMsgLogEnAveugle(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Nofication, decimal NewRemiseBanque, decimal OldRemiseBanque, String SymboleMonnaire, string Reglement)
-                : base(Logs, Date, CodeMagasin, Caisse, Nofication)
+            public UMsgLogEnAveugle(ULog Logs, DateTime Date, int CodeMagasin, int Caisse, bool Modification, decimal NewRemiseBanque, decimal OldRemiseBanque, String SymboleMonnaie, string Reglement)
+                : base(Logs, Date, CodeMagasin, Caisse, Modification)
             {
                 this.NewRemiseBanque = NewRemiseBanque;
                 this.OldRemiseBanque = OldRemiseBanque;
-                this.SymboleMonnaire = SymboleMonnaire;
+                this.SymboleMonnaie = SymboleMonnaie;
                 this.Reglement = Reglement;
             }
             protected override void GenerationString()
@@ -208,7 +208,7 @@ namespace evroBex
                 base.GenerationString();
 
                 System.Globalization.NumberFormatInfo numberFormatInfo = (System.Globalization.NumberFormatInfo)LoadResources.LoadPack.CurrentCulture.NumberFormat.Clone();
-                numberFormatInfo.CurrencySymbol = String.Format("{0}", SymboleMonnaire.ToUpper());
+                numberFormatInfo.CurrencySymbol = String.Format("{0}", SymboleMonnaie.ToUpper());
                 numberFormatInfo.CurrencyGroupSeparator = "";
 
                 _Log.Append(" ");
@@ -223,13 +223,13 @@ namespace evroBex
                 }
             }
         }
-        public class UMsgLogErreurEnAveugle : UMsgFinJournnee
+        public class UMsgLogErreurEnAveugle : UMsgFinJournee
         {
             public int Cpt;
 
             public UMsgLogErreurEnAveugle(ULog Log) : base(Log) { }
-            public UMsgLogErreurEnAveugle(ULog Log, DateTime Date, int CodeMagasin, int Caisse, bool Nofication, int Cpt)
-                : base(Log, Date, CodeMagasin, Caisse, Nofication)
+            public UMsgLogErreurEnAveugle(ULog Log, DateTime Date, int CodeMagasin, int Caisse, bool Modification, int Cpt)
+                : base(Log, Date, CodeMagasin, Caisse, Modification)
             {
                 this.Cpt = Cpt;
             }
@@ -1411,7 +1411,7 @@ namespace evroBex
             AddGestionCaisse((long)no_monnaies, null, RemiseEspece);
         }
 
-        public MagicNumber AddGestionCaisse(long No_Monnaies, decimal? FondCaisse = null, decimal? RemiseEspece = null, DetailMonnaies DetailFondCaisse = null, DetailMonnaies DetailRemiseEspece = null, decimal? TotalCulcul = null)
+        public MagicNumber AddGestionCaisse(long No_Monnaies, decimal? FondCaisse = null, decimal? RemiseEspece = null, DetailMonnaies DetailFondCaisse = null, DetailMonnaies DetailRemiseEspece = null, decimal? TotalCalcul = null)
         {
             TClassTables data = _EntVte.GetTables("gestioncaisse");
             // The row for a currency is updated in place, or created if missing. A null argument
@@ -1438,9 +1438,9 @@ namespace evroBex
                     _DicGestionCaisse[No_Monnaies]["detailre"] = DetailRemiseEspece.ToXml();
                     _DicGestionCaisse[No_Monnaies]["tempsdetailre"] = DetailRemiseEspece;
                 }
-                if (TotalCulcul != null)
+                if (TotalCalcul != null)
                 {
-                    _DicGestionCaisse[No_Monnaies]["totalculcul"] = TotalCulcul;
+                    _DicGestionCaisse[No_Monnaies]["totalculcul"] = TotalCalcul;
                 }
                 return _DicGestionCaisse[No_Monnaies].MagicNumber;
             }
@@ -1467,9 +1467,9 @@ namespace evroBex
                 {
                     _DicGestionCaisse[No_Monnaies]["detailre"] = DetailRemiseEspece.ToXml();
                 }
-                if (TotalCulcul != null)
+                if (TotalCalcul != null)
                 {
-                    _DicGestionCaisse[No_Monnaies]["totalculcul"] = TotalCulcul;
+                    _DicGestionCaisse[No_Monnaies]["totalculcul"] = TotalCalcul;
                 }
                 return TClassTable.MagicNumber;
             }
@@ -1777,7 +1777,7 @@ namespace evroBex
 
             public readonly decimal TotalFraisDeCaisse;
 
-            public decimal EspeseEnCaisse { get { return FondDeCaisse + TotalEspece - TotalFraisDeCaisse; } }
+            public decimal EspeceEnCaisse { get { return FondDeCaisse + TotalEspece - TotalFraisDeCaisse; } }
 
             internal DonneesRemiseBanque(long No_Monnaies, decimal FondDeCaisse, decimal TotalEspece, decimal TotalFraisDeCaisse)
             {
@@ -1793,7 +1793,7 @@ namespace evroBex
                 // Cash in the drawer is the float plus cash minus expenses. The new float is what
                 // remains after the deposit, never below 0. For example, 100 + 500 - 20 = 580, and
                 // a deposit of 600 leaves a float of 0.
-                decimal NewFondDeCaisse = EspeseEnCaisse - RemiseBanque;
+                decimal NewFondDeCaisse = EspeceEnCaisse - RemiseBanque;
                 if (NewFondDeCaisse < 0)
                     NewFondDeCaisse = 0;
                 return NewFondDeCaisse;
@@ -2039,11 +2039,11 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             return new DonneesRemiseBanque((long)No_Monnaies, GestionCaisseMonnaies.FondCaisse, totalespece, totalfraisdecaisse);
         }
 
-        public MetierRBAvengle CreateMetierRBAvengle(ContexteMetier ContextMetier)
+        public MetierRBAveugle CreateMetierRBAveugle(ContexteMetier ContextMetier)
         {
-            MetierRBAvengle MetierRBAvengle = new MetierRBAvengle();
-            MetierRBAvengle.LoadRBAvengle(ContextMetier, this);
-            return MetierRBAvengle;
+            MetierRBAveugle MetierRBAveugle = new MetierRBAveugle();
+            MetierRBAveugle.LoadRBAveugle(ContextMetier, this);
+            return MetierRBAveugle;
         }
 
         #endregion
@@ -2223,7 +2223,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             return dicnommagasins;
         }
 
-        public String GetNomMonnaire()
+        public String GetNomMonnaie()
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
@@ -2233,7 +2233,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             }
             return LoadPack.Translate("Inconnue");
         }
-        public String GetSymboleMonnaire()
+        public String GetSymboleMonnaie()
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
@@ -2241,7 +2241,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             }
             return "?";
         }
-        public String GetSymboleMonnaire(long? No_Monnaies)
+        public String GetSymboleMonnaie(long? No_Monnaies)
         {
             if (No_Monnaies != null && _DicMonnaies.ContainsKey((long)No_Monnaies))
             {
@@ -2257,7 +2257,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             }
             else return null;
         }
-        public String GetSecondeSymboleMonnaire()
+        public String GetSecondeSymboleMonnaie()
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
@@ -2269,7 +2269,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             }
             return "?";
         }
-        public String GetSecondeNomMonnaire()
+        public String GetSecondeNomMonnaie()
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
@@ -2294,7 +2294,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
         {
             System.Globalization.NumberFormatInfo numberFormatInfo = (System.Globalization.NumberFormatInfo)LoadPack.CurrentCulture.NumberFormat.Clone();
             if (No_Monnaies == null)
-                numberFormatInfo.CurrencySymbol = GetSymboleMonnaire().Trim();
+                numberFormatInfo.CurrencySymbol = GetSymboleMonnaie().Trim();
             else
                 numberFormatInfo.CurrencySymbol = _DicMonnaies[(long)No_Monnaies].Symbole.Trim();
             // The decimal count follows the local setting, with a space as the thousands
@@ -2324,7 +2324,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
         #endregion
 
         #region Debit pause
-        public static void DeconnexteDebitAll()
+        public static void DeconnecteDebitAll()
         {
             if (_DicIDDebitPause.Count != 0)
             {
@@ -2338,7 +2338,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             }
         }
 
-        public static void ReConnexteDebitAll()
+        public static void ReconnecteDebitAll()
         {
             if (_DicIDDebitPause.Count != 0)
             {

@@ -9,7 +9,7 @@ using System.Text;
 using TemplateObjet.API;
 
 namespace evroBex {
-    public class MetierRBAvengle : CMetier {
+    public class MetierRBAveugle : CMetier {
 
         public List<string> LogImpression { get { return logDouble; } }
 
@@ -23,23 +23,23 @@ namespace evroBex {
         private int _Cpt;
         private int _CptRest;
 
-        internal MetierRBAvengle() {
+        internal MetierRBAveugle() {
 
             SegmentationMagasin = true;
 
             EvAvantSauvegarde += (sender, e) => {
-                foreach (var remiseAvengle in GetRemiseAvengles()) {
-                    if (remiseAvengle.IsEspece()) {
+                foreach (var remiseAveugle in GetRemiseAveugles()) {
+                    if (remiseAveugle.IsEspece()) {
                         bool exist = false;
                         // A payment with no currency of its own is taken as the day's main
                         // currency, so it matches that currency's drawer row.
-                        var numonnaie = remiseAvengle.No_Monnaies ?? _MetierJourneeVente.GetNoMonnaies();
+                        var numonnaie = remiseAveugle.No_Monnaies ?? _MetierJourneeVente.GetNoMonnaies();
                         foreach (TClassTable caisse in _GestionCaisse) {
                             var noMonnaie = (long?)caisse["no_monnaies"];
                             // Each currency has at most one drawer row; the first match is updated
                             // and the search stops.
                             if (noMonnaie == numonnaie) {
-                                caisse["remiseespece"] = remiseAvengle.Montant;
+                                caisse["remiseespece"] = remiseAveugle.Montant;
                                 exist = true;
                                 break;
                             }
@@ -49,7 +49,7 @@ namespace evroBex {
                         if (!exist) {
                             var newCaisse = _GestionCaisse.AddNewClassTable();
                             newCaisse["no_monnaies"] = numonnaie;
-                            newCaisse["remiseespece"] = remiseAvengle.Montant;
+                            newCaisse["remiseespece"] = remiseAveugle.Montant;
                             newCaisse["fondcaisse"] = 0m;
                             newCaisse["no_entvte"] = _MetierJourneeVente.GetEntVteNoEntVte();
                         }
@@ -70,19 +70,19 @@ namespace evroBex {
                         arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Nombre d'erreur de saisie de remise en banque : {0}", _Cpt));
                     }
 
-                    foreach (var remiseAvengle in GetRemiseAvengles()) {
-                        var nfi = _MetierJourneeVente.GetNumberFormatInfo(remiseAvengle.No_Monnaies);
+                    foreach (var remiseAveugle in GetRemiseAveugles()) {
+                        var nfi = _MetierJourneeVente.GetNumberFormatInfo(remiseAveugle.No_Monnaies);
                         // A previous value means the line was already stored and is being changed;
                         // otherwise it is a first entry.
-                        if (remiseAvengle.OldMontant != null) {
+                        if (remiseAveugle.OldMontant != null) {
                             arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Changement de la remise en banque du règlement {2} de {0} vers {1}",
-                            String.Format(nfi, "{0:c}", remiseAvengle.OldMontant),
-                            String.Format(nfi, "{0:c}", remiseAvengle.Montant),
-                            FormatString.Style(remiseAvengle.Libelle)));
+                            String.Format(nfi, "{0:c}", remiseAveugle.OldMontant),
+                            String.Format(nfi, "{0:c}", remiseAveugle.Montant),
+                            FormatString.Style(remiseAveugle.Libelle)));
                         } else {
                             arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Remise en banque du règlement {1} définie à : {0}",
-                            String.Format(nfi, "{0:c}", remiseAvengle.Montant),
-                            FormatString.Style(remiseAvengle.Libelle)));
+                            String.Format(nfi, "{0:c}", remiseAveugle.Montant),
+                            FormatString.Style(remiseAveugle.Libelle)));
                         }
                     };
                 }
@@ -107,7 +107,7 @@ namespace evroBex {
         [ErreurAttribut(" 1 : Tous les montant ne sont pas correctement saisie")]
         public override List<int> ListCheckData(ContexteMetier ContexteMetier) {
             var result = new List<int>();
-            foreach (var data in GetRemiseAvengles()) {
+            foreach (var data in GetRemiseAveugles()) {
                 if (!data.IsCorrecte()) {
                     // A wrong entry is counted only while one more error would stay under the
                     // ErreurAveugle limit; once the limit is reached no error code is returned, so
@@ -140,7 +140,7 @@ namespace evroBex {
             };
         }
 
-        internal void LoadRBAvengle(ContexteMetier contextMetier, MetierJourneeVente MetierJourneeVente) {
+        internal void LoadRBAveugle(ContexteMetier contextMetier, MetierJourneeVente MetierJourneeVente) {
             // Reloading starts a fresh attempt count for this sales day.
             _Cpt = 0;
             _MetierJourneeVente = MetierJourneeVente;
@@ -160,32 +160,32 @@ FULL JOIN remiseaveugle AS ra ON(ra.no_reglement = r.no_reglement AND ra.no_entv
             }
             contextMetier.SQLReader(String.Format(sql, _MetierJourneeVente.GetEntVteNoEntVte()),
             (data) => {
-                TClassTable remiseAvengle = _RemiseAveugle.AddNewClassTable();
-                remiseAvengle["no_reglement"] = data.DataReader.GetInt64(0);
-                remiseAvengle["no_entvte"] = _MetierJourneeVente.GetEntVteNoEntVte();
+                TClassTable remiseAveugle = _RemiseAveugle.AddNewClassTable();
+                remiseAveugle["no_reglement"] = data.DataReader.GetInt64(0);
+                remiseAveugle["no_entvte"] = _MetierJourneeVente.GetEntVteNoEntVte();
                 // With no stored deposit the entered amount starts at zero and the line stays new,
                 // so the save inserts it; a stored one is marked as read so only changes are
                 // written.
                 if (!data.DataReader.IsDBNull(1)) {
-                    remiseAvengle["no_remiseaveugle"] = data.DataReader.GetInt64(1);
-                    remiseAvengle["montant"] = data.DataReader.GetDecimal(2);
-                    remiseAvengle.SetLectureAll();
+                    remiseAveugle["no_remiseaveugle"] = data.DataReader.GetInt64(1);
+                    remiseAveugle["montant"] = data.DataReader.GetDecimal(2);
+                    remiseAveugle.SetLectureAll();
                 } else {
-                    remiseAvengle["montant"] = 0m;
+                    remiseAveugle["montant"] = 0m;
                 }
-                remiseAvengle["mr_rg"] = data.DataReader.GetDecimal(3);
-                remiseAvengle["mr_libelle"] = data.DataReader.GetString(5);
-                remiseAvengle["flag"] = data.DataReader.GetInt32(6);
+                remiseAveugle["mr_rg"] = data.DataReader.GetDecimal(3);
+                remiseAveugle["mr_libelle"] = data.DataReader.GetString(5);
+                remiseAveugle["flag"] = data.DataReader.GetInt32(6);
                 // The foreign currency total is kept only for payments with their own currency;
                 // otherwise it is zero, which makes IsCorrecte compare with the store-currency
                 // sum.
                 if (!data.DataReader.IsDBNull(7)) {
-                    remiseAvengle["no_monnaies"] = data.DataReader.GetInt64(7);
-                    remiseAvengle["mr_valeurdevise"] = data.DataReader.GetDecimal(4);
-                    remiseAvengle["symbolemonnaies"] = _MetierJourneeVente.GetSymboleMonnaire((long?)remiseAvengle["no_monnaies"]);
+                    remiseAveugle["no_monnaies"] = data.DataReader.GetInt64(7);
+                    remiseAveugle["mr_valeurdevise"] = data.DataReader.GetDecimal(4);
+                    remiseAveugle["symbolemonnaies"] = _MetierJourneeVente.GetSymboleMonnaie((long?)remiseAveugle["no_monnaies"]);
                 } else {
-                    remiseAvengle["mr_valeurdevise"] = 0m;
-                    remiseAvengle["symbolemonnaies"] = _MetierJourneeVente.GetSymboleMonnaire();
+                    remiseAveugle["mr_valeurdevise"] = 0m;
+                    remiseAveugle["symbolemonnaies"] = _MetierJourneeVente.GetSymboleMonnaie();
                 }
             });
             // The drawer rows of this sales day are loaded so that the pre-save handler can update
@@ -197,10 +197,10 @@ FULL JOIN remiseaveugle AS ra ON(ra.no_reglement = r.no_reglement AND ra.no_entv
         /// Each call wraps the current rows in new objects; changes made through them are written
         /// to the shared rows.
         /// </summary>
-        public List<RemiseAvengle> GetRemiseAvengles() {
-            var result = new List<RemiseAvengle>();
+        public List<RemiseAveugle> GetRemiseAveugles() {
+            var result = new List<RemiseAveugle>();
             foreach (TClassTable remiseAveugle in _RemiseAveugle) {
-                result.Add(new RemiseAvengle(remiseAveugle, _RemiseAveugle));
+                result.Add(new RemiseAveugle(remiseAveugle, _RemiseAveugle));
             }
             return result;
         }
@@ -209,10 +209,10 @@ FULL JOIN remiseaveugle AS ra ON(ra.no_reglement = r.no_reglement AND ra.no_entv
             public Ref_RemiseAveugle() : base("remiseaveugle") { EvConstruction += (sender, e) => { }; }
         }
 
-        public class RemiseAvengle : MetierData {
+        public class RemiseAveugle : MetierData {
             private TClassTable _RB;
 
-            public RemiseAvengle(TClassTable rb, TClassTable Parent) : base(Parent) {
+            public RemiseAveugle(TClassTable rb, TClassTable Parent) : base(Parent) {
                 _RB = rb;
             }
 
