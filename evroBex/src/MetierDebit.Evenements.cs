@@ -400,18 +400,18 @@ namespace evroBex
                                 _LigVte["no_carte_compte"] = MetierCarteClient.GetCarteClientNoCarte();
 
                             // Pour chaque modreg
-                            foreach (TClassTable ModReg in (TClassTable)_LigVte.GetTables("modreg"))
+                            foreach (TClassTable Tmodreg in (TClassTable)_LigVte.GetTables("modreg"))
                             {
                                 // A payment is removed when rg is null or zero, tagvalide is
                                 // false, or it is deactivated; the discount payments created at
                                 // load and left unset are removed this way.
-                                if (ModReg["rg"] == null || ((decimal)ModReg["rg"] == 0 || ((ModReg["tagvalide"] != null && (bool)ModReg["tagvalide"] == false) || ((ModReg["desactivation"] != null && (bool)ModReg["desactivation"] == true)))))
+                                if (Tmodreg["rg"] == null || ((decimal)Tmodreg["rg"] == 0 || ((Tmodreg["tagvalide"] != null && (bool)Tmodreg["tagvalide"] == false) || ((Tmodreg["desactivation"] != null && (bool)Tmodreg["desactivation"] == true)))))
                                 {
-                                    ModReg.Delete();
+                                    Tmodreg.Delete();
                                 }
 
                                 // CalculInfoVte also runs on the payments that were just deleted.
-                                ModReg Mr = new ModReg(this, ModReg);
+                                ModReg Mr = new ModReg(this, Tmodreg);
                                 Mr.CalculInfoVte();
 
                             }
@@ -437,10 +437,10 @@ namespace evroBex
                             // An auto-cancelled ticket keeps its lines as they are; only empty or
                             // invalid payments are removed, and the NF525 audit records which
                             // ticket was cancelled.
-                            foreach (TClassTable ModReg in (TClassTable)_LigVte.GetTables("modreg"))
+                            foreach (TClassTable Tmodreg in (TClassTable)_LigVte.GetTables("modreg"))
                             {
-                                if (ModReg["rg"] == null || ((decimal)ModReg["rg"] == 0 || ((ModReg["tagvalide"] != null && (bool)ModReg["tagvalide"] == false) || ((ModReg["desactivation"] != null && (bool)ModReg["desactivation"] == true)))))
-                                    ModReg.Delete();
+                                if (Tmodreg["rg"] == null || ((decimal)Tmodreg["rg"] == 0 || ((Tmodreg["tagvalide"] != null && (bool)Tmodreg["tagvalide"] == false) || ((Tmodreg["desactivation"] != null && (bool)Tmodreg["desactivation"] == true)))))
+                                    Tmodreg.Delete();
                             }
                             // Journalisation de l'annulation
                             if (_LigVte["autoannule_no_ligvte"] != null)
@@ -509,7 +509,7 @@ namespace evroBex
                         // return count.
                         if (IsCarte() && IsCarteValide())
                         {
-                            TOptionCarte typeCarte = MetierCarteClient.MetierTypeCarteClient.GetOptionCarte();
+                            TOptionCarte optionCarte = MetierCarteClient.MetierTypeCarteClient.GetOptionCarte();
 
                             InstMajCarte instCarte = new InstMajCarte(MetierCarteClient.GetCarteClientNoCarte().HasValue ? MetierCarteClient.GetCarteClientNoCarte().GetValueOrDefault().ToString() : null);
 
@@ -603,14 +603,14 @@ namespace evroBex
                             // The validity date is renewed on every sale when the card type is
                             // RenouvelableSurVente. For fixed-date and fixed-days types it changes
                             // only when auto-modify is on and the card is being reset.
-                            if (typeCarte.Validite == Validite.RenouvelableSurVente)
+                            if (optionCarte.Validite == Validite.RenouvelableSurVente)
                             {
                                 instCarte.ModifDateValidite = true;
-                                instCarte.NBJour = typeCarte.NbJour;
+                                instCarte.NBJour = optionCarte.NbJour;
                                 instCarte.IsDateFix = false;
                                 instCarte.Reset = MetierCarteClient.Reset;
                             }
-                            else if (typeCarte.Validite == Validite.DateFix && typeCarte.AutoModifValidite == true && MetierCarteClient.Reset == true)
+                            else if (optionCarte.Validite == Validite.DateFix && optionCarte.AutoModifValidite == true && MetierCarteClient.Reset == true)
                             {
                                 instCarte.ModifDateValidite = true;
                                 instCarte.IsDateFix = true;
@@ -618,10 +618,10 @@ namespace evroBex
                                     instCarte.DateFix = (DateTime)MetierCarteClient.GetCarteClientDateValidite();
                                 instCarte.Reset = true;
                             }
-                            else if (typeCarte.Validite == Validite.JourFix && typeCarte.AutoModifValidite == true && MetierCarteClient.Reset == true)
+                            else if (optionCarte.Validite == Validite.JourFix && optionCarte.AutoModifValidite == true && MetierCarteClient.Reset == true)
                             {
                                 instCarte.ModifDateValidite = true;
-                                instCarte.NBJour = typeCarte.NbJour;
+                                instCarte.NBJour = optionCarte.NbJour;
                                 instCarte.IsDateFix = false;
 
                                 if (MetierCarteClient.GetCarteClientDateValidite().HasValue)
@@ -704,26 +704,26 @@ namespace evroBex
                 foreach (ModReg Mr in GetModRegs(true))
                 {
                     /// Gestion des bons de retour, (demande d'avoir argent ou produit)
-                    ralrifen_GestionStock.Metier.Vente.MetierBon mtmp = Mr.GetMetierCreateBon(e.ContexteMetier as ContexteMetier);
-                    if (mtmp != null)
+                    ralrifen_GestionStock.Metier.Vente.MetierBon metierBon = Mr.GetMetierCreateBon(e.ContexteMetier as ContexteMetier);
+                    if (metierBon != null)
                     {
                         if (IsMembre())
-                            mtmp.SetBonNoMembre(MetierCarteClient.GetCarteClientNoMembre());
-                        mtmp.Sauvegarde(e.ContexteMetier, true);
-                        ins.Add(new InsUpdateMagic("modreg", mtmp.GetPrincipalMagicField("no_bon"), Mr._ModReg.GetMagicField("no_modreg")));
+                            metierBon.SetBonNoMembre(MetierCarteClient.GetCarteClientNoMembre());
+                        metierBon.Sauvegarde(e.ContexteMetier, true);
+                        ins.Add(new InsUpdateMagic("modreg", metierBon.GetPrincipalMagicField("no_bon"), Mr._ModReg.GetMagicField("no_modreg")));
 
                         // Mise à jour du statut de la commande si le moyen de règlement et de type avoir
-                        long? NoSiEntCdeCli = mtmp.GetBonNoSiEntCdeCli();
+                        long? NoSiEntCdeCli = metierBon.GetBonNoSiEntCdeCli();
                         if (NoSiEntCdeCli != null)
                         {
                             // A credit note linked to a customer order puts the order back to
                             // state 0 with no cancellation date.
-                            ins.Add(new InsUpdateMagic("si_entcdecli", new Field("etat", 0), new Field("date_annulation", "%nil%"), mtmp.GetBonNoSiEntCdeCli()));
+                            ins.Add(new InsUpdateMagic("si_entcdecli", new Field("etat", 0), new Field("date_annulation", "%nil%"), metierBon.GetBonNoSiEntCdeCli()));
                             // On remet les quantités d'origine dans la commande client a expédier
                             e.ContexteMetier.SQLReader(String.Format("SELECT no_si_detcdecli, qte_cde - qte_exp FROM si_detcdecli LEFT JOIN" +
                                                                        " si_ligcdecli USING(no_si_ligcdecli) WHERE" +
                                                                        " no_si_entcdecli = {0}",
-                                mtmp.GetBonNoSiEntCdeCli()),
+                                metierBon.GetBonNoSiEntCdeCli()),
                             delegate(SQLReaderResult data)
                             {
                                 // This sets qte_annul on each detail line to 0. It uses column 0
@@ -733,36 +733,36 @@ namespace evroBex
                         }
                     }
 
-                    mtmp = Mr.GetMetierRetourBon();
-                    if (mtmp != null)
+                    metierBon = Mr.GetMetierRetourBon();
+                    if (metierBon != null)
                     {
                         // The second argument is true for a normal sale and false for an
                         // auto-cancellation.
-                        ins.Add(new InstMajBon(mtmp.GetBonNoBon().Value, (_LigVte["autoannulation"] == null || (bool)_LigVte["autoannulation"] == false)));
+                        ins.Add(new InstMajBon(metierBon.GetBonNoBon().Value, (_LigVte["autoannulation"] == null || (bool)_LigVte["autoannulation"] == false)));
                     }
                     else if( (_LigVte["autoannulation"] != null && (bool)_LigVte["autoannulation"] == true))
                     {
-                        mtmp = Mr.GetMetierEmissionBon();
+                        metierBon = Mr.GetMetierEmissionBon();
 
                         // Only bons that already exist are quarantined; one created in this same
                         // save has no replicated copy.
-                        if (mtmp != null && mtmp.IsCreation() == false)
+                        if (metierBon != null && metierBon.IsCreation() == false)
                         {
-                            ins.Add(new InstructionQuarantaine("bon", mtmp.GetBonNoBon().ToString(), TypeQuarantaine.Conserve));
+                            ins.Add(new InstructionQuarantaine("bon", metierBon.GetBonNoBon().ToString(), TypeQuarantaine.Conserve));
 
                             // Mise à jour du statut de la commande si le moyen de règlement et de type avoir
-                            long? NoSiEntCdeCli = mtmp.GetBonNoSiEntCdeCli();
+                            long? NoSiEntCdeCli = metierBon.GetBonNoSiEntCdeCli();
                             if (NoSiEntCdeCli != null)
                             {
                                 ins.Add(new InsUpdateMagic("si_entcdecli", new Field("etat", 50), 
                                     new Field("date_annulation", DateTime.Now), 
-                                    mtmp.GetBonNoSiEntCdeCli()));
+                                    metierBon.GetBonNoSiEntCdeCli()));
                                 // On remet les quantités d'origine dans la commande client a expédier
                                 /* car sinon qte_annul ne remet pas à jour la qte_cde dans la commande client */
                                 e.ContexteMetier.SQLReader(String.Format("SELECT no_si_detcdecli, qte_cde - qte_exp FROM si_detcdecli LEFT JOIN" +
                                                                            " si_ligcdecli USING(no_si_ligcdecli) WHERE" +
                                                                            " no_si_entcdecli = {0}",
-                                    mtmp.GetBonNoSiEntCdeCli()),
+                                    metierBon.GetBonNoSiEntCdeCli()),
                                 delegate(SQLReaderResult data)
                                 {
                                     // The remaining quantity (ordered minus shipped) becomes

@@ -89,8 +89,8 @@ namespace evroBex
 			/// </summary>
 			private bool CalculArticle(MetierDebit MetierDebit, ref decimal MontantDebArticle, DetVte detvte, int qtepalierMax, ref int qtepalier)
 			{
-				int num = Math.Abs(detvte.QT_Vte);
-				for (int i = 0; i < num; i++)
+				int nbUnites = Math.Abs(detvte.QT_Vte);
+				for (int i = 0; i < nbUnites; i++)
 				{
 					if (detvte.QT_Vte == 0)
 					{
@@ -125,14 +125,14 @@ namespace evroBex
 				int carteClientNPassage = metierCarteClient.GetCarteClientNPassage();
 				decimal carteClientMontantCadeaux = metierCarteClient.GetCarteClientMontantCadeaux();
 				MetierTypeCarteClient metierTypeCarteClient = metierCarteClient.MetierTypeCarteClient;
-				TOptionCarte oc = metierTypeCarteClient.GetOptionCarte();
+				TOptionCarte optionCarte = metierTypeCarteClient.GetOptionCarte();
 				decimal montantDeb = 0m;
 				int qteDeb = 0;
-				CalculTotalCarte(MetierDebit, ref montantDeb, ref qteDeb, oc);
+				CalculTotalCarte(MetierDebit, ref montantDeb, ref qteDeb, optionCarte);
 				decimal temptotalmontantDeb = montantDeb;
 				int temptotalqteDeb = qteDeb;
 				MetierDebit.SetLigVteMessage(null);
-				TypeCarte actionCarte = oc.ActionCarte;
+				TypeCarte actionCarte = optionCarte.ActionCarte;
 				switch (actionCarte)
 				{
 				case TypeCarte.Fidelite:
@@ -170,15 +170,15 @@ namespace evroBex
 						break;
 					case Declancheur.Passage:
 					{
-						int num = carteClientNPassage;
+						int nbPassages = carteClientNPassage;
 						// The current visit counts only when the sale has positive quantity and
 						// amount and the current sale is counted at all.
 						if (qteDeb > 0 && montantDeb > 0m && !optionFidelite.NoDebitEncours)
 						{
-							num++;
+							nbPassages++;
 						}
-						idxpallier = optionFidelite.ReturnPalier(num);
-						tmpnouveauMontant = num;
+						idxpallier = optionFidelite.ReturnPalier(nbPassages);
+						tmpnouveauMontant = nbPassages;
 						break;
 					}
 					default:
@@ -216,29 +216,29 @@ namespace evroBex
 								{
 								case Declancheur.Article:
 								{
-									// num3 is the number of items the threshold uses up. num5
+									// qtePalierMax is the number of items the threshold uses up. qtePalier
 									// starts from the card's item count, so only the units still
 									// missing to reach the threshold are valued.
-									int num3 = idxMultiple * Convert.ToInt32(Math.Truncate((decimal)optionFidelite.Paliers[idxpallier]));
-									int num5 = carteClientNArticle;
-									foreach (DetVte item in MetierDebit.GetDetVtes())
+									int qtePalierMax = idxMultiple * Convert.ToInt32(Math.Truncate((decimal)optionFidelite.Paliers[idxpallier]));
+									int qtePalier = carteClientNArticle;
+									foreach (DetVte detVte in MetierDebit.GetDetVtes())
 									{
 										// Gift lines are skipped only when the card filters.
 										// Unlike CalculTotalCarte, unfiltered gift lines are
 										// walked too.
-										if (item.InfoCadeaux != null && oc.Filtre)
+										if (detVte.InfoCadeaux != null && optionCarte.Filtre)
 										{
 											continue;
 										}
-										if (oc.SansSolde)
+										if (optionCarte.SansSolde)
 										{
-											if (item.IsSoldeOrPromo || !CalculArticle(MetierDebit, ref nouvSoldMontCad, item, num3, ref num5))
+											if (detVte.IsSoldeOrPromo || !CalculArticle(MetierDebit, ref nouvSoldMontCad, detVte, qtePalierMax, ref qtePalier))
 											{
 												continue;
 											}
 											break;
 										}
-										if (CalculArticle(MetierDebit, ref nouvSoldMontCad, item, num3, ref num5))
+										if (CalculArticle(MetierDebit, ref nouvSoldMontCad, detVte, qtePalierMax, ref qtePalier))
 										{
 											break;
 										}
@@ -322,14 +322,14 @@ namespace evroBex
 							case Declancheur.Passage:
 							{
 								MetierDebit.N_Article = -carteClientNArticle;
-								int num4 = 0;
+								int passageEnCours = 0;
 								if (qteDeb > 0 && montantDeb > 0m)
 								{
-									num4++;
+									passageEnCours++;
 								}
 								// Strict passage: past sales are kept only when the visits,
 								// including this one, go beyond the threshold.
-								if (optionFidelite.CompteurStrict && (decimal)(carteClientNPassage + num4) > optionFidelite.Paliers[idxpallier] * (decimal)idxMultiple)
+								if (optionFidelite.CompteurStrict && (decimal)(carteClientNPassage + passageEnCours) > optionFidelite.Paliers[idxpallier] * (decimal)idxMultiple)
 								{
 									MetierDebit.Vente = 0m - carteClientVente + montantDeb;
 								}
@@ -484,13 +484,13 @@ namespace evroBex
 						break;
 					case Declancheur.Passage:
 					{
-						int num2 = carteClientNPassage;
+						int nbPassages = carteClientNPassage;
 						if (temptotalqteDeb > 0 && temptotalmontantDeb > 0m)
 						{
-							num2++;
+							nbPassages++;
 						}
-						idxpallier2 = optionPoint.ReturnPalier(num2);
-						pointspos = num2;
+						idxpallier2 = optionPoint.ReturnPalier(nbPassages);
+						pointspos = nbPassages;
 						break;
 					}
 					default:
@@ -512,14 +512,14 @@ namespace evroBex
 						}
 						// Column 0 of a threshold is the value needed to reach it, and column 1 is
 						// the points it gives.
-						int num6 = Convert.ToInt32(optionPoint.Paliers[idxpallier2][1] * (decimal)idxMultiple2);
+						int pointsPalier = Convert.ToInt32(optionPoint.Paliers[idxpallier2][1] * (decimal)idxMultiple2);
 						if (optionPoint.NoDebitEncours)
 						{
 							MetierDebit._Totalpoint = 0;
 						}
 						else
 						{
-							MetierDebit._Totalpoint = num6;
+							MetierDebit._Totalpoint = pointsPalier;
 						}
 						if (!optionPoint.Reset)
 						{
@@ -550,9 +550,9 @@ namespace evroBex
 						}
 						// The points are pushed only when they change, so recomputing does not set
 						// the same value again.
-						if (MetierDebit.N_PointFull != num6)
+						if (MetierDebit.N_PointFull != pointsPalier)
 						{
-							MetierDebit.SetNPoint(num6);
+							MetierDebit.SetNPoint(pointsPalier);
 						}
 					}
 					else
@@ -612,18 +612,18 @@ namespace evroBex
 							if (gain.code != null)
 							{
 								gain.code = gain.code.TrimStart('0');
-								bool crediteModFidelisa = true;
+								bool ajouterArticleFidelisa = true;
 								foreach (DetVte detVte in MetierDebit.GetDetVtes())
 								{
 									// If the free article is already on the ticket (price 0,
 									// quantity 1), it is not added again.
 									if (detVte.Code.TrimStart('0') == gain.code && detVte.PVT == 0m && detVte.QT_Vte == 1)
 									{
-										crediteModFidelisa = false;
+										ajouterArticleFidelisa = false;
 										break;
 									}
 								}
-								if (crediteModFidelisa)
+								if (ajouterArticleFidelisa)
 								{
 									EvAddVente?.Invoke(MetierDebit, new AddVenteEventArgs(gain.code, QueVeuxTu.TAction.Fidelisa, 1, 0m));
 									// The code is cleared once the article has been requested, so
@@ -660,14 +660,14 @@ namespace evroBex
 						// Picks the gift that costs the most points while staying within the
 						// ticket's points. Only gifts that carry an amount or a percentage are
 						// considered. If none fits, the gift with 0 points is kept.
-						foreach (MetierCarteClient.InfoCadeaux item2 in metierCarteClient.GetCadeaux())
+						foreach (MetierCarteClient.InfoCadeaux cadeau in metierCarteClient.GetCadeaux())
 						{
-							if (item2.Montant.HasValue || item2.Pourcentage.HasValue)
+							if (cadeau.Montant.HasValue || cadeau.Pourcentage.HasValue)
 							{
-								int carteClientPoints = item2.Point;
-								if (carteClientPoints <= totalPoint && infoCadeaux.Point < carteClientPoints)
+								int pointsCadeau = cadeau.Point;
+								if (pointsCadeau <= totalPoint && infoCadeaux.Point < pointsCadeau)
 								{
-									infoCadeaux = item2;
+									infoCadeaux = cadeau;
 								}
 							}
 						}
@@ -845,10 +845,10 @@ namespace evroBex
 				}
 				internal set
 				{
-					ContexteDeLecture tmpcl = ContexteDeLecture.ReBuildContexteDeLecture(new TClassTable[1] { MetierDebit._LigVte });
+					ContexteDeLecture contexteDeLecture = ContexteDeLecture.ReBuildContexteDeLecture(new TClassTable[1] { MetierDebit._LigVte });
 					// A card that already has a number is linked read-only. A new card is linked
 					// write-only.
-					_ModReg.GetTable("cp_carte").LienTClassTable(tmpcl, value, 0, value.GetCPCarteNoCPCarte().HasValue ? TypeRW.ReadOnly : TypeRW.WriteOnly);
+					_ModReg.GetTable("cp_carte").LienTClassTable(contexteDeLecture, value, 0, value.GetCPCarteNoCPCarte().HasValue ? TypeRW.ReadOnly : TypeRW.WriteOnly);
 					_ModReg["metiercpcarte"] = value;
 				}
 			}
@@ -900,11 +900,11 @@ namespace evroBex
 				}
 				set
 				{
-					decimal? r = (decimal?)_ModReg["rg"];
+					decimal? ancienRg = (decimal?)_ModReg["rg"];
 					decimal num = value;
 					// Recomputes the loyalty only when the value changes or was never set. A null
 					// old value counts as a change, even for 0.
-					if (!(r.GetValueOrDefault() == num) || !r.HasValue)
+					if (!(ancienRg.GetValueOrDefault() == num) || !ancienRg.HasValue)
 					{
 						_ModReg["rg"] = value;
 						_MetierDebit.AddFidelite();

@@ -62,17 +62,17 @@ namespace evroBex
 					{
 						if (IsBonRetour)
 						{
-							MetierBon Metier = GetMetierRetourBon();
-							if (Metier != null)
-								return new object[] { Metier.GetBonCode(), ComportementReglement };
+							MetierBon metierBon = GetMetierRetourBon();
+							if (metierBon != null)
+								return new object[] { metierBon.GetBonCode(), ComportementReglement };
 							else
 								return new object[] { "", ComportementReglement };
 						}
 						else
 						{
-							MetierBon Metier = GetMetierEmissionBon();
-							if (Metier != null)
-								return new object[] { Metier.GetBonCode(), ComportementReglement };
+							MetierBon metierBon = GetMetierEmissionBon();
+							if (metierBon != null)
+								return new object[] { metierBon.GetBonCode(), ComportementReglement };
 							else
 								return new object[] { "", ComportementReglement };
 						}
@@ -298,9 +298,9 @@ namespace evroBex
 					if (modReg == null)
 					{
 						this.Rg = this.GetMontant(Montant);
-						decimal TotalAvoir = this._MetierDebit.GetTotalDetail() - this._MetierDebit.GetTotalReg();
-						if (TotalAvoir < 0)
-							this._MetierDebit.AddModReg(ComportementReglement.ArticleGratuit, TotalAvoir, null);
+						decimal TotalArtGrat = this._MetierDebit.GetTotalDetail() - this._MetierDebit.GetTotalReg();
+						if (TotalArtGrat < 0)
+							this._MetierDebit.AddModReg(ComportementReglement.ArticleGratuit, TotalArtGrat, null);
 					}
 					else
 					{
@@ -332,9 +332,9 @@ namespace evroBex
 						if (!modReg.Equals(this))
 						{
 							this.Rg = this.GetMontant(Montant);
-							decimal TotalAvoir = modReg.GetTotalRestant();
-							if (TotalAvoir < 0)
-								modReg.Rg = TotalAvoir;
+							decimal TotalArtGrat = modReg.GetTotalRestant();
+							if (TotalArtGrat < 0)
+								modReg.Rg = TotalArtGrat;
 							else
 								modReg.Remove();
 						}
@@ -705,7 +705,7 @@ namespace evroBex
 
 			public static ListeBons LoadFromMembre(ContexteMetier ContexteMetier, long No_Membre, DateTime DateVte, long No_Monnaies)
 			{
-				ListeBons temp = new ListeBons(DateVte);
+				ListeBons listeBons = new ListeBons(DateVte);
 
 				// Keeps the member's bons that are not in quarantine, issued on or before the sale
 				// date, not returned and in the given currency. A bon is still listed for up to
@@ -718,19 +718,19 @@ namespace evroBex
 								, No_Membre, 1, StringSQL.FormatSQLDate(DateVte), No_Monnaies, StringSQL.FormatSQLDate(DateVte.AddMonths(-1))),
 					delegate (SQLReaderResult data)
 					{
-						OBon temp2 = new OBon();
-						temp2.Code = data.DataReader.GetString(0).Trim();
-						temp2.Montant = data.DataReader.GetDecimal(1);
-						temp2.TypeBon = (TType_Bon)data.DataReader.GetInt32(2);
+						OBon oBon = new OBon();
+						oBon.Code = data.DataReader.GetString(0).Trim();
+						oBon.Montant = data.DataReader.GetDecimal(1);
+						oBon.TypeBon = (TType_Bon)data.DataReader.GetInt32(2);
 						if (!data.DataReader.IsDBNull(3))
-							temp2.Date_Validite = data.DataReader.GetDateTime(3);
-						temp2.Date_Emis = data.DataReader.GetDateTime(4);
+							oBon.Date_Validite = data.DataReader.GetDateTime(3);
+						oBon.Date_Emis = data.DataReader.GetDateTime(4);
 						if (!data.DataReader.IsDBNull(5))
-							temp2.P100 = data.DataReader.GetDecimal(5);
-						temp.Add(temp2);
+							oBon.P100 = data.DataReader.GetDecimal(5);
+						listeBons.Add(oBon);
 					});
-				temp.Sort();
-				return temp;
+				listeBons.Sort();
+				return listeBons;
 			}
 
 			#endregion

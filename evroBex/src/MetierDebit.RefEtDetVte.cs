@@ -403,10 +403,10 @@ namespace evroBex
       {
         get
         {
-          decimal PVArrondi = 0;
+          decimal pvsd = 0;
           // Stays 0 when the shop has no secondary currency.
-          if (_MetierDebit._MetierJourneeVente.MonnaiesSDMagasin != null) PVArrondi = _MetierDebit._MetierJourneeVente.MonnaiesSDMagasin.ToConvert(PVT, _MetierDebit._MetierJourneeVente.MonnaiesMagasin, _MetierDebit._ParamsValues.LocalComportement.TailleDecimal);
-          return PVArrondi;
+          if (_MetierDebit._MetierJourneeVente.MonnaiesSDMagasin != null) pvsd = _MetierDebit._MetierJourneeVente.MonnaiesSDMagasin.ToConvert(PVT, _MetierDebit._MetierJourneeVente.MonnaiesMagasin, _MetierDebit._ParamsValues.LocalComportement.TailleDecimal);
+          return pvsd;
         }
       }
 
