@@ -146,7 +146,7 @@ namespace evroBex
 			
 			try
 			{
-				List<long> vte = new List<long>();
+				List<long> noEntVtes = new List<long>();
 				
 				StringBuilder msg = new StringBuilder();
 				msg.AppendLine("<p class=\"hello\">");
@@ -177,7 +177,7 @@ namespace evroBex
 				              	
 				              	// Keeps each sale header id so the second query reads exactly the
 				              	// same rows after the update.
-				              	vte.Add(data.DataReader.GetInt64(7));
+				              	noEntVtes.Add(data.DataReader.GetInt64(7));
 				              });
 				
 				API.ULogInfo uloginfo = null;
@@ -202,25 +202,25 @@ namespace evroBex
 				sql.Append("LEFT JOIN magasin AS m USING(no_magasin) ");
 				// The ids come from the first query; when it found nothing, this reads the same
 				// ids as the empty list.
-				sql.AppendFormat("WHERE no_entvte IN({0})", StringSQL.GenerationIN(vte));
+				sql.AppendFormat("WHERE no_entvte IN({0})", StringSQL.GenerationIN(noEntVtes));
 				
 				ctx.SQLReader(sql.ToString(), delegate (SQLReaderResult data) {
 				              	DateTime dtvte = data.DataReader.GetDateTime(0);
 				              	
-				              	String errormsg = LoadPack.Translate("Journée toujours en erreur");
+				              	String etat = LoadPack.Translate("Journée toujours en erreur");
 				              	// A difference of zero between the detail and update counters
 				              	// means the day is up to date. For example, 12 details and 12
 				              	// updates give 0, "Journée à jour".
 				              	if (data.DataReader.GetInt32(6) == 0)
 				              	{
-				              		errormsg = LoadPack.Translate("Journée à jour");
+				              		etat = LoadPack.Translate("Journée à jour");
 				              	}
 				              	
 				              	msg.AppendFormat(LoadPack.Translate("{0:d} magasin {1} caisse {2} ({3})\n"),
 				                 dtvte,
 				                 ProcedureFormatage.PMagasin(ctx.UserParams, null, new object[]{data.DataReader.GetInt32(1), data.DataReader.GetString(2), data.DataReader.GetString(3), data.DataReader.GetString(4)}),
 				                 data.DataReader.GetInt32(5),
-				                 errormsg);
+				                 etat);
 				              	
 				              	// Only set when the update ran; the link is then added after every
 				              	// listed day.

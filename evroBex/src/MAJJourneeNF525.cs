@@ -25,7 +25,7 @@ namespace evroBex
     {
         private ParameCaisse _ParameCaisse;
         private ULog _Ulog;
-        private InstMajDetvteMagic.StuctureCorrection _StuctureCorrection;
+        private InstMajDetvteMagic.StuctureCorrection _StructureCorrection;
 
         private String _WhereCaisse = "";
 
@@ -48,7 +48,7 @@ namespace evroBex
                 _Ulog = contextereplicateur.Logs;
                 _Ulog.Info(LoadPack.StringFormat("Début des mises à jour des ventes du {0:d} au {1:d}", _ParameCaisse.DateDeb, _ParameCaisse.DateFin));
 
-                StringBuilder temp = new StringBuilder();
+                StringBuilder ListeMagasins = new StringBuilder();
 
                 // Cleared first because the instance can be reused, and Dictionary.Add would throw
                 // on a shop already loaded by an earlier run.
@@ -57,17 +57,17 @@ namespace evroBex
                     StringSQL.GenerationIN(_ParameCaisse.ListMagasin)),
                     delegate(SQLReaderResult data)
                     {
-                        String MAG = ProcedureFormatage.PMagasin(contextereplicateur.UserParams, null, data.DataReader.GetInt32(1), data.DataReader.GetString(2), data.DataReader.GetString(3), data.DataReader.GetString(4));
-                        _Magasin.Add(data.DataReader.GetString(0), MAG);
-                        temp.Append(", ");
-                        temp.Append(MAG);
+                        String LibelleMagasin = ProcedureFormatage.PMagasin(contextereplicateur.UserParams, null, data.DataReader.GetInt32(1), data.DataReader.GetString(2), data.DataReader.GetString(3), data.DataReader.GetString(4));
+                        _Magasin.Add(data.DataReader.GetString(0), LibelleMagasin);
+                        ListeMagasins.Append(", ");
+                        ListeMagasins.Append(LibelleMagasin);
                     });
 
                 // Each label is appended after ", ", so Substring(2) drops the leading separator.
                 // If no shop row was read, the log line is skipped.
-                if (temp.Length > 0)
+                if (ListeMagasins.Length > 0)
                 {
-                    _Ulog.Info(LoadPack.StringFormat("Mise à jour de(s) magasin(s) : {0}", temp.ToString().Substring(2)));
+                    _Ulog.Info(LoadPack.StringFormat("Mise à jour de(s) magasin(s) : {0}", ListeMagasins.ToString().Substring(2)));
                 }
 
                 // When not all tills are chosen, the filter is appended to every entvte query that
@@ -95,14 +95,14 @@ namespace evroBex
                 // attached.
                 if (_ParameCaisse.OptionAuto != ParameCaisse.TOptionAuto.Aucune)
                 {
-                    _StuctureCorrection = new InstMajDetvteMagic.StuctureCorrection()
+                    _StructureCorrection = new InstMajDetvteMagic.StuctureCorrection()
                             {
                                 No_Sous_Famille = _ParameCaisse.No_SousFamille,
                                 Actif = true
                             };
                 }
                 else
-                    _StuctureCorrection = null;
+                    _StructureCorrection = null;
 
                 foreach (String No in _ParameCaisse.ListMagasin)
                     _QteVte(contextereplicateur, No);
@@ -170,8 +170,8 @@ namespace evroBex
                         {
                         		InstMajDetvteMagic inst = new InstMajDetvteMagic(data.DataReader.GetInt64(0));
                             // The same correction instance is shared by every queued instruction.
-                            if (_StuctureCorrection != null)
-                                inst._StuctureCorrection = _StuctureCorrection;
+                            if (_StructureCorrection != null)
+                                inst._StuctureCorrection = _StructureCorrection;
                             Insts.Add(inst);
                         });
 
@@ -239,31 +239,31 @@ namespace evroBex
                     {
                         String No_CritMod = data.DataReader.GetString(0);
                         String No_LibTaille = data.DataReader.GetString(1);
-                        String LEY = String.Format("{0}-{1}", No_CritMod, No_LibTaille);
+                        String Cle = String.Format("{0}-{1}", No_CritMod, No_LibTaille);
                         InfoTraCrit item = new InfoTraCrit();
 
                         // One InfoTraCrit per item and size key. Every source shop row is appended
                         // to its list.
-                        if (!listArtTra.ContainsKey(LEY))
+                        if (!listArtTra.ContainsKey(Cle))
                         {
                             item = new InfoTraCrit();
 
                             item.No_Critmod = No_CritMod;
                             item.No_LibTaille = No_LibTaille;
 
-                            listArtTra.Add(LEY, item);
+                            listArtTra.Add(Cle, item);
                         }
                         else
-                            item = listArtTra[LEY];
+                            item = listArtTra[Cle];
 
-                        InfoTra T = new InfoTra();
+                        InfoTra Source = new InfoTra();
 
-                        T.No_Article = data.DataReader.GetString(2);
-                        T.No_Magasin = data.DataReader.GetString(3);
-                        T.Stock = data.DataReader.GetInt32(4);
-                        T.Code_Magasin = data.DataReader.GetInt32(5);
+                        Source.No_Article = data.DataReader.GetString(2);
+                        Source.No_Magasin = data.DataReader.GetString(3);
+                        Source.Stock = data.DataReader.GetInt32(4);
+                        Source.Code_Magasin = data.DataReader.GetInt32(5);
 
-                        item.ListArtMag.Add(T);
+                        item.ListArtMag.Add(Source);
                     });
 
                     // Negative rows are read in item, size order and shop order, so the transfer
@@ -286,11 +286,11 @@ namespace evroBex
                         {
                             String No_CritMod = data.DataReader.GetString(0);
                             String No_LibTaille = data.DataReader.GetString(1);
-                            String N_LibTaille = String.Format("{0}-{1}", No_CritMod, No_LibTaille);
+                            String Cle = String.Format("{0}-{1}", No_CritMod, No_LibTaille);
 
-                            if (listArtTra.ContainsKey(N_LibTaille))
+                            if (listArtTra.ContainsKey(Cle))
                             {
-                                InfoTraCrit item = listArtTra[N_LibTaille];
+                                InfoTraCrit item = listArtTra[Cle];
                                 // Sources are tried in the order their shop code has in
                                 // ListMagasinTra. A code absent from that list gets IndexOf -1 and
                                 // sorts first.
@@ -299,13 +299,13 @@ namespace evroBex
                                 String No_Article = data.DataReader.GetString(2);
                                 String No_Magasin = data.DataReader.GetString(3);
                                 Int32 Ordre = data.DataReader.GetInt32(4);
-                                // Stock is negated to give the quantity still missing, for example
-                                // stock -5 gives 5 to cover.
-                                Int32 Stock = -data.DataReader.GetInt32(5);
+                                // Manque is the stock negated, the quantity still missing, for
+                                // example stock -5 gives 5 to cover.
+                                Int32 Manque = -data.DataReader.GetInt32(5);
 
                                 foreach (InfoTra info in item.ListArtMag)
                                 {
-                                    Int32 qte = Stock;
+                                    Int32 qte = Manque;
                                     // Leaves only this row's delegate once the shortfall is
                                     // covered, and the reader moves on to the next row.
                                     if (qte <= 0)
@@ -348,7 +348,7 @@ namespace evroBex
                                             // article on the same line would make Add throw.
                                             dicLignes[LN_Ligne].Tailles.Add(No_Article, Tailles);
 
-                                            Stock -= qte_tra;
+                                            Manque -= qte_tra;
                                             // Reduces the source's stock in memory so later
                                             // negative rows do not draw on the same units again.
                                             info.Stock -= qte_tra;
@@ -359,16 +359,16 @@ namespace evroBex
 
                     if (dicLignes.Count > 0)
                     {
-                        ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt TYPE_CDE;
+                        ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt TypeMvt;
 
                         if (contextereplicateur.UserParams.LocalComportement.OptionsCoefAll == true)
-                            TYPE_CDE = ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt.Coef_Multiplie | ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt.Transfert;
+                            TypeMvt = ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt.Coef_Multiplie | ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt.Transfert;
                         else
-                            TYPE_CDE = ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt.Transfert;
+                            TypeMvt = ralrifen_GestionStock.Metier.Mouvement.MetierMvt.TypeUniversalMvt.Transfert;
 
                         // Creates the transfer documents and fills DicEntMvt with them, which is
                         // then used to log each created transfer.
-                        ralrifen_GestionStock.Metier.Mouvement.MetierMvt.ImportationTransfert(contextereplicateur, dicLignes, DicEntMvt, Libelle, 1, TYPE_CDE, ralrifen_GestionStock.Metier.Mouvement.MetierMvt.PolitiqueDeSaisie.Defaut_Valide | ralrifen_GestionStock.Metier.Mouvement.MetierMvt.PolitiqueDeSaisie.Check_Qte_RupGpe, null, _Ulog, true, true);
+                        ralrifen_GestionStock.Metier.Mouvement.MetierMvt.ImportationTransfert(contextereplicateur, dicLignes, DicEntMvt, Libelle, 1, TypeMvt, ralrifen_GestionStock.Metier.Mouvement.MetierMvt.PolitiqueDeSaisie.Defaut_Valide | ralrifen_GestionStock.Metier.Mouvement.MetierMvt.PolitiqueDeSaisie.Check_Qte_RupGpe, null, _Ulog, true, true);
 
                         if (DicEntMvt.Count > 0)
                         {
@@ -432,7 +432,7 @@ namespace evroBex
             #endregion
 
             #region Ajustement
-            private class _Buffer
+            private class ArticleNegatif
             {
                 public String No_Article = "";
                 public String No_Magasin = "";
@@ -483,29 +483,29 @@ namespace evroBex
                     Libelle = LoadPack.StringFormat("Correction sur négatif du {0:d} au {1:d} fait le {2:d}", _ParameCaisse.DateDeb, _ParameCaisse.DateFin, DateTime.Today);
 
                 Instructions Insts = new Instructions();
-                String LastCodeProduit = "";
-                InsInsertMagic InstFille = null;
-                List<_Buffer> Donnees = new List<_Buffer>();
+                String LastNoCritmod = "";
+                InsInsertMagic InstLigMvt = null;
+                List<ArticleNegatif> Donnees = new List<ArticleNegatif>();
 
                 ContexteReplicateur.SQLReader(Requete, delegate(SQLReaderResult data)
                 {
-                    _Buffer D = new _Buffer();
+                    ArticleNegatif Article = new ArticleNegatif();
 
-                    D.No_Article = data.DataReader.GetString(0);
-                    D.No_Magasin = data.DataReader.GetString(1);
-                    D.No_Critmod = data.DataReader.GetString(2);
-                    D.Pa = data.DataReader.GetDecimal(3);
-                    D.Pa_hc = data.DataReader.GetDecimal(4);
-                    D.Stock = data.DataReader.GetInt32(5);
-                    D.Qvt = data.DataReader.GetInt32(6);
-                    D.Pv = data.DataReader.GetDecimal(10);
+                    Article.No_Article = data.DataReader.GetString(0);
+                    Article.No_Magasin = data.DataReader.GetString(1);
+                    Article.No_Critmod = data.DataReader.GetString(2);
+                    Article.Pa = data.DataReader.GetDecimal(3);
+                    Article.Pa_hc = data.DataReader.GetDecimal(4);
+                    Article.Stock = data.DataReader.GetInt32(5);
+                    Article.Qvt = data.DataReader.GetInt32(6);
+                    Article.Pv = data.DataReader.GetDecimal(10);
                     // A stored rate is turned into a multiplier here, for example 0.2 becomes 1.2,
                     // and 0 becomes 1.
-                    D.Taxe1 = data.DataReader.GetDecimal(11) + 1;
-                    D.Taxe2 = data.DataReader.GetDecimal(12) + 1;
-                    D.TypeModele = (TypeModeles)(data.DataReader.GetInt32(13) & 15);
+                    Article.Taxe1 = data.DataReader.GetDecimal(11) + 1;
+                    Article.Taxe2 = data.DataReader.GetDecimal(12) + 1;
+                    Article.TypeModele = (TypeModeles)(data.DataReader.GetInt32(13) & 15);
 
-                    Donnees.Add(D);
+                    Donnees.Add(Article);
                 });
 
                 // Nothing is written for a shop with no negative stock, so no empty movement
@@ -530,7 +530,7 @@ namespace evroBex
                             {
                                 ChampEntMvt = new MagicField("no_entmvt");
 
-                                InsInsertMagic _InstEntMvt = new InsInsertMagic("entmvt",
+                                InsInsertMagic InstEntMvt = new InsInsertMagic("entmvt",
                                                                                     new Field[] {
                                                                                     new Field("no_magasin", Donnee.No_Magasin),
                                                                                     new Field("no_collection", ContexteReplicateur.UserParams.LocalComportement.CollectionDefaut),
@@ -542,25 +542,25 @@ namespace evroBex
                                                                                     ChampEntMvt },
                                                                                     new AutoCalCul[] { new AutoCode("code_ent", "no_collection"), new AutoMulti("entmulti") });
 
-                                Insts.Add(_InstEntMvt);
+                                Insts.Add(InstEntMvt);
                             }
 
                             // A new ligmvt is started whenever the critmod changes. This relies on
                             // the ORDER BY no_critmod of the query.
-                            if (LastCodeProduit != Donnee.No_Critmod)
+                            if (LastNoCritmod != Donnee.No_Critmod)
                             {
                                 ChampLigMvt = new MagicField("no_ligmvt");
 
-                                InstFille = new InsInsertMagic("ligmvt",
+                                InstLigMvt = new InsInsertMagic("ligmvt",
                                                             new Field[] {
                                                             new Field("no_critmod", Donnee.No_Critmod),
                                                             ChampEntMvt,
                                                             ChampLigMvt },
                                                             new AutoCalCul[] { new AutoCode("code_ligne", "no_entmvt"), new AutoMulti("ligmulti") });
 
-                                LastCodeProduit = Donnee.No_Critmod;
+                                LastNoCritmod = Donnee.No_Critmod;
 
-                                Insts.Add(InstFille);
+                                Insts.Add(InstLigMvt);
                             }
 
                             var InstDetMvt = new InsInsertMagic("detmvt",

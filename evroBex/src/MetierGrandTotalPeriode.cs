@@ -66,14 +66,14 @@ namespace evroBex
                 ctx.Logs.Info("Début du traitement");
                 // Codes start with yyyyMM and hold the register NUR from the seventh character, so
                 // MAX gives the latest closed month for this register.
-                var sDate = (string)ctx.SQLReader(String.Format("SELECT upper(MAX(code_grandtotalperiode)) FROM grandtotalperiode WHERE (terminer is not null and terminer) and substring(upper(code_grandtotalperiode), 7) = '{0}' ", ctx.NUR));
-                DateTime? _date_globale = null;
-                if (sDate == null)
+                var dernierCode = (string)ctx.SQLReader(String.Format("SELECT upper(MAX(code_grandtotalperiode)) FROM grandtotalperiode WHERE (terminer is not null and terminer) and substring(upper(code_grandtotalperiode), 7) = '{0}' ", ctx.NUR));
+                DateTime? premierMois = null;
+                if (dernierCode == null)
                 {
                     // With no closed month yet, processing starts from the first opened sales day
                     // of this register.
-                    _date_globale = (DateTime?)ctx.SQLReader(String.Format("SELECT MIN(date_vte) FROM entvte WHERE ouverture is not null and no_entvte & 16383 = {0}", ctx.NUR));
-                    if (_date_globale == null)
+                    premierMois = (DateTime?)ctx.SQLReader(String.Format("SELECT MIN(date_vte) FROM entvte WHERE ouverture is not null and no_entvte & 16383 = {0}", ctx.NUR));
+                    if (premierMois == null)
                     {
                         ctx.Logs.Warning(LoadPack.Translate("Il n'y a rien à faire"));
                         return;
@@ -83,15 +83,15 @@ namespace evroBex
                 {
                     // The month after the last closed one; for the code "2023111" that is 1
                     // December 2023.
-                    _date_globale = (new DateTime(Convert.ToInt32(sDate.Substring(0, 4)), Convert.ToInt32(sDate.Substring(4, 2)), 1)).AddMonths(1);
+                    premierMois = (new DateTime(Convert.ToInt32(dernierCode.Substring(0, 4)), Convert.ToInt32(dernierCode.Substring(4, 2)), 1)).AddMonths(1);
                 }
 
-                if (_date_globale >= datelimite)
-                    ctx.Logs.Info("Aucune donnée à archiver au {0:yyyyMM}", _date_globale.Value);
+                if (premierMois >= datelimite)
+                    ctx.Logs.Info("Aucune donnée à archiver au {0:yyyyMM}", premierMois.Value);
 
                 // The loop moves forward one month at a time; a null date stops it because the
                 // comparison with datelimite is then false.
-                for (DateTime? date = _date_globale; date < datelimite; date = date == null ? date : date.Value.AddMonths(1))
+                for (DateTime? date = premierMois; date < datelimite; date = date == null ? date : date.Value.AddMonths(1))
                 {
                     ctx.Logs.Info("Traitement du {0:yyyyMM}", date.Value);
                     switch (CalculGrandTotalPeriode(ctx, date.Value, true))
@@ -144,7 +144,7 @@ namespace evroBex
 
             public int CalculGrandTotalPeriode(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
             {
-                List<RepGestionBase.Replication.Field> fie_magic = new List<RepGestionBase.Replication.Field>();
+                List<RepGestionBase.Replication.Field> champs = new List<RepGestionBase.Replication.Field>();
 
                 // Moves the date back to the first day of its month, so 17 March becomes 1 March.
                 DateTime mois = DateTraitement.AddDays(1 - DateTraitement.Day);
@@ -178,13 +178,13 @@ namespace evroBex
                             " ouverture is not null and (findejournee = false or findejournee  is null or cloture = false or cloture  is null) and no_entvte & 16383 = {0} and " +
                             " no_entvte <= (SELECT MAX(no_entvte) FROM entvte WHERE ouverture is not null and (findejournee = false or findejournee  is null or cloture = false or cloture  is null) and no_entvte & 16383 = {0} and date_vte < '{1}') ORDER BY no_entvte & 16383 , no_entvte >> 14", ContexteMetier.NUR, StringSQL.FormatSQLDate(mois.AddMonths(1)))))
                         {
-                            MetierJourneeVente ME = MetierJourneeVente.LoadEntVte(ContexteMetier, no_entvte, true, true);
-                            int Retour = ME.Cloture(ContexteMetier);
+                            MetierJourneeVente journee = MetierJourneeVente.LoadEntVte(ContexteMetier, no_entvte, true, true);
+                            int Retour = journee.Cloture(ContexteMetier);
                             // Cloture results of 0 and 1 count as success; anything higher is
                             // logged with the store, register and date.
                             if (Retour > 1)
                             {
-                                ContexteMetier.Logs.Warning(LoadPack.StringFormat("La journée du : {0:d} magasin {2} caisse {1} : {3}", ME.GetEntVteDateVte(), ME.GetEntVteCaisse(), ME.GetCodeMagasin(), MetierJourneeVente.DescriptionErreurCloture(Retour)));
+                                ContexteMetier.Logs.Warning(LoadPack.StringFormat("La journée du : {0:d} magasin {2} caisse {1} : {3}", journee.GetEntVteDateVte(), journee.GetEntVteCaisse(), journee.GetCodeMagasin(), MetierJourneeVente.DescriptionErreurCloture(Retour)));
                                 return 3;
                             }
                         }
@@ -237,41 +237,41 @@ namespace evroBex
                             GT += data.DataReader.GetDecimal(1);
                             GTMax += Math.Abs(data.DataReader.GetDecimal(2));
                         });
-                fie_magic.Add(new RepGestionBase.Replication.Field("montantpartaux", montantpartva.ToString().TrimEnd('|')));
-                fie_magic.Add(new RepGestionBase.Replication.Field("gt", GT));
-                fie_magic.Add(new RepGestionBase.Replication.Field("code_grandtotalperiode", Code_grandtotalperiode));
+                champs.Add(new RepGestionBase.Replication.Field("montantpartaux", montantpartva.ToString().TrimEnd('|')));
+                champs.Add(new RepGestionBase.Replication.Field("gt", GT));
+                champs.Add(new RepGestionBase.Replication.Field("code_grandtotalperiode", Code_grandtotalperiode));
                 // Written as zero first; a signed run adds a second gtp field below.
-                fie_magic.Add(new RepGestionBase.Replication.Field("gtp", 0m));
+                champs.Add(new RepGestionBase.Replication.Field("gtp", 0m));
 
                 if (Signe == true)
                 {
-                    decimal GPT = 0;
+                    decimal GTP = 0;
                     // Reads the previous month's running total; when no row exists, Cloture stays
                     // null and the chain starts from zero.
                     ContexteMetier.SQLReader(String.Format("SELECT signature is not null, gtp FROM grandtotalperiode WHERE code_grandtotalperiode = {0}", string.Format("{0:yyyyMM}{1}", mois.AddMonths(-1), ContexteMetier.NUR)),
                        delegate(SQLReaderResult data)
                        {
                            Cloture = data.DataReader.GetBoolean(0);
-                           GPT = data.DataReader.GetDecimal(1);
+                           GTP = data.DataReader.GetDecimal(1);
                        });
 
-                    GPT += GTMax;
+                    GTP += GTMax;
                     // The previous month must be missing or signed; a row that is present but
                     // unsigned gives 11.
                     if (Cloture == null || Cloture.Value == true)
                     {
-                        fie_magic.Add(new RepGestionBase.Replication.Field("gtp", RepGestionBase.Replication.InsArchive.MaxGTP(GPT)));
+                        champs.Add(new RepGestionBase.Replication.Field("gtp", RepGestionBase.Replication.InsArchive.MaxGTP(GTP)));
                     }
                     else
                     {
                         return 11;
                     }
 
-                    fie_magic.Add(new RepGestionBase.Replication.Field("heurecloture", StringSQL.FormatSQLDateTime(DateTime.Now)));
+                    champs.Add(new RepGestionBase.Replication.Field("heurecloture", StringSQL.FormatSQLDateTime(DateTime.Now)));
                 }
 
                 RepGestionBase.Replication.Instructions inst = new RepGestionBase.Replication.Instructions();
-                RepGestionBase.Replication.InstInsertToUpdateMagic ii = new RepGestionBase.Replication.InstInsertToUpdateMagic("grandtotalperiode", fie_magic.ToArray());
+                RepGestionBase.Replication.InstInsertToUpdateMagic ii = new RepGestionBase.Replication.InstInsertToUpdateMagic("grandtotalperiode", champs.ToArray());
                 inst.Add(ii);
 
                 if (Signe == true)

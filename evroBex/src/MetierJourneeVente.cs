@@ -357,13 +357,13 @@ namespace evroBex
                 return 12; // Il faut faire une clôture du magasin avant cloture
             }
             // Verrifie qui aucun journée (sans compte le date de cette journée) est en attente de clotûre
-            var valueFindeDerniereJournee = (DateTime?)ContexteMetier.SQLReader(String.Format("SELECT min(date_vte) FROM entvte WHERE ouverture is not null and not COALESCE(cloture, false) and no_entvte & 16383 = {0}", ContexteMetier.NUR, StringSQL.FormatSQLDate(GetEntVteDateVte())));
+            var datePremiereJourneeNonCloturee = (DateTime?)ContexteMetier.SQLReader(String.Format("SELECT min(date_vte) FROM entvte WHERE ouverture is not null and not COALESCE(cloture, false) and no_entvte & 16383 = {0}", ContexteMetier.NUR, StringSQL.FormatSQLDate(GetEntVteDateVte())));
 
             // The oldest opened and not yet closed day on this till must be closed first. If this
             // header's date is later than that day, closing is refused with code 11.
-            if (valueFindeDerniereJournee != null)
+            if (datePremiereJourneeNonCloturee != null)
             {
-                if ((DateTime)_EntVte["date_vte"] > valueFindeDerniereJournee)
+                if ((DateTime)_EntVte["date_vte"] > datePremiereJourneeNonCloturee)
                 {
 
                     return 11; // Il faut faire une clôture de la journée précedente
@@ -450,7 +450,7 @@ namespace evroBex
                 lstField.Add(new Field("heurecloture", StringSQL.FormatSQLDateTime(fermeture)));
 
                 //Verifier tous les tickets
-                List<KeyValuePair<long, String>> list = new List<KeyValuePair<long, string>>();
+                List<KeyValuePair<long, String>> signatures = new List<KeyValuePair<long, string>>();
                 // Tickets are read in order of their low 14 bits first and then their upper part
                 // (>> 14), which matches how no_ligvte is built from NUR and a counter.
                 ContexteMetier.SQLReader(String.Format("SELECT no_ligvte, signature FROM ligvte LEFT JOIN entvte USING(no_entvte) WHERE date_vte = '{0}' and (entvte.no_entvte & 16383) = {1}  and ouverture is not null ORDER BY no_ligvte & 16383, no_ligvte >> 14", StringSQL.FormatSQLDate(GetEntVteDateVte()), ContexteMetier.NUR), (SQLReaderResult data) =>
@@ -463,21 +463,21 @@ namespace evroBex
                         Signature = data.DataReader.GetString(1);
                     if (Signature == "")
                         Signature = "#\t#\t#";
-                    list.Add(new KeyValuePair<long, String>(data.DataReader.GetInt64(0), Signature));
+                    signatures.Add(new KeyValuePair<long, String>(data.DataReader.GetInt64(0), Signature));
                 });
-                foreach (KeyValuePair<long, String> c in list)
+                foreach (KeyValuePair<long, String> ticket in signatures)
                 {
                     // Every ticket's signature is checked again against the chain rebuilt from its
                     // data. A failed check is only audited and does not stop the closing.
-                    if (!Crypte.Verifier(Signature.GetChaineVenteASigner(ContexteMetier, (long)c.Key), c.Value.Split(new char[] { '\t' })[2]))
+                    if (!Crypte.Verifier(Signature.GetChaineVenteASigner(ContexteMetier, (long)ticket.Key), ticket.Value.Split(new char[] { '\t' })[2]))
                     {
-                        ContexteMetier.Logs.NF525.Audit90_DefautIntegrite(String.Format("Sur le ticket {0}", Signature.FormatNF525DocumentNoInterne((long)c.Key)));
+                        ContexteMetier.Logs.NF525.Audit90_DefautIntegrite(String.Format("Sur le ticket {0}", Signature.FormatNF525DocumentNoInterne((long)ticket.Key)));
                     }
                 }
                 //Calculer le nouveau grandtotal 
                 String codeGT = String.Format("{0:yyyyMMdd}{1}", GetEntVteDateVte(), ContexteMetier.NUR);
 
-                decimal gpt = 0;
+                decimal gtp = 0;
                 bool? terminer = null;
 
                 // This reads the perpetual total (gtp) of the latest grand-total row for this NUR
@@ -486,17 +486,17 @@ namespace evroBex
                 ContexteMetier.SQLReader(String.Format("SELECT gtp, terminer FROM grandtotal WHERE no_grandtotal IN(SELECT max(no_grandtotal) FROM grandtotal WHERE code_grandtotal <> '{0:yyyyMMdd}{1}' and (no_grandtotal & 16383) = {1}) and (no_grandtotal & 16383) = {1}", GetEntVteDateVte(), ContexteMetier.NUR), (SQLReaderResult data) =>
                 {
                     terminer = data.DataReader.GetBoolean(1);
-                    gpt = data.DataReader.GetDecimal(0);
+                    gtp = data.DataReader.GetDecimal(0);
                 });
 
-                gpt = gpt + gtmax;
+                gtp = gtp + gtmax;
 
                 // If no earlier grand total exists (terminer stays null), the chain starts from 0
                 // + gtmax. If the earlier one was never marked terminer, a previous day is still
                 // not closed and closing stops with code 11.
                 if (terminer == null || (bool)terminer)
                 {
-                    lstField.Add(new Field("gtp", InsArchive.MaxGTP(gpt)));
+                    lstField.Add(new Field("gtp", InsArchive.MaxGTP(gtp)));
                 }
                 else
                 {
@@ -549,15 +549,15 @@ namespace evroBex
                 sql.Append("LEFT JOIN cp_magasin AS m ON(p.no_cp_param = m.no_cp_param) ");
                 sql.AppendFormat("WHERE p.quarantaine = 0");
 
-                var param = new List<long>();
+                var noCPParams = new List<long>();
 
                 ContexteMetier.SQLReader(sql.ToString(), data =>
                 {
-                    param.Add(data.DataReader.GetInt64(0));
+                    noCPParams.Add(data.DataReader.GetInt64(0));
                 });
-                foreach (var Param in param)
+                foreach (var noCPParam in noCPParams)
                 {
-                    MetierCPParam metierCPParam = MetierCPParam.LoadFromCPParam(ContexteMetier, Param);
+                    MetierCPParam metierCPParam = MetierCPParam.LoadFromCPParam(ContexteMetier, noCPParam);
 
                     // Only the first parameter set per criterion is kept for the search plugins.
                     if (!_DicCritModParam.ContainsKey(metierCPParam.GetCPParamNoCritMod()))
@@ -578,26 +578,26 @@ namespace evroBex
             if (_ListParam != null)
                 return _ListParam;
 
-            List<ParamPlugRecherche> LisParam = new List<ParamPlugRecherche>();
+            List<ParamPlugRecherche> listParam = new List<ParamPlugRecherche>();
 
             foreach (MetierCPParam c in _DicCritModParam.Values)
             {
                 OptionCP OptionCP = c.OptionCP;
                 if (OptionCP.CodePre)
                 {
-                    RechercheCode Par = new RechercheCode();
-                    Par.RCode = OptionCP.CodeDeReconnaissance;
-                    Par.No_CritMod = c.GetCPParamNoCritMod();
-                    Par.No_CP_Param = c.GetCPParamNoCPParam();
+                    RechercheCode rechercheCode = new RechercheCode();
+                    rechercheCode.RCode = OptionCP.CodeDeReconnaissance;
+                    rechercheCode.No_CritMod = c.GetCPParamNoCritMod();
+                    rechercheCode.No_CP_Param = c.GetCPParamNoCPParam();
 
                     ParamPlugRecherche PluginRecherche = new ParamPlugRecherche();
                     PluginRecherche.TypeName = "PluginCodeCarteInterne";
-                    PluginRecherche.Params = Par;
-                    LisParam.Add(PluginRecherche);
+                    PluginRecherche.Params = rechercheCode;
+                    listParam.Add(PluginRecherche);
                 }
             }
-            _ListParam = LisParam;
-            return LisParam;
+            _ListParam = listParam;
+            return listParam;
         }
 
 
@@ -1446,10 +1446,10 @@ namespace evroBex
             }
             else
             {
-                TClassTable TClassTable = data.AddNewClassTable();
+                TClassTable gestionCaisse = data.AddNewClassTable();
 
-                TClassTable["no_monnaies"] = No_Monnaies;
-                _DicGestionCaisse.Add(No_Monnaies, TClassTable);
+                gestionCaisse["no_monnaies"] = No_Monnaies;
+                _DicGestionCaisse.Add(No_Monnaies, gestionCaisse);
 
                 if (FondCaisse != null)
                 {
@@ -1471,7 +1471,7 @@ namespace evroBex
                 {
                     _DicGestionCaisse[No_Monnaies]["totalculcul"] = TotalCalcul;
                 }
-                return TClassTable.MagicNumber;
+                return gestionCaisse.MagicNumber;
             }
         }
 
@@ -1813,13 +1813,13 @@ namespace evroBex
         }
         public List<GestionCaisse> GetGestionCaisses()
         {
-            List<GestionCaisse> TRowCollection = new List<GestionCaisse>();
+            List<GestionCaisse> gestionCaisses = new List<GestionCaisse>();
 
-            foreach (TClassTable TClassTable in _EntVte.GetTables("gestioncaisse"))
+            foreach (TClassTable gestionCaisse in _EntVte.GetTables("gestioncaisse"))
             {
-                TRowCollection.Add(new GestionCaisse(TClassTable, this));
+                gestionCaisses.Add(new GestionCaisse(gestionCaisse, this));
             }
-            return TRowCollection;
+            return gestionCaisses;
         }
 
         public void CalCulFondDeCaisse(ContexteMetier ContexteMetier)
@@ -1927,9 +1927,9 @@ namespace evroBex
                 ContexteMetier.SQLReader(sqlFond, (SQLReaderResult data) =>
                 {
                     long monnaies = data.DataReader.GetInt64(2);
-                    decimal reglementMonnaies = 0M;
+                    decimal nouveauFond = 0M;
                     if (listereglement.ContainsKey(monnaies))
-                        reglementMonnaies = listereglement[monnaies];
+                        nouveauFond = listereglement[monnaies];
 
                     // With GestionFondCaisse, the new float is yesterday's cash plus yesterday's
                     // float minus the bank deposit. For example, 300 + 150 - 250 gives 200. With
@@ -1937,17 +1937,17 @@ namespace evroBex
                     // raised to 0.
                     if (ContexteMetier.UserParams.LocalComportement.OptionVente.GestionFondCaisse)
                     {
-                        reglementMonnaies += data.DataReader.GetDecimal(0) - data.DataReader.GetDecimal(1);
+                        nouveauFond += data.DataReader.GetDecimal(0) - data.DataReader.GetDecimal(1);
                     }
                     else if (ContexteMetier.UserParams.LocalComportement.OptionVente.IdentFondCaisse)
                     {
-                        reglementMonnaies = data.DataReader.GetDecimal(0);
+                        nouveauFond = data.DataReader.GetDecimal(0);
                     }
-                    if(reglementMonnaies < 0)
-                        reglementMonnaies = 0;
+                    if(nouveauFond < 0)
+                        nouveauFond = 0;
                     // The same amount is stored both as the float and as totalculcul, so a later
                     // manual change can be compared with the computed one.
-                    this.AddGestionCaisse(monnaies, reglementMonnaies, null, null, null, reglementMonnaies);
+                    this.AddGestionCaisse(monnaies, nouveauFond, null, null, null, nouveauFond);
                 });
             }
         }
@@ -2136,11 +2136,11 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
 
         public Int32? GetCodeMagasin()
         {
-            TClassTable Clt = _EntVte.GetTable("rev_entite");
+            TClassTable revEntite = _EntVte.GetTable("rev_entite");
             // The code saved with the header is preferred over the current shop table.
-            if (Clt["code_entite"] != null)
+            if (revEntite["code_entite"] != null)
             {
-                return (Int32?)Clt["code_entite"];
+                return (Int32?)revEntite["code_entite"];
             }
             else if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
@@ -2201,23 +2201,23 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
                 {
                     nom[i] = SqlDataResult.DataReader.GetValue(i);
                 }
-                InfoMagasin TInfoMagasin = new InfoMagasin();
-                TInfoMagasin.Nom = nom;
-                TInfoMagasin.No_Magasin = SqlDataResult.DataReader.GetInt64(4);
-                TInfoMagasin.Code_Magasin = SqlDataResult.DataReader.GetInt32(0);
-                TInfoMagasin.No_Monnaies = SqlDataResult.DataReader.GetInt64(5);
-                TInfoMagasin.Symbole = SqlDataResult.DataReader.GetString(6);
+                InfoMagasin infoMagasin = new InfoMagasin();
+                infoMagasin.Nom = nom;
+                infoMagasin.No_Magasin = SqlDataResult.DataReader.GetInt64(4);
+                infoMagasin.Code_Magasin = SqlDataResult.DataReader.GetInt32(0);
+                infoMagasin.No_Monnaies = SqlDataResult.DataReader.GetInt64(5);
+                infoMagasin.Symbole = SqlDataResult.DataReader.GetString(6);
 
                 if (!SqlDataResult.DataReader.IsDBNull(7))
-                    TInfoMagasin.No_MagasinDepot = SqlDataResult.DataReader.GetInt64(7);
+                    infoMagasin.No_MagasinDepot = SqlDataResult.DataReader.GetInt64(7);
                 if (!SqlDataResult.DataReader.IsDBNull(8))
-                    TInfoMagasin.No_double_Monnaie = SqlDataResult.DataReader.GetInt64(8);
+                    infoMagasin.No_double_Monnaie = SqlDataResult.DataReader.GetInt64(8);
 
-                TInfoMagasin.No_Pays = SqlDataResult.DataReader.GetInt64(9);
-                TInfoMagasin.OrdreCheque = SqlDataResult.DataReader.GetString(10);
-                TInfoMagasin.Exterieur = SqlDataResult.DataReader.GetBoolean(11);
+                infoMagasin.No_Pays = SqlDataResult.DataReader.GetInt64(9);
+                infoMagasin.OrdreCheque = SqlDataResult.DataReader.GetString(10);
+                infoMagasin.Exterieur = SqlDataResult.DataReader.GetBoolean(11);
 
-                dicnommagasins.Add((long)SqlDataResult.DataReader.GetInt64(4), TInfoMagasin);
+                dicnommagasins.Add((long)SqlDataResult.DataReader.GetInt64(4), infoMagasin);
             });
 
             return dicnommagasins;
@@ -2261,10 +2261,10 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
-                long? monnaireABS = _DicMagasin[GetEntVteNoMagasin()].No_double_Monnaie;
-                if (monnaireABS != null)
+                long? noDoubleMonnaie = _DicMagasin[GetEntVteNoMagasin()].No_double_Monnaie;
+                if (noDoubleMonnaie != null)
                 {
-                    return _DicMonnaies[(long)monnaireABS].Symbole;
+                    return _DicMonnaies[(long)noDoubleMonnaie].Symbole;
                 }
             }
             return "?";
@@ -2273,10 +2273,10 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
-                long? monnaireABS = _DicMagasin[GetEntVteNoMagasin()].No_double_Monnaie;
-                if (monnaireABS != null)
+                long? noDoubleMonnaie = _DicMagasin[GetEntVteNoMagasin()].No_double_Monnaie;
+                if (noDoubleMonnaie != null)
                 {
-                    return _DicMonnaies[(long)monnaireABS].Nom;
+                    return _DicMonnaies[(long)noDoubleMonnaie].Nom;
                 }
             }
             return LoadPack.Translate("Inconnue");
@@ -2330,9 +2330,9 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             {
                 foreach (KeyValuePair<long, Dictionary<uint, MetierDebit>> data in _DicIDDebitPause)
                 {
-                    foreach (KeyValuePair<uint, MetierDebit> MetierDebit in data.Value)
+                    foreach (KeyValuePair<uint, MetierDebit> debit in data.Value)
                     {
-                        MetierDebit.Value.PauseLog();
+                        debit.Value.PauseLog();
                     }
                 }
             }
@@ -2344,9 +2344,9 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             {
                 foreach (KeyValuePair<long, Dictionary<uint, MetierDebit>> data in _DicIDDebitPause)
                 {
-                    foreach (KeyValuePair<uint, MetierDebit> MetierDebit in data.Value)
+                    foreach (KeyValuePair<uint, MetierDebit> debit in data.Value)
                     {
-                        MetierDebit.Value.RecupeLog();
+                        debit.Value.RecupeLog();
                     }
                 }
             }
@@ -2394,12 +2394,12 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
 
             if (_DicVendeurDebitPause[No_EntVte].ContainsKey((long)No_Vendeur))
             {
-                HashSet<MetierDebit> Mt = _DicVendeurDebitPause[No_EntVte][(long)No_Vendeur];
-                Cpt = Mt.Count;
+                HashSet<MetierDebit> debits = _DicVendeurDebitPause[No_EntVte][(long)No_Vendeur];
+                Cpt = debits.Count;
                 // A debit is returned only when the cashier has exactly one parked. Cpt gives the
                 // count so the caller can ask which one.
-                if (Mt.Count == 1)
-                    return Mt.First();
+                if (debits.Count == 1)
+                    return debits.First();
             }
             return null;
         }
@@ -2454,9 +2454,9 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             if (!_DicVendeurDebitPause.ContainsKey(No_EntVte))
                 _DicVendeurDebitPause.Add(No_EntVte, new Dictionary<long, HashSet<MetierDebit>>());
 
-            List<MetierDebit> n = new List<MetierDebit>();
-            n.AddRange(_DicIDDebitPause[No_EntVte].Values);
-            return n;
+            List<MetierDebit> debits = new List<MetierDebit>();
+            debits.AddRange(_DicIDDebitPause[No_EntVte].Values);
+            return debits;
         }
         public void ClearPauseDebit()
         {
@@ -2467,10 +2467,10 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             if (!_DicVendeurDebitPause.ContainsKey(No_EntVte))
                 _DicVendeurDebitPause.Add(No_EntVte, new Dictionary<long, HashSet<MetierDebit>>());
 
-            foreach (KeyValuePair<uint, MetierDebit> MetierDebit in _DicIDDebitPause[No_EntVte])
+            foreach (KeyValuePair<uint, MetierDebit> debit in _DicIDDebitPause[No_EntVte])
             {
                 // Each parked debit's log is paused before the lists are emptied.
-                MetierDebit.Value.PauseLog();
+                debit.Value.PauseLog();
             }
             _DicIDDebitPause[No_EntVte].Clear();
             _DicVendeurDebitPause[No_EntVte].Clear();

@@ -11,17 +11,17 @@ using TemplateObjet.API;
 namespace evroBex {
     public class MetierRBAveugle : CMetier {
 
-        public List<string> LogImpression { get { return logDouble; } }
+        public List<string> LogImpression { get { return _LogImpression; } }
 
-        private List<string> logDouble = new List<string>();
+        private List<string> _LogImpression = new List<string>();
 
         private MetierJourneeVente _MetierJourneeVente;
 
         private TClassTables _RemiseAveugle;
         private TClassTables _GestionCaisse;
 
-        private int _Cpt;
-        private int _CptRest;
+        private int _NbErreurs;
+        private int _NbEssaisRestants;
 
         internal MetierRBAveugle() {
 
@@ -33,12 +33,12 @@ namespace evroBex {
                         bool exist = false;
                         // A payment with no currency of its own is taken as the day's main
                         // currency, so it matches that currency's drawer row.
-                        var numonnaie = remiseAveugle.No_Monnaies ?? _MetierJourneeVente.GetNoMonnaies();
+                        var noMonnaieRemise = remiseAveugle.No_Monnaies ?? _MetierJourneeVente.GetNoMonnaies();
                         foreach (TClassTable caisse in _GestionCaisse) {
-                            var noMonnaie = (long?)caisse["no_monnaies"];
+                            var noMonnaieCaisse = (long?)caisse["no_monnaies"];
                             // Each currency has at most one drawer row; the first match is updated
                             // and the search stops.
-                            if (noMonnaie == numonnaie) {
+                            if (noMonnaieCaisse == noMonnaieRemise) {
                                 caisse["remiseespece"] = remiseAveugle.Montant;
                                 exist = true;
                                 break;
@@ -48,7 +48,7 @@ namespace evroBex {
                         // still gets saved for that currency.
                         if (!exist) {
                             var newCaisse = _GestionCaisse.AddNewClassTable();
-                            newCaisse["no_monnaies"] = numonnaie;
+                            newCaisse["no_monnaies"] = noMonnaieRemise;
                             newCaisse["remiseespece"] = remiseAveugle.Montant;
                             newCaisse["fondcaisse"] = 0m;
                             newCaisse["no_entvte"] = _MetierJourneeVente.GetEntVteNoEntVte();
@@ -60,14 +60,14 @@ namespace evroBex {
             EvApresSauvegardeAvantCommit += (sender, e) => {
                 // The print log is rebuilt on each save so it holds only the latest deposit; the
                 // opening line is logged again on its own at index 0.
-                logDouble.Clear();
+                _LogImpression.Clear();
                 using (e.ContexteMetier.UseLog("Vte", true, false, false, false, null)) {
-                    arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Début de remise en banque en aveugle : {0}", _MetierJourneeVente.GetUMsgLogEntVte()));
-                    e.ContexteMetier.Logs.Info(logDouble[0]);
+                    LogEtImpression(e.ContexteMetier, _LogImpression, LoadPack.StringFormat("Début de remise en banque en aveugle : {0}", _MetierJourneeVente.GetUMsgLogEntVte()));
+                    e.ContexteMetier.Logs.Info(_LogImpression[0]);
 
                     // The wrong-entry count is logged only when at least one attempt failed.
-                    if (_Cpt != 0) {
-                        arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Nombre d'erreur de saisie de remise en banque : {0}", _Cpt));
+                    if (_NbErreurs != 0) {
+                        LogEtImpression(e.ContexteMetier, _LogImpression, LoadPack.StringFormat("Nombre d'erreur de saisie de remise en banque : {0}", _NbErreurs));
                     }
 
                     foreach (var remiseAveugle in GetRemiseAveugles()) {
@@ -75,12 +75,12 @@ namespace evroBex {
                         // A previous value means the line was already stored and is being changed;
                         // otherwise it is a first entry.
                         if (remiseAveugle.OldMontant != null) {
-                            arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Changement de la remise en banque du règlement {2} de {0} vers {1}",
+                            LogEtImpression(e.ContexteMetier, _LogImpression, LoadPack.StringFormat("Changement de la remise en banque du règlement {2} de {0} vers {1}",
                             String.Format(nfi, "{0:c}", remiseAveugle.OldMontant),
                             String.Format(nfi, "{0:c}", remiseAveugle.Montant),
                             FormatString.Style(remiseAveugle.Libelle)));
                         } else {
-                            arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Remise en banque du règlement {1} définie à : {0}",
+                            LogEtImpression(e.ContexteMetier, _LogImpression, LoadPack.StringFormat("Remise en banque du règlement {1} définie à : {0}",
                             String.Format(nfi, "{0:c}", remiseAveugle.Montant),
                             FormatString.Style(remiseAveugle.Libelle)));
                         }
@@ -90,18 +90,18 @@ namespace evroBex {
 
             EvApresSauvegarde += (sender, e) => {
                 using (e.ContexteMetier.UseLog("Vte", true, false, false, false, null)) {
-                    arLog(e.ContexteMetier, logDouble, LoadPack.StringFormat("Fin de remise en banque en aveugle : {0}", _MetierJourneeVente.GetUMsgLogEntVte()));
+                    LogEtImpression(e.ContexteMetier, _LogImpression, LoadPack.StringFormat("Fin de remise en banque en aveugle : {0}", _MetierJourneeVente.GetUMsgLogEntVte()));
                 }
             };
         }
 
-        private void arLog(RepGestionBase.ContexteMetier ContexteMetier, List<string> logDouble, string info) {
+        private void LogEtImpression(RepGestionBase.ContexteMetier ContexteMetier, List<string> logDouble, string info) {
             ContexteMetier.Logs.Info(info);
             logDouble.Add(info);
         }
 
         public int GetValeurCptReste() {
-            return _CptRest;
+            return _NbEssaisRestants;
         }
 
         [ErreurAttribut(" 1 : Tous les montant ne sont pas correctement saisie")]
@@ -112,9 +112,9 @@ namespace evroBex {
                     // A wrong entry is counted only while one more error would stay under the
                     // ErreurAveugle limit; once the limit is reached no error code is returned, so
                     // the check passes and the save goes ahead with the entered amounts.
-                    if (_Cpt + 1 < ContexteMetier.UserParams.LocalComportement.OptionVente.ErreurAveugle) {
-                        _Cpt++;
-                        _CptRest = ContexteMetier.UserParams.LocalComportement.OptionVente.ErreurAveugle - _Cpt;
+                    if (_NbErreurs + 1 < ContexteMetier.UserParams.LocalComportement.OptionVente.ErreurAveugle) {
+                        _NbErreurs++;
+                        _NbEssaisRestants = ContexteMetier.UserParams.LocalComportement.OptionVente.ErreurAveugle - _NbErreurs;
                         result.Add(1);
                         // Only the first incorrect line matters; one wrong amount costs a single
                         // attempt, however many lines are wrong.
@@ -124,7 +124,7 @@ namespace evroBex {
                     // rather than through the result list. For example, with ErreurAveugle = 3,
                     // the first two wrong saves return error 1 with 2 then 1 attempts left, and
                     // the third passes with 0.
-                    _CptRest = 0;
+                    _NbEssaisRestants = 0;
                     break;
                 }
             }
@@ -142,7 +142,7 @@ namespace evroBex {
 
         internal void LoadRBAveugle(ContexteMetier contextMetier, MetierJourneeVente MetierJourneeVente) {
             // Reloading starts a fresh attempt count for this sales day.
-            _Cpt = 0;
+            _NbErreurs = 0;
             _MetierJourneeVente = MetierJourneeVente;
             string sql = @"SELECT r.no_reglement, ra.no_remiseaveugle, ra.montant, mr_rg, mr_valeurdevise, r.libelle, r.flag, r.no_monnaies FROM reglement AS r 
 FULL JOIN (
@@ -266,12 +266,12 @@ FULL JOIN remiseaveugle AS ra ON(ra.no_reglement = r.no_reglement AND ra.no_entv
 
             public bool IsCorrecte() {
                 decimal montant = Montant;
-                decimal valeurdevisem = (decimal)_RB["mr_valeurdevise"];
-                decimal montantm = (decimal)_RB["mr_rg"];
+                decimal totalDevise = (decimal)_RB["mr_valeurdevise"];
+                decimal totalRg = (decimal)_RB["mr_rg"];
                 // When the line has a foreign currency value, the entry is compared with that
                 // value, not with the sum in the store currency; a currency line with a zero
                 // foreign sum falls back to the store-currency sum.
-                if ((montant != montantm && valeurdevisem == 0) || (montant != valeurdevisem && valeurdevisem != 0)) {
+                if ((montant != totalRg && totalDevise == 0) || (montant != totalDevise && totalDevise != 0)) {
                     return false;
                 }
                 return true;
