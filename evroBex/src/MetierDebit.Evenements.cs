@@ -126,8 +126,7 @@ namespace evroBex
                                 ModReg Mr = new ModReg(this, Mrg);
                                 Mr.EvRg += delegate(object sender2, EventArgs e2)
                                 {
-                                    ModReg ModReg = (ModReg)sender2;
-                                    RecalculMontantBon(ModReg);
+                                    RecalculMontantBon((ModReg)sender2);
                                 };
                             }
                         }
@@ -285,8 +284,7 @@ namespace evroBex
                     {
                         // The profile revision is stored on the ticket; if the profile query
                         // returns nothing, Convert.ToInt64(null) gives 0.
-                        long NoRevUser = Convert.ToInt64(e.ContexteMetier.SQLReader(String.Format("SELECT no_rev_user FROM profil WHERE no_profil = {0}", e.ContexteMetier.UserParams.No_Profil)));
-                        _LigVte["no_rev_profil"] = NoRevUser;
+                        _LigVte["no_rev_profil"] = Convert.ToInt64(e.ContexteMetier.SQLReader(String.Format("SELECT no_rev_user FROM profil WHERE no_profil = {0}", e.ContexteMetier.UserParams.No_Profil)));
 
 
                         // Item discounts must be computed before the lines are totalled just
@@ -411,8 +409,7 @@ namespace evroBex
                                 }
 
                                 // CalculInfoVte also runs on the payments that were just deleted.
-                                ModReg Mr = new ModReg(this, Tmodreg);
-                                Mr.CalculInfoVte();
+                                new ModReg(this, Tmodreg).CalculInfoVte();
 
                             }
                             // On rajoute les informations nécessaire au caisse virtuelle
@@ -704,7 +701,7 @@ namespace evroBex
                 foreach (ModReg Mr in GetModRegs(true))
                 {
                     /// Gestion des bons de retour, (demande d'avoir argent ou produit)
-                    ralrifen_GestionStock.Metier.Vente.MetierBon metierBon = Mr.GetMetierCreateBon(e.ContexteMetier as ContexteMetier);
+                    ralrifen_GestionStock.Metier.Vente.MetierBon metierBon = Mr.GetMetierCreateBon(e.ContexteMetier);
                     if (metierBon != null)
                     {
                         if (IsMembre())
@@ -795,7 +792,7 @@ namespace evroBex
                             {
                             /// Remise à jour la valeur carte position à 0 si la carte est rechargeable et qu'on effectue pas de recharge
 
-                            if (mcpc.MetierCPParam.OptionCP.ResetMontantSiRechercheDatePerime && ((DateTime?)mcpc.GetCPCarteDateValidite()) < _MetierJourneeVente.GetEntVteDateVte())
+                            if (mcpc.MetierCPParam.OptionCP.ResetMontantSiRechercheDatePerime && mcpc.GetCPCarteDateValidite() < _MetierJourneeVente.GetEntVteDateVte())
                             {
                                 // Adds minus the current value, which brings the stored value to
                                 // zero.
@@ -882,18 +879,16 @@ namespace evroBex
                 else
                 {
                     /// Création des points flottant s'il ne rentre pas dans la totalité des points sortants
-                    Instruction instPointFlottant = null;
                     // Floating points are recorded only when they are not zero, and they are
                     // linked to this ticket so a later cancellation can quarantine them by
                     // no_ligvte.
                     if (_LigVte["pointflottant"] != null && ((int)_LigVte["pointflottant"]) != 0)
                     {
-                        instPointFlottant = new InsInsertMagic("cartepointflottant",
+                        ins.Add(new InsInsertMagic("cartepointflottant",
                                 new Field("point", (int)_LigVte["pointflottant"]),
                                 new Field("no_carte", MetierCarteClient.GetCarteClientNoCarte().HasValue ? MetierCarteClient.GetCarteClientNoCarte().GetValueOrDefault().ToString() : null),
                                 new Field("datecreation", _MetierJourneeVente.GetEntVteDateVte()),
-                                _LigVte.GetMagicField("no_ligvte"));
-                        ins.Add(instPointFlottant);
+                                _LigVte.GetMagicField("no_ligvte")));
                     }
 
                     /// Sauvegarde des bons crées
@@ -910,8 +905,8 @@ namespace evroBex
                         if (Mr.InfoCadeaux != null && Mr.InfoCadeaux.cheque)
                         {
                             ralrifen_GestionStock.Metier.Vente.MetierBon BonAutomatique = new ralrifen_GestionStock.Metier.Vente.MetierBon();
-                            BonAutomatique.SetBonTypeBon(e.ContexteMetier as ContexteMetier, TType_Bon.Bon);
-                            BonAutomatique.SetBonDateEmis(e.ContexteMetier as ContexteMetier, _MetierJourneeVente.GetEntVteDateVte());
+                            BonAutomatique.SetBonTypeBon(e.ContexteMetier, TType_Bon.Bon);
+                            BonAutomatique.SetBonDateEmis(e.ContexteMetier, _MetierJourneeVente.GetEntVteDateVte());
                             BonAutomatique.SetBonNoMonnaies(_MetierJourneeVente.MonnaiesMagasin.GetPariteNoMonnaies());
 
                             BonAutomatique.SetBonLibelle(LoadPack.StringFormat("Création Automatique : {0:d}", BonAutomatique.GetBonDateEmis()));
@@ -954,9 +949,7 @@ namespace evroBex
                 // The sale summary is logged only after the save has finished.
                 using (e.ContexteMetier.UseLog("Vte", true, true, false, false))
                 {
-                    ULog Logs = e.ContexteMetier.Logs;
-                    StringBuilder sb = InfoVente();
-                    Logs.Info(sb.ToString());
+                    e.ContexteMetier.Logs.Info(InfoVente().ToString());
                 }
             };
         }

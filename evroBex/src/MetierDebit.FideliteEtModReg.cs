@@ -105,7 +105,7 @@ namespace evroBex
 					}
 					// Adds the net price of one unit. For QT_Vte 3, PVT 30 and RemiseTTC 6, each
 					// unit adds 8.
-					MontantDebArticle += (detvte.PVT - detvte.RemiseTTC) / (decimal)Math.Abs(detvte.QT_Vte);
+					MontantDebArticle += (detvte.PVT - detvte.RemiseTTC) / Math.Abs(detvte.QT_Vte);
 				}
 				return false;
 			}
@@ -132,8 +132,7 @@ namespace evroBex
 				decimal temptotalmontantDeb = montantDeb;
 				int temptotalqteDeb = qteDeb;
 				MetierDebit.SetLigVteMessage(null);
-				TypeCarte actionCarte = optionCarte.ActionCarte;
-				switch (actionCarte)
+				switch (optionCarte.ActionCarte)
 				{
 				case TypeCarte.Fidelite:
 				{
@@ -202,7 +201,7 @@ namespace evroBex
 						{
 						case Avantage.Cadeaux:
 						{
-							montant = Convert.ToDecimal(optionFidelite.ListMontant[idxpallier] * (decimal)idxMultiple);
+							montant = optionFidelite.ListMontant[idxpallier] * idxMultiple;
 							break;
 						}
 						case Avantage.Remise:
@@ -219,7 +218,7 @@ namespace evroBex
 									// qtePalierMax is the number of items the threshold uses up. qtePalier
 									// starts from the card's item count, so only the units still
 									// missing to reach the threshold are valued.
-									int qtePalierMax = idxMultiple * Convert.ToInt32(Math.Truncate((decimal)optionFidelite.Paliers[idxpallier]));
+									int qtePalierMax = idxMultiple * Convert.ToInt32(Math.Truncate(optionFidelite.Paliers[idxpallier]));
 									int qtePalier = carteClientNArticle;
 									foreach (DetVte detVte in MetierDebit.GetDetVtes())
 									{
@@ -248,7 +247,7 @@ namespace evroBex
 										// The percentage applies to the card's past sales plus the
 										// valued units. For 100 + 20 at 5 %, the result is 6
 										// before rounding.
-										montant = optionFidelite.Arrondi.Round((carteClientVente + nouvSoldMontCad) * Convert.ToDecimal(optionFidelite.ListPourcentage[idxpallier]) / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
+										montant = optionFidelite.Arrondi.Round((carteClientVente + nouvSoldMontCad) * optionFidelite.ListPourcentage[idxpallier] / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
 									}
 									else
 									{
@@ -260,7 +259,7 @@ namespace evroBex
 							}
 							else if (montantDeb > 0m)
 							{
-								montant = optionFidelite.Arrondi.Round((carteClientVente + montantDeb) * Convert.ToDecimal(optionFidelite.ListPourcentage[idxpallier]) / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
+								montant = optionFidelite.Arrondi.Round((carteClientVente + montantDeb) * optionFidelite.ListPourcentage[idxpallier] / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
 							}
 							else
 							{
@@ -270,15 +269,15 @@ namespace evroBex
 						}
 						case Avantage.Bon:
 						{
-							montant = Convert.ToDecimal(optionFidelite.ListPourcentage[idxpallier]) / 100.0m;
+							montant = optionFidelite.ListPourcentage[idxpallier] / 100.0m;
 							break;
 						}
 						case Avantage.BonIp:
 						{
-							pour = Convert.ToDecimal(optionFidelite.ListPourcentage[idxpallier]) / 100.0m;
+							pour = optionFidelite.ListPourcentage[idxpallier] / 100.0m;
 							// pour keeps the rate as a fraction (10 % becomes 0.10) so the
 							// discount line can record it next to the amount.
-							montant = optionFidelite.Arrondi.Round(montantDeb * Convert.ToDecimal(optionFidelite.ListPourcentage[idxpallier]) / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
+							montant = optionFidelite.Arrondi.Round(montantDeb * optionFidelite.ListPourcentage[idxpallier] / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
 							break;
 						}
 						case Avantage.Message:
@@ -289,7 +288,7 @@ namespace evroBex
 						}
 						if (optionFidelite.Cadeau)
 						{
-							MetierDebit._Totalpoint = Convert.ToInt32(optionFidelite.PointCadeaux[idxpallier] * (decimal)idxMultiple);
+							MetierDebit._Totalpoint = Convert.ToInt32(optionFidelite.PointCadeaux[idxpallier] * idxMultiple);
 						}
 						// Without Reset, the counters carry over whatever is left above the
 						// threshold that was used. With Reset, every card counter is cancelled by
@@ -301,7 +300,7 @@ namespace evroBex
 							case Declancheur.Article:
 								// Items left over after the threshold. For qteDeb 7, a threshold
 								// of 5 and a multiple of 1, this is 2.
-								MetierDebit.N_Article = Convert.ToInt32(Math.Truncate((decimal)qteDeb - optionFidelite.Paliers[idxpallier] * (decimal)idxMultiple));
+								MetierDebit.N_Article = Convert.ToInt32(Math.Truncate(qteDeb - optionFidelite.Paliers[idxpallier] * idxMultiple));
 								if (optionFidelite.CompteurStrict)
 								{
 									// Past sales are cancelled, and only the part of this sale
@@ -317,7 +316,7 @@ namespace evroBex
 								MetierDebit.N_Article = -carteClientNArticle;
 								// Amount left above the reached threshold. A sale of 120 against a
 								// threshold of 100 leaves 20.
-								MetierDebit.Vente = montantDeb - optionFidelite.Paliers[idxpallier] * (decimal)idxMultiple;
+								MetierDebit.Vente = montantDeb - optionFidelite.Paliers[idxpallier] * idxMultiple;
 								break;
 							case Declancheur.Passage:
 							{
@@ -329,7 +328,7 @@ namespace evroBex
 								}
 								// Strict passage: past sales are kept only when the visits,
 								// including this one, go beyond the threshold.
-								if (optionFidelite.CompteurStrict && (decimal)(carteClientNPassage + passageEnCours) > optionFidelite.Paliers[idxpallier] * (decimal)idxMultiple)
+								if (optionFidelite.CompteurStrict && carteClientNPassage + passageEnCours > optionFidelite.Paliers[idxpallier] * idxMultiple)
 								{
 									MetierDebit.Vente = 0m - carteClientVente + montantDeb;
 								}
@@ -348,7 +347,7 @@ namespace evroBex
 							{
 								// Starts the visit counter again at this visit minus the threshold
 								// used. With a threshold of 10, this gives -9.
-								MetierDebit.N_Passage = Convert.ToInt32(Math.Truncate(1m - optionFidelite.Paliers[idxpallier] * (decimal)idxMultiple));
+								MetierDebit.N_Passage = Convert.ToInt32(Math.Truncate(1m - optionFidelite.Paliers[idxpallier] * idxMultiple));
 							}
 							else
 							{
@@ -474,7 +473,7 @@ namespace evroBex
 						pointspos = temptotalqteDeb;
 						break;
 					case Declancheur.Vente:
-						temptotalmontantDeb += (decimal)carteClientVente;
+						temptotalmontantDeb += carteClientVente;
 						idxpallier2 = optionPoint.ReturnPalier(Math.Abs(temptotalmontantDeb));
 						pointspos = temptotalmontantDeb;
 						break;
@@ -512,7 +511,7 @@ namespace evroBex
 						}
 						// Column 0 of a threshold is the value needed to reach it, and column 1 is
 						// the points it gives.
-						int pointsPalier = Convert.ToInt32(optionPoint.Paliers[idxpallier2][1] * (decimal)idxMultiple2);
+						int pointsPalier = Convert.ToInt32(optionPoint.Paliers[idxpallier2][1] * idxMultiple2);
 						if (optionPoint.NoDebitEncours)
 						{
 							MetierDebit._Totalpoint = 0;
@@ -526,12 +525,12 @@ namespace evroBex
 							switch (optionPoint.Declancheur)
 							{
 							case Declancheur.Article:
-								MetierDebit.N_Article = Convert.ToInt32(Math.Truncate((decimal)qteDeb - optionPoint.Paliers[idxpallier2][0] * (decimal)idxMultiple2));
+								MetierDebit.N_Article = Convert.ToInt32(Math.Truncate(qteDeb - optionPoint.Paliers[idxpallier2][0] * idxMultiple2));
 								MetierDebit.Vente = 0m - carteClientVente;
 								break;
 							case Declancheur.Vente:
 								MetierDebit.N_Article = -carteClientNArticle;
-								MetierDebit.Vente = montantDeb - optionPoint.Paliers[idxpallier2][0] * (decimal)idxMultiple2;
+								MetierDebit.Vente = montantDeb - optionPoint.Paliers[idxpallier2][0] * idxMultiple2;
 								break;
 							default:
 								MetierDebit.N_Article = -carteClientNArticle;
@@ -602,7 +601,7 @@ namespace evroBex
 							// A price of zero means the gain is a percentage of the sale. A
 							// discount of "10" on 50 gives 5. The values are parsed with the
 							// invariant culture, so "12.5" uses a dot.
-							montantFidelisa = optionPoint.Arrondi.Round((Convert.ToDecimal(gain.price, CultureInfo.InvariantCulture) == 0m) ? ((decimal)montantDeb * Convert.ToDecimal(gain.discount, CultureInfo.InvariantCulture) / 100.0m) : Convert.ToDecimal(gain.price, CultureInfo.InvariantCulture), MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
+							montantFidelisa = optionPoint.Arrondi.Round((Convert.ToDecimal(gain.price, CultureInfo.InvariantCulture) == 0m) ? (montantDeb * Convert.ToDecimal(gain.discount, CultureInfo.InvariantCulture) / 100.0m) : Convert.ToDecimal(gain.price, CultureInfo.InvariantCulture), MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal);
 							pourFidelisa = ((Convert.ToDecimal(gain.price, CultureInfo.InvariantCulture) == 0m) ? new Nullable<decimal>(Convert.ToDecimal(gain.discount, CultureInfo.InvariantCulture) / 100.0m) : null);
 						}
 						if (montantFidelisa == 0m)
@@ -713,7 +712,7 @@ namespace evroBex
 					{
 						// The rate is applied to the absolute amount and the sign is restored. A
 						// return of -40 at 10 % gives -4.
-						MetierDebit.GestionRemiseRF(optionRemise.Arrondi.Round(Math.Abs(temptotalmontantDeb) * metierCarteClient.GetCarteClientPRemise() / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal) * (decimal)((temptotalmontantDeb >= 0m) ? 1 : (-1)), metierCarteClient.GetCarteClientPRemise() / 100.0m);
+						MetierDebit.GestionRemiseRF(optionRemise.Arrondi.Round(Math.Abs(temptotalmontantDeb) * metierCarteClient.GetCarteClientPRemise() / 100.0m, MetierDebit._MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal) * ((temptotalmontantDeb >= 0m) ? 1 : (-1)), metierCarteClient.GetCarteClientPRemise() / 100.0m);
 						MetierDebit.CompteurAZero();
 						break;
 					}
@@ -901,10 +900,9 @@ namespace evroBex
 				set
 				{
 					decimal? ancienRg = (decimal?)_ModReg["rg"];
-					decimal num = value;
 					// Recomputes the loyalty only when the value changes or was never set. A null
 					// old value counts as a change, even for 0.
-					if (!(ancienRg.GetValueOrDefault() == num) || !ancienRg.HasValue)
+					if (!(ancienRg.GetValueOrDefault() == value) || !ancienRg.HasValue)
 					{
 						_ModReg["rg"] = value;
 						_MetierDebit.AddFidelite();

@@ -374,16 +374,14 @@ namespace evroBex
 				}
 				else if ((this.ComportementReglement & ComportementReglement.DeviseRien) != 0)
 				{
-					decimal montant = this.GetMontant(Montant);
-					this.SetMonMag(montant);
+					this.SetMonMag(this.GetMontant(Montant));
 				}
 				else if ((this.ComportementReglement & ComportementReglement.DeviseMemorise) != 0)
 				{
 					// A currency line with no currency chosen is set to 0.
 					if (this.No_Monnaies != null)
 					{
-						decimal montant = this.GetMontant(Montant);
-						this.SetMonMag(montant);
+						this.SetMonMag(this.GetMontant(Montant));
 					}
 					else
 						this.Rg = 0;
@@ -468,8 +466,7 @@ namespace evroBex
 				bool? typebon = MetierBon.GetTypeBonEmission(this.ComportementReglement);
 				if (typebon != null)
 				{
-					MetierBon MetierBon = MetierBon.CreateBon(_ModReg.GetTable("bonlie"));
-					return MetierBon;
+					return MetierBon.CreateBon(_ModReg.GetTable("bonlie"));
 				}
 				return null;
 			}
@@ -501,7 +498,7 @@ namespace evroBex
 					{
 						if (this.Rg < 0)
 						{
-							if (MetierBon.IsCreation() && ((TClassTable)table).TypeRW == TypeRW.Modification)
+							if (MetierBon.IsCreation() && table.TypeRW == TypeRW.Modification)
 							{
 								MetierBon = new MetierBon();
 								MetierBon.SetBonDateEmis(ContexteMetier, _MetierDebit._MetierJourneeVente.GetEntVteDateVte());
@@ -577,8 +574,7 @@ namespace evroBex
 			{
 				if (TypeReglement == ComportementReglement.PriseCPCarteMoins)
 				{
-					MetierCPCarte MetierCPCarte = MetierCPCarte.LoadFromCPCarte(ContexteMetier, Code);
-					this.MetierCPCarte = MetierCPCarte;
+					this.MetierCPCarte = MetierCPCarte.LoadFromCPCarte(ContexteMetier, Code);
 					// Here the amount is stored as given, without the sign rule that SetMontant
 					// applies.
 					if (Montant != null)
@@ -590,8 +586,7 @@ namespace evroBex
 			{
 				if (TypeReglement == ComportementReglement.PriseCPCarteMoins)
 				{
-					MetierCPCarte MetierCPCarte = MetierCPCarte.LoadFromCPCarte(ContexteMetier, No_CP_Carte);
-					this.MetierCPCarte = MetierCPCarte;
+					this.MetierCPCarte = MetierCPCarte.LoadFromCPCarte(ContexteMetier, No_CP_Carte);
 					if (Montant != null)
 						Rg = (decimal)Montant;
 				}

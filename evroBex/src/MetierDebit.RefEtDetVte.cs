@@ -734,11 +734,9 @@ namespace evroBex
         PVT = 0;
 
         //ModReg
-        DonneeCartePrePayer donneecarteinterneprepayer;
         ModReg modreg = _MetierDebit.AddModReg("rpp");
         modreg.MetierCPCarte = metiercpcarte;
-        donneecarteinterneprepayer = new DonneeCartePrePayer(metiercpcarte, modreg);
-        DonneeCartePrePayer = donneecarteinterneprepayer;
+        DonneeCartePrePayer = new DonneeCartePrePayer(metiercpcarte, modreg);
         modreg.Rg = -metiercpcarte.GetCPCarteValeur();
         // The payment, the card and the line point at each other, so Remove can find and drop the
         // payment together with the line.
@@ -864,12 +862,11 @@ namespace evroBex
           tableLibelleProduit["unite"] = 0;
           tableLibelleProduit["tailleenvente"] = 1;
         }
-        long? no_libelleproduit = (long?)contexteMetier.SQLReader(
+        tableLibelleProduit["no_libelleproduit"] = (long?)contexteMetier.SQLReader(
           string.Format("SELECT no_libelleproduit FROM libelleproduit WHERE libelle = '{0}' and unite = {1} and tailleenvente = {2} LIMIT 1",
             ((string)tableLibelleProduit["libelle"]).Replace("'", "''"),
             tableLibelleProduit["unite"],
             tableLibelleProduit["tailleenvente"]));
-        tableLibelleProduit["no_libelleproduit"] = no_libelleproduit;
       }
       
       #endregion

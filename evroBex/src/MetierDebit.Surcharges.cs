@@ -15,12 +15,12 @@ namespace evroBex
         /// </summary>
         public DetVte AddDetail(ContexteMetier ContexteMetier, string Code, QueVeuxTu.TAction Action, int newquantite, decimal nouveauPvu)
         {
-            return AddDetail(ContexteMetier, Code, ralrifen_GestionStock.QueVeuxTu.TAction.None, newquantite, (decimal?)nouveauPvu);
+            return AddDetail(ContexteMetier, Code, ralrifen_GestionStock.QueVeuxTu.TAction.None, newquantite, nouveauPvu);
         }
 
         public DetVte AddDetail(ContexteMetier ContexteMetier, long? No_Critmod, long? No_LibTaille, string Code, QueVeuxTu.TAction Action, int newquantite, decimal nouveauPvu)
         {
-            return AddDetail(ContexteMetier, No_Critmod, No_LibTaille, Code, ralrifen_GestionStock.QueVeuxTu.TAction.None, newquantite, (decimal?)nouveauPvu);
+            return AddDetail(ContexteMetier, No_Critmod, No_LibTaille, Code, ralrifen_GestionStock.QueVeuxTu.TAction.None, newquantite, nouveauPvu);
         }
 
         /// <summary>
