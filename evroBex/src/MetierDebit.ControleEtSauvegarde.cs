@@ -245,19 +245,19 @@ namespace evroBex {
             {
                 if ((int)_LigVte["typevente"] != 2)
                     _LigVte["typevente"] = 1;
-                // Each rule that a fee ticket breaks adds to i: it must have no item lines, no
+                // Each rule that a fee ticket breaks adds to nbEcarts: it must have no item lines, no
                 // customer card, exactly two settlements, and one of them must be a change-return
                 // settlement. Any failure gives error 1.
-                int i = 0;
+                int nbEcarts = 0;
                 if (ListeDetVteAff.Count != 0)
-                    i++;
+                    nbEcarts++;
                 if (_LigVte["no_carte"] != null)
-                    i++;
+                    nbEcarts++;
                 if (ListeModRegAff.Count != 2)
-                    i++;
+                    nbEcarts++;
                 if (RechercherReg((ComportementReglement.RetourMonnaie), metierdevise: null) == null)
-                    i++;
-                if (i > 0)
+                    nbEcarts++;
+                if (nbEcarts > 0)
                     retour.Add(1);
             }
             else
@@ -334,17 +334,17 @@ namespace evroBex {
                 // This set holds the prepaid card numbers already seen in this ticket, so the same
                 // card used twice, whether spent or recharged, gives error 11 from its second use
                 // on.
-                HashSet<long> AHashSet = new HashSet<long>();
+                HashSet<long> NosCPCarteVus = new HashSet<long>();
 
                 foreach (ModReg AModReg in ListeModRegAff)
                 {
                     if (AModReg.TypeReglement == ComportementReglement.CP_Recupere)
                     {
                         MetierCPCarte AMetierCPCarte = AModReg.MetierCPCarte;
-                        if (AHashSet.Contains((long)AMetierCPCarte.GetCPCarteNoCPCarte()))
+                        if (NosCPCarteVus.Contains((long)AMetierCPCarte.GetCPCarteNoCPCarte()))
                             retour.Add(11);
                         else
-                            AHashSet.Add((long)AMetierCPCarte.GetCPCarteNoCPCarte());
+                            NosCPCarteVus.Add((long)AMetierCPCarte.GetCPCarteNoCPCarte());
                     }
                     else
                     {
@@ -357,11 +357,11 @@ namespace evroBex {
                             {
                                 MetierCPCarte AMetierCPCarte = AModReg.MetierCPCarte;
                                 MetierCPParam AMetierCPParam = AMetierCPCarte.MetierCPParam;
-                                if (AHashSet.Contains((long)AMetierCPCarte.GetCPCarteNoCPCarte()))
+                                if (NosCPCarteVus.Contains((long)AMetierCPCarte.GetCPCarteNoCPCarte()))
                                     retour.Add(11);
                                 else
                                 {
-                                    AHashSet.Add((long)AMetierCPCarte.GetCPCarteNoCPCarte());
+                                    NosCPCarteVus.Add((long)AMetierCPCarte.GetCPCarteNoCPCarte());
                                     if (!AMetierCPParam.OptionCP.Rechargeable)
                                     {
                                         retour.Add(7);
@@ -454,7 +454,7 @@ namespace evroBex {
         /// </summary>
         public static List<MetierDebit> LoadTag(ContexteMetier ContexteMetier, string Tag, bool VteExterieur = true, bool Importation = true)
         {
-            List<MetierDebit> ALMD = new List<MetierDebit>();
+            List<MetierDebit> ListeDebits = new List<MetierDebit>();
             // recupération du no_ligvte
             string req;
             // Any "%" switches the query to LIKE, so one tag can return many tickets, each loaded
@@ -466,9 +466,9 @@ namespace evroBex {
                 req = String.Format("SELECT no_ligvte FROM ligvte WHERE tag = '{0}'", FormatString.SqlEscape(Tag));
             foreach (long no_ligvte in ContexteMetier.SqlQueryListInt64(req))
             {
-                ALMD.Add(LoadLigVte(ContexteMetier, no_ligvte, VteExterieur, Importation));
+                ListeDebits.Add(LoadLigVte(ContexteMetier, no_ligvte, VteExterieur, Importation));
             }
-            return ALMD;
+            return ListeDebits;
         }
 
         /// <summary>
@@ -680,19 +680,19 @@ namespace evroBex {
 
         private decimal _CalCulDetaxe()
         {
-            Decimal TotalAlimentaireEtUtile;
-            TotalAlimentaireEtUtile = 0;
+            Decimal TotalDetaxe;
+            TotalDetaxe = 0;
 
             // The article discounts are recalculated first, so the TVA summed below reflects them.
             Calcule_Remise_Article();
 
             foreach (DetVte ADetVte in GetDetVtes())
             {
-                TotalAlimentaireEtUtile += ADetVte.TVA;
+                TotalDetaxe += ADetVte.TVA;
             }
             if (_ParamsValues.LocalComportement.OptionVente.DetaxeSup)
-                TotalAlimentaireEtUtile = _DeviseSup(TotalAlimentaireEtUtile);
-            return TotalAlimentaireEtUtile;
+                TotalDetaxe = _DeviseSup(TotalDetaxe);
+            return TotalDetaxe;
         }
 
         private Decimal _DeviseSup(Decimal ValeurDevise)
@@ -700,10 +700,10 @@ namespace evroBex {
             // This rounds up to the next whole unit when there is any fraction: 12.01 gives 13 and
             // 12.00 stays 12. Because it truncates toward zero, a negative value goes toward zero:
             // -12.5 gives -12.
-            decimal ValeurTirretee = Math.Truncate(ValeurDevise);
-            if (ValeurTirretee < ValeurDevise)
-                ValeurTirretee++;
-            return ValeurTirretee;
+            decimal ValeurArrondie = Math.Truncate(ValeurDevise);
+            if (ValeurArrondie < ValeurDevise)
+                ValeurArrondie++;
+            return ValeurArrondie;
         }
 
         public List<TVAVte> GetTVAVtes()
@@ -746,12 +746,12 @@ namespace evroBex {
         private void AnnuleBonusCarte()
         {
             CompteurAZero();
-            ModReg Am = RechercherRemise(ComportementReglement.RemFid);
-            if (Am != null)
+            ModReg AModReg = RechercherRemise(ComportementReglement.RemFid);
+            if (AModReg != null)
             {
-                Am.InfoCadeaux = null; //P14017      
-                Am.Rg = 0;
-                Am.TagValide = false;
+                AModReg.InfoCadeaux = null; //P14017      
+                AModReg.Rg = 0;
+                AModReg.TagValide = false;
             }
         }
 
@@ -832,11 +832,11 @@ namespace evroBex {
                 Retour = true;
             }
             // Si somme utilisait plus grande que le montant à regler
-            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
             // An invalid remfid_util settlement is ignored. A valid one gives an error when its
             // amount is more than the ticket total.
-            if (AModOne != null && AModOne.TagValide == false) AModOne = null;
-            if (AModOne != null && AModOne.Rg > GetTotalDetail())
+            if (AModReg != null && AModReg.TagValide == false) AModReg = null;
+            if (AModReg != null && AModReg.Rg > GetTotalDetail())
             {
                 Retour = true;
             }
@@ -845,42 +845,42 @@ namespace evroBex {
 
         public bool IsFidActive(ref decimal montantremise)
         {
-            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
-            if (AModOne != null)
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            if (AModReg != null)
             {
-                if (!AModOne.TagValide) AModOne = null;
+                if (!AModReg.TagValide) AModReg = null;
                 else
-                    montantremise = AModOne.Rg;
+                    montantremise = AModReg.Rg;
             }
-            return AModOne != null;
+            return AModReg != null;
         }
         public bool IsFidDesActive(ref decimal montantremise)
         {
-            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
-            if (AModOne != null)
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            if (AModReg != null)
             {
                 // A deactivated discount still counts here and reports its amount, even when it is
                 // not valid.
-                if (!AModOne.TagValide && !AModOne.Desactivation) AModOne = null;
+                if (!AModReg.TagValide && !AModReg.Desactivation) AModReg = null;
                 else
-                    montantremise = AModOne.Rg;
+                    montantremise = AModReg.Rg;
             }
-            return AModOne != null;
+            return AModReg != null;
         }
         public void RFActive()
         {
-            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
-            if (AModOne != null)
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            if (AModReg != null)
             {
-                AModOne.Desactivation = false;
+                AModReg.Desactivation = false;
             }
         }
         public void RFDesactive()
         {
-            ModReg AModOne = RechercherReg(ComportementReglement.remfid_util, (string)null);
-            if (AModOne != null)
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            if (AModReg != null)
             {
-                AModOne.Desactivation = true;
+                AModReg.Desactivation = true;
             }
         }
         private ModReg GestionRemiseRF(decimal? Montant, decimal? P100)
@@ -911,19 +911,19 @@ namespace evroBex {
 
         private ModReg GestionRemiseRU(decimal Montant)
         {
-            ModReg AModOne = RechercherRemise(ComportementReglement.RemRu);
-            if (AModOne == null)
-                AModOne = AddModReg(ComportementReglement.RemRu, Montant);
+            ModReg AModReg = RechercherRemise(ComportementReglement.RemRu);
+            if (AModReg == null)
+                AModReg = AddModReg(ComportementReglement.RemRu, Montant);
 
             // en mode autoannulation on force la remise directement
             if (ArretAutoTraitement())
             {
-                AModOne.TagValide = AModOne.Rg != 0;
-                return AModOne;
+                AModReg.TagValide = AModReg.Rg != 0;
+                return AModReg;
             }
-            AModOne.Rg = Montant;
-            AModOne.TagValide = Montant != 0;
-            return AModOne;
+            AModReg.Rg = Montant;
+            AModReg.TagValide = Montant != 0;
+            return AModReg;
         }
 
         private decimal ControlRemise(decimal Rg, decimal MontantDebit)

@@ -86,29 +86,29 @@ namespace evroBex
 
         public static void RfCalcul(object sender, EventArgs e)
         {
-            MetierDebit.ModReg dest = (MetierDebit.ModReg)sender;
+            MetierDebit.ModReg reg = (MetierDebit.ModReg)sender;
 
             // While automatic processing is halted, the amount is left untouched; only the valid
             // flag is refreshed, and only when the end-of-debit halt is not also active.
-            if (dest.MetierDebit.ArretAutoTraitement())
+            if (reg.MetierDebit.ArretAutoTraitement())
             {
-                if (!dest.MetierDebit.ArretAutoFinDebit())
+                if (!reg.MetierDebit.ArretAutoFinDebit())
                 {
-                    dest.TagValide = dest._ModReg["rg"] != null && (decimal)dest._ModReg["rg"] != 0;
+                    reg.TagValide = reg._ModReg["rg"] != null && (decimal)reg._ModReg["rg"] != 0;
                 }
 
                 return;
             }
-            lock (dest)
+            lock (reg)
             {
-                if (dest.InfoCadeaux != null)
+                if (reg.InfoCadeaux != null)
                 {
                     decimal rg = 0;
 
                     // A gift paid as a cheque keeps rg at 0, so the discount amount becomes zero.
-                    if (dest.InfoCadeaux.cheque == false)
+                    if (reg.InfoCadeaux.cheque == false)
                     {
-                        MetierDebit md = dest.MetierDebit;
+                        MetierDebit md = reg.MetierDebit;
                         TOptionCarte oCarte = md.MetierCarteClient.MetierTypeCarteClient.GetOptionCarte();
 
                         decimal totalDetailDuCalcul = decimal.Zero;
@@ -130,15 +130,15 @@ namespace evroBex
                         // gives ControlRemise(10, 80) after rounding.
                         decimal vteSansReg = totalDetailDuCalcul - md.GetTotalRegNegatif();
 
-                        if (dest.InfoCadeaux != null)
+                        if (reg.InfoCadeaux != null)
                         {
-                            if (dest.InfoCadeaux.Montant != null)
+                            if (reg.InfoCadeaux.Montant != null)
                             {
-                                rg = md.ControlRemise(dest.InfoCadeaux.Montant.Value, vteSansReg);
+                                rg = md.ControlRemise(reg.InfoCadeaux.Montant.Value, vteSansReg);
                             }
-                            else if (dest.InfoCadeaux.Pourcentage != null)
+                            else if (reg.InfoCadeaux.Pourcentage != null)
                             {
-                                rg = md.ControlRemise(md.MetierCarteClient.MetierTypeCarteClient.GetOptionCarte().Arrondi.Round(vteSansReg * dest.InfoCadeaux.Pourcentage.Value, md._ParamsValues.LocalComportement.TailleDecimal), vteSansReg);
+                                rg = md.ControlRemise(md.MetierCarteClient.MetierTypeCarteClient.GetOptionCarte().Arrondi.Round(vteSansReg * reg.InfoCadeaux.Pourcentage.Value, md._ParamsValues.LocalComportement.TailleDecimal), vteSansReg);
                             }
                         }
                     }
@@ -146,27 +146,27 @@ namespace evroBex
                     // The "locking" flag marks the outermost assignment of Rg. Only that call sets
                     // and clears it; nested calls from inside the Rg setter see it set and assign
                     // directly without resetting it early.
-                    if (dest._ModReg["locking"] == null || (int)dest._ModReg["locking"] == 0)
+                    if (reg._ModReg["locking"] == null || (int)reg._ModReg["locking"] == 0)
                     {
-                        dest._ModReg["locking"] = 1;
+                        reg._ModReg["locking"] = 1;
                         try
                         {
-                            dest.Rg = rg;
+                            reg.Rg = rg;
                         }
                         finally
                         {
-                            dest._ModReg["locking"] = 0;
+                            reg._ModReg["locking"] = 0;
                         }
                     }
                     else
                     {
-                        dest.Rg = rg;
+                        reg.Rg = rg;
                     }
                 }
                 // Runs for every path that reaches the lock, including when no gift is attached:
                 // the payment counts as valid only when its stored amount is non-null and
                 // non-zero.
-                dest.TagValide = dest._ModReg["rg"] != null && (decimal)dest._ModReg["rg"] != 0;
+                reg.TagValide = reg._ModReg["rg"] != null && (decimal)reg._ModReg["rg"] != 0;
             }
         }
 
@@ -198,23 +198,23 @@ namespace evroBex
                         string listCritmodes = "";
                         string listSousFamilles = "";
 
-                        foreach (DetVte quatiti in ListVte)
+                        foreach (DetVte detail in ListVte)
                         {
-                            if (quatiti.IsCodeInexistant())
+                            if (detail.IsCodeInexistant())
                             {
-                                quatiti.OptionCarteComportement = OptionCarteComportement.Inconnue;
+                                detail.OptionCarteComportement = OptionCarteComportement.Inconnue;
                             }
                             else
                             {
-                                if (quatiti.IsCritMod)
+                                if (detail.IsCritMod)
                                 {
                                     // Each id is prefixed with ", "; the leading two characters
                                     // are removed before the list is used in the IN clause.
-                                    listCritmodes = listCritmodes + ", " + quatiti.GetNoCritMod();
+                                    listCritmodes = listCritmodes + ", " + detail.GetNoCritMod();
                                 }
-                                else if (quatiti.IsVteRFS)
+                                else if (detail.IsVteRFS)
                                 {
-                                    listSousFamilles = listSousFamilles + ", " + quatiti.GetNoSousFamille();
+                                    listSousFamilles = listSousFamilles + ", " + detail.GetNoSousFamille();
                                 }
                             }
                         }
@@ -231,15 +231,15 @@ namespace evroBex
                                 Query_CritMod = Query_CritMod + " AND " + TestFilter;
                             }
                             List<long> lstCritmodes = ContexteMetier.SqlQueryListInt64(Query_CritMod);
-                            foreach (DetVte quatiti in ListVte)
+                            foreach (DetVte detail in ListVte)
                             {
-                                if (!quatiti.IsCodeInexistant())
+                                if (!detail.IsCodeInexistant())
                                 {
-                                    if (quatiti.IsCritMod)
+                                    if (detail.IsCritMod)
                                     {
                                         // A criterion line is valid only when its id comes back
                                         // from the filtered query.
-                                        quatiti.OptionCarteComportement = lstCritmodes.Contains(quatiti.GetNoCritMod().Value) ? OptionCarteComportement.Valide : OptionCarteComportement.Refuse;
+                                        detail.OptionCarteComportement = lstCritmodes.Contains(detail.GetNoCritMod().Value) ? OptionCarteComportement.Valide : OptionCarteComportement.Refuse;
                                     }
                                 }
                             }
@@ -256,13 +256,13 @@ namespace evroBex
                                 Query_SousFam = Query_SousFam + " AND " + TestFilter;
                             }
                             List<long> lstSousFam = ContexteMetier.SqlQueryListInt64(Query_SousFam);
-                            foreach (DetVte quatiti in ListVte)
+                            foreach (DetVte detail in ListVte)
                             {
-                                if (!quatiti.IsCodeInexistant())
+                                if (!detail.IsCodeInexistant())
                                 {
-                                    if (quatiti.IsVteRFS)
+                                    if (detail.IsVteRFS)
                                     {
-                                        quatiti.OptionCarteComportement = lstSousFam.Contains(quatiti.GetNoSousFamille().Value) ? OptionCarteComportement.Valide : OptionCarteComportement.Refuse;
+                                        detail.OptionCarteComportement = lstSousFam.Contains(detail.GetNoSousFamille().Value) ? OptionCarteComportement.Valide : OptionCarteComportement.Refuse;
                                     }
                                 }
                             }
@@ -383,10 +383,10 @@ namespace evroBex
 
             foreach (ModReg mr in this.GetModRegs(true))
             {
-                CSTRights r1;
-                CSTRights r2;
-                _DroitReglement(mr, out r1, out r2);
-                QDroit d = new QDroit(r1, r2);
+                CSTRights droit;
+                CSTRights question;
+                _DroitReglement(mr, out droit, out question);
+                QDroit d = new QDroit(droit, question);
                 if (!hDroit.Contains(d)) { hDroit.Add(d); }
 
                 MetierBon b = mr.GetMetierRetourBon();
@@ -440,19 +440,19 @@ namespace evroBex
             }
             if (_ParamsValues.LocalComportement.OptionVente.BP100Remise == true)
             {
-                decimal vte = this.GetTotalDetail();
+                decimal totalDetail = this.GetTotalDetail();
                 foreach (ModReg mr in this.GetModRegs(true))
                 {
                     if (mr.IsRemiseManuel && !MetierJourneeVente.Importation)
                     {
                         // With a zero detail total the ratio cannot be computed, so any manual
                         // discount requires the right with a 0 percentage.
-                        if (vte != 0)
+                        if (totalDetail != 0)
                         {
-                            decimal remise = Math.Abs(mr.Rg / vte);
-                            if (remise * 100 > (decimal)_ParamsValues.LocalComportement.OptionVente.P100Remise)
+                            decimal tauxRemise = Math.Abs(mr.Rg / totalDetail);
+                            if (tauxRemise * 100 > (decimal)_ParamsValues.LocalComportement.OptionVente.P100Remise)
                             {
-                                hDroit.Add(new QDroit(-1, remise * 100));
+                                hDroit.Add(new QDroit(-1, tauxRemise * 100));
                             }
                         }
                         else
@@ -473,13 +473,13 @@ namespace evroBex
         bool _ControleRemboursement()
         {
             bool ret = false;
-            ModReg debits = this.RechercherReg(ComportementReglement.Debit, "-");
-            if (debits != null)
+            ModReg debitNegatif = this.RechercherReg(ComportementReglement.Debit, "-");
+            if (debitNegatif != null)
             {
-                ModReg credits = this.RechercherReg(ComportementReglement.Credit, null);
-                if (credits != null)
+                ModReg credit = this.RechercherReg(ComportementReglement.Credit, null);
+                if (credit != null)
                 {
-                    if (debits.Rg != -credits.Rg)
+                    if (debitNegatif.Rg != -credit.Rg)
                     {
                         ret = true;
                     }
@@ -489,7 +489,7 @@ namespace evroBex
                     ModReg debitPositif = this.RechercherReg(ComportementReglement.Debit, "+");
                     if (debitPositif != null)
                     {
-                        if (debitPositif.Rg < debits.Rg)
+                        if (debitPositif.Rg < debitNegatif.Rg)
                             ret = true;
                     }
                     else
@@ -561,7 +561,7 @@ namespace evroBex
         {
             long no_magasin = 0;
             long ticket = 0;
-            Instructions li = new Instructions();
+            Instructions instructions = new Instructions();
 
             // When no row matches, the shop and ticket stay 0, so no duplicate is written.
             ContexteMetier.SQLReader(string.Format("SELECT no_magasin, ticket FROM magasin LEFT JOIN entvte USING(no_magasin) LEFT JOIN ligvte USING(no_entvte) WHERE no_ligvte = {0}", no_ligvte), delegate(RepGestionSQL.SQLReaderResult data)
@@ -570,7 +570,7 @@ namespace evroBex
                 ticket = data.DataReader.GetInt64(1);
             });
 
-            li.Add(new InsUpdateMagic("ligvte", new UField("ticket", 1, "+", ""), no_ligvte.ToString()));
+            instructions.Add(new InsUpdateMagic("ligvte", new UField("ticket", 1, "+", ""), no_ligvte.ToString()));
 
             // Ne pas mettre ticket=0 pour quaranger une veille qui existe.
             if (ticket > 0)
@@ -578,17 +578,17 @@ namespace evroBex
                 long no_revuser = Convert.ToInt64(ContexteMetier.SQLReader(string.Format("SELECT no_rev_user FROM profil WHERE no_profil = {0}", ContexteMetier.UserParams.No_Profil)));
 
                 MagicField no_duplicata = new MagicField("no_duplicata");
-                li.Add(new InsInsertMagic("duplicata",
+                instructions.Add(new InsInsertMagic("duplicata",
                                                 no_duplicata,
                                                 new Field("ticket", ticket),
                                                 new Field("no_ligvte", no_ligvte),
                                                 new Field("heure", StringSQL.FormatSQLDateTime(DateTime.Now)),
                                                 new Field("type_impression", (short)0),
                                                 new Field("no_rev_user", no_revuser)));
-                li.Add(new InsSignerVente("duplicata", no_duplicata)); // InsArrondirXxx ne fonctionne pas car pas exécuté sur source
+                instructions.Add(new InsSignerVente("duplicata", no_duplicata)); // InsArrondirXxx ne fonctionne pas car pas exécuté sur source
             }
 
-            ContexteMetier.SendToReplicateur(li, RepPriorities.Forced, JobTypes.Instantanee, new string[] { no_magasin.ToString() });
+            ContexteMetier.SendToReplicateur(instructions, RepPriorities.Forced, JobTypes.Instantanee, new string[] { no_magasin.ToString() });
         }
 
         public int GetLigVteTicket() { return (int)_LigVte["ticket"]; }

@@ -119,11 +119,11 @@ namespace evroBex
         /// </summary>
         public List<MetierCarteClient.InfoCadeaux> GetCadeaux()
         {
-            List<MetierCarteClient.InfoCadeaux> reg = new List<MetierCarteClient.InfoCadeaux>();
+            List<MetierCarteClient.InfoCadeaux> cadeaux = new List<MetierCarteClient.InfoCadeaux>();
 
             if (this.IsCarte())
             {
-                reg.AddRange(this.MetierCarteClient.GetCadeaux());
+                cadeaux.AddRange(this.MetierCarteClient.GetCadeaux());
                 if (this.MetierCarteClient.MetierTypeCarteClient.GetOptionCarte().ActionCarte == TypeCarte.Suppression)
                 {
                     ModReg regCadeaux = RechercherReg(ComportementReglement.FullCarteclient, null);
@@ -136,12 +136,12 @@ namespace evroBex
                         // rather than a gift earned with points.
                         info.Point = -1;
                         info.cheque = true;
-                        reg.Add(info);
+                        cadeaux.Add(info);
                     }
                 }
             }
 
-            return reg;
+            return cadeaux;
         }
 
         /// <summary>
@@ -248,14 +248,14 @@ namespace evroBex
                 // Returns and negative quantities lower the article's total.
                 if (tableArt.IsPrimaryKey && (OpMaj)tableLigVte["maj"] != OpMaj.Supprime)
                 {
-                    long no_articl = (long)tableArt["no_article"];
-                    if (_DicVte.ContainsKey(no_articl))
+                    long no_article = (long)tableArt["no_article"];
+                    if (_DicVte.ContainsKey(no_article))
                     {
-                        _DicVte[no_articl] += detail.QT_Vte;
+                        _DicVte[no_article] += detail.QT_Vte;
                     }
                     else
                     {
-                        _DicVte.Add(no_articl, detail.QT_Vte);
+                        _DicVte.Add(no_article, detail.QT_Vte);
                     }
                 }
             }
@@ -271,20 +271,20 @@ namespace evroBex
                 throw new UEG_Exception(16777397);
             }
 
-            long? critmode = null;
+            long? critmod = null;
             long? libtaille = null;
-            // Code types 0, 1 and 2 are accepted. If no row matches, critmode stays null, and the
+            // Code types 0, 1 and 2 are accepted. If no row matches, critmod stays null, and the
             // line is added as a product without an article, using the default tax group.
             ContexteMetier.SQLReader("SELECT a.no_critmod, a.no_libtaille, c.code FROM article as a " +
                 "LEFT JOIN critcode AS cc ON(a.no_critmod = cc.no_critmod and a.no_libtaille = cc.no_libtaille) " +
                 "LEFT JOIN code AS c USING(no_code) WHERE (c.type = 0 or c.type = 1 or c.type = 2) and " +
                 "c.code = '" + Code.Replace("'", "''") + "' LIMIT 1", delegate(SQLReaderResult data)
                 {
-                    critmode = data.DataReader.GetInt64(0);
+                    critmod = data.DataReader.GetInt64(0);
                     libtaille = data.DataReader.GetInt64(1);                    
                 });
 
-            return this.AddDetail(ContexteMetier, critmode, libtaille, Code, Action, Qte, Pv);
+            return this.AddDetail(ContexteMetier, critmod, libtaille, Code, Action, Qte, Pv);
         }
 
         public DetVte AddDetail(ContexteMetier ContexteMetier, long No_Article, TAction Action, int Qte = 1, decimal? Pv = null)
@@ -829,9 +829,9 @@ namespace evroBex
 
             int taille_decimal = _MetierJourneeVente._ParamsValues.LocalComportement.TailleDecimal;
 
-            decimal ttc_vte = RechercherRemise(null);
+            decimal remiseTotale = RechercherRemise(null);
 
-            if (ttc_vte == 0)
+            if (remiseTotale == 0)
             {
                 foreach (DetVte det in GetDetVtes())
                 {
@@ -843,7 +843,7 @@ namespace evroBex
             {
                 decimal pvt = 0;
                 decimal remiseAutoRu = 0;
-                List<DetVte> list = new List< DetVte>();                
+                List<DetVte> lignes = new List< DetVte>();                
                 foreach (DetVte det in GetDetVtes())
                 {
                     // Zero-total lines get no share, and their weight stays out of the ratio.
@@ -856,48 +856,48 @@ namespace evroBex
                     {
                         pvt += det.PVT;
                         remiseAutoRu += det.RemiseAutoRu;
-                        list.Add(det);
+                        lignes.Add(det);
                     }
                 }
 
                 // The automatic discounts already on the lines are taken out of the amount to
                 // spread, then added back per line, so they are not counted twice.
-                ttc_vte = ttc_vte - remiseAutoRu;
+                remiseTotale = remiseTotale - remiseAutoRu;
 
-                decimal valeur;
+                decimal ratio;
                 if (pvt != 0)
                 {
-                    valeur = ttc_vte / pvt;
+                    ratio = remiseTotale / pvt;
                 }
                 else
                 {
-                    valeur = 0;
+                    ratio = 0;
                 }
-                decimal conso = 0;
+                decimal remiseRepartie = 0;
 
                 // Sorting by absolute total puts the largest line last. That line takes the
                 // rounding remainder, so the shares always add up exactly to the discount.
                 // Example: a discount of 10 over lines of 30 and 70 gives a ratio of 0.1, so the
                 // line of 30 gets 3.00 and the line of 70 gets 10 - 3 = 7.00.
-                list.Sort(delegate(DetVte x1, DetVte x2)
+                lignes.Sort(delegate(DetVte x1, DetVte x2)
                 {
                     return Math.Abs(x1.PVT).CompareTo(Math.Abs(x2.PVT));
                 });
                 
 
-                foreach (DetVte det in list)
+                foreach (DetVte det in lignes)
                 {
                     // The comparison is by reference, so lines with equal totals do not both count
                     // as the last one.
-                    if (!ReferenceEquals(det, list[list.Count - 1]))
+                    if (!ReferenceEquals(det, lignes[lignes.Count - 1]))
                     {
-                        det.RemiseTTC = Math.Round((det.PVT * valeur), taille_decimal);
-                        conso += det.RemiseTTC;
+                        det.RemiseTTC = Math.Round((det.PVT * ratio), taille_decimal);
+                        remiseRepartie += det.RemiseTTC;
                         det.RemiseTTC += det.RemiseAutoRu;
                     }
                     else
                     {
-                        det.RemiseTTC = ttc_vte - conso;
+                        det.RemiseTTC = remiseTotale - remiseRepartie;
                         det.RemiseTTC += det.RemiseAutoRu;
                     }
                     

@@ -76,7 +76,7 @@ namespace evroBex
                                       ContexteMetier.NUR,
                                       RepCommon.StringSQL.FormatSQLDate(vNew.MetierJourneeVente.GetEntVteDateVte())));
 
-                    Boolean vbExp = vNew.MetierJourneeVente.VteExterieur;
+                    Boolean vbExterieur = vNew.MetierJourneeVente.VteExterieur;
 
                     if (vLastVente == null)
                     {
@@ -96,13 +96,13 @@ namespace evroBex
                         }
                     }
 
-                    // vbExp is forced to true unless the target date equals the original sale date
+                    // vbExterieur is forced to true unless the target date equals the original sale date
                     // and that date is today. A cancellation on the same day as the sale keeps the
                     // original day's VteExterieur value.
                     if ((DateTime)vLastVente != vNew.MetierJourneeVente.GetEntVteDateVte()
                         || vNew.MetierJourneeVente.GetEntVteDateVte() != System.DateTime.Now.Date)
                     {
-                        vbExp = true;
+                        vbExterieur = true;
                     }
 
                     // The target date is never earlier than UserParams.LimitDate, even when that
@@ -120,7 +120,7 @@ namespace evroBex
                                                                              (DateTime)vLastVente,
                                                                              vMetierJourneeVente.GetEntVteNoMagasin(),
                                                                              (short)((vMetierJourneeVente.GetEntVteCaisse() % 100) + 100),
-                                                                             vbExp,
+                                                                             vbExterieur,
                                                                              false);
 
                     // On sauvegarde pour avoir les no_entvte et no_lignevte, indispensable pour le "CloneNew"
@@ -274,9 +274,9 @@ namespace evroBex
             return (this.Flag & 0x4) == 0x4;
         }
 
-        public void SetVenteInternet(bool vi)
+        public void SetVenteInternet(bool venteInternet)
         {
-            if (vi)
+            if (venteInternet)
             {
                 // Only bit 0x4 is changed and the other bits are kept. For example, flag 9 becomes
                 // 13 when set, and 13 becomes 9 when cleared.
@@ -391,26 +391,26 @@ namespace evroBex
         // ---------- 2015-04-28 - Si la détaxe était calculée, il faut la recalculer si elle n'a pas été modifiée à la main. Elle peut leur servir du signalement
         public void ReCalcul()
         {
-            var vRechcheReg_DT_P100 = RechercherReg(ComportementReglement.COMPORTEMENT_DETAXE, "+");
+            var vDetaxePlus = RechercherReg(ComportementReglement.COMPORTEMENT_DETAXE, "+");
 
-            if (vRechcheReg_DT_P100 != null)
+            if (vDetaxePlus != null)
             {
                 // A refund line is recomputed unless DetaxeFlottant is on and the line already
                 // holds a non-zero amount, which is treated as entered by hand.
-                if (!this._ParamsValues.LocalComportement.OptionVente.DetaxeFlottant || vRechcheReg_DT_P100.Rg == 0)
+                if (!this._ParamsValues.LocalComportement.OptionVente.DetaxeFlottant || vDetaxePlus.Rg == 0)
                 {
-                    vRechcheReg_DT_P100.Rg = _CalCulDetaxe();
+                    vDetaxePlus.Rg = _CalCulDetaxe();
                 }
             }
 
-            var vRechcheReg_DT_N100 = RechercherReg(ComportementReglement.COMPORTEMENT_DETAXE, "-");
+            var vDetaxeMoins = RechercherReg(ComportementReglement.COMPORTEMENT_DETAXE, "-");
 
-            if (vRechcheReg_DT_N100 != null)
+            if (vDetaxeMoins != null)
             {
-                if (!this._ParamsValues.LocalComportement.OptionVente.DetaxeFlottant || vRechcheReg_DT_N100.Rg == 0)
+                if (!this._ParamsValues.LocalComportement.OptionVente.DetaxeFlottant || vDetaxeMoins.Rg == 0)
                 {
                     // The "-" line receives the negated refund, so its sign is kept.
-                    vRechcheReg_DT_N100.Rg = -_CalCulDetaxe();
+                    vDetaxeMoins.Rg = -_CalCulDetaxe();
                 }
             }
         }
@@ -696,11 +696,11 @@ namespace evroBex
             decimal vTotal = 0;
             var vRegs = GetModRegs(true, SansLui);
 
-            foreach (ModReg vReglementsModele in vRegs)
+            foreach (ModReg vModReg in vRegs)
             {
-                if (SansLui == null || !vReglementsModele.Equals(SansLui))
+                if (SansLui == null || !vModReg.Equals(SansLui))
                 {
-                    switch (vReglementsModele.TypeReglement)
+                    switch (vModReg.TypeReglement)
                     {
                         case ComportementReglement.COMPORTEMENT_RENDU_MONNAIE:
                         case ComportementReglement.COMPORTEMENT_RETOUR_BON:
@@ -711,9 +711,9 @@ namespace evroBex
                         default:
                             // Only negative amounts are added up, and change and return-voucher
                             // lines are left out. For example, -10, 5 and a -3 change give -10.
-                            if ((decimal)vReglementsModele._ModReg["rg"] < 0)
+                            if ((decimal)vModReg._ModReg["rg"] < 0)
                             {
-                                vTotal += (decimal)vReglementsModele._ModReg["rg"];
+                                vTotal += (decimal)vModReg._ModReg["rg"];
                             }
                             break;
                     }
@@ -732,10 +732,10 @@ namespace evroBex
             {
                 var vTRevReg = vModReg.GetTable("rev_reglement");
 
-                var vPourFaire = (ComportementReglement)vTRevReg["flag"];
+                var vComportement = (ComportementReglement)vTRevReg["flag"];
 
-                if ((vPourFaire & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == (RC & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT)
-                    && (vPourFaire & autre) == autre)
+                if ((vComportement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == (RC & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT)
+                    && (vComportement & autre) == autre)
                 {
                     return new ModReg(this, vModReg);
                 }
@@ -758,9 +758,9 @@ namespace evroBex
             {
                 var vTRevReg = vModReg.GetTable("rev_reglement");
                 
-                var vPourFaire = (ComportementReglement)vTRevReg["flag"];
+                var vComportement = (ComportementReglement)vTRevReg["flag"];
 
-                if ((vPourFaire & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == (RC & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT))
+                if ((vComportement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == (RC & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT))
                 {
                     // "+" matches rg >= 0 and "-" matches rg <= 0, so a line at zero matches
                     // either. Any other Type, including null, matches regardless of sign.
@@ -833,9 +833,9 @@ namespace evroBex
             {
                 var vTRevReg = vModReg.GetTable("rev_reglement");
 
-                var vPourFaire = (ComportementReglement)vTRevReg["flag"];
+                var vComportement = (ComportementReglement)vTRevReg["flag"];
 
-                if ((vPourFaire & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == (Remise & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT))
+                if ((vComportement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == (Remise & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT))
                 {
                     return new ModReg(this, vModReg);
 
@@ -1140,9 +1140,9 @@ namespace evroBex
             // so the result is zero or below.
             ModReg vRendu = RechercherReg(ComportementReglement.COMPORTEMENT_RENDU_MONNAIE, "-");
 
-            ModReg vRGC = RechercherReg(ComportementReglement.RENDU_MONNAIE_P100);
+            ModReg vRenduP100 = RechercherReg(ComportementReglement.RENDU_MONNAIE_P100);
 
-            if (vRendu != null && vRGC == null)
+            if (vRendu != null && vRenduP100 == null)
             {
                 return vRendu.Rg;
             }
@@ -1157,18 +1157,18 @@ namespace evroBex
 
             for (int i = 0; i < vRegs.Count; i++)
             {
-                ModReg vReglementsModele = vRegs[i];
+                ModReg vModReg = vRegs[i];
 
                 // When SansRB is true, a non-accounting voucher return also counts as a register
                 // discount.
-                if (SansRB && ((vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE))
+                if (SansRB && ((vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE))
                 {
                     Trouve = true;
                 }
                 // This matches a manual register decision: CDEC is set without
                 // COMPORTEMENT_CDECISION.
-                if ((vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
-                    && (vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_CDECISION) != ComportementReglement.COMPORTEMENT_CDECISION)
+                if ((vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
+                    && (vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_CDECISION) != ComportementReglement.COMPORTEMENT_CDECISION)
                 {
                     Trouve = true;
                 }
@@ -1185,14 +1185,14 @@ namespace evroBex
             decimal vTotal = 0;
             var vRegs = GetModRegs();
 
-            foreach (ModReg vReglementsModele in vRegs)
+            foreach (ModReg vModReg in vRegs)
             {
-                if ((vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
-                    || (vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
+                if ((vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
+                    || (vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
                 {
-                    if (SansLui == null || !vReglementsModele.Equals(SansLui))
+                    if (SansLui == null || !vModReg.Equals(SansLui))
                     {
-                        vTotal += vReglementsModele.Rg;
+                        vTotal += vModReg.Rg;
                     }
                 }
             }
@@ -1209,34 +1209,34 @@ namespace evroBex
             decimal vTotal = 0;
             var vRegs = GetModRegs();
 
-            foreach (ModReg vReglementsModele in vRegs)
+            foreach (ModReg vModReg in vRegs)
             {
-                if ((vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
-                    || (vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
+                if ((vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
+                    || (vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
                 {
-                    if (SansLui == null || !vReglementsModele.Equals(SansLui))
+                    if (SansLui == null || !vModReg.Equals(SansLui))
                     {
                         // si la remise aété faite en R 
-                        if ((vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
+                        if ((vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
                         {
                             // MAIS en P100
-                            ralrifen_GestionStock.Metier.Vente.MetierBon vMetier = vReglementsModele.GetMetierRetourBon();
+                            ralrifen_GestionStock.Metier.Vente.MetierBon vMetierRetourBon = vModReg.GetMetierRetourBon();
                             // Percentage vouchers are left out of this total.
-                            if (vMetier != null && vMetier.IsPourcentage())
+                            if (vMetierRetourBon != null && vMetierRetourBon.IsPourcentage())
                             {
                                 continue;
                             }
                         }
 
                         // on la prend pas si il ne s'agit pas d'un réglement BC qui est validé
-                        if ((vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.REMISE_CHEQ_CADEAU_P100
-                            && (!vReglementsModele.TagValide || (vReglementsModele.InfoCadeaux != null && vReglementsModele.InfoCadeaux.Pourcentage.HasValue))
+                        if ((vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.REMISE_CHEQ_CADEAU_P100
+                            && (!vModReg.TagValide || (vModReg.InfoCadeaux != null && vModReg.InfoCadeaux.Pourcentage.HasValue))
                             )
                         {
                             continue;
                         }
 
-                        vTotal += vReglementsModele.Rg;
+                        vTotal += vModReg.Rg;
                     }
                 }
             }
@@ -1252,14 +1252,14 @@ namespace evroBex
             List<ModReg> vRemises = new List<ModReg>();
             var vRegs = GetModRegs();
 
-            foreach (ModReg vReglementsModele in vRegs)
+            foreach (ModReg vModReg in vRegs)
             {
                 // This uses the same filter as RechercherRemise, but returns the lines instead of
                 // their sum.
-                if ((vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
-                    || (vReglementsModele.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
+                if ((vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_CDEC) == ComportementReglement.COMPORTEMENT_CDEC
+                    || (vModReg.ComportementReglement & ComportementReglement.COMPORTEMENT_MASKCOMPORTEMENT) == ComportementReglement.COMPORTEMENT_RETOUR_BON_NCOMPTABLE)
                 {
-                    vRemises.Add(vReglementsModele);
+                    vRemises.Add(vModReg);
                 }
             }
 

@@ -78,19 +78,19 @@ namespace evroBex
                             Filter.XMLFilter = ChAutoOption.DonneeFiltre;
                             List<long> NosCritMod = new List<long>();
                             List<long> NosSousFamille = new List<long>();
-                            foreach (DetVte Detais in this.GetDetVtes())
+                            foreach (DetVte Detail in this.GetDetVtes())
                             {
-                                if (Detais.GetNoCritMod().HasValue)
+                                if (Detail.GetNoCritMod().HasValue)
                                 {
-                                    NosCritMod.Add(Detais.GetNoCritMod().Value);
+                                    NosCritMod.Add(Detail.GetNoCritMod().Value);
                                 }
                                 // Subfamilies are collected only for lines that are not model
                                 // lines, which are matched by their model id instead.
-                                if (Detais.IsCritMod == false)
+                                if (Detail.IsCritMod == false)
                                 {
-                                    if (Detais.GetNoSousFamille().HasValue)
+                                    if (Detail.GetNoSousFamille().HasValue)
                                     {
-                                        NosSousFamille.Add(Detais.GetNoSousFamille().Value);
+                                        NosSousFamille.Add(Detail.GetNoSousFamille().Value);
                                     }
                                 }
                             }
@@ -99,10 +99,10 @@ namespace evroBex
                             {
                                 string sql = string.Format("SELECT no_critmod FROM critmod AS c LEFT JOIN modele AS m USING(no_modele) WHERE c.no_critmod IN ({0})", RepCommon.StringSQL.GenerationIN(NosCritMod));
                                 Filter.FilterQuery(sql);
-                                string temp = Filter.SQLFilter;
+                                string SQLFiltre = Filter.SQLFilter;
                                 // The filter condition is appended only when the filter produced
                                 // SQL; an empty filter keeps every id found on the ticket.
-                                if (temp != "") sql += " AND " + temp;
+                                if (SQLFiltre != "") sql += " AND " + SQLFiltre;
                                 ContexteMetier.SQLReader(sql, (data) =>
                                 {
                                     if (!HashCrit.Contains(data.DataReader.GetInt64(0)))
@@ -118,8 +118,8 @@ namespace evroBex
                                     RepCommon.StringSQL.GenerationIN(NosSousFamille));
 
                                 Filter.FilterQuery(sql);
-                                string temp = Filter.SQLFilter;
-                                if (temp != "") sql += " AND " + temp;
+                                string SQLFiltre = Filter.SQLFilter;
+                                if (SQLFiltre != "") sql += " AND " + SQLFiltre;
                                 ContexteMetier.SQLReader(sql, (data) =>
                                 {
                                     if (!HashFam.Contains(data.DataReader.GetInt64(0)))
@@ -129,34 +129,34 @@ namespace evroBex
                                 });
                             }
                         }
-                        decimal MontantBonCadeauAutoFinDebit = 0;
+                        decimal MontantSeuil = 0;
                         decimal MontantTotal = 0;
-                        foreach (DetVte Detais in GetDetVtes())
+                        foreach (DetVte Detail in GetDetVtes())
                         {
                             if (ChAutoOption.Filtre == true)
                             {
                                 // With a filter, a line that is neither a reference line nor a
                                 // model line is kept only when ArtErr is set; other lines must
                                 // have passed the filter query above.
-                                if ((Detais.IsVteRFS == false) && (Detais.IsCritMod == false))
+                                if ((Detail.IsVteRFS == false) && (Detail.IsCritMod == false))
                                 {
                                     if (ChAutoOption.ArtErr == false)
                                     {
                                         continue;
                                     }
                                 }
-                                else if (Detais.IsCritMod)
+                                else if (Detail.IsCritMod)
                                 {
                                     // Lines whose model or subfamily was not returned by the
                                     // filtered query are left out of both totals.
-                                    if (!HashCrit.Contains(Detais.GetNoCritMod().Value))
+                                    if (!HashCrit.Contains(Detail.GetNoCritMod().Value))
                                     {
                                         continue;
                                     }
                                 }
                                 else
                                 {
-                                    if (!HashFam.Contains(Detais.GetNoSousFamille().Value))
+                                    if (!HashFam.Contains(Detail.GetNoSousFamille().Value))
                                     {
                                         continue;
                                     }
@@ -166,30 +166,30 @@ namespace evroBex
                             switch (ChAutoOption.CalculChAuto)
                             {
                                 case CalculChAuto.CalculChAutoTTC:
-                                    MontantBonCadeauAutoFinDebit += Detais.PVT;
-                                    MontantTotal += Detais.PVT;
+                                    MontantSeuil += Detail.PVT;
+                                    MontantTotal += Detail.PVT;
                                     break;
                                 case CalculChAuto.HorsPromo:
-                                    if (!Detais.IsSoldeOrPromo)
+                                    if (!Detail.IsSoldeOrPromo)
                                     {
-                                        MontantBonCadeauAutoFinDebit += Detais.PVT;
-                                        MontantTotal += Detais.PVT;
+                                        MontantSeuil += Detail.PVT;
+                                        MontantTotal += Detail.PVT;
                                     }
                                     break;
                                 // TTC_HT: every line counts toward the threshold, but only
                                 // non-sale, non-promo lines count toward the base a percentage is
                                 // applied to.
                                 case CalculChAuto.TTC_HT:
-                                    MontantBonCadeauAutoFinDebit += Detais.PVT;
-                                    if (!Detais.IsSoldeOrPromo)
+                                    MontantSeuil += Detail.PVT;
+                                    if (!Detail.IsSoldeOrPromo)
                                     {
-                                        MontantTotal += Detais.PVT;
+                                        MontantTotal += Detail.PVT;
                                     }
                                     break;
                             }
 
                         }
-                        decimal MontantBonCadeauAutoFinDebitBis = 0;
+                        decimal ValeurBon = 0;
                         switch (ChAutoOption.TypeChAuto)
                         {
 
@@ -199,7 +199,7 @@ namespace evroBex
                                 // by rising threshold and holds at least NbPalier entries.
                                 for (int SeuilIndex = ChAutoOption.NbPalier - 1; SeuilIndex >= 0; SeuilIndex--)
                                 {
-                                    if (ChAutoOption.Paliers[SeuilIndex].Seuil <= MontantBonCadeauAutoFinDebit)
+                                    if (ChAutoOption.Paliers[SeuilIndex].Seuil <= MontantSeuil)
                                     {
                                         if ((SeuilIndex == ChAutoOption.NbPalier - 1) && ChAutoOption.Repeat)
                                         {
@@ -211,12 +211,12 @@ namespace evroBex
                                             // amount times the number of whole thresholds reached:
                                             // a 230 total with a 100 threshold and a 10 amount
                                             // gives truncate(2.3) × 10 = 20.
-                                            MontantBonCadeauAutoFinDebitBis = (Math.Truncate(MontantBonCadeauAutoFinDebit / ChAutoOption.Paliers[SeuilIndex].Seuil) * ChAutoOption.Paliers[SeuilIndex].Remise);
+                                            ValeurBon = (Math.Truncate(MontantSeuil / ChAutoOption.Paliers[SeuilIndex].Seuil) * ChAutoOption.Paliers[SeuilIndex].Remise);
                                             break;
                                         }
                                         else
                                         {
-                                            MontantBonCadeauAutoFinDebitBis = (ChAutoOption.Paliers[SeuilIndex].Remise);
+                                            ValeurBon = (ChAutoOption.Paliers[SeuilIndex].Remise);
                                             break;
                                         }
                                     }
@@ -225,11 +225,11 @@ namespace evroBex
                             case TypeChAuto.RemiseDuPourcentage:
                                 for (int SeuilIndex = ChAutoOption.NbPalier - 1; SeuilIndex >= 0; SeuilIndex--)
                                 {
-                                    if (ChAutoOption.Paliers[SeuilIndex].Seuil <= MontantBonCadeauAutoFinDebit)
+                                    if (ChAutoOption.Paliers[SeuilIndex].Seuil <= MontantSeuil)
                                     {
                                         // Here the tier amount is kept as a percentage and stored
                                         // with SetBonP100 below rather than as an amount.
-                                        MontantBonCadeauAutoFinDebitBis = ChAutoOption.Paliers[SeuilIndex].Remise;
+                                        ValeurBon = ChAutoOption.Paliers[SeuilIndex].Remise;
                                         break;
                                     }
                                 }
@@ -237,14 +237,14 @@ namespace evroBex
                             case TypeChAuto.Pourcentage:
                                 for (int SeuilIndex = ChAutoOption.NbPalier - 1; SeuilIndex >= 0; SeuilIndex--)
                                 {
-                                    if (ChAutoOption.Paliers[SeuilIndex].Seuil <= MontantBonCadeauAutoFinDebit)
+                                    if (ChAutoOption.Paliers[SeuilIndex].Seuil <= MontantSeuil)
                                     {
                                         // The percentage applies to MontantTotal, which in TTC_HT
                                         // mode leaves out sale or promo lines even though they
                                         // still count toward reaching the threshold. For example,
                                         // a 200 base at 5 % gives 10, rounded to the user's
                                         // decimal count.
-                                        MontantBonCadeauAutoFinDebitBis = ChAutoOption.Arrondi.Round((MontantTotal * ChAutoOption.Paliers[SeuilIndex].Remise) / 100, Parametre.CurrentUser.Params.Comportement.TailleDecimal);
+                                        ValeurBon = ChAutoOption.Arrondi.Round((MontantTotal * ChAutoOption.Paliers[SeuilIndex].Remise) / 100, Parametre.CurrentUser.Params.Comportement.TailleDecimal);
                                         break;
                                     }
                                 }
@@ -253,7 +253,7 @@ namespace evroBex
 
                         // A voucher is created only for a positive amount; zero, with no tier
                         // reached, creates nothing.
-                        if (MontantBonCadeauAutoFinDebitBis > 0)
+                        if (ValeurBon > 0)
                         {
                             MetierBon BonFin = new MetierBon();
                             BonFin.SetBonDateEmis(ContexteMetier, this._MetierJourneeVente.GetEntVteDateVte());
@@ -262,16 +262,16 @@ namespace evroBex
                             {
 
                                 case TypeChAuto.SeuilType:
-                                    BonFin.SetBonMontant(MontantBonCadeauAutoFinDebitBis);
+                                    BonFin.SetBonMontant(ValeurBon);
                                     break;
                                 case TypeChAuto.Spec:
-                                    BonFin.SetBonMontant(MontantBonCadeauAutoFinDebitBis);
+                                    BonFin.SetBonMontant(ValeurBon);
                                     break;
                                 case TypeChAuto.Pourcentage:
-                                    BonFin.SetBonMontant(MontantBonCadeauAutoFinDebitBis);
+                                    BonFin.SetBonMontant(ValeurBon);
                                     break;
                                 case TypeChAuto.RemiseDuPourcentage:
-                                    BonFin.SetBonP100(MontantBonCadeauAutoFinDebitBis);
+                                    BonFin.SetBonP100(ValeurBon);
                                     break;
                             }
                             BonFin.SetBonTypeBon(ContexteMetier, TemplateObjet.TType_Bon.CH);
@@ -428,17 +428,17 @@ namespace evroBex
         private List<MetierCPCarte> LoadListCPCarte(ContexteMetier ContexteMetier, long No_Membre)
         {
 
-            List<long> _ListIDCPCarte = new List<long>();
+            List<long> ListIDCPCarte = new List<long>();
 			ContexteMetier.SQLReader(
 					string.Format("SELECT no_cp_carte " +
                         "FROM cp_carte " +
                         "LEFT JOIN cp_magasin USING(no_cp_param) " +
                         "WHERE no_membre = {0} and (date_validite is null or date_validite >= '{1}') and quarantaine = 0 and date_depart <= '{2}' AND no_magasin = {3}",
                         No_Membre, RepCommon.StringSQL.FormatSQLDate(_MetierJourneeVente.GetEntVteDateVte().AddMonths(-1)), RepCommon.StringSQL.FormatSQLDate(_MetierJourneeVente.GetEntVteDateVte()), this._MetierJourneeVente.GetEntVteNoMagasin()),
-					(data) =>	 _ListIDCPCarte.Add(data.DataReader.GetInt64(0)));
+					(data) =>	 ListIDCPCarte.Add(data.DataReader.GetInt64(0)));
 
             List<MetierCPCarte> ListMetierCPCarte = new List<MetierCPCarte>();
-            foreach (long No_CP_Carte in _ListIDCPCarte)
+            foreach (long No_CP_Carte in ListIDCPCarte)
             {
                 ListMetierCPCarte.Add(MetierCPCarte.LoadFromCPCarte(ContexteMetier, No_CP_Carte));
             }
@@ -461,9 +461,9 @@ namespace evroBex
 
         public ModReg AddBonModReg(ContexteMetier ContexteMetier, long no_bon)
         {
-            MetierBon metier = MetierBon.LoadFromBon(ContexteMetier, no_bon);
-            long monnaie = metier.GetBonNoMonnaies();
-            ModReg _modReg;
+            MetierBon metierBon = MetierBon.LoadFromBon(ContexteMetier, no_bon);
+            long monnaie = metierBon.GetBonNoMonnaies();
+            ModReg NouveauModReg;
 
             // A voucher in a currency other than the day's currency is refused with null.
             if (monnaie != this._MetierJourneeVente.GetNoMonnaies().Value)
@@ -475,10 +475,10 @@ namespace evroBex
             foreach (TClassTable ligne in (TClassTable[])this._LigVte.GetTables("modreg"))
             {
                 ModReg Reg = new ModReg(this, ligne);
-                if (Reg.TypeReglement == metier.GetTypeReglementBon())
+                if (Reg.TypeReglement == metierBon.GetTypeReglementBon())
                 {
                     MetierBon bon = Reg.GetMetierRetourBon();
-                    if (bon != null && metier.GetBonCode() == bon.GetBonCode())
+                    if (bon != null && metierBon.GetBonCode() == bon.GetBonCode())
                     {
                         this.RecalculMontantBon(Reg);
                         return Reg;
@@ -488,18 +488,18 @@ namespace evroBex
 
             // Bit 1 is ORed into the voucher's payment type to build the payment behaviour of the
             // new line.
-            _modReg = this.AddModReg((ComportementReglement)((int)metier.GetTypeReglementBon() | 1), 0);
+            NouveauModReg = this.AddModReg((ComportementReglement)((int)metierBon.GetTypeReglementBon() | 1), 0);
             // Recomputes the split amounts each time this payment line raises its event.
-            _modReg.EvRg += delegate (object sender, EventArgs e)
+            NouveauModReg.EvRg += delegate (object sender, EventArgs e)
             {
                 ModReg Reg = (ModReg)sender;
                 this.RecalculMontantBon(Reg);
             };
 
-            _modReg.SetBon(metier);
+            NouveauModReg.SetBon(metierBon);
 
-            this.RecalculMontantBon(_modReg);
-            return _modReg;
+            this.RecalculMontantBon(NouveauModReg);
+            return NouveauModReg;
         }
 
         private void RecalculMontantBon(ModReg modreg)
@@ -878,22 +878,22 @@ namespace evroBex
 
             if (this.IsCarte())
             {
-                foreach (MetierDebit.DetVte detais in this.GetDetVtes())
+                foreach (MetierDebit.DetVte detail in this.GetDetVtes())
                 {
-                    if (detais.InfoCadeaux != null)
+                    if (detail.InfoCadeaux != null)
                     {
                         // Gift articles cost their points times the quantity sold.
-                        points += detais.QT_Vte * detais.InfoCadeaux.Point;
+                        points += detail.QT_Vte * detail.InfoCadeaux.Point;
                     }
                 }
-                MetierDebit.ModReg bon = this.RechercherReg(ComportementReglement.Cadeaux);
-                if (bon != null && bon.InfoCadeaux != null)
+                MetierDebit.ModReg regCadeaux = this.RechercherReg(ComportementReglement.Cadeaux);
+                if (regCadeaux != null && regCadeaux.InfoCadeaux != null)
                 {
                     // Gift voucher points count when the gift is a voucher, or when it is active
                     // and valid.
-                    if (bon.InfoCadeaux.cheque || (!bon.Desactivation && bon.TagValide))
+                    if (regCadeaux.InfoCadeaux.cheque || (!regCadeaux.Desactivation && regCadeaux.TagValide))
                     {
-                        points += bon.InfoCadeaux.Point;
+                        points += regCadeaux.InfoCadeaux.Point;
                     }
                 }
             }
@@ -908,11 +908,11 @@ namespace evroBex
         {
             int TotalArticleCadeaux = 0;
 
-            foreach (MetierDebit.DetVte detais in GetDetVtes())
+            foreach (MetierDebit.DetVte detail in GetDetVtes())
             {
-                if (detais.InfoCadeaux != null)
+                if (detail.InfoCadeaux != null)
                 {
-                    TotalArticleCadeaux += detais.QT_Vte;
+                    TotalArticleCadeaux += detail.QT_Vte;
                 }
             }
             return TotalArticleCadeaux;
