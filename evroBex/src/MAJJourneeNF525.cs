@@ -240,7 +240,7 @@ namespace evroBex
                         String No_CritMod = data.DataReader.GetString(0);
                         String No_LibTaille = data.DataReader.GetString(1);
                         String Cle = String.Format("{0}-{1}", No_CritMod, No_LibTaille);
-                        InfoTraCrit item = new InfoTraCrit();
+                        InfoTraCrit item;
 
                         // One InfoTraCrit per item and size key. Every source shop row is appended
                         // to its list.
@@ -563,7 +563,7 @@ namespace evroBex
                                 Insts.Add(InstLigMvt);
                             }
 
-                            var InstDetMvt = new InsInsertMagic("detmvt",
+                            Insts.Add(new InsInsertMagic("detmvt",
                                                                 new Field("no_article", Donnee.No_Article),
                                                                 new Field("qt_liv", Qte),
                                                                 new Field("pa_hc", Donnee.Pa_hc),
@@ -571,8 +571,7 @@ namespace evroBex
                                                                 new Field("pv", Donnee.Pv),
                                                                 new Field("taxe1", Donnee.Taxe1),
                                                                 new Field("taxe2", Donnee.Taxe2),
-                                                                ChampLigMvt);
-                            Insts.Add(InstDetMvt);
+                                                                ChampLigMvt));
                         }
                      }
 

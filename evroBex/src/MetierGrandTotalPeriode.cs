@@ -38,8 +38,7 @@ namespace evroBex
         /// </summary>
         public static int CalculGrandTotalPeriode(ContexteReplicateur ContexteMetier, DateTime DateTraitement, bool Signe)
         {
-            var generation = new GenerationArchive();
-            return generation.CalculGrandTotalPeriode(ContexteMetier, DateTraitement, Signe);
+            return new GenerationArchive().CalculGrandTotalPeriode(ContexteMetier, DateTraitement, Signe);
         }
 
         public static bool VerificationGrandTotalPeriode(string NameFile)
@@ -271,8 +270,7 @@ namespace evroBex
                 }
 
                 RepGestionBase.Replication.Instructions inst = new RepGestionBase.Replication.Instructions();
-                RepGestionBase.Replication.InstInsertToUpdateMagic ii = new RepGestionBase.Replication.InstInsertToUpdateMagic("grandtotalperiode", champs.ToArray());
-                inst.Add(ii);
+                inst.Add(new RepGestionBase.Replication.InstInsertToUpdateMagic("grandtotalperiode", champs.ToArray()));
 
                 if (Signe == true)
                 {

@@ -397,7 +397,7 @@ namespace evroBex
 
             ContexteMetier.SQLReader(String.Format("SELECT count(*) FROM entvte WHERE date_vte = '{0}' and no_entvte & 16383 = {1} and findejournee = false and ouverture is not null", StringSQL.FormatSQLDate(GetEntVteDateVte()), ContexteMetier.NUR), (SQLReaderResult data) =>
             {
-                cpt = (long)data.DataReader.GetInt64(0);
+                cpt = data.DataReader.GetInt64(0);
             });
 
             // cpt counts this till's open days for the same date that do not yet have
@@ -469,9 +469,9 @@ namespace evroBex
                 {
                     // Every ticket's signature is checked again against the chain rebuilt from its
                     // data. A failed check is only audited and does not stop the closing.
-                    if (!Crypte.Verifier(Signature.GetChaineVenteASigner(ContexteMetier, (long)ticket.Key), ticket.Value.Split(new char[] { '\t' })[2]))
+                    if (!Crypte.Verifier(Signature.GetChaineVenteASigner(ContexteMetier, ticket.Key), ticket.Value.Split(new char[] { '\t' })[2]))
                     {
-                        ContexteMetier.Logs.NF525.Audit90_DefautIntegrite(String.Format("Sur le ticket {0}", Signature.FormatNF525DocumentNoInterne((long)ticket.Key)));
+                        ContexteMetier.Logs.NF525.Audit90_DefautIntegrite(String.Format("Sur le ticket {0}", Signature.FormatNF525DocumentNoInterne(ticket.Key)));
                     }
                 }
                 //Calculer le nouveau grandtotal 
@@ -504,8 +504,7 @@ namespace evroBex
                 }
 
                 lstField.Add(new Field("code_grandtotal", codeGT));
-                var instGt = new InstInsertToUpdateMagic("grandtotal", lstField.ToArray());
-                instEntVte.Add(instGt);
+                instEntVte.Add(new InstInsertToUpdateMagic("grandtotal", lstField.ToArray()));
                 // The grand-total row is signed in the same batch that inserts it, so the row and
                 // its signature are replicated together.
                 instEntVte.Add(new InsSignerVente("grandtotal", new MagicField("code_grandtotal", codeGT, MagicNumber.CreateMagic())));
@@ -1066,7 +1065,7 @@ namespace evroBex
         }
         public string GetTitre()
         {
-            return LoadPack.StringFormat("Journée de vente du {0:d} dans caisse {1} du magasin {2}", GetEntVteDateVte(), GetEntVteCaisse(), ProcedureFormatage.NomMagasin(_ParamsValues, (IDonneeTransform)null, _GetMagasin()));
+            return LoadPack.StringFormat("Journée de vente du {0:d} dans caisse {1} du magasin {2}", GetEntVteDateVte(), GetEntVteCaisse(), ProcedureFormatage.NomMagasin(_ParamsValues, null, _GetMagasin()));
         }
 
         public void AddFiledeAddDetVte(EventHandler<AddVenteEventArgs> AddVente)
@@ -1573,13 +1572,13 @@ namespace evroBex
             public Decimal Total()
             {
                 return
-                             (Decimal)PC01 * new Decimal(1, 0, 0, false, 2)
-                          + (Decimal)PC02 * new Decimal(2, 0, 0, false, 2)
-                          + (Decimal)PC05 * new Decimal(5, 0, 0, false, 2)
-                          + (Decimal)PC10 * new Decimal(10, 0, 0, false, 2)
-                          + (Decimal)PC20 * new Decimal(20, 0, 0, false, 2)
-                          + (Decimal)PC50 * new Decimal(50, 0, 0, false, 2)
-                          + (Decimal)P001
+                             PC01 * new Decimal(1, 0, 0, false, 2)
+                          + PC02 * new Decimal(2, 0, 0, false, 2)
+                          + PC05 * new Decimal(5, 0, 0, false, 2)
+                          + PC10 * new Decimal(10, 0, 0, false, 2)
+                          + PC20 * new Decimal(20, 0, 0, false, 2)
+                          + PC50 * new Decimal(50, 0, 0, false, 2)
+                          + P001
                         + (Decimal)P002 * 2
                         + (Decimal)P005 * 5
                         + (Decimal)P010 * 10
@@ -1853,15 +1852,15 @@ namespace evroBex
 
                 ContexteMetier.SQLReader(sql, (SQLReaderResult data) =>
                 {
-                    no_monnaies = (long)data.DataReader.GetInt64(1);
-                    no_entvte = (long)data.DataReader.GetInt64(0);
+                    no_monnaies = data.DataReader.GetInt64(1);
+                    no_entvte = data.DataReader.GetInt64(0);
                 });
 
                 if (no_monnaies == 0)
                     no_monnaies = (long)GetNoMonnaies();
 
                 // A float row for the shop's currency is always created, starting at 0.
-                AddGestionCaisse((long)no_monnaies, 0);
+                AddGestionCaisse(no_monnaies, 0);
 
                 // Il peux en avoir plusieurs si la monnaie est utilisée comme un mode de règlement
                 StringBuilder sqlReglement = new StringBuilder();
@@ -1962,7 +1961,7 @@ namespace evroBex
                 // currency on a new day.
                 if (IsCreation() || ((decimal)data["fondcaisse"]) != ((decimal?)data.GetOldValue("fondcaisse") ?? 0))
                 {
-                    UMsgLogFondCaisse log = new UMsgLogFondCaisse(_ULog, GetEntVteDateVte(), (int)GetCodeMagasin(), (int)GetEntVteCaisse(), !IsCreation(), (decimal)data["fondcaisse"], (decimal?)data.GetOldValue("fondcaisse") ?? 0, _DicMonnaies[(long)data["no_monnaies"]].Symbole);
+                    UMsgLogFondCaisse log = new UMsgLogFondCaisse(_ULog, GetEntVteDateVte(), (int)GetCodeMagasin(), GetEntVteCaisse(), !IsCreation(), (decimal)data["fondcaisse"], (decimal?)data.GetOldValue("fondcaisse") ?? 0, _DicMonnaies[(long)data["no_monnaies"]].Symbole);
                     log.InsertLog();
                     ListLog.Add(log);
                 }
@@ -2161,7 +2160,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
-                return (String)(Convert.ToString(_DicMagasin[GetEntVteNoMagasin()].Nom[1]));
+                return Convert.ToString(_DicMagasin[GetEntVteNoMagasin()].Nom[1]);
             }
             else return null;
         }
@@ -2170,7 +2169,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
-                return (String)(Convert.ToString(_DicMagasin[GetEntVteNoMagasin()].Nom[2]));
+                return Convert.ToString(_DicMagasin[GetEntVteNoMagasin()].Nom[2]);
             }
             else return null;
         }
@@ -2178,7 +2177,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
         {
             if (_EntVte["no_magasin"] != null && _DicMagasin.ContainsKey(GetEntVteNoMagasin()))
             {
-                return (String)(Convert.ToString(_DicMagasin[GetEntVteNoMagasin()].Nom[3]));
+                return Convert.ToString(_DicMagasin[GetEntVteNoMagasin()].Nom[3]);
             }
             else return null;
         }
@@ -2217,7 +2216,7 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
                 infoMagasin.OrdreCheque = SqlDataResult.DataReader.GetString(10);
                 infoMagasin.Exterieur = SqlDataResult.DataReader.GetBoolean(11);
 
-                dicnommagasins.Add((long)SqlDataResult.DataReader.GetInt64(4), infoMagasin);
+                dicnommagasins.Add(SqlDataResult.DataReader.GetInt64(4), infoMagasin);
             });
 
             return dicnommagasins;
@@ -2418,15 +2417,15 @@ WHERE no_entvte = {2} and r.no_monnaies = {1} and  NOT (r.flag & {0} = {3} OR r.
             if (!_DicVendeurDebitPause.ContainsKey(No_EntVte))
                 _DicVendeurDebitPause.Add(No_EntVte, new Dictionary<long, HashSet<MetierDebit>>());
 
-            if (_DicVendeurDebitPause[No_EntVte].ContainsKey((long)MetierDebit.GetCaissier().No_Vendeur))
+            if (_DicVendeurDebitPause[No_EntVte].ContainsKey(MetierDebit.GetCaissier().No_Vendeur))
             {
-                if (_DicVendeurDebitPause[No_EntVte][(long)MetierDebit.GetCaissier().No_Vendeur].Contains(MetierDebit))
-                    _DicVendeurDebitPause[No_EntVte][(long)MetierDebit.GetCaissier().No_Vendeur].Remove(MetierDebit);
+                if (_DicVendeurDebitPause[No_EntVte][MetierDebit.GetCaissier().No_Vendeur].Contains(MetierDebit))
+                    _DicVendeurDebitPause[No_EntVte][MetierDebit.GetCaissier().No_Vendeur].Remove(MetierDebit);
 
                 // A cashier's empty set is removed, so ContainsKey means at least one debit is
                 // parked.
-                if (_DicVendeurDebitPause[No_EntVte][(long)MetierDebit.GetCaissier().No_Vendeur].Count == 0)
-                    _DicVendeurDebitPause[No_EntVte].Remove((long)MetierDebit.GetCaissier().No_Vendeur);
+                if (_DicVendeurDebitPause[No_EntVte][MetierDebit.GetCaissier().No_Vendeur].Count == 0)
+                    _DicVendeurDebitPause[No_EntVte].Remove(MetierDebit.GetCaissier().No_Vendeur);
             }
 
             if (_DicIDDebitPause[No_EntVte].ContainsKey(MetierDebit.MagicNumber.Magic))
