@@ -272,7 +272,7 @@ namespace evroBex
             // The low 14 bits of no_entvte (mask 16383) hold the till's NUR, so a day header
             // belongs to this till only when they match. For example, no_entvte = 3 * 16384 + 7
             // gives 7 after the mask, and with NUR 7 the check passes.
-            if (GetEntVteNoEntVte() != null && ContexteMetier.NUR != (GetEntVteNoEntVte() & 16383))
+            if (GetEntVteNoEntVte() != null && ContexteMetier.NUR != (GetEntVteNoEntVte() & (Constantes.NumeroUniqueRepliemt - 1)))
             {
                 return MetierJourneeVente.EtatVente.InterditNUR;
             }
@@ -352,7 +352,7 @@ namespace evroBex
             }
             // Only the till that owns the header (same NUR) may run end of day on it. Any other
             // till gets code 12.
-            if ((GetEntVteNoEntVte() & 16383) != ContexteMetier.NUR)
+            if ((GetEntVteNoEntVte() & (Constantes.NumeroUniqueRepliemt - 1)) != ContexteMetier.NUR)
             {
                 return 12; // Il faut faire une clôture du magasin avant cloture
             }
@@ -1181,12 +1181,12 @@ namespace evroBex
             // above it. With NUR 7 and no debit yet, the first number is 16384 + 7 = 16391. If the
             // highest existing number has upper bits 49152 (3 * 16384), the next is 49152 + 16391
             // = 65543, whose low bits are still 7.
-            long max = 16384 + ContexteMetier.NUR;
+            long max = Constantes.NumeroUniqueRepliemt + ContexteMetier.NUR;
             // Only debits whose low 14 bits equal this till's NUR are counted. When none exist,
             // max(...) is null, the CASE yields 16384 + NUR, and that matches the starting value
             // set above.
             ContexteMetier.SQLReader(String.Format("SELECT CASE WHEN max(l.n_debit & ~{0}) + {2} is null THEN {1} ELSE max(l.n_debit & ~{0})+ {1} END FROM ligvte AS l WHERE (l.n_debit & {0} = {2}) AND l.no_entvte = {3}",
-                16383L, 16384L + ContexteMetier.NUR, ContexteMetier.NUR, GetEntVteNoEntVte()), (SQLReaderResult data) =>
+                Constantes.NumeroUniqueRepliemt - 1, Constantes.NumeroUniqueRepliemt + ContexteMetier.NUR, ContexteMetier.NUR, GetEntVteNoEntVte()), (SQLReaderResult data) =>
             {
                 max = data.DataReader.GetInt64(0);
             });
@@ -1226,7 +1226,7 @@ namespace evroBex
                         if (!DicCReglement.ContainsKey(key))
                             DicCReglement.Add(key, data);
 
-                        key = (ComportementReglement)data["flag"] & (ComportementReglement.MaskTypeComportementReglement + 3);
+                        key = (ComportementReglement)data["flag"] & ComportementReglement.MaskPreRémiseBanque;
 
                         if (!DicCReglement.ContainsKey(key))
                             DicCReglement.Add(key, data);

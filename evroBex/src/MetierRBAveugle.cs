@@ -253,12 +253,12 @@ FULL JOIN remiseaveugle AS ra ON(ra.no_reglement = r.no_reglement AND ra.no_entv
                 ComportementReglement flag = (ComportementReglement)_RB["flag"];
                 // The mask keeps the payment-type bits so they can be compared with a single
                 // behaviour value.
-                if (((int)flag & 133693440) == (int)ComportementReglement.ESPECE) {
+                if (((int)flag & (int)ComportementReglement.MaskTypeComportementReglement) == (int)ComportementReglement.ESPECE) {
                     return true;
                 }
                 // A payment with bit 256 also counts as cash unless its type is change-giving
                 // (RENDU or RENDUBOURSE) or bit 4096 is set.
-                if (((int)flag & 256) == 256 && ((int)flag & 133693440) != (int)ComportementReglement.RENDU && ((int)flag & 133693440) != (int)ComportementReglement.RENDUBOURSE && ((int)flag & 4096) != 4096) {
+                if (((int)flag & 256) == 256 && ((int)flag & (int)ComportementReglement.MaskTypeComportementReglement) != (int)ComportementReglement.RENDU && ((int)flag & (int)ComportementReglement.MaskTypeComportementReglement) != (int)ComportementReglement.RENDUBOURSE && ((int)flag & (int)ComportementReglement.COMPORTEMENT_CDEC) != (int)ComportementReglement.COMPORTEMENT_CDEC) {
                     return true;
                 }
                 return false;
