@@ -126,13 +126,13 @@ namespace evroBex
                     "(r.flag & {1} IN('{2}', '{3}', '{4}', '{5}') OR " +
                     " r.flag & {6} = '{6}') AND c.quarantaine <> '{7}'",
                     No_Membre,
-                    133693440,
-                    3670016,
-                    4194304,
-                    5242880,
-                    4718592,
-                    64,
-                    1),
+                    (int)ComportementReglement.RegEnCompte,
+                    (int)ComportementReglement.Avoir,
+                    (int)ComportementReglement.Credit,
+                    (int)ComportementReglement.Acompte,
+                    (int)ComportementReglement.Arrhes,
+                    (int)ComportementReglement.ChequeDif,
+                    (int)TypeQuarantaine.Actif),
                     delegate(SQLReaderResult data)
                     {
                         EnCompte COCompte = new EnCompte();

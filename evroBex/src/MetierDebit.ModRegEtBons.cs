@@ -710,7 +710,7 @@ namespace evroBex
 								"FROM bon AS b " +
 								"LEFT JOIN code AS c ON(c.no_code = b.no_code) " +
 								"WHERE b.no_membre = '{0}' AND b.quarantaine <> '{1}' AND (b.date_validite IS NULL OR b.date_validite >= '{4}') AND b.date_emis <= '{2}' AND b.n_retour = 0 AND b.no_monnaies = {3}"
-								, No_Membre, 1, StringSQL.FormatSQLDate(DateVte), No_Monnaies, StringSQL.FormatSQLDate(DateVte.AddMonths(-1))),
+								, No_Membre, (int)TypeQuarantaine.Actif, StringSQL.FormatSQLDate(DateVte), No_Monnaies, StringSQL.FormatSQLDate(DateVte.AddMonths(-1))),
 					delegate (SQLReaderResult data)
 					{
 						OBon oBon = new OBon();

@@ -859,7 +859,7 @@ namespace evroBex
         }
         else
         {
-          tableLibelleProduit["unite"] = 0;
+          tableLibelleProduit["unite"] = (int)SystemeMetrique.Aucun;
           tableLibelleProduit["tailleenvente"] = 1;
         }
         tableLibelleProduit["no_libelleproduit"] = (long?)contexteMetier.SQLReader(
