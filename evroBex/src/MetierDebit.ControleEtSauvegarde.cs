@@ -48,8 +48,7 @@ namespace evroBex {
             {
                 // Only the first code of the card is written. This assumes a carded customer has
                 // at least one code.
-                string code = MetierCarteClient.GetCodes()[0].Code.Trim();
-                retour.AppendFormat("|{0}", code);
+                retour.AppendFormat("|{0}", MetierCarteClient.GetCodes()[0].Code.Trim());
                 if (IsMembre())
                 {
                     retour.AppendFormat("|{0}", MetierCarteClient.GetMembreIdent());
@@ -81,7 +80,7 @@ namespace evroBex {
             }
             retour.Append("|<br/>");
 
-            foreach (TClassTable detvte in (TClassTable)_LigVte.GetTables("detvte"))
+            foreach (TClassTable detvte in _LigVte.GetTables("detvte"))
             {
                 evroBex.MetierDebit.DetVte mDetvte = new evroBex.MetierDebit.DetVte(this, detvte);
                 retour.AppendFormat("|{0}D", (_MetierJourneeVente.VteExterieur) ? "E" : "");
@@ -96,7 +95,7 @@ namespace evroBex {
                 retour.Append("|<br/>");
             }
 
-            foreach (TClassTable modreg in (TClassTable)_LigVte.GetTables("modreg"))
+            foreach (TClassTable modreg in _LigVte.GetTables("modreg"))
             {
                 evroBex.MetierDebit.ModReg mModreg = new evroBex.MetierDebit.ModReg(this, modreg);
                 // Settlements that are not valid are left out of the summary entirely.
@@ -227,7 +226,7 @@ namespace evroBex {
             // A settlement with the ModeRegTrappe behaviour turns the ticket into a cash-fee entry
             // (typevente 1), which is checked by the fee rules instead of the sale rules. A
             // typevente of 2 is never overwritten, in either branch.
-            ModReg AModRegEncaisse = RechercherReg((ComportementReglement) (ComportementReglement.ModeRegTrappe), metierdevise: null);
+            ModReg AModRegEncaisse = RechercherReg(ComportementReglement.ModeRegTrappe, metierdevise: null);
 
             if (ListeDetVteAff.Count + ListeModRegAff.Count == 0)
             {
@@ -709,10 +708,9 @@ namespace evroBex {
         public List<TVAVte> GetTVAVtes()
         {
             List<TVAVte> retour = new List<TVAVte>();
-            foreach (TClassTable tvavte in ((TClassTable)_LigVte.GetTables("tvavte")).A_Afficher)
+            foreach (TClassTable tvavte in _LigVte.GetTables("tvavte").A_Afficher)
             {
-                TVAVte TVAVte = new TVAVte(this, tvavte);
-                retour.Add(TVAVte);
+                retour.Add(new TVAVte(this, tvavte));
             }
             // The VAT lines are sorted by rate in ascending order.
             retour.Sort((TVAVte x, TVAVte y) => { return x.Taxe.CompareTo(y.Taxe); });
@@ -832,7 +830,7 @@ namespace evroBex {
                 Retour = true;
             }
             // Si somme utilisait plus grande que le montant à regler
-            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, null);
             // An invalid remfid_util settlement is ignored. A valid one gives an error when its
             // amount is more than the ticket total.
             if (AModReg != null && AModReg.TagValide == false) AModReg = null;
@@ -845,7 +843,7 @@ namespace evroBex {
 
         public bool IsFidActive(ref decimal montantremise)
         {
-            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, null);
             if (AModReg != null)
             {
                 if (!AModReg.TagValide) AModReg = null;
@@ -856,7 +854,7 @@ namespace evroBex {
         }
         public bool IsFidDesActive(ref decimal montantremise)
         {
-            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, null);
             if (AModReg != null)
             {
                 // A deactivated discount still counts here and reports its amount, even when it is
@@ -869,7 +867,7 @@ namespace evroBex {
         }
         public void RFActive()
         {
-            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, null);
             if (AModReg != null)
             {
                 AModReg.Desactivation = false;
@@ -877,7 +875,7 @@ namespace evroBex {
         }
         public void RFDesactive()
         {
-            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, (string)null);
+            ModReg AModReg = RechercherReg(ComportementReglement.remfid_util, null);
             if (AModReg != null)
             {
                 AModReg.Desactivation = true;

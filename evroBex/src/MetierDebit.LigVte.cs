@@ -430,7 +430,7 @@ namespace evroBex
                 foreach (DetVte dv in this.GetDetVtes())
                 {
                     if (dv.IsSoldeOrPromo && !dv.IsSoldeAuto
-                        && dv.P100Solde * 100 > (decimal)_ParamsValues.LocalComportement.OptionVente.P100Solde)
+                        && dv.P100Solde * 100 > _ParamsValues.LocalComportement.OptionVente.P100Solde)
                     {
                         // Percentages over the configured limit are recorded as a right carrying
                         // the actual value, with -1 for the unused side.
@@ -450,7 +450,7 @@ namespace evroBex
                         if (totalDetail != 0)
                         {
                             decimal tauxRemise = Math.Abs(mr.Rg / totalDetail);
-                            if (tauxRemise * 100 > (decimal)_ParamsValues.LocalComportement.OptionVente.P100Remise)
+                            if (tauxRemise * 100 > _ParamsValues.LocalComportement.OptionVente.P100Remise)
                             {
                                 hDroit.Add(new QDroit(-1, tauxRemise * 100));
                             }

@@ -235,18 +235,17 @@ namespace evroBex
             _DicVte.Clear();
             foreach (TClassTable ligvte in _LigVte.GetTables("detvte").A_Afficher)
             {
-                TClassTable tableLigVte = ligvte;
-                if ((TypeQuarantaine)tableLigVte["quarantaine"] != TypeQuarantaine.Aucune)
+                if ((TypeQuarantaine)ligvte["quarantaine"] != TypeQuarantaine.Aucune)
                 {
                     ligvte.Delete();
                     continue;
                 }
                 DetVte detail = new DetVte(this, ligvte);
                 liste.Add(detail);
-                TClassTable tableArt = tableLigVte.GetTable("article");
+                TClassTable tableArt = ligvte.GetTable("article");
                 // Only lines tied to a real article row and not flagged deleted count in _DicVte.
                 // Returns and negative quantities lower the article's total.
-                if (tableArt.IsPrimaryKey && (OpMaj)tableLigVte["maj"] != OpMaj.Supprime)
+                if (tableArt.IsPrimaryKey && (OpMaj)ligvte["maj"] != OpMaj.Supprime)
                 {
                     long no_article = (long)tableArt["no_article"];
                     if (_DicVte.ContainsKey(no_article))

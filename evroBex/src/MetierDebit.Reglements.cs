@@ -31,8 +31,7 @@ namespace evroBex
                 MetierFacture vFacture = MetierFacture.ModifyFromNoLigVte(ContexteMetier, Convert.ToString(No_LigVte.Value));
 
                 // Recherche si une facture existe
-                var vNoFacture = vFacture.GetFactureNoLastFacture();
-                if (vNoFacture != null)
+                if (vFacture.GetFactureNoLastFacture() != null)
                 {
                     // The invoice linked to the line is cancelled before the copy is built, and
                     // only when an invoice number exists.
@@ -60,8 +59,7 @@ namespace evroBex
                 // check below applies to the day that really holds the line.
                 if (vNew.IsPrimaryKey == false)
                 {
-                    bool vbVteExterieur = _MetierJourneeVente.VteExterieur;
-                    vMetierJourneeVente = MetierJourneeVente.LoadLigVte(ContexteMetier, No_LigVte.Value, vbVteExterieur, false);
+                    vMetierJourneeVente = MetierJourneeVente.LoadLigVte(ContexteMetier, No_LigVte.Value, _MetierJourneeVente.VteExterieur, false);
                     vNew = vMetierJourneeVente.LoadAnnulationDebit(ContexteMetier, No_LigVte.Value);
                 }
 
@@ -470,7 +468,7 @@ namespace evroBex
                     || vModReg.IsReg(ComportementReglement.COMPORTEMENT_DEBIT_DOIT)
                     )
                 {
-                    if ((long?)vModReg.MetierCPCarte.GetCPCarteNoCPCarte() == No_CP_Carte)
+                    if (vModReg.MetierCPCarte.GetCPCarteNoCPCarte() == No_CP_Carte)
                     {
                         return true;
                     }

@@ -395,8 +395,7 @@ namespace evroBex
         {
             ModReg ModReg = AddModReg("cpp");
             // No_CP_Carte must hold a value here; Value throws on null.
-            MetierCPCarte MetierCPCarte = MetierCPCarte.LoadFromCPCarte(ContexteMetier, CarteInterne.No_CP_Carte.Value);
-            ModReg.MetierCPCarte = MetierCPCarte;
+            ModReg.MetierCPCarte = MetierCPCarte.LoadFromCPCarte(ContexteMetier, CarteInterne.No_CP_Carte.Value);
             ModReg.SetMontant();
             return ModReg;
         }
@@ -462,11 +461,10 @@ namespace evroBex
         public ModReg AddBonModReg(ContexteMetier ContexteMetier, long no_bon)
         {
             MetierBon metierBon = MetierBon.LoadFromBon(ContexteMetier, no_bon);
-            long monnaie = metierBon.GetBonNoMonnaies();
             ModReg NouveauModReg;
 
             // A voucher in a currency other than the day's currency is refused with null.
-            if (monnaie != this._MetierJourneeVente.GetNoMonnaies().Value)
+            if (metierBon.GetBonNoMonnaies() != this._MetierJourneeVente.GetNoMonnaies().Value)
             {
                 return null;
             }
@@ -660,8 +658,7 @@ namespace evroBex
             List<MetierCarteClient> Normale = null;
 
 
-            List<MetierCarteClient> ListMetierCarteClient = LoadFromCarteClient(ContexteMetier, No_FamilleClient, No_Membre, No_Carte, CodeCarte, Mail);
-            TriDesCarte(ContexteMetier, ListMetierCarteClient, out Normale, out Archive, out Inconnu, this._MetierJourneeVente.GetEntVteNoMagasin(), this._MetierJourneeVente.GetEntVteDateVte());
+            TriDesCarte(ContexteMetier, LoadFromCarteClient(ContexteMetier, No_FamilleClient, No_Membre, No_Carte, CodeCarte, Mail), out Normale, out Archive, out Inconnu, this._MetierJourneeVente.GetEntVteNoMagasin(), this._MetierJourneeVente.GetEntVteDateVte());
            
             
             // Preference order: normal cards, then archived ones, then unknown ones. Within each
