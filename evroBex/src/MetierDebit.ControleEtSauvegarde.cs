@@ -242,8 +242,8 @@ namespace evroBex {
 
             if (AModRegEncaisse != null)
             {
-                if ((int)_LigVte["typevente"] != 2)
-                    _LigVte["typevente"] = 1;
+                if ((int)_LigVte["typevente"] != (int)TypeDebit.TypeAnnulation)
+                    _LigVte["typevente"] = (int)TypeDebit.TypeFlash;
                 // Each rule that a fee ticket breaks adds to nbEcarts: it must have no item lines, no
                 // customer card, exactly two settlements, and one of them must be a change-return
                 // settlement. Any failure gives error 1.
@@ -261,8 +261,8 @@ namespace evroBex {
             }
             else
             {
-                if ((int)_LigVte["typevente"] != 2)
-                    _LigVte["typevente"] = 0;
+                if ((int)_LigVte["typevente"] != (int)TypeDebit.TypeAnnulation)
+                    _LigVte["typevente"] = (int)TypeDebit.Vente;
                 bool IsPoint = false;
                 int NPoint = 0;
                 foreach (DetVte ADetVte in ListeDetVteAff)
@@ -568,7 +568,7 @@ namespace evroBex {
                             // N_Debit packs two values: the low 14 bits (value & 16383) give the
                             // first part and the rest (value >> 14) give the second, printed on
                             // six digits. For example, 16389 prints as "5-000001".
-                            string comment = $"Sur la vente {Convert.ToInt64(GetLigVteNDebit()) & 16383}-{Convert.ToInt64(GetLigVteNDebit()) >> 14:000000} caisse {_MetierJourneeVente.GetEntVteCaisse()} magasin {_MetierJourneeVente.GetCodeMagasin()} du {_MetierJourneeVente.GetEntVteDateVte():d}";
+                            string comment = $"Sur la vente {Convert.ToInt64(GetLigVteNDebit()) & (Constantes.NumeroUniqueRepliemt - 1)}-{Convert.ToInt64(GetLigVteNDebit()) >> Constantes.NombreDeBitPourNUR:000000} caisse {_MetierJourneeVente.GetEntVteCaisse()} magasin {_MetierJourneeVente.GetCodeMagasin()} du {_MetierJourneeVente.GetEntVteDateVte():d}";
                             // N_PointFull is sent, so floating points are included in what the
                             // loyalty service receives.
                             if (FidelisaApi.PostPoint(ContexteMetier, MetierCarteClient.GetCarteClientNoCarte().Value, N_PointFull, comment))

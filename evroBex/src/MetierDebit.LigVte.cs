@@ -583,7 +583,7 @@ namespace evroBex
                                                 new Field("ticket", ticket),
                                                 new Field("no_ligvte", no_ligvte),
                                                 new Field("heure", StringSQL.FormatSQLDateTime(DateTime.Now)),
-                                                new Field("type_impression", (short)0),
+                                                new Field("type_impression", (short)TypeDocumment.Ticket),
                                                 new Field("no_rev_user", no_revuser)));
                 instructions.Add(new InsSignerVente("duplicata", no_duplicata)); // InsArrondirXxx ne fonctionne pas car pas exécuté sur source
             }

@@ -214,7 +214,7 @@ namespace evroBex
                 vNew._LigVte["n_article"]    = -(int)vNew._LigVte["n_article"];
                 vNew._LigVte["vente"]        = -(decimal)vNew._LigVte["vente"];
                 vNew._LigVte["montantcadeaux"] = -(decimal)vNew._LigVte["montantcadeaux"];
-                vNew._LigVte["typevente"]    = 2;
+                vNew._LigVte["typevente"]    = (int)TypeDebit.TypeAnnulation;
             }
 
             return vNew;
@@ -357,7 +357,7 @@ namespace evroBex
         /// <summary>
         /// The shift leaves the low 14 bits at zero. For example, NumeroTmp 3 gives 49152.
         /// </summary>
-        public long GetNumeroTmp() { return NumeroTmp << 14; }
+        public long GetNumeroTmp() { return NumeroTmp << Constantes.NombreDeBitPourNUR; }
 
         public void SetMemAttente(bool EnPause)
         {

@@ -486,7 +486,7 @@ namespace evroBex
 
             // Bit 1 is ORed into the voucher's payment type to build the payment behaviour of the
             // new line.
-            NouveauModReg = this.AddModReg((ComportementReglement)((int)metierBon.GetTypeReglementBon() | 1), 0);
+            NouveauModReg = this.AddModReg((ComportementReglement)((int)metierBon.GetTypeReglementBon() | (int)ComportementReglement.Positive), 0);
             // Recomputes the split amounts each time this payment line raises its event.
             NouveauModReg.EvRg += delegate (object sender, EventArgs e)
             {
