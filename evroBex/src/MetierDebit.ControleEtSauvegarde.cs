@@ -294,10 +294,8 @@ namespace evroBex {
                                 ralrifen_Clients.TPoint TPointOption = MetierCarteClient.MetierTypeCarteClient.GetOptionPoint();
                                     if (TPointOption.VenteEnPoint)
                                     {
-                                        // GetTotalPoint is called here for its side effect of
-                                        // computing the available points, as the inline comment
-                                        // says. Error 17 is only raised when points are actually
-                                        // spent (NPoint > 0).
+                                        // Error 17 when the available points are below PointMin and
+                                        // points are actually spent (NPoint > 0).
                                         if (GetTotalPoint() < TPointOption.PointMin) //forcer le calcul des points dispos
                                         {
                                           if (NPoint>0) retour.Add(17);
