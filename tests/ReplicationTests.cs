@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Part 004 through SendToReplicateur: NF525 signing, the day archive and its check (J5), shop quarantine (J9),
+    /// The replication instructions through SendToReplicateur: NF525 signing, the day archive and its check (J5), shop quarantine (J9),
     /// stock integration of a sold line.
     /// </summary>
     public class ReplicationTests
