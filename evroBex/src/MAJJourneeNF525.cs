@@ -25,7 +25,7 @@ namespace evroBex
     {
         private ParameCaisse _ParameCaisse;
         private ULog _Ulog;
-        private InstMajDetvteMagic.StuctureCorrection _StructureCorrection;
+        private InstMajDetvteMagic.StructureCorrection _StructureCorrection;
 
         private String _WhereCaisse = "";
 
@@ -95,7 +95,7 @@ namespace evroBex
                 // attached.
                 if (_ParameCaisse.OptionAuto != ParameCaisse.TOptionAuto.Aucune)
                 {
-                    _StructureCorrection = new InstMajDetvteMagic.StuctureCorrection()
+                    _StructureCorrection = new InstMajDetvteMagic.StructureCorrection()
                             {
                                 No_Sous_Famille = _ParameCaisse.No_SousFamille,
                                 Actif = true
@@ -171,7 +171,7 @@ namespace evroBex
                         		InstMajDetvteMagic inst = new InstMajDetvteMagic(data.DataReader.GetInt64(0));
                             // The same correction instance is shared by every queued instruction.
                             if (_StructureCorrection != null)
-                                inst._StuctureCorrection = _StructureCorrection;
+                                inst._StructureCorrection = _StructureCorrection;
                             Insts.Add(inst);
                         });
 

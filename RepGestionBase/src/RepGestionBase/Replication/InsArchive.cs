@@ -66,13 +66,13 @@ namespace RepGestionBase.Replication
                 // The archive is first built under a temporary name. It is then copied to its
                 // public name with overwrite enabled, so rebuilding the same period replaces the
                 // earlier zip.
-                String executable = GenerationDeArchive(ContexteMetier, DateTraitement , Jour);
+                String NomArchive = GenerationDeArchive(ContexteMetier, DateTraitement , Jour);
                 if (Jour)
                 {
                     Directory.CreateDirectory(Path.Combine(ContexteMetier.Daemon.Config.ZonePath, "Archives/Journee"));
                     // The daily name keeps the full date, yyyyMMdd, followed by the NUR of this
                     // context.
-                    File.Copy(executable, Path.Combine(ContexteMetier.Daemon.Config.ZonePath, "Archives/Journee", String.Format("Archive{0:yyyyMMdd}-NUR{1}.zip", DateTraitement, ContexteMetier.NUR)),true);
+                    File.Copy(NomArchive, Path.Combine(ContexteMetier.Daemon.Config.ZonePath, "Archives/Journee", String.Format("Archive{0:yyyyMMdd}-NUR{1}.zip", DateTraitement, ContexteMetier.NUR)),true);
 
                     ContexteMetier.Logs.NF525.Audit20_ArchivageFiscalPeriode(LoadResources.LoadPack.StringFormat("Période journalière {0:yyyyMMdd} pour le NUR {1}", DateTraitement, ContexteMetier.NUR));
                   
@@ -82,7 +82,7 @@ namespace RepGestionBase.Replication
                     Directory.CreateDirectory(Path.Combine(ContexteMetier.Daemon.Config.ZonePath, "Archives/Mois"));
                     // The monthly name keeps only yyyyMM. Any DateTraitement inside the month
                     // therefore targets the same file.
-                    File.Copy(executable, Path.Combine(ContexteMetier.Daemon.Config.ZonePath, "Archives/Mois", String.Format("Archive{0:yyyyMM}-NUR{1}.zip", DateTraitement, ContexteMetier.NUR)),true);
+                    File.Copy(NomArchive, Path.Combine(ContexteMetier.Daemon.Config.ZonePath, "Archives/Mois", String.Format("Archive{0:yyyyMM}-NUR{1}.zip", DateTraitement, ContexteMetier.NUR)),true);
 
                     ContexteMetier.Logs.NF525.Audit20_ArchivageFiscalPeriode(LoadResources.LoadPack.StringFormat("Période mensuel {0:yyyyMM} pour le NUR {1}", DateTraitement, ContexteMetier.NUR));
                  
@@ -123,11 +123,11 @@ namespace RepGestionBase.Replication
             if (ListErreur.Count > 0)
             {
                 zip.PutNextEntry(new ZipEntry("Erreur.log"));
-                using (StreamWriter fnote = new StreamWriter(new NonClosingStream(sha256stream), Encoding.UTF8, 512))
+                using (StreamWriter writer = new StreamWriter(new NonClosingStream(sha256stream), Encoding.UTF8, 512))
                 {
                     foreach (String s in ListErreur)
                     {
-                        fnote.WriteLine(s);
+                        writer.WriteLine(s);
                         logger.ULog.AppLog.NF525.Audit90_DefautIntegrite(s);
                     }
                 }
@@ -143,11 +143,11 @@ namespace RepGestionBase.Replication
             using(StreamReader sr = new StreamReader(System.Reflection.Assembly.Load("piu-Ventes").GetManifestResourceStream("evroBex.Documentation de l'archive.html")))
             { 
             zip.PutNextEntry(new ZipEntry("Documentation de l'archive.html"));
-            using (StreamWriter fnote = new StreamWriter(new NonClosingStream(sha256stream), Encoding.UTF8, 512))
+            using (StreamWriter writer = new StreamWriter(new NonClosingStream(sha256stream), Encoding.UTF8, 512))
             {
                while(!sr.EndOfStream)
                 {
-                    fnote.WriteLine(sr.ReadLine());
+                    writer.WriteLine(sr.ReadLine());
                 }
 
             }
@@ -167,11 +167,11 @@ namespace RepGestionBase.Replication
             using(StreamReader streamreader = new StreamReader(File.Open(Fichier, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 zip.PutNextEntry(new ZipEntry(cheminzip.TrimEnd(new char[]{'/','\\'}) + "/" + new FileInfo(Fichier).Name));
-                using (StreamWriter fnote = new StreamWriter(new NonClosingStream(sha256stream), Encoding.UTF8, 512))
+                using (StreamWriter writer = new StreamWriter(new NonClosingStream(sha256stream), Encoding.UTF8, 512))
                 {
                     while (!streamreader.EndOfStream)
                     {                        
-                        fnote.WriteLine(streamreader.ReadLine());
+                        writer.WriteLine(streamreader.ReadLine());
                     }
                 }
             }
@@ -300,9 +300,9 @@ namespace RepGestionBase.Replication
 
                     // Walks audit-nf525/<sub>/<day> directories. Matching logs are stored under
                     // audit-nf525/<sub> in the zip, which flattens the day level.
-                    foreach (String s in Directory.GetDirectories(Path.Combine(ContexteMetier.Daemon.Config.ZonePath,"audit-nf525")))
+                    foreach (String dossier in Directory.GetDirectories(Path.Combine(ContexteMetier.Daemon.Config.ZonePath,"audit-nf525")))
                     {
-                        foreach (String journee in Directory.GetDirectories(s))
+                        foreach (String journee in Directory.GetDirectories(dossier))
                         {
                             // In monthly mode the trailing * after yyyyMM matches every day of the
                             // month. In daily mode the pattern names a single file.
@@ -312,7 +312,7 @@ namespace RepGestionBase.Replication
 
                             foreach (String f in Directory.GetFiles(journee,pattern)) // On ne prend que les fichiers de la journée concernée
                             {
-                                AddFile(f, "audit-nf525/" + new DirectoryInfo(s).Name, zip, sha256stream);
+                                AddFile(f, "audit-nf525/" + new DirectoryInfo(dossier).Name, zip, sha256stream);
                             }
                         }
                     }
@@ -332,7 +332,7 @@ namespace RepGestionBase.Replication
         }
 
         //# 7111
-        void AR7111(ContexteReplicateur ContexteMetier, DateTime DateTraitement ,List<String>Signes, ZipOutputStream zip, CryptoStream sha256stream , Boolean Jour)
+        void AR7111(ContexteReplicateur ContexteMetier, DateTime DateTraitement ,List<String>Erreurs, ZipOutputStream zip, CryptoStream sha256stream , Boolean Jour)
         {
             // Every ARxxxx export below follows the same pattern. Rows arrive ordered by NUR (the
             // low 14 bits of the id, mask 16383), then by sequence (id >> 14). A new zip entry is
@@ -464,9 +464,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                                 sb.Append("\t");
                                 // typevente and annulation are read back to back from consecutive
                                 // columns, which keeps the column count aligned.
-                                TypeDebit T = (TypeDebit)data.DataReader.GetInt64(++colonne);
+                                TypeDebit typedebit = (TypeDebit)data.DataReader.GetInt64(++colonne);
                                 Boolean annulation = data.DataReader.GetBoolean(++colonne);
-                                sb.Append(Signature.GetTypeOperation(T,annulation)); //Type d'opérrtion
+                                sb.Append(Signature.GetTypeOperation(typedebit,annulation)); //Type d'opérrtion
 
                                 sb.Append("\t");
                                 sb.Append("Ticket"); //Type d'opérrtion
@@ -498,7 +498,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                                 {
                                     // A mismatch does not stop the export. The row is still
                                     // written, and the failure is only reported in Erreur.log.
-                                    Signes.Add(String.Format("Fichier {0} Vente {1} : erreur de signature",nomAR7111,DocTicket));
+                                    Erreurs.Add(String.Format("Fichier {0} Vente {1} : erreur de signature",nomAR7111,DocTicket));
                                 }
 
                             }
@@ -511,7 +511,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7112
-        void AR7112(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7112(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7112 = null;
@@ -540,10 +540,10 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                         {
                             // Sale-line rows are additionally ordered by code_ligne, so lines of
                             // one sale stay in ticket order.
-                            long NoLigvte = data.DataReader.GetInt64(0);
-                            if (fAR7112 == null || numnur != (NoLigvte & 16383))
+                            long NoDetvte = data.DataReader.GetInt64(0);
+                            if (fAR7112 == null || numnur != (NoDetvte & 16383))
                             {
-                                numnur = NoLigvte & 16383;
+                                numnur = NoDetvte & 16383;
                                 fAR7112?.Close();
                                 if (Jour)
                                 {
@@ -562,7 +562,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             Int32 colonne = 0;
                             StringBuilder sb = new StringBuilder();
 
-                            sb.Append(Signature.FormatNF525DocumentNoInterne(NoLigvte)); //Numéro interne de la ligne de vente
+                            sb.Append(Signature.FormatNF525DocumentNoInterne(NoDetvte)); //Numéro interne de la ligne de vente
 
                             sb.Append("\t");
                             sb.Append(Signature.FormatNF525DocumentTicket(data.DataReader.GetInt64(++colonne))); //Numéro du ticket
@@ -629,7 +629,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Append("\t");
                             // tailleenvente and unite are read together. The metric quantity is
                             // derived from the sold quantity and the sale size.
-                            Int32 z = data.DataReader.GetInt32(++colonne); //quantité en système metric
+                            Int32 TailleEnVente = data.DataReader.GetInt32(++colonne); //quantité en système metric
                             SystemeMetrique systemetrique = (SystemeMetrique)data.DataReader.GetInt32(++colonne);
                             // With no metric system, two tabs emit empty quantity and unit
                             // columns. The other branch emits the value, a tab, the unit and a
@@ -641,16 +641,16 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             }
                             else
                             {
-                                sb.Append(ConvertionMetrique.Qte(systemetrique, Convert.ToDecimal(qt), (Int32)z));
+                                sb.Append(ConvertionMetrique.Qte(systemetrique, Convert.ToDecimal(qt), (Int32)TailleEnVente));
 
                                 sb.Append("\t");
                                 sb.Append(ConvertionMetrique.SymboleMetrique(systemetrique)); // unité
                                 sb.Append("\t");
                             }
 
-                            TypeDebit T = (TypeDebit)data.DataReader.GetInt64(++colonne);
+                            TypeDebit typedebit = (TypeDebit)data.DataReader.GetInt64(++colonne);
                             Boolean annulation = data.DataReader.GetBoolean(++colonne);
-                            sb.Append(Signature.GetTypeOperation(T, annulation)); //Sens de l'opération
+                            sb.Append(Signature.GetTypeOperation(typedebit, annulation)); //Sens de l'opération
 
                             sb.Append("\t");
                             sb.AppendFormat(Signature.FormatNF525DocumentNoInterne(data.DataReader.GetInt64(++colonne))); //ID USER
@@ -684,7 +684,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7113
-        void AR7113(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7113(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7113 = null;
@@ -710,10 +710,10 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                         ORDER BY l.no_ligvte & 16383, l.no_ligvte >> 14, ta.code_ligne ", StringSQL.FormatSQLDate(dmin), StringSQL.FormatSQLDate(dmax), ContexteMetier.NUR),
                          data =>
                          {
-                            long NoLigvte = data.DataReader.GetInt64(0);
-                             if (fAR7113 == null || numnur != (NoLigvte & 16383))
+                            long NoTvavte = data.DataReader.GetInt64(0);
+                             if (fAR7113 == null || numnur != (NoTvavte & 16383))
                              {
-                                 numnur = NoLigvte & 16383;
+                                 numnur = NoTvavte & 16383;
                                  fAR7113?.Close();
                                  if (Jour)
                                  {
@@ -729,7 +729,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                              Int32 colonne = 0;
                              StringBuilder sb = new StringBuilder();
                              
-                            sb.Append(Signature.FormatNF525DocumentNoInterne(NoLigvte)); //Numéro interne de la vente
+                            sb.Append(Signature.FormatNF525DocumentNoInterne(NoTvavte)); //Numéro interne de la vente
 
                             sb.Append("\t");
                             sb.Append(Signature.FormatNF525DocumentTicket(data.DataReader.GetInt64(++colonne))); //Numéro du ticket
@@ -769,7 +769,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7114
-        void AR7114(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7114(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7114 = null;
@@ -843,7 +843,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7115
-        void AR7115(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String>Signes , ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7115(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String>Erreurs , ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7115 = null;
@@ -920,7 +920,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7116
-        void AR7116(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7116(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7116 = null;
@@ -953,10 +953,10 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                          data =>
                         {
                             
-                            long NoLigvte = data.DataReader.GetInt64(0);
-                            if (fAR7116 == null || numnur != (NoLigvte & 16383))
+                            long NoModreg = data.DataReader.GetInt64(0);
+                            if (fAR7116 == null || numnur != (NoModreg & 16383))
                             {
-                                numnur = NoLigvte & 16383;
+                                numnur = NoModreg & 16383;
                                 fAR7116?.Close();
                                 if (Jour)
                                 {
@@ -972,7 +972,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             Int32 colonne = 0;
                             StringBuilder sb = new StringBuilder();
                             
-                            sb.Append(Signature.FormatNF525DocumentNoInterne(NoLigvte)); //Numéro interne de la vente
+                            sb.Append(Signature.FormatNF525DocumentNoInterne(NoModreg)); //Numéro interne de la vente
 
                             sb.Append("\t");
                             sb.Append(Signature.FormatNF525DocumentTicket(data.DataReader.GetInt64(++colonne))); //Numéro du ticket
@@ -1017,8 +1017,8 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Append(Signature.FormatNF525DocumentDecimal(data.DataReader.GetDecimal(++colonne))); //valeur de la devise
 
                             sb.Append("\t");
-                            Boolean _annulation = data.DataReader.GetBoolean(++colonne);
-                            sb.Append(Signature.GetTypeOperation(typedebit,_annulation)); //Sens de l'opération
+                            Boolean annulation = data.DataReader.GetBoolean(++colonne);
+                            sb.Append(Signature.GetTypeOperation(typedebit,annulation)); //Sens de l'opération
 
                             sb.Append("\t");
                             sb.AppendFormat(Signature.FormatNF525DocumentNoInterne(data.DataReader.GetInt64(++colonne))); //id user
@@ -1052,7 +1052,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7121
-        void AR7121(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7121(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7121 = null;
@@ -1141,7 +1141,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             fAR7121.WriteLine(sb.ToString());
                             if (!Crypte.Verifier(Signature.GetChaineDuplicataASigner(contextread, no_duplicata), ValeurASigner.Split('\t')[2]))
                             {
-                                Signes.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nomAR7121, DocTicket));
+                                Erreurs.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nomAR7121, DocTicket));
                             }
 
 
@@ -1155,7 +1155,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7131
-        void AR7131(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7131(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7131 = null;
@@ -1235,10 +1235,10 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Append(data.DataReader.GetString(++colonne)); //numero intracommunautaire
                             
                             sb.Append("\t");
-                            String Num = data.DataReader.GetString(++colonne);
+                            String Annee = data.DataReader.GetString(++colonne);
                             // The invoice number shown is the year text followed by the formatted
                             // invoice code.
-                            String DocFacture = Num + Signature.FormatNF525DocumentNoInterne(data.DataReader.GetInt64(++colonne));
+                            String DocFacture = Annee + Signature.FormatNF525DocumentNoInterne(data.DataReader.GetInt64(++colonne));
                             sb.Append(DocFacture);  //Numéro facture avant signature
 
 
@@ -1253,7 +1253,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
 
                             if (!Crypte.Verifier(Signature.GetChaineFactureASigner(contextread, no_facture), ValeurASigner.Split('\t')[2]))
                             {
-                                Signes.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nomAR7131, DocFacture));
+                                Erreurs.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nomAR7131, DocFacture));
                             }
                         }
                             );
@@ -1265,7 +1265,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7141
-        void AR7141(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7141(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7141 = null;
@@ -1294,7 +1294,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                          data =>
                         {
 
-                            long no_ligvte = data.DataReader.GetInt64(0);
+                            long no_grandticket = data.DataReader.GetInt64(0);
                             // Grand-ticket files are named from ContexteMetier.NUR rather than
                             // from the row id, and only one entry is ever opened.
                             if (fAR7141 == null)
@@ -1324,7 +1324,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // and no check is made.
                             if (data.DataReader.IsDBNull(2))
                             {
-                                Signes.Add(String.Format("Fichier {0} grandticket {1} : erreur de signature", nom, Num));
+                                Erreurs.Add(String.Format("Fichier {0} grandticket {1} : erreur de signature", nom, Num));
                                 return;
                             }
                             sb.Append(Num);  //no du numéro de grandticket
@@ -1367,7 +1367,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // Vérification de signature de grandticket
                             if (!Crypte.Verifier(Signature.GetChaineGrandTicketASigner(contextread, data.DataReader.GetInt64(++colonne)), ValeurASigner.Split('\t')[2]))
                             {
-                                Signes.Add(String.Format("Fichier {0} grandticket {1} : erreur de signature", nom, Num));
+                                Erreurs.Add(String.Format("Fichier {0} grandticket {1} : erreur de signature", nom, Num));
                             }
 
 
@@ -1384,7 +1384,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
 
         //# 7142 pour le jour
-        void AR7142Jour(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7142Jour(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             long numnur = 0;
             StreamWriter fAR7142 = null;
@@ -1438,7 +1438,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // Column 2 is gtp. A null gtp records an error and skips the row.
                             if (data.DataReader.IsDBNull(2))
                             {
-                                Signes.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nom, Num));
+                                Erreurs.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nom, Num));
                                 return;
                             }
                             sb.Append(Num);//Numéro du grand total journalier
@@ -1475,11 +1475,11 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // The first eight digits of code_grandtotal are read as yyyy, MM and
                             // dd to rebuild the day whose grand total was signed. A code with
                             // fewer than eight digits makes Substring throw.
-                            String Date = code_grandtotal.ToString();
-                            DateTime DateEnCours = new DateTime(Convert.ToInt32(Date.Substring(0,4)), Convert.ToInt32(Date.Substring(4, 2)), Convert.ToInt32(Date.Substring(6, 2)));
+                            String CodeTexte = code_grandtotal.ToString();
+                            DateTime DateEnCours = new DateTime(Convert.ToInt32(CodeTexte.Substring(0,4)), Convert.ToInt32(CodeTexte.Substring(4, 2)), Convert.ToInt32(CodeTexte.Substring(6, 2)));
                             if (!Crypte.Verifier(Signature.GetChaineGrandTotalJournalierASigner(contextread, DateEnCours,contextread.NUR), ValeurASigner.Split('\t')[2]))
                             {
-                                Signes.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nom, Num));
+                                Erreurs.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nom, Num));
                             }
 
 
@@ -1496,7 +1496,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
         }
      
         //# 7142 pour le mois
-        void AR7142Mois(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7142Mois(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
             StreamWriter fAR7142 = null;
          
@@ -1559,7 +1559,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                          // verification connection, not from the row.
                          if (!Crypte.Verifier(Signature.GetChaineGrandTotalPeriodeASigner(contextread, DateTraitement, contextread.NUR), ValeurASigner.Split('\t')[2]))
                          {
-                              Signes.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nom, Num));
+                              Erreurs.Add(String.Format("Fichier {0} Vente {1} : erreur de signature", nom, Num));
                          }
 
 
@@ -1576,7 +1576,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
         }
 
         //# 7143
-        void AR7143(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
+        void AR7143(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip, CryptoStream sha256stream, Boolean Jour)
         {
         }
         #endregion
@@ -1585,9 +1585,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
 
         /// <summary>
         /// Common signature of the AR exports so GenerationDeArchive can run them from one list.
-        /// Signes collects the signature error messages.
+        /// Erreurs collects the signature error messages.
         /// </summary>
-        private delegate void delegateAR(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Signes, ZipOutputStream zip , CryptoStream sha256stream , Boolean Jour);
+        private delegate void delegateAR(ContexteReplicateur ContexteMetier, DateTime DateTraitement, List<String> Erreurs, ZipOutputStream zip , CryptoStream sha256stream , Boolean Jour);
 
         /// <summary>
         /// Recomputes SHA-256 over the decompressed content of every entry except Signature.txt, in
@@ -1596,7 +1596,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
         /// </summary>
         public static Boolean VerificationGrandTotalPeriode(String nameFile)
         {
-            String Signature = null;
+            String SignatureLue = null;
             HashAlgorithm hash = new SHA256Managed();
             // Stream.Null discards the bytes; only the hash is kept. The CryptoStream must be
             // disposed before hash.Hash is read below.
@@ -1619,7 +1619,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                                 {
                                     // If Signature.txt has several lines, only the last one is
                                     // kept.
-                                    Signature = sr.ReadLine();
+                                    SignatureLue = sr.ReadLine();
                                 }
                             }
                         }
@@ -1632,11 +1632,11 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
             }
             // An archive without Signature.txt cannot be verified, so it raises an exception
             // rather than returning false.
-            if (Signature == null)
+            if (SignatureLue == null)
             {
                 throw new Exception("Aucune signature détectée dans l'archive");
             }
-            return Crypte.VerifierHash(hash.Hash, Signature);
+            return Crypte.VerifierHash(hash.Hash, SignatureLue);
         }
 
         /// <summary>

@@ -97,42 +97,42 @@ namespace RepGestionBase.Replication
 
                 string codeGrandTotal = "";
                 DateTime dateGrandTotal = DateTime.Now;
-                string numeroCrypt = "";
+                string numero = "";
 
                 string signature = "";
                 switch (Table)
                 {
                     case "ligvte":
                         {
-                            numeroCrypt = _Fields.ReturnObject("no_ligvte").Value;
-                            signature = Signature.GetChaineVente(contextemetier, Convert.ToInt64(numeroCrypt));
-                            _Execute(string.Format("UPDATE ligvte SET signature = '{0}' WHERE no_ligvte = {1}", signature, numeroCrypt));
+                            numero = _Fields.ReturnObject("no_ligvte").Value;
+                            signature = Signature.GetChaineVente(contextemetier, Convert.ToInt64(numero));
+                            _Execute(string.Format("UPDATE ligvte SET signature = '{0}' WHERE no_ligvte = {1}", signature, numero));
                         }
                         break;
                     case "duplicata":
                         {
-                            string numCrypt = _Fields.ReturnObject("no_duplicata").Value;
+                            string noDuplicata = _Fields.ReturnObject("no_duplicata").Value;
 
                             signature = Signature.GetChaineDuplicata(
-                                                    contextemetier, Convert.ToInt64(numCrypt));
+                                                    contextemetier, Convert.ToInt64(noDuplicata));
                             _Execute(string.Format(
                                             "UPDATE duplicata SET signature " +
                                             "= '{0}' WHERE no_duplicata = " +
                                             "{1}",
-                                            signature, numCrypt));
+                                            signature, noDuplicata));
                         }
                         break;
                     case "grandticket":
                         {
-                            numeroCrypt = _Fields.ReturnObject("no_ligvte").Value;
+                            numero = _Fields.ReturnObject("no_ligvte").Value;
 
                             signature = Signature.GetChaineGrandTicket(
-                                                    contextemetier, Convert.ToInt64(numeroCrypt));
+                                                    contextemetier, Convert.ToInt64(numero));
                             _Execute(string.Format(
                                             "UPDATE grandticket SET signature " +
                                             "= '{0}' WHERE no_ligvte = " +
                                             "{1}",
-                                            signature, numeroCrypt));
+                                            signature, numero));
                         }
                         break;
                     case "grandtotal":
@@ -158,15 +158,15 @@ namespace RepGestionBase.Replication
                         break;
                     case "facture":
                         {
-                            numeroCrypt = _Fields.ReturnObject("no_facture").Value;
+                            numero = _Fields.ReturnObject("no_facture").Value;
 
                             signature = Signature.GetChaineFacture(contextemetier,
-                                                Convert.ToInt64(numeroCrypt));
+                                                Convert.ToInt64(numero));
                             _Execute(string.Format(
                                             "UPDATE facture SET signature " +
                                             "= '{0}' WHERE no_facture = " +
                                             "{1}",
-                                            signature, numeroCrypt));
+                                            signature, numero));
                         }
                         break;
                     case "grandtotalperiode":

@@ -35,23 +35,23 @@ namespace RepGestionBase.Replication
             //Avoir le context métier
             ContexteMetier contextemetier = GetContexteMetier(Operation);
             string No_LigVte = Fields.ValeurChamp("no_ligvte");
-            string No_Entre = Fields.ValeurChamp("no_si_entcdecli");
-            List<_detvte> listvente = new List<_detvte>();
+            string No_EntCdeCli = Fields.ValeurChamp("no_si_entcdecli");
+            List<DetVteAReserver> listvente = new List<DetVteAReserver>();
 
-            string command = string.Format(
+            string commandDetVte = string.Format(
                 "SELECT d.qt_vte - d.qteres, d.no_detvte, d.no_critmod, a.no_libtaille " +
                 "FROM detvte AS d " +
                 "LEFT JOIN article AS a ON(d.no_article = a.no_article) " +
                 "WHERE d.no_article IS NOT null AND d.no_ligvte = '{0}' AND ABS(d.qt_vte - d.qteres) > 0",
                 (No_LigVte ?? "").Replace("'", "''"));
             IDbCommand cmd = _Operation._SqlConnection.CreateCommand();
-            cmd.CommandText = command;
+            cmd.CommandText = commandDetVte;
             IDataReader read = new DataVega(cmd.ExecuteReader());
             try
             {
                 while (read.Read())
                 {
-                    _detvte reservation = new _detvte();
+                    DetVteAReserver reservation = new DetVteAReserver();
                     reservation.Qte = read.GetInt32(0);
                     reservation.No_Detvte = read.GetString(1);
                     reservation.No_CritMod = read.GetString(2);
@@ -61,7 +61,7 @@ namespace RepGestionBase.Replication
             }
             catch (Exception exp)
             {
-                throw new UEG_Exception(exp, 0x1000044, command);
+                throw new UEG_Exception(exp, 0x1000044, commandDetVte);
             }
             finally
             {
@@ -73,42 +73,42 @@ namespace RepGestionBase.Replication
                 List<string> instructions = new List<string>();
 
                 //Commande
-                string commande = string.Format(
+                string commandCdeCli = string.Format(
                     "SELECT d.qte_cde-d.qte_exp-d.qte_annul, d.no_si_detcdecli, l.no_critmod, a.no_libtaille, qte_exp  " +
                     "FROM si_detcdecli AS d " +
                     "LEFT JOIN si_ligcdecli AS l ON(d.no_si_ligcdecli = l.no_si_ligcdecli) " +
                     "LEFT JOIN article AS a ON(d.no_article = a.no_article) " +
                     "LEFT JOIN si_entcdecli AS e ON(l.no_si_entcdecli = e.no_si_entcdecli) " +
                     "WHERE l.no_si_entcdecli = '{0}'",
-                    (No_Entre ?? "").Replace("'", "''"));
-                cmd.CommandText = commande;
+                    (No_EntCdeCli ?? "").Replace("'", "''"));
+                cmd.CommandText = commandCdeCli;
                 read = new DataVega(cmd.ExecuteReader());
                 try
                 {
                     while (read.Read())
                     {
-                        int Qte = read.GetInt32(0);
+                        int QteRestante = read.GetInt32(0);
                         string No_CritMod = read.GetString(2);
                         string No_LibTaille = read.GetString(3);
                         int Qte_Exp = read.GetInt32(4);
 
-                        foreach (_detvte reserver in listvente)
+                        foreach (DetVteAReserver reservation in listvente)
                         {
-                            if (reserver.No_CritMod == No_CritMod
-                                && reserver.No_LibTaille == No_LibTaille)
+                            if (reservation.No_CritMod == No_CritMod
+                                && reservation.No_LibTaille == No_LibTaille)
                             {
                                 int QteAtransmettre = 0;
                                 //Si la qte de la vente est de la même signe
-                                if (reserver.Qte > 0 && Qte > 0)
+                                if (reservation.Qte > 0 && QteRestante > 0)
                                 {
-                                    QteAtransmettre = Qte;
+                                    QteAtransmettre = QteRestante;
                                     //Si c'est plus grand je passe qu'à concurence de la vente.
-                                    if (QteAtransmettre > reserver.Qte)
-                                        QteAtransmettre = reserver.Qte;
+                                    if (QteAtransmettre > reservation.Qte)
+                                        QteAtransmettre = reservation.Qte;
                                 }
-                                else if (reserver.Qte < 0 && Qte_Exp >= -reserver.Qte)
+                                else if (reservation.Qte < 0 && Qte_Exp >= -reservation.Qte)
                                 {
-                                    QteAtransmettre = reserver.Qte;
+                                    QteAtransmettre = reservation.Qte;
                                 }
                                 else
                                 {
@@ -118,14 +118,14 @@ namespace RepGestionBase.Replication
                                 }
                                 instructions.Add(string.Format(
                                     "UPDATE detvte SET qteres = qteres + ({0}) WHERE no_detvte = '{1}'",
-                                        QteAtransmettre, reserver.No_Detvte));
+                                        QteAtransmettre, reservation.No_Detvte));
 
                                 instructions.Add(string.Format(
                                     "UPDATE si_detcdecli SET qte_exp = qte_exp + ({0}) WHERE no_si_detcdecli = '{1}'",
                                         QteAtransmettre, read.GetString(1)));
 
-                                reserver.Qte -= QteAtransmettre;
-                                Qte -= QteAtransmettre;
+                                reservation.Qte -= QteAtransmettre;
+                                QteRestante -= QteAtransmettre;
                                 Qte_Exp += QteAtransmettre;
                             }
                         }
@@ -133,7 +133,7 @@ namespace RepGestionBase.Replication
                 }
                 catch (Exception exp)
                 {
-                    throw new UEG_Exception(exp, 0x1000044, commande);
+                    throw new UEG_Exception(exp, 0x1000044, commandCdeCli);
                 }
                 finally
                 {
@@ -151,41 +151,41 @@ namespace RepGestionBase.Replication
                     }
 
                     //Tester si la qte est complètement expédié
-                    string command2 = string.Format(
+                    string commandReste = string.Format(
                     "SELECT COALESCE(SUM(d.qte_cde-d.qte_exp-d.qte_annul), 0) " +
                     "FROM si_detcdecli AS d " +
                     "LEFT JOIN si_ligcdecli AS l ON(d.no_si_ligcdecli = l.no_si_ligcdecli) " +
                     "WHERE l.no_si_entcdecli = '{0}' AND d.qte_cde-d.qte_exp-d.qte_annul > 0 ",
-                        (No_Entre ?? "").Replace("'", "''"));
-                    cmd.CommandText = command2;
+                        (No_EntCdeCli ?? "").Replace("'", "''"));
+                    cmd.CommandText = commandReste;
                     try
                     {
                         string log = "";
-                        string commande2 = "UPDATE si_entcdecli SET etat = {1} WHERE no_si_entcdecli = '{0}'";
+                        string commandEtat = "UPDATE si_entcdecli SET etat = {1} WHERE no_si_entcdecli = '{0}'";
 
                         //Si la somme de qte est égale à 0, alors on est expéditer complètement
                         if (Convert.ToInt64(cmd.ExecuteScalar()) <= 0)
                         {
-                            commande2 = string.Format(commande2, (No_Entre ?? "").Replace("'", "''"), (int)TypeEtat.Complet);
+                            commandEtat = string.Format(commandEtat, (No_EntCdeCli ?? "").Replace("'", "''"), (int)TypeEtat.Complet);
                             log = string.Format("Validation complète de la réservation {0}",
-                                ProcedureFormatage.PCode(_Operation._Environment.UserParams,null,No_Entre));
+                                ProcedureFormatage.PCode(_Operation._Environment.UserParams,null,No_EntCdeCli));
                         }
                         else
                         {
-                            commande2 = string.Format(commande2, (No_Entre ?? "").Replace("'", "''"), (int)TypeEtat.Partiel);
+                            commandEtat = string.Format(commandEtat, (No_EntCdeCli ?? "").Replace("'", "''"), (int)TypeEtat.Partiel);
                             log = string.Format("Validation partiel de la réservation {0}",
-                                ProcedureFormatage.PCode(_Operation._Environment.UserParams,null, No_Entre));
+                                ProcedureFormatage.PCode(_Operation._Environment.UserParams,null, No_EntCdeCli));
                         }
 
-                        cmd.CommandText = commande2;
+                        cmd.CommandText = commandEtat;
                         if (cmd.ExecuteNonQuery() < 1)
-                            throw new UEG_Exception(0x1000045, commande2);
+                            throw new UEG_Exception(0x1000045, commandEtat);
 
                         contextemetier.Logs.Info(log);
                     }
                     catch (Exception exp)
                     {
-                        throw new UEG_Exception(exp, 0x1000044, command2);
+                        throw new UEG_Exception(exp, 0x1000044, commandReste);
                     }
                 }
             }
@@ -193,7 +193,7 @@ namespace RepGestionBase.Replication
             TypeInstruction = TypeInstruction.Modifier;
         }
 
-        class _detvte
+        class DetVteAReserver
         {
             public int Qte = 0;
             public string No_Detvte = "";

@@ -16,7 +16,7 @@ namespace RepGestionBase.Replication
     {
         [NonSerialized()]
         [XmlIgnore()]
-        public StuctureCorrection _StuctureCorrection;
+        public StructureCorrection _StructureCorrection;
 
         public InstMajDetvteMagic()
             : base()
@@ -184,12 +184,12 @@ namespace RepGestionBase.Replication
                                         , InfoJournee(read)
                                         , FormatString.FormatageCodeBarre(read.GetString(0)));
 
-                                    if (_StuctureCorrection != null && _StuctureCorrection.Actif && _StuctureCorrection.No_Sous_Famille!="")
+                                    if (_StructureCorrection != null && _StructureCorrection.Actif && _StructureCorrection.No_Sous_Famille!="")
                                     {
 
                                         contextemetier.Logs.Warning("{0}: Modification en vente sous-famille pour analyse. (le ticket ne change pas)",InfoJournee(read));
                                         Instructions.Add(new InsUpdateMagic("detvte", 
-                                            new Field[]{new Field("code", "%nil%"),new Field("no_sous_famille", _StuctureCorrection.No_Sous_Famille)}
+                                            new Field[]{new Field("code", "%nil%"),new Field("no_sous_famille", _StructureCorrection.No_Sous_Famille)}
                                             , _Fields.ValeurChamp("no_detvte"))
                                             .NewIdReplicateur());
                                         sortir = false;
@@ -244,7 +244,7 @@ namespace RepGestionBase.Replication
                                 //Avoir le nom pour l'info et le nocritmod pour la correction.
                                 string NomArt = "";
 
-                                int Flag_Serie = read.GetInt32(21);
+                                int Flag_Modele = read.GetInt32(21);
                                 NomArt = read.GetString(20);
 
                                 no_critmod = read.GetString(2);
@@ -261,10 +261,10 @@ namespace RepGestionBase.Replication
                                 string No_Mag = read.GetString(4);
 
                                 string ComplementART = "";
-                                bool AVS = false;
+                                bool VenteSoldee = false;
 
                                 #region Correction SERIE et Stock
-                                if ((Flag_Serie & 0xf) == (int)ArticleType.Serie
+                                if ((Flag_Modele & 0xf) == (int)ArticleType.Serie
                                     && Qte_VTE > 0 && Stock < Qte_VTE)
                                 {
                                     if (Qte_VTE - Stock > 0)
@@ -280,14 +280,14 @@ namespace RepGestionBase.Replication
                                     CommandArticle = string.Format(
                                                 "UPDATE article SET qvt = qvt + '{0}'{2} WHERE no_article = '{1}'",
                                                 Qte_VTE,No_Article, ComplementART);
-                                    AVS = false;
+                                    VenteSoldee = false;
                                 }
                                 else
                                 {
                                     CommandArticle = string.Format(
                                                 "UPDATE article SET qvt = qvt + '{0}'{2}, qvs = qvs + '{0}' WHERE no_article = '{1}'",
                                                 Qte_VTE,No_Article, ComplementART);
-                                    AVS = true;
+                                    VenteSoldee = true;
                                 }
                                 #endregion
 
@@ -342,7 +342,7 @@ namespace RepGestionBase.Replication
                                        "{0}", NomArt.ToUpper(), (QVT + Qte_VTE), FormatString.FormatageCodeBarre(read.GetString(0)),
                                        InfoJournee(read)));
                                     }
-                                    if (AVS)//Si soldé
+                                    if (VenteSoldee)//Si soldé
                                     {
                                         //Alerte retour soldés qui dépasse en quantité soldés
                                         if (QVS < Math.Abs(Qte_VTE))
@@ -438,7 +438,7 @@ namespace RepGestionBase.Replication
                 ProcedureFormatage.PCode(_Operation._Environment.UserParams,null,read.GetInt64(11)));
         }
 
-        public class StuctureCorrection
+        public class StructureCorrection
         {
             public string No_Sous_Famille = "";
             public bool Actif = true;
