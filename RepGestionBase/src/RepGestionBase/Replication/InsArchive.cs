@@ -61,7 +61,6 @@ namespace RepGestionBase.Replication
             if (TypeInstruction == TypeInstruction.Creation) // Instruction non rejouable
             {
                 DateTime DateTraitement = this.DateRef.Value;
-                Code = this.Code;
                 ContexteReplicateur ContexteMetier = this.GetContexteMetier(Operation);
                 // The archive is first built under a temporary name. It is then copied to its
                 // public name with overwrite enabled, so rebuilding the same period replaces the
@@ -641,7 +640,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             }
                             else
                             {
-                                sb.Append(ConvertionMetrique.Qte(systemetrique, Convert.ToDecimal(qt), (Int32)TailleEnVente));
+                                sb.Append(ConvertionMetrique.Qte(systemetrique, Convert.ToDecimal(qt), TailleEnVente));
 
                                 sb.Append("\t");
                                 sb.Append(ConvertionMetrique.SymboleMetrique(systemetrique)); // unité
@@ -1463,7 +1462,6 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // appended next.
                             sb.Append("\t");//montant des parts aux
 
-                            sb.Replace(',', ';');
                             sb.Replace(',', ';');
                             String ValeurASigner = data.DataReader.GetString(++colonne);
                             if (ValeurASigner == "") ValeurASigner = "#\t#\t#";

@@ -149,7 +149,7 @@ namespace RepGestionBase.Replication
                 //instruction du modèle fils
                 if (Instructions.Count > 0)
                     for (; faites < Instructions.Count; faites++)
-                        ((Instruction)Instructions[faites])._WriteSql(Operation, Version, NoReturns);
+                        Instructions[faites]._WriteSql(Operation, Version, NoReturns);
 
                 try
                 {
