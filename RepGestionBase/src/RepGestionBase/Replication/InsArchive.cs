@@ -372,9 +372,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                                 long NoLigvte = data.DataReader.GetInt64(0);
                                 // Example of the id split: NoLigvte = 81925 = 5 * 16384 + 5 gives
                                 // NUR 5 & 16383 = 5 and sequence 81925 >> 14 = 5.
-                                if (fAR7111 == null || numnur != (NoLigvte & 16383))
+                                if (fAR7111 == null || numnur != (NoLigvte & (Constantes.NumeroUniqueRepliemt - 1)))
                                 {
-                                    numnur = NoLigvte & 16383;
+                                    numnur = NoLigvte & (Constantes.NumeroUniqueRepliemt - 1);
                                     // Closing the previous writer flushes its buffered text into
                                     // the hash stream before the next zip entry starts. Without
                                     // this, one file's tail would land in the next entry.
@@ -540,9 +540,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // Sale-line rows are additionally ordered by code_ligne, so lines of
                             // one sale stay in ticket order.
                             long NoDetvte = data.DataReader.GetInt64(0);
-                            if (fAR7112 == null || numnur != (NoDetvte & 16383))
+                            if (fAR7112 == null || numnur != (NoDetvte & (Constantes.NumeroUniqueRepliemt - 1)))
                             {
-                                numnur = NoDetvte & 16383;
+                                numnur = NoDetvte & (Constantes.NumeroUniqueRepliemt - 1);
                                 fAR7112?.Close();
                                 if (Jour)
                                 {
@@ -710,9 +710,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                          data =>
                          {
                             long NoTvavte = data.DataReader.GetInt64(0);
-                             if (fAR7113 == null || numnur != (NoTvavte & 16383))
+                             if (fAR7113 == null || numnur != (NoTvavte & (Constantes.NumeroUniqueRepliemt - 1)))
                              {
-                                 numnur = NoTvavte & 16383;
+                                 numnur = NoTvavte & (Constantes.NumeroUniqueRepliemt - 1);
                                  fAR7113?.Close();
                                  if (Jour)
                                  {
@@ -796,9 +796,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                          {
 
                             long NoLigvte = data.DataReader.GetInt64(0);
-                             if (fAR7114 == null || numnur != (NoLigvte & 16383))
+                             if (fAR7114 == null || numnur != (NoLigvte & (Constantes.NumeroUniqueRepliemt - 1)))
                              {
-                                 numnur = NoLigvte & 16383;
+                                 numnur = NoLigvte & (Constantes.NumeroUniqueRepliemt - 1);
                                  fAR7114?.Close();
                                  if (Jour)
                                  {
@@ -870,9 +870,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                          {
 
                              long NoLigvte = data.DataReader.GetInt64(0);
-                             if (fAR7115 == null || numnur != (NoLigvte & 16383))
+                             if (fAR7115 == null || numnur != (NoLigvte & (Constantes.NumeroUniqueRepliemt - 1)))
                              {
-                                 numnur = NoLigvte & 16383;
+                                 numnur = NoLigvte & (Constantes.NumeroUniqueRepliemt - 1);
                                  fAR7115?.Close();
                                  if (Jour)
                                  {
@@ -947,15 +947,15 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                         ORDER BY l.no_ligvte & 16383, l.no_ligvte >> 14"
                         , StringSQL.FormatSQLDate(dmin)
                         , StringSQL.FormatSQLDate(dmax)
-                        , 4096
+                        , (int)ComportementReglement.COMPORTEMENT_CDEC
                         , ContexteMetier.NUR), 
                          data =>
                         {
                             
                             long NoModreg = data.DataReader.GetInt64(0);
-                            if (fAR7116 == null || numnur != (NoModreg & 16383))
+                            if (fAR7116 == null || numnur != (NoModreg & (Constantes.NumeroUniqueRepliemt - 1)))
                             {
-                                numnur = NoModreg & 16383;
+                                numnur = NoModreg & (Constantes.NumeroUniqueRepliemt - 1);
                                 fAR7116?.Close();
                                 if (Jour)
                                 {
@@ -1087,9 +1087,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             // WHERE clause filters on the NUR of the ticket or invoice. COALESCE
                             // takes the sale when present and otherwise the invoice.
                             long no_duplicata = data.DataReader.GetInt64(0);
-                            if (fAR7121 == null || numnur != (no_duplicata & 16383))
+                            if (fAR7121 == null || numnur != (no_duplicata & (Constantes.NumeroUniqueRepliemt - 1)))
                             {
-                                numnur = no_duplicata & 16383;
+                                numnur = no_duplicata & (Constantes.NumeroUniqueRepliemt - 1);
                                 fAR7121?.Close();
                                 if (Jour)
                                 {
@@ -1183,9 +1183,9 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                         , ContexteMetier.NUR), data =>
                         {
                             long no_facture = data.DataReader.GetInt64(0);
-                            if (fAR7131 == null || numnur != (no_facture & 16383))
+                            if (fAR7131 == null || numnur != (no_facture & (Constantes.NumeroUniqueRepliemt - 1)))
                             {
-                                numnur = no_facture & 16383;
+                                numnur = no_facture & (Constantes.NumeroUniqueRepliemt - 1);
                                 fAR7131?.Close();
                                 if (Jour)
                                 {
