@@ -628,7 +628,7 @@ re.raisonsociale, re.adresse1, re.adresse2, re.adresse3, re.code_postal, re.vill
                             sb.Append("\t");
                             // tailleenvente and unite are read together. The metric quantity is
                             // derived from the sold quantity and the sale size.
-                            Int32 TailleEnVente = data.DataReader.GetInt32(++colonne); //quantité en système metric
+                            Int32 TailleEnVente = data.DataReader.GetInt32(++colonne); //taille de vente (lp.tailleenvente, contenance d'une unité vendue)
                             SystemeMetrique systemetrique = (SystemeMetrique)data.DataReader.GetInt32(++colonne);
                             // With no metric system, two tabs emit empty quantity and unit
                             // columns. The other branch emits the value, a tab, the unit and a
