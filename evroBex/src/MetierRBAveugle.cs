@@ -95,9 +95,9 @@ namespace evroBex {
             };
         }
 
-        private void LogEtImpression(RepGestionBase.ContexteMetier ContexteMetier, List<string> logDouble, string info) {
+        private void LogEtImpression(RepGestionBase.ContexteMetier ContexteMetier, List<string> impression, string info) {
             ContexteMetier.Logs.Info(info);
-            logDouble.Add(info);
+            impression.Add(info);
         }
 
         public int GetValeurCptReste() {
